@@ -1,0 +1,3 @@
+namespace PRG007_V3
+{
+}
