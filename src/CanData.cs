@@ -1,5 +1,5 @@
 using System;
-using GuiManager;
+using static PRG007_V3.GuiManager;
 using System.Windows;
 using Microsoft.Office.Interop.Excel;
 namespace PRG007_V3

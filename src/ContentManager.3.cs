@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text;
 
 #region Libraries
-using HidLibrary;
 using System.Threading;
 using System.Windows.Forms;
 #endregion

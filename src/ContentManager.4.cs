@@ -476,7 +476,7 @@ namespace PRG007_V3
 
                                         string TxtCript;
                                         byte Decryption = 0;
-                                        FileStream fileStream = File.Open(fileArray[j], FileMode.Open, FileAccess.Read);
+                                        System.IO.FileStream fileStream = File.Open(fileArray[j], FileMode.Open, FileAccess.Read);
                                         UpdaterMonitorFile = fileStream.Name;
                                         using (var streamReader = new StreamReader(fileStream))
                                         {

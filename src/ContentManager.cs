@@ -8,7 +8,6 @@ using System.Reflection;
 using System.IO;
 using System.Drawing;
 using System.Windows.Forms.Design;
-using MtBusFw;
 using System.IO.Compression;
 using MetaSystemAutoupdater;
 
@@ -738,7 +737,7 @@ namespace PRG007_V3
 
                         if (HandlerSet != WriteOpType.WRITE_TYPE_SKIP)
                         {                            
-                            if (HandlerSet != WriteOpType.WRITE_TYPE_MTBUS)
+                            if (HandlerSet != WriteOpType.WRITE_TYPE_NONE)
                             {
                                 WriteSpecialOp customWrite = new WriteSpecialOp();
                                 customWrite.IsDelayedParametersList_Active = ReadyToSendDelayed;

@@ -6,7 +6,6 @@ using PRG007_V3.Devices;
 using System.Threading;
 using System.IO;
 using System.Diagnostics;
-using BrilaNexAutoupdater.Class;
 using System.Data.SQLite;
 using System.Text;
 

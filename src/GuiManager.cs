@@ -1,8 +1,5 @@
-using HidLibrary;
 using MetaSystemAutoupdater;
 using Microsoft.CSharp;
-using PRG007_V3.Bluetooth;
-using PRG007_V3.CANLogger;
 using PRG007_V3.Properties;
 using System;
 using System.Collections.Generic;
@@ -356,6 +353,265 @@ namespace PRG007_V3
 			public int TickCnt_1s;
 
 			public int TickCnt_500ms;
+		}
+
+		/// <summary>
+		/// One parameter row of a page. Value is null until the row has been read from the device.
+		/// </summary>
+		public struct DeviceParameterInfo
+		{
+			public int Id;
+
+			public int Language_Id;
+
+			public ControlType Type;
+
+			public bool Enabled;
+
+			public SpecialType SpecialParameter;
+
+			public int Page;
+
+			public int Address;
+
+			public int RealSize;
+
+			public int Size;
+
+			public int BitMask;
+
+			public byte[] Value;
+
+			public Dictionary<int, object> Values;
+
+			public List<int> HiddenParametersList;
+
+			public GuiParameterInfo GuiInfo;
+
+			/// <summary>
+			/// Copies every field of source; Value is copied deep, because callers then change its bytes.
+			/// </summary>
+			public void Clone(DeviceParameterInfo source)
+			{
+				this = source;
+				if (source.Value != null)
+					Value = (byte[])source.Value.Clone();
+			}
+		}
+
+		/// <summary>
+		/// A row edited in the GUI. Two descriptors are the same row when Id and TableIdx match, so a
+		/// list still finds a row after a device has changed its Value or Size.
+		/// </summary>
+		public struct ParameterRowDescriptor
+		{
+			public int Id;
+
+			public int TableIdx;
+
+			public int Address;
+
+			public int Size;
+
+			public int BitMask;
+
+			public ControlType Type;
+
+			public byte[] Value;
+
+			public List<HiddenRowParameter> HiddenParameters;
+
+			public void Init()
+			{
+				this = new ParameterRowDescriptor();
+				Value = new byte[0];
+				HiddenParameters = new List<HiddenRowParameter>();
+			}
+
+			public void Clone(DeviceParameterInfo source)
+			{
+				Init();
+				Id = source.Id;
+				TableIdx = source.Page;
+				Address = source.Address;
+				Size = source.Size;
+				BitMask = source.BitMask;
+				Type = source.Type;
+				if (source.Value != null)
+					Value = (byte[])source.Value.Clone();
+			}
+
+			public override bool Equals(object obj)
+			{
+				return obj is ParameterRowDescriptor other && other.Id == Id && other.TableIdx == TableIdx;
+			}
+
+			public override int GetHashCode()
+			{
+				return Id ^ (TableIdx << 16);
+			}
+		}
+
+		/// <summary>
+		/// A parameter or log tab. Parameters is null on log pages.
+		/// </summary>
+		public struct ParametersPage
+		{
+			public string Name;
+
+			public TabPageType Type;
+
+			public List<DeviceParameterInfo> Parameters;
+
+			public LogData Logs;
+
+			public bool EnableLoad;
+
+			public bool EnableStore;
+
+			public bool EnableReset;
+
+			public bool EnableReset_Special;
+
+			public SpecialType IsSpecialManaging;
+
+			/// <summary>
+			/// Copies the row with that id into info; with no such row info is left empty (Value null).
+			/// </summary>
+			public void GetParameterInfo(int id, ref DeviceParameterInfo info)
+			{
+				int idx = Parameters == null ? -1 : Parameters.FindIndex(p => p.Id == id);
+				info = idx < 0 ? new DeviceParameterInfo() : Parameters[idx];
+			}
+
+			public void SetParameterInfo(int id, DeviceParameterInfo info)
+			{
+				int idx = Parameters == null ? -1 : Parameters.FindIndex(p => p.Id == id);
+				if (idx >= 0)
+					Parameters[idx] = info;
+			}
+
+			public void Reset()
+			{
+				IsSpecialManaging = SpecialType.ROW_SPECIAL_NONE;
+			}
+		}
+
+		/// <summary>
+		/// An EEPROM or flash hex grid. RowCount counts the rows asked for so far; Reset clears it and
+		/// keeps the rows read.
+		/// </summary>
+		public struct EEpromPage
+		{
+			public string Name;
+
+			public TabPageType Type;
+
+			public MemoryType MemDataType;
+
+			public GuiButton GuiButtonsState;
+
+			public List<byte[]> Rows;
+
+			public int RowCount;
+
+			public int RowSize;
+
+			public int StartAddress;
+
+			public int TotalSize;
+
+			public bool IsEELimit { get { return RowCount * RowSize >= TotalSize; } }
+
+			public void SetUp(int startAddress, int totalSize, int rowSize)
+			{
+				StartAddress = startAddress;
+				TotalSize = totalSize;
+				RowSize = rowSize;
+				RowCount = 0;
+				Rows = new List<byte[]>();
+			}
+
+			public void Reset()
+			{
+				RowCount = 0;
+			}
+
+			public void CopyParameters(EEpromPage source)
+			{
+				Name = source.Name;
+				Type = source.Type;
+				MemDataType = source.MemDataType;
+				GuiButtonsState = source.GuiButtonsState;
+				SetUp(source.StartAddress, source.TotalSize, source.RowSize);
+			}
+		}
+
+		/// <summary>
+		/// A run of grid cells to read: Lenght bytes from StartAddress, answered in DataToUpdate.
+		/// </summary>
+		public struct EEpromSelectedCells
+		{
+			public bool ReadAllCells;
+
+			public int StartAddress;
+
+			public int Lenght;
+
+			public byte[] DataToUpdate;
+
+			public void Init()
+			{
+				this = new EEpromSelectedCells();
+			}
+		}
+
+		public struct CanSlotInfo
+		{
+			public byte Idx;
+
+			public char[] Name;
+
+			public char DecodeRevision;
+
+			public byte DecodeVersion;
+
+			public byte DecodeType;
+
+			public byte DecodeGroup;
+
+			public byte Enabled;
+
+			public byte Reserved_0;
+
+			public string ExternFilePath;
+		}
+
+		public struct AllSlotInfo
+		{
+			public byte Tot_Slots_Number;
+
+			public byte ProtectedId;
+
+			public byte ModuleLogNumber;
+
+			public void Reset()
+			{
+				this = new AllSlotInfo();
+			}
+		}
+
+		public struct UpdatePatchData
+		{
+			public StringBuilder ChangeLog;
+
+			public string ProtocolsVersion;
+
+			public bool RestartApplication;
+
+			public bool GUInotification_ProtocolsUpdated;
+
+			public bool GUInotification_ChangeLogUpdated;
 		}
 
 		private delegate void StoreCrashReport(Exception exc);

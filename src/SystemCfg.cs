@@ -88,7 +88,7 @@ namespace PRG007_V3
                 Console.WriteLine("\r\n OpenFile: " + UserLocalFilePath + "\\DataBase\\File.txt" + "\r\n");
                 // FileMode.Append creates the file if it is absent, but it does not create the
                 // folder.
-                FileStream fs1 = File.Open(UserLocalFilePath + "\\DataBase\\File.txt", FileMode.Append);
+                System.IO.FileStream fs1 = File.Open(UserLocalFilePath + "\\DataBase\\File.txt", FileMode.Append);
                 fs1.WriteByte(0x1F);
                 fs1.Close();
 

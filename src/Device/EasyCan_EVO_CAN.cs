@@ -4,7 +4,7 @@ using System.Linq;
 using System.Text;
 using System.Windows.Forms;
 using PRG007_V3.Devices;
-using PRG007_V3.GuiManager;
+using static PRG007_V3.GuiManager;
 
 
 namespace PRG007_V3.Device

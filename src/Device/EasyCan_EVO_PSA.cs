@@ -1,4 +1,4 @@
-using GuiManager;
+using static PRG007_V3.GuiManager;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,14 +1,10 @@
 using PRG007_V3.Devices;
-using PRG007_V3.Interfaces;
-using PRG007_V3.Models;
-using PRG007_V3.MtBusCmd;
+using static PRG007_V3.MtBusCmd;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using static PRG007_V3.GuiManager;
-using static PRG007_V3.HidManager;
-using static PRG007_V3.MessageManagerFormat;
 using static PRG007_V3.MtBusCmd.MtBusCommands;
 
 

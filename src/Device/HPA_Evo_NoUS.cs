@@ -1,12 +1,12 @@
 using PRG007_V3.Devices;
 using System.Collections.Generic;
 using System.Windows.Forms;
-using GuiManager;
+using static PRG007_V3.GuiManager;
 using System.Security.Cryptography;
 using System;
 using System.Linq;
 using System.Text;
-using MtBusCmd;
+using static PRG007_V3.MtBusCmd;
 
 namespace PRG007_V3.Device
 {

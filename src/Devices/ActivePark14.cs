@@ -1,13 +1,10 @@
-using GuiManager;
-using MtBusCmd;
-using MtBusProtocolManager;
-using SqlLiteManager;
+using static PRG007_V3.GuiManager;
+using static PRG007_V3.MtBusCmd;
+using static PRG007_V3.SqlLiteManager;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static MtBusCmd.MtBusCommands;
-using static MtBusProtocolManager.MTBusRx;
-using static MtBusProtocolManager.MTBusTx;
+using static PRG007_V3.MtBusCmd.MtBusCommands;
 
 
 namespace PRG007_V3.Devices

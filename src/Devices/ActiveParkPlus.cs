@@ -3,11 +3,9 @@ using System.Windows;
 using System.Windows.Forms;
 using System.Collections.Generic;
 
-using MtBusCmd;
-using Types;
-using CommunicationManager;
-using GuiManager;
-using SqlLiteManager;
+using static PRG007_V3.MtBusCmd;
+using static PRG007_V3.GuiManager;
+using static PRG007_V3.SqlLiteManager;
 
 namespace PRG007_V3.Devices
 {

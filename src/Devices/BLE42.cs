@@ -213,7 +213,7 @@ namespace PRG007_V3.Devices {
         }
         private MacData _MacManager;
 
-        private SpecialCanManager _CanData = null;
+        private SpecialCanManager _CanData;
         /// <summary>
         /// Holds data per id that must survive a reload. At present only the sensitivity
         /// threshold's original Size is kept here; UpdateParameters restores it from this entry.

@@ -234,7 +234,7 @@ namespace PRG007_V3.Devices
             }
         }
 
-        public bool IsAuxSimulated
+        public bool ExistModule
         {
             get
             {

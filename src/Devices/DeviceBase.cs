@@ -1,8 +1,7 @@
 using System.Collections.Generic;
 
-using HidLibrary;
-using GuiManager;
-using SqlLiteManager;
+using static PRG007_V3.GuiManager;
+using static PRG007_V3.SqlLiteManager;
 namespace PRG007_V3.Devices
 {
     public abstract class DeviceBase

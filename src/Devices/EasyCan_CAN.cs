@@ -11,7 +11,7 @@ namespace PRG007_V3.Devices
         private DeviceCommands _Command_EEprom;
         private DeviceCommands _Command_Parameter;
         private DeviceCommands _Command_Log;
-        private SpecialCanManager _CanData = null;
+        private SpecialCanManager _CanData;
         private byte[] _OvrHidden89_value;
         private List<int> _DisabledParameterIDs = new List<int>();
         private Dictionary<int, int> _AssignParameterToPages = new Dictionary<int, int>();

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
-using static GuiManager;
-using static SqlLiteManager;
+using static PRG007_V3.GuiManager;
+using static PRG007_V3.SqlLiteManager;
 
 namespace PRG007_V3.Devices
 {

@@ -3,10 +3,9 @@ using System.Linq;
 using System.Windows;
 using System.Collections.Generic;
 using PRG007_V3;
-using MtBusCmd;
-using HidLibrary;
-using SqlLiteManager;
-using GuiManager;
+using static PRG007_V3.MtBusCmd;
+using static PRG007_V3.SqlLiteManager;
+using static PRG007_V3.GuiManager;
 
 namespace PRG007_V3.Devices
 {

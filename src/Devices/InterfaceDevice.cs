@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using GuiManager;
+using static PRG007_V3.GuiManager;
 namespace PRG007_V3.Devices
 {
     /// <summary>

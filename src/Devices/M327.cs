@@ -1,11 +1,8 @@
 using System;
 using System.Collections.Generic;
-using GuiManager;
-using CommunicationManager.MT_SYSTEM_COMMAND_ID;
-using PRG007_V3.Communication;
-using MtBusCmd;
-using SqlLiteManager;
-using CommunicationManager;
+using static PRG007_V3.GuiManager;
+using static PRG007_V3.MtBusCmd;
+using static PRG007_V3.SqlLiteManager;
 
 namespace PRG007_V3.Devices
 {

@@ -1,10 +1,8 @@
-using GuiManager;
-using Infos;                // Location : PRG001_V1_3_0 MetaManager
+using static PRG007_V3.GuiManager;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using static Utility.ConversionUtility;
 namespace PRG007_V3.Devices
 {
     class M8299 : DeviceBase, InterfaceDevice

@@ -1,10 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
-using GuiManager;
+using static PRG007_V3.GuiManager;
 using System.Drawing;
-using MtBus;
-using MtBusCmd;
+using static PRG007_V3.MtBusCmd;
 
 #pragma warning disable 0169
 

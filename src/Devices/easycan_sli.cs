@@ -465,7 +465,7 @@ namespace PRG007_V3.Devices
             for (int i = 0; i < parameterPages.Count; i++)
             {
 
-                DevicePage page = new PRG007_V3.Devices.DevicePage();
+                DevicePage page = new DevicePage();
                 page.ParPage = parameterPages[i];
 
                 if (page.ParPage.Type == GuiManager.TabPageType.TAB_PAGE_LOG)
@@ -499,7 +499,7 @@ namespace PRG007_V3.Devices
             for (int i = 0; i < eePages.Count; i++)
             {
                 GuiManager.EEpromPage eepPage = eePages[i];
-                DevicePage page = new PRG007_V3.Devices.DevicePage();
+                DevicePage page = new DevicePage();
                 page.EePage = eepPage;
                 page.Commands = _Command_EEprom;
 
@@ -516,7 +516,7 @@ namespace PRG007_V3.Devices
             }
             for (int i = 0; i < testModePages.Count; i++)
             {
-                DevicePage page = new PRG007_V3.Devices.DevicePage();
+                DevicePage page = new DevicePage();
                 page.TestPage = testModePages[i];
                 devicePages.Add(page);
             }
