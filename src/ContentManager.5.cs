@@ -429,7 +429,7 @@ namespace PRG007_V3
                     {
                         CM_UpdateLog("CRC : 0x" + fwUpdateStruct.Crc.ToString("X4"), null);
 
-                        fwUpdateStruct.Cmd = MtBusCmd.GetCommand(MtBusCmd.MtBusCommands.Device_Fw_VerifyCrc_127, (byte)(fwUpdateStruct.Crc & 0xFF00), (byte)(fwUpdateStruct.Crc & 0xFF));
+                        fwUpdateStruct.Cmd = MtBusCmd.GetCommand(MtBusCmd.MtBusCommands.Device_Fw_VerifyCrc_127, (byte)(fwUpdateStruct.Crc >> 8), (byte)(fwUpdateStruct.Crc & 0xFF));
                         fwUpdateStruct.SubstringCounter += 13;
                         fwUpdateStruct.OkForSend = true;
                     }
