@@ -258,9 +258,9 @@ namespace PRG007_V3.Gui
                                     BindingFlags.NonPublic | BindingFlags.Static);
             // Application shutdown happens through the non-public Application.ExitInternal,
             // reached by reflection, which closes the open forms. The new instance is started only
-            // after that call returns. If the method is not found, mi is null and this line
-            // throws.
-            mi.Invoke(null, null);
+            // after that call returns. Where the method is missing (Mono), Application.Exit is
+            // called instead.
+            if (mi != null) mi.Invoke(null, null); else Application.Exit();
 
             // Start the new instance with the given arguments.
             Process.Start(info);
