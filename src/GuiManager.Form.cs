@@ -391,6 +391,9 @@ namespace PRG007_V3
                 ServiceMessage(ServiceMsg.SERV_MSG_WARNING_INTERF_NOT_CONNECTED);
                 return;
             }
+            // The content manager drops the device shown so far and, while IsConnect is false,
+            // retries by itself (three manual failures switch to automatic).
+            _IsConnect = false;
             ClickOnConnect?.Invoke(this, new ChoosedDevice(_SelectedDeviceName));
         }
         #endregion Device list and connection

@@ -7,14 +7,15 @@
 // on its own thread, computed from the model's state (memory banks, logs, CAN slots, flash image...).
 // Frames are read and built with the program's own MtBusCmd (see the layout there).
 //
-// Configuration, read from environment variables when HIDusb is constructed (README: "Hardware
-// stand-in"):
+// Configuration, read from environment variables when HIDusb is constructed, and again by Replug
+// (a test unplugging and plugging the interface) (README: "Hardware stand-in"):
 //   PRG007_SIM_INTERFACE  unset or 0: no interface plugged; 1: plugged, firmware 2.0;
 //                         "M.m": plugged, firmware M.m (below 2.x the program reports old firmware)
 //   PRG007_SIM_DEVICE     "<id>,<ver>,<subver>[,boot]": device behind the interface; unset: none
 //   PRG007_SIM_BAUD       device baud rate, 1200 or 9600 (default 9600)
 //   PRG007_SIM_AUX        "<moduleId>[,<fw>[,<hw>]]": aux module; unset: none
-//   PRG007_SIM_LOG        log record format: event6 (default) or block21
+//   PRG007_SIM_LOG        log record format: event6 or block21; unset: block21 for HPA EVO (id 17),
+//                         else event6
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -29,7 +30,7 @@ namespace HIDInterface
     public class HIDusb
     {
         public event EventHandler Connected;
-        // Never raised: the stand-in is never unplugged.
+        // Raised only by Replug.
         public event EventHandler Disconnected;
         public event EventHandler NewIncommingData;
 
@@ -38,24 +39,83 @@ namespace HIDInterface
         private const int _ConnectDelayMs = 50;
         private const int _ReplyDelayMs = 5;
 
-        private readonly bool _IsConnected;
-        private readonly SimInterface _Interface;
-        private readonly BlockingCollection<byte[]> _Inbox = new BlockingCollection<byte[]>();
+        private static HIDusb _Live;                    // the last instance opened on VID/PID
+        private volatile bool _IsConnected;
+        private volatile SimInterface _Interface;
+        private volatile BlockingCollection<byte[]> _Inbox;     // one per plug
         private readonly object _RxLock = new object();
         private byte[] _LastReport;
 
         public HIDusb(int vid, int pid)
         {
-            SimConfig cfg = SimConfig.FromEnvironment();
-            _IsConnected = cfg.InterfacePresent && vid == _VID && pid == _PID;
-            if (_IsConnected)
+            if (vid != _VID || pid != _PID)
+                return;
+            _Live = this;
+            Plug(SimConfig.FromEnvironment());
+        }
+
+        /// <summary>
+        /// For tests: unplugs the interface of the live instance (Disconnected, if it was plugged),
+        /// then plugs in the one the PRG007_SIM_* variables now describe, with a fresh device
+        /// (Connected, unless they say no interface).
+        /// </summary>
+        internal static void Replug()
+        {
+            HIDusb usb = _Live;
+            if (usb._IsConnected)
             {
-                _Interface = new SimInterface(cfg);
-                Thread worker = new Thread(Run);
-                worker.IsBackground = true;
-                worker.Name = "HIDusb stand-in";
-                worker.Start();
+                usb._IsConnected = false;
+                usb._Inbox.CompleteAdding();
+                if (usb.Disconnected != null)
+                    usb.Disconnected(usb, EventArgs.Empty);
             }
+            usb.Plug(SimConfig.FromEnvironment());
+        }
+
+        /// <summary>
+        /// For tests: memory bank 'M' (EEPROM / parameters), 'B' (BLE) or 'T' (BT) of the device
+        /// behind the live instance; null without one.
+        /// </summary>
+        internal static byte[] DeviceBank(char bank)
+        {
+            SimInterface itf = _Live == null ? null : _Live._Interface;
+            return itf == null || itf.Device == null ? null : itf.Device.Bank(bank);
+        }
+
+        /// <summary>
+        /// For tests: the log store (registers: the register store) of the device behind the live
+        /// instance, live; null without one. event6: records [stamp LE32, order id, code]; block21:
+        /// the log store holds one record [events 0..15, head, counters 0..3].
+        /// </summary>
+        internal static List<byte[]> DeviceLog(bool registers)
+        {
+            SimInterface itf = _Live == null ? null : _Live._Interface;
+            return itf == null || itf.Device == null ? null : itf.Device.Log(registers);
+        }
+
+        /// <summary>
+        /// For tests: a copy of the flash image (address to byte) of the device behind the live
+        /// instance; null without one.
+        /// </summary>
+        internal static Dictionary<int, byte> DeviceFlash()
+        {
+            SimInterface itf = _Live == null ? null : _Live._Interface;
+            return itf == null || itf.Device == null ? null : itf.Device.FlashImage();
+        }
+
+        private void Plug(SimConfig cfg)
+        {
+            if (!cfg.InterfacePresent)
+                return;
+            SimInterface itf = new SimInterface(cfg);
+            BlockingCollection<byte[]> inbox = new BlockingCollection<byte[]>();
+            _Interface = itf;
+            _Inbox = inbox;
+            _IsConnected = true;
+            Thread worker = new Thread(() => Run(itf, inbox));
+            worker.IsBackground = true;
+            worker.Name = "HIDusb stand-in";
+            worker.Start();
         }
 
         public bool IsConnected
@@ -66,7 +126,10 @@ namespace HIDInterface
         public void write(byte[] data)
         {
             if (_IsConnected && data != null)
-                _Inbox.Add((byte[])data.Clone());
+            {
+                try { _Inbox.Add((byte[])data.Clone()); }
+                catch (InvalidOperationException) { }   // unplugged meanwhile
+            }
         }
 
         /// <summary>
@@ -83,24 +146,26 @@ namespace HIDInterface
             }
         }
 
-        private void Run()
+        /// <summary>
+        /// Serves one plug until it is unplugged (its inbox completed).
+        /// </summary>
+        private void Run(SimInterface itf, BlockingCollection<byte[]> inbox)
         {
             Thread.Sleep(_ConnectDelayMs);
+            if (inbox.IsAddingCompleted)
+                return;
             if (Connected != null)
                 Connected(this, EventArgs.Empty);
 
             while (true)
             {
                 byte[] frame;
-                if (_Inbox.TryTake(out frame, _Interface.MsToNextUnsolicited()))
-                {
+                bool got = inbox.TryTake(out frame, itf.MsToNextUnsolicited());
+                if (got)
                     Thread.Sleep(_ReplyDelayMs);
-                    Deliver(_Interface.Handle(frame));
-                }
-                else
-                {
-                    Deliver(_Interface.TakeUnsolicited());
-                }
+                if (inbox.IsAddingCompleted)
+                    return;
+                Deliver(got ? itf.Handle(frame) : itf.TakeUnsolicited());
             }
         }
 
@@ -189,10 +254,10 @@ namespace HIDInterface
                 }
             }
 
+            // HPA EVO decodes one 21-byte block; the other devices with a log page 6-byte events
             string log = Env("PRG007_SIM_LOG");
-            if (log == "block21")
-                cfg.LogBlock21 = true;
-            else if (log != null && log != "event6")
+            cfg.LogBlock21 = log == "block21" || (log == null && cfg.DeviceId == 17);
+            if (log != null && log != "block21" && log != "event6")
                 Invalid("PRG007_SIM_LOG", log);
 
             return cfg;
@@ -230,6 +295,11 @@ namespace HIDInterface
             _Cfg = cfg;
             if (cfg.DevicePresent)
                 _Device = new SimDevice(cfg);
+        }
+
+        public SimDevice Device
+        {
+            get { return _Device; }
         }
 
         /// <summary>
@@ -316,13 +386,10 @@ namespace HIDInterface
         private readonly byte[] _BleVersion = { 1, 4, 2 };
         private bool _BootMode;
 
-        // Log store: event6 keeps records [stamp LE32, order id, code]; block21 keeps an event ring,
-        // its head and four counters
+        // Log store: event6 keeps records [stamp LE32, order id, code]; block21 keeps one record in
+        // _Logs, [events 0..15, head, counters 0..3]
         private readonly List<byte[]> _Logs = new List<byte[]>();
         private readonly List<byte[]> _Regs = new List<byte[]>();
-        private readonly byte[] _BlockEvents = new byte[16];
-        private byte _BlockHead;
-        private readonly byte[] _BlockCounters = new byte[4];
 
         // CAN slot table, 1-based on the bus
         private readonly List<SimSlot> _Slots = new List<SimSlot>();
@@ -366,6 +433,21 @@ namespace HIDInterface
             InitLogs();
             InitSlots();
             _BootMode = cfg.DeviceInBoot;
+        }
+
+        public byte[] Bank(char bank)
+        {
+            return bank == 'M' ? _BankM : bank == 'B' ? _BankB : bank == 'T' ? _BankT : null;
+        }
+
+        public List<byte[]> Log(bool registers)
+        {
+            return registers ? _Regs : _Logs;
+        }
+
+        public Dictionary<int, byte> FlashImage()
+        {
+            return new Dictionary<int, byte>(_Flash);
         }
 
         public static byte[] Reply(MtBusCmdStruct req, byte status, byte[] data)
@@ -436,13 +518,15 @@ namespace HIDInterface
                 case MtBusCommands.Device_EEreadReg_ID_121:
                     return Reply(msg, 0, LogRecord(_Regs, d, false));
                 case MtBusCommands.Device_EEclearLog_ID_121:
-                    _Logs.Clear();
-                    Array.Clear(_BlockEvents, 0, _BlockEvents.Length);
-                    _BlockHead = 0;
+                    if (_Cfg.LogBlock21)
+                        Array.Clear(_Logs[0], 0, 17);
+                    else
+                        _Logs.Clear();
                     return Reply(msg, 0, null);
                 case MtBusCommands.Device_EEclearReg_ID_121:
+                    if (_Cfg.LogBlock21)
+                        Array.Clear(_Logs[0], 17, 4);
                     _Regs.Clear();
-                    Array.Clear(_BlockCounters, 0, _BlockCounters.Length);
                     return Reply(msg, 0, null);
 
                 case MtBusCommands.Device_Can_ActualSlot_Cfg_9:
@@ -655,16 +739,23 @@ namespace HIDInterface
 
         private void InitLogs()
         {
+            if (_Cfg.LogBlock21)
+            {
+                // Events 2, 3, 5, 8, 13, 18, head 6, counters 3, 1, 2, 0
+                byte[] block = new byte[_BlockRecordLen];
+                byte[] events = { 0x02, 0x03, 0x05, 0x08, 0x0D, 0x12 };
+                Array.Copy(events, block, events.Length);
+                block[16] = (byte)events.Length;
+                block[17] = 3;
+                block[18] = 1;
+                block[19] = 2;
+                _Logs.Add(block);
+                return;
+            }
             for (int i = 0; i < 6; i++)
                 _Logs.Add(EventRecord(36000u + (uint)i * 5400u, (byte)(i + 1), (byte)(1 + (i * 5) % 18)));
             for (int i = 0; i < 3; i++)
                 _Regs.Add(EventRecord(30000u + (uint)i * 9000u, (byte)(i + 1), (byte)(1 + i % 4)));
-
-            byte[] events = { 0x02, 0x03, 0x05, 0x08, 0x0D, 0x12 };
-            Array.Copy(events, _BlockEvents, events.Length);
-            _BlockHead = (byte)events.Length;
-            byte[] counters = { 3, 1, 2, 0 };
-            Array.Copy(counters, _BlockCounters, counters.Length);
         }
 
         private static byte[] EventRecord(uint stamp, byte orderId, byte code)
@@ -690,12 +781,9 @@ namespace HIDInterface
             byte[] rec = new byte[_BlockRecordLen];
             if (index == 0)
             {
-                if (isLog)
-                {
-                    Array.Copy(_BlockEvents, rec, _BlockEvents.Length);
-                    rec[16] = _BlockHead;
-                }
-                Array.Copy(_BlockCounters, 0, rec, 17, _BlockCounters.Length);
+                Array.Copy(_Logs[0], rec, _BlockRecordLen);
+                if (!isLog)
+                    Array.Clear(rec, 0, 17);
             }
             return rec;
         }

@@ -1,0 +1,150 @@
+// The start, interface, connect and parameter jobs (JOBS.md A1-A7, A21), run through the whole
+// program (ProgramHarness) with the stand-in interface and device.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Xunit;
+using static PRG007_V3.Tests.ProgramHarness;
+using CmState = PRG007_V3.ContentManager.ContentManager_State;
+
+namespace PRG007_V3.Tests
+{
+    [Collection(ProgramHarness.Collection)]
+    public class ConnectAndParametersJobTests
+    {
+        [Fact]
+        public void Start_ShowsTheEnabledDevicesAndTheInterfaceState()
+        {
+            Plug("0");
+            Assert.True(File.Exists(SystemCfg.UserLocalFilePath + "\\Config.db"));
+            WaitFor(() => Ui(() => Field<ComboBox>("_DeviceList").Items.Count) > 1, "the device list");
+            List<string> devices = Ui(() => Field<ComboBox>("_DeviceList").Items.Cast<object>().Select(i => i.ToString()).ToList());
+            Assert.Equal("Auto", devices[0]);
+            Assert.Contains("M8299", devices);
+            Assert.DoesNotContain("Unused", devices);           // Enabled = 0 in Devices.db
+            WaitFor(() => Text("_InterfaceLabel") == "Interface not connected", "no interface shown");
+            Click("_ConnectButton");
+            Assert.StartsWith("Interface not connected", Text("_StatusLabel"));
+
+            Plug("1");
+            WaitState(CmState.CM_STATE_DEVICE_CONNECTING);
+            WaitFor(() => Text("_InterfaceLabel") == "Interface Id 01  Ver. 02.00", "the interface id");
+            Assert.Equal(System.Drawing.Color.LightGreen, Ui(() => Field<Label>("_InterfaceLabel").BackColor));    // not failed
+        }
+
+        [Fact]
+        public void Interface_OldFirmware_IsReported()
+        {
+            Plug("1.5", "99,1,0");
+            Dialog("Interface");
+            Assert.Equal(new[] { "Interface" }, CloseDialogs());
+            Assert.Equal("Interface Id 01  Ver. 01.05: old firmware", Text("_InterfaceLabel"));
+            Assert.Equal(CmState.CM_STATE_IDLE, State);
+        }
+
+        [Fact]
+        public void AutomaticConnect_SaveWritesTheDevice_LoadShowsItsMemory()
+        {
+            Plug("1", "99,1,0");
+            WaitDrawn();
+            Assert.StartsWith("M8299", Text("_ProductLabel"));
+            int address = RowInfo(1).Address;
+
+            Edit(1, "3");
+            Click("_BtnSave");
+            WaitIdle();
+            Assert.Equal(3, Bank('M')[address]);
+            Assert.False(Ui(() => Field<Button>("_BtnSave").Enabled));      // nothing left to write
+
+            Bank('M')[address] = 7;
+            Click("_BtnLoad");
+            WaitIdle();
+            Assert.Equal("7", RowText(1));
+        }
+
+        [Fact]
+        public void Edit_CyclicTimeOut_RecomputesTheMaxTimeOut()
+        {
+            Plug("1", "99,1,0");
+            WaitDrawn();
+            Bank('M')[RowInfo(271).Address] = 90;               // the device keeps twice the percentage
+            Click("_BtnLoad");
+            WaitIdle();
+
+            Edit(269, "5");
+            Assert.Equal("225", RowText(270));                 // 5 x 45
+        }
+
+        [Fact]
+        public void ManualConnect_WrongDevice_FallsBackToAutomatic()
+        {
+            Plug("1", "99,1,0");
+            WaitDrawn();
+            Ui(() => Field<CheckBox>("_AutoConnectBox").Checked = false);
+            WaitState(CmState.CM_STATE_IDLE);
+            Ui(() => Field<ComboBox>("_DeviceList").SelectedItem = Field<ComboBox>("_DeviceList").Items.Cast<object>().First(i => i.ToString() == "HPA 3"));
+            Click("_ConnectButton");
+
+            WaitFor(() => Ui(() => Field<CheckBox>("_AutoConnectBox").Checked), "three failures and the switch to automatic", 60);
+            WaitDrawn();
+            Assert.StartsWith("M8299", Text("_ProductLabel"));
+        }
+
+        [Fact]
+        public void Password_EditingStaysLockedUntilTheDevicePassword()
+        {
+            Plug("1", "42,1,0");
+            Form prompt = Dialog("Enter Password");
+            WaitDrawn();
+            GuiManager.DeviceParameterInfo pwd = RowInfo(48);
+            string password = string.Concat(Bank('B').Skip(pwd.Address).Take(pwd.Size));     // kept in the BLE bank
+
+            EnterPassword(prompt, "0");
+            Assert.True(Ui(() => ((TextBox)RowInput(46)).ReadOnly));
+            EnterPassword(prompt, password);
+            Assert.False(Ui(() => prompt.Visible));
+            Assert.False(Ui(() => ((TextBox)RowInput(46)).ReadOnly));
+        }
+
+        [Fact]
+        public void ParametersFile_SavedAndLoadedBack()
+        {
+            Plug("1", "99,1,0");
+            WaitDrawn();
+            string file = Path.Combine(Root, "parameters.db");
+            Assert.True(Ui(() => Field<ToolStripMenuItem>("_MiSaveFile").Enabled));
+            Call("SaveParametersFile", file);
+            string saved = RowText(1);
+
+            Bank('M')[RowInfo(1).Address] = 9;
+            Click("_BtnLoad");
+            WaitIdle();
+            Assert.Equal("9", RowText(1));
+
+            Call("LoadParametersFile", file);
+            WaitIdle();
+            Assert.Equal(saved, RowText(1));
+            Click("_BtnSave");
+            WaitIdle();
+            Assert.Equal(saved, Bank('M')[RowInfo(1).Address].ToString());
+        }
+
+        private static string Text(string label)
+        {
+            return Ui(() => Field<Label>(label).Text);
+        }
+
+        private static void EnterPassword(Form prompt, string text)
+        {
+            Ui(() =>
+            {
+                Control panel = prompt.Controls[0];
+                panel.Controls.OfType<TextBox>().Single().Text = text;
+                panel.Controls.OfType<Button>().Single().PerformClick();
+            });
+            WaitIdle();
+        }
+    }
+}
