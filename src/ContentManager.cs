@@ -340,10 +340,8 @@ namespace PRG007_V3
                         if (LMessage.Count == 0)
                             Goout = true;
 
-                        // Each answer is checked against the length of the first requested chunk,
-                        // e.Message[0], not against its own chunk, so this assumes all chunks have
-                        // the same length.
-                        if (msg.DataToUpdate.Length == 0 || e.Message[0].Lenght != msg.DataToUpdate.Length)
+                        // Each answer is checked against the length of its own chunk.
+                        if (msg.DataToUpdate.Length == 0 || msg.Lenght != msg.DataToUpdate.Length)
                             Error = true;
                     }
                     else if (_CmData.PendingActions.USB_Fail)

@@ -59,6 +59,7 @@ namespace PRG007_V3.Tests
         private const BindingFlags Static = BindingFlags.NonPublic | BindingFlags.Static;
         private const BindingFlags Inst = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
         private static readonly object _Lock = new object();
+        private static DateTime _StartedAt;
 
         public static string Root { get; private set; }
 
@@ -134,6 +135,7 @@ namespace PRG007_V3.Tests
             ui.Start();
             WaitFor(() => Gui != null && Gui.IsHandleCreated && Gui.Visible, "the window to open");
             FlushUi();
+            _StartedAt = DateTime.Now;
         }
         #endregion Start and plug
 
@@ -406,6 +408,9 @@ namespace PRG007_V3.Tests
         /// </summary>
         public static void DebugLevel(GuiManager.DebugLevel level)
         {
+            // The main loop copies the GUI's level once, within about 1.5 s of the window opening.
+            int wait = 2500 - (int)(DateTime.Now - _StartedAt).TotalMilliseconds;
+            if (wait > 0) Thread.Sleep(wait);
             typeof(GuiManager).GetField("_DebugLvl", Inst).SetValue(Gui, level);
             // _CmData is a struct the main loop keeps changing: only its one field is written.
             FieldInfo cmData = typeof(ContentManager).GetField("_CmData", Static);
