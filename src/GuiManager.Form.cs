@@ -313,10 +313,20 @@ namespace PRG007_V3
             RunOnUi(() => _AutoConnectBox.Checked = true);
         }
 
-        /// <summary>Acts as a click on Connect.</summary>
+        /// <summary>
+        /// Acts as a click on Connect, before returning: the main loop calls it at the end of a
+        /// firmware update and leaves the update sub-state only through the connect it starts.
+        /// </summary>
         public void ForceReconnect()
         {
-            RunOnUi(ConnectClick);
+            if (IsDisposed) return;
+            try
+            {
+                if (Thread.CurrentThread == _UiThread) ConnectClick();
+                else Invoke((Action)ConnectClick);
+            }
+            catch (ObjectDisposedException) { }
+            catch (InvalidOperationException) { }   // the handle went while closing
         }
 
         /// <summary>
