@@ -448,6 +448,7 @@ namespace PRG007_V3
             _CmData.PendingActions.SetAction(PendingActions.ActionName.Clear_USB_ALL);
             _CmData.USB.Reset();
             _CmData.Data.Reset();
+            _CanManager.Reset();
             if (_CmData.GUI.Pages != null) _CmData.GUI.Pages.Clear();
             _GUI.InterfaceId(0, 0, 0, false);
             _GUI.IsUsbConnected(false);

@@ -465,7 +465,7 @@ namespace PRG007_V3
                             foreach (string Prot in Directory.GetDirectories(folderPath))
                             {
                                 // Keeps only the last path segment, the folder name.
-                                string _ProtocolDirName = Regex.Replace(Prot, @".*\\", "");
+                                string _ProtocolDirName = Regex.Replace(Prot, @".*[\\/]", "");
                                 if (Equals(_ProtocolDirName, _DevName))
                                 {
                                     string[] fileArray = System.IO.Directory.GetFiles(Prot, "*", SearchOption.AllDirectories);

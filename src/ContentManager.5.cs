@@ -954,12 +954,12 @@ namespace PRG007_V3
                     // then switched to the direct command id for the real-time update.
                     pagesInfos[_Polling_MessageInfo.ParameterInfo.Page].ParPage.SetParameterInfo(_Polling_MessageInfo.ParameterInfo.Id, _Polling_MessageInfo.ParameterInfo);
 
-                    /* Set the id with the one refers to the original direct command */
-                    _Polling_MessageInfo.ParameterInfo.Id = _Polling_MessageInfo.CustomCommandID;
                     CM_UpdateLog("POLLING RX <- OK. ", MtBusCmd.PrintMsg(_CmData.USB.GetMtBusMsg()).ToString() + "\r\n");
 
                     GuiManager.ParameterRowDescriptor pollingMsg = new GuiManager.ParameterRowDescriptor();
                     pollingMsg.Clone(_Polling_MessageInfo.ParameterInfo);
+                    /* Set the id with the one refers to the original direct command */
+                    pollingMsg.Id = _Polling_MessageInfo.CustomCommandID;
 
                     // Update page list
                     if (_CmData.PluggedDeviceObject.UpdateRealTimeParameters(pollingMsg, pagesInfos, ref idListForTx))

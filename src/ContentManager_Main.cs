@@ -876,6 +876,7 @@ namespace PRG007_V3
                         else
                         {
                           CM_SetStoredState();
+                          CM_DeleteStoredState();
                         }
                     }
                     else if(!_CmData.Data.DeviceInfos.IsModuleActive)

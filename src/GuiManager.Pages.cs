@@ -1009,7 +1009,9 @@ namespace PRG007_V3
                     else d.Value = BigEndian((MergedRaw(pv, row) & ~(long)info.BitMask) | (item.Value & info.BitMask), size);
                     break;
                 case ControlType.ROW_CHECK_BOX:
-                    d.Value = CheckBoxValue(MergedRaw(pv, row), info.BitMask, size, ((CheckBox)row.Input).Checked);
+                    // One byte, the row's first: the devices test Value[0] & BitMask (BLE42's 6-byte
+                    // polling row 257 takes its switch from Value[0]).
+                    d.Value = CheckBoxValue(MergedRaw(pv, row), info.BitMask, 1, ((CheckBox)row.Input).Checked);
                     break;
                 default:
                     TextBox tb = (TextBox)row.Input;

@@ -428,6 +428,8 @@ namespace HIDInterface
         {
             _Cfg = cfg;
             FillBank(_BankM, 0);
+            // A valid PLIP setup (static command, positive command, negative inhibit polarity)
+            Array.Copy(new byte[] { 1, 2, 3 }, 0, _BankM, _PlipCfgAddress, 3);
             FillBank(_BankB, 1);
             FillBank(_BankT, 2);
             InitLogs();

@@ -15,6 +15,7 @@ INSERT INTO Tb_Devices(Device_Id,Name,BaudRate) VALUES(0,'Auto',0),(3,'HPA 3',12
  (17,'HPA EVO',9600),(25,'M327/325',1200),(42,'BLE42',9600),(61,'Test_Cap461',9600),(99,'M8299',9600),
  (108,'EasyCan EVO PSA',9600),(109,'EasyCan EVO CAN',9600),(110,'DEFCOM',9600);
 INSERT INTO Tb_Devices VALUES(50,'Easy CAN',9600,1,20),(111,'Unused',9600,0,0); -- 111: disabled, listed only by Query_GetDevices(false)
+UPDATE Tb_Devices SET Module_Id=20 WHERE Device_Id IN(99,109); -- their CAN module (Device_GetAUX): the CAN protocol list needs it
 
 CREATE VIEW v_GetDeviceInfo AS SELECT d.Device_Id, d.Name, d.Module_Id, IFNULL(m.Name,'') AS Module_Name, d.Enabled
  FROM Tb_Devices d LEFT JOIN Tb_Modules m ON m.Module_Id = d.Module_Id;
@@ -67,15 +68,17 @@ UPDATE Rl_DeviceParameters SET Type=0 WHERE EXISTS(SELECT 1 FROM Rl_ParameterVal
 UPDATE Rl_DeviceParameters SET Type=1, BitMask=1 WHERE
  Device_Id=25 AND Parameter_Id IN(170,237,267) OR Device_Id=3 AND Parameter_Id=118
  OR Device_Id=14 AND Parameter_Id IN(173,176,179,182,185,202,203,221,228,230) OR Device_Id=61 AND Parameter_Id=240
- OR Device_Id=50 AND Parameter_Id IN(76,89,91) OR Device_Id=42 AND Parameter_Id IN(42,237,238,239,240,241,242,243,244,245,246,247,257)
- OR Device_Id=110 AND Parameter_Id=307 OR Device_Id IN(17,108,109) AND Parameter_Id IN(19,23,27,28,29)
+ OR Device_Id=50 AND Parameter_Id=89 OR Device_Id=42 AND Parameter_Id IN(42,237,238,239,240,241,242,243,244,245,246,247,257)
+ OR Device_Id IN(17,108,109) AND Parameter_Id IN(19,23,27,28,29)
  OR Device_Id=109 AND Parameter_Id IN(316,328,329,332,333,336,337,340,341,344,345,359,360);
 UPDATE Rl_DeviceParameters SET Type=1, BitMask=2 WHERE Device_Id=42 AND Parameter_Id BETWEEN 49 AND 53
  OR Device_Id IN(17,108,109) AND Parameter_Id=275 OR Device_Id=109 AND Parameter_Id IN(327,331,335,339,343,348,350);
 UPDATE Rl_DeviceParameters SET Type=1, BitMask=16 WHERE Device_Id=109 AND Parameter_Id IN(357,364);
 UPDATE Rl_DeviceParameters SET Type=1, BitMask=1<<(Parameter_Id-311) WHERE Device_Id=110 AND Parameter_Id BETWEEN 311 AND 315;
+-- One-shot boxes over the whole byte: the classes test Value[0] == 1 (free override, delete keys, delete HCS).
+UPDATE Rl_DeviceParameters SET Type=1 WHERE Device_Id=50 AND Parameter_Id IN(76,91) OR Device_Id=110 AND Parameter_Id=307;
 
-UPDATE Rl_DeviceParameters SET SpecialType=1 WHERE Device_Id IN(99,109) AND Parameter_Id=54 OR Device_Id=50 AND Parameter_Id=86;
+UPDATE Rl_DeviceParameters SET SpecialType=1, Type=0 WHERE Device_Id IN(99,109) AND Parameter_Id=54 OR Device_Id=50 AND Parameter_Id=86;
 UPDATE Rl_DeviceParameters SET SpecialType=2 WHERE Device_Id IN(99,50,109) AND Parameter_Id=55;
 UPDATE Rl_DeviceParameters SET SpecialType=4 WHERE Device_Id=50 AND Parameter_Id BETWEEN 248 AND 250;
 
@@ -85,8 +88,9 @@ UPDATE Rl_DeviceParameters SET HiddenUnder_ParId=12 WHERE Device_Id IN(99,17,108
  OR Device_Id=109 AND Parameter_Id=367;
 UPDATE Rl_DeviceParameters SET HiddenUnder_ParId=269 WHERE Device_Id=99 AND Parameter_Id=271; -- the percentage M8299 pairs with 269
 UPDATE Rl_DeviceParameters SET HiddenUnder_ParId=170 WHERE Device_Id=25 AND Parameter_Id=258;
-UPDATE Rl_DeviceParameters SET HiddenUnder_ParId=CASE WHEN Parameter_Id<91 THEN 87 WHEN Parameter_Id=92 THEN 91 ELSE 248 END
- WHERE Device_Id=50 AND Parameter_Id IN(88,89,90,92,249,250);
+-- The PLIP trio 248/249/250 is shown and edited row by row: no link, DeviceBase.UpdateHiddenValues pairs them.
+UPDATE Rl_DeviceParameters SET HiddenUnder_ParId=CASE WHEN Parameter_Id<91 THEN 87 ELSE 91 END
+ WHERE Device_Id=50 AND Parameter_Id IN(88,89,90,92);
 UPDATE Rl_DeviceParameters SET HiddenUnder_ParId=CASE Parameter_Id WHEN 221 THEN 172 WHEN 185 THEN 186 WHEN 203 THEN 202
  WHEN 228 THEN 227 WHEN 230 THEN 229 WHEN 173 THEN 175 WHEN 176 THEN 178 WHEN 179 THEN 181 WHEN 182 THEN 184
  ELSE 175+3*(Parameter_Id-260) END WHERE Device_Id=14 AND Parameter_Id IN(173,176,179,182,185,203,221,228,230,260,261,262,263);
@@ -96,8 +100,8 @@ UPDATE Rl_DeviceParameters SET Size=8, Address=123 WHERE Device_Id IN(25,3) AND 
 UPDATE Rl_DeviceParameters SET Size=5, Address=154 WHERE Device_Id=3 AND Parameter_Id=121;
 UPDATE Rl_DeviceParameters SET Size=4, Address=159 WHERE Device_Id=3 AND Parameter_Id=122;
 UPDATE Rl_DeviceParameters SET Size=3, Address=248 WHERE Device_Id=50 AND Parameter_Id=255;
-UPDATE Rl_DeviceParameters SET Size=3 WHERE Device_Id=42 AND Parameter_Id BETWEEN 36 AND 40 OR Device_Id=109 AND Parameter_Id=361;
-UPDATE Rl_DeviceParameters SET Size=5 WHERE Device_Id=42 AND Parameter_Id IN(41,46,59) OR Device_Id IN(17,109) AND Parameter_Id=5
+UPDATE Rl_DeviceParameters SET Size=3 WHERE Device_Id=42 AND Parameter_Id IN(36,37,38,39,40,46) OR Device_Id=109 AND Parameter_Id=361;
+UPDATE Rl_DeviceParameters SET Size=5 WHERE Device_Id=42 AND Parameter_Id IN(41,59) OR Device_Id IN(17,109) AND Parameter_Id=5
  OR Device_Id=50 AND Parameter_Id=87 OR Device_Id=110 AND Parameter_Id=299;
 UPDATE Rl_DeviceParameters SET Size=6 WHERE Device_Id=42 AND Parameter_Id=257 OR Device_Id=110 AND Parameter_Id IN(284,287,289,291,293,295)
  OR Device_Id=109 AND Parameter_Id IN(330,334,338,342,346,349,351);
@@ -105,10 +109,9 @@ UPDATE Rl_DeviceParameters SET Size=4 WHERE Device_Id=42 AND Parameter_Id=48 OR 
 UPDATE Rl_DeviceParameters SET Size=2 WHERE Device_Id=14 AND Parameter_Id=235 OR Device_Id=110 AND Parameter_Id=303;
 -- EasyCan_EVO_CAN writes 366 at address 107 itself.
 UPDATE Rl_DeviceParameters SET Address=107 WHERE Device_Id=109 AND Parameter_Id=366;
--- Addresses: own 8-byte slot at 0x400+8*Parameter_Id for values wider than one byte and for the ones
--- written wider than they are read (3 digits sent for 190-197 and 239); else the Parameter_Id itself.
-UPDATE Rl_DeviceParameters SET Address=1024+8*Parameter_Id WHERE Address IS NULL AND (Size>1
- OR Device_Id=14 AND Parameter_Id BETWEEN 190 AND 197 OR Device_Id=61 AND Parameter_Id=239);
+-- Addresses: own 8-byte slot at 0x400+8*Parameter_Id for values wider than one byte; else the
+-- Parameter_Id itself.
+UPDATE Rl_DeviceParameters SET Address=1024+8*Parameter_Id WHERE Address IS NULL AND Size>1;
 UPDATE Rl_DeviceParameters SET Address=Parameter_Id WHERE Address IS NULL;
 
 -- Texts: the real labels are not known, so each parameter gets 'P<id> short' / 'P<id> long' and each

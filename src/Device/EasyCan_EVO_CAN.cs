@@ -1252,7 +1252,7 @@ namespace PRG007_V3.Device
                     _DisabledRSSIMonitor = false;
                 }
             }
-            return async;
+            return async || manageCanSignal;
         }
         /// <summary>
         /// Turns one edited parameter into the bytes to send (writeParameter.MsgToSend) and picks

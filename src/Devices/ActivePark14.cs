@@ -358,6 +358,7 @@ namespace PRG007_V3.Devices
             else if (writeParameter.ModifiedparameterData.Id >= 190 && writeParameter.ModifiedparameterData.Id <= 197)
             {
                 // correzione canali can
+                writeParameter.ModifiedparameterData.Size = 1;
                 parToWrite[0] = (byte)(writeParameter.ModifiedparameterData.Value[0] * 100 +
                     writeParameter.ModifiedparameterData.Value[1] * 10 +
                     writeParameter.ModifiedparameterData.Value[2]);

@@ -351,6 +351,7 @@ namespace PRG007_V3.Devices
             else if ((writeParameter.ModifiedparameterData.Id >= (byte)0xbe) && (writeParameter.ModifiedparameterData.Id <= 0xc5))
             {
                 //calc frequency based on 3 ascii parameter aaa, bbb, ccc => aaa * 100 + bbb * 10 + ccc
+                writeParameter.ModifiedparameterData.Size = 1;
                 data[0] = (byte)(writeParameter.ModifiedparameterData.Value[0] * 100 + writeParameter.ModifiedparameterData.Value[1] * 10 + writeParameter.ModifiedparameterData.Value[2]);
 
             }
@@ -370,9 +371,10 @@ namespace PRG007_V3.Devices
             }
             else if(writeParameter.ModifiedparameterData.Id == (byte)0xeb)
             {
-                // The five-digit value is sent as two bytes, high byte first. For example
-                // 1,2,3,4,5 gives 12345 = 0x3039, so data becomes {0x30, 0x39}. The GUI maximum of
-                // 65534 keeps the value within 16 bits, so nothing is lost to the masks.
+                // The five-digit value is sent as two bytes, low byte first as the device stores
+                // it (ReadParameters swaps it back). For example 1,2,3,4,5 gives 12345 = 0x3039,
+                // so data becomes {0x39, 0x30}. The GUI maximum of 65534 keeps the value within 16
+                // bits, so nothing is lost to the masks.
                 writeParameter.ModifiedparameterData.Size = 2;
                 data = new byte[2];
                 Int32 holdTmp = writeParameter.ModifiedparameterData.Value[0] * 10000;
@@ -381,8 +383,8 @@ namespace PRG007_V3.Devices
                 holdTmp += writeParameter.ModifiedparameterData.Value[3] * 10;
                 holdTmp += writeParameter.ModifiedparameterData.Value[4];
               
-                data[0] = (byte)((holdTmp & 0xff00) >> 8);
-                data[1] = (byte)((holdTmp & 0xff));
+                data[1] = (byte)((holdTmp & 0xff00) >> 8);
+                data[0] = (byte)((holdTmp & 0xff));
             }
             else if(writeParameter.ModifiedparameterData.Id == 0xdf || writeParameter.ModifiedparameterData.Id == 0xe0)
             {

@@ -388,6 +388,9 @@ namespace PRG007_V3.Devices
             pages[0].ParPage.GetParameterInfo(ParameterConfiguration.Parameters.P_WARNING_TIME_303, ref par);
             if (par.Id != 0 && par.Value != null)
             {
+                // Stored low byte first (see WriteParameters), shown most significant first; once
+                // per cycle, like the passkey.
+                if (_CycleCounter == 1) Array.Reverse(par.Value);
                 par.Size = 5;
                 par.GuiInfo.TxtBox_MaxVal = 65534;
                 par.GuiInfo.TxtBox_MinVal = 0;
@@ -842,7 +845,7 @@ namespace PRG007_V3.Devices
         /// Any real-time change starts a new cycle, so the overrides and passkey are set up again
         /// on the next read.
         /// </summary>
-        public bool UpdateRealTimeParameters(GuiManager.DeviceParameterInfo parInfos, List<DevicePage> pages, ref List<GuiManager.DeviceParameterInfo> parToModify)
+        public bool UpdateRealTimeParameters(GuiManager.ParameterRowDescriptor parInfos, List<DevicePage> pages, ref List<GuiManager.DeviceParameterInfo> parToModify)
         {
             var realTimeManaged = false;
             _CycleCounter = 0;
@@ -1126,14 +1129,6 @@ namespace PRG007_V3.Devices
         public void UpdateParameters(ref List<DevicePage> pages)
         {
             _CycleCounter = 0;
-        }
-
-        public bool UpdateRealTimeParameters(GuiManager.ParameterRowDescriptor modifiedParInfos,
-            List<DevicePage> pages,
-            ref List<GuiManager.DeviceParameterInfo> parToModify)
-        {
-            var realTimeManaged = false;
-            return realTimeManaged;
         }
 
         /// <summary>

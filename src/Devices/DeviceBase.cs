@@ -138,9 +138,36 @@ namespace PRG007_V3.Devices
             parametersToManage = Rows;
         }
 
+        /// <summary>
+        /// Brings x's hidden rows up to date before a message is built from them: each gets the
+        /// address, size, mask and value this device holds for it now (last read, or last sent).
+        /// A row of a special type (the PLIP trio 248/249/250) also gets the other rows of that
+        /// type, in database order, which a hidden-row link (one parent per row) cannot express.
+        /// </summary>
         protected void UpdateHiddenValues(ParameterRowDescriptor x)
         {
+            DeviceParameterInfo row;
+            if (x.HiddenParameters == null || !parametersToManage.TryGetValue(x.Id, out row))
+                return;
+            if (row.SpecialParameter != SpecialType.ROW_SPECIAL_NONE)
+                foreach (DeviceParameterInfo par in parametersToManage.Values)
+                    if (par.Id != x.Id && par.SpecialParameter == row.SpecialParameter && !x.HiddenParameters.Exists(h => h.Id == par.Id))
+                        x.HiddenParameters.Add(new HiddenRowParameter { Id = par.Id });
 
+            for (int i = 0; i < x.HiddenParameters.Count; i++)
+            {
+                DeviceParameterInfo par;
+                if (!parametersToManage.TryGetValue(x.HiddenParameters[i].Id, out par))
+                    continue;
+                // The pages share their parameter lists with the content manager's pages.
+                DeviceParameterInfo onPage = new DeviceParameterInfo();
+                if (_ParameterPages.ContainsKey(par.Page))
+                    _ParameterPages[par.Page].GetParameterInfo(par.Id, ref onPage);
+                if (onPage.Id == par.Id)
+                    par = onPage;
+                x.HiddenParameters[i] = new HiddenRowParameter { Id = par.Id, BitMask = par.BitMask, Address = par.Address,
+                    Size = par.Size, Value = par.Value == null ? null : (byte[])par.Value.Clone() };
+            }
         }
 
         /// <summary>

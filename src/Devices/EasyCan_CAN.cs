@@ -333,12 +333,16 @@ namespace PRG007_V3.Devices
                          writeParameter.ModifiedparameterData.HiddenParameters)
                 {
                     tempHiddenParameter = new GuiManager.ParameterRowDescriptor();
+                    tempHiddenParameter.Id = tempParameter.Id;
+                    tempHiddenParameter.Address = tempParameter.Address;
+                    tempHiddenParameter.Size = tempParameter.Size;
+                    tempHiddenParameter.BitMask = tempParameter.BitMask;
+                    tempHiddenParameter.TableIdx = writeParameter.ModifiedparameterData.TableIdx;
                     if (tempParameter.Id == _Hidden_MemOvr_IDX)
                     {
                         tempHiddenParameter.Value = tempParameter.Value;
                         // This clears the hidden parameter's bits selected by BitMask and keeps
-                        // the others. BitMask is read from a descriptor that was just created and
-                        // never given a mask here.
+                        // the others.
                         Byte mask = (byte)~tempHiddenParameter.BitMask;
                         tempHiddenParameter.Value[0] &= mask;
                     }

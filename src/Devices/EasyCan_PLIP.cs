@@ -380,6 +380,11 @@ namespace PRG007_V3.Devices
                 foreach(var hiddenTemp in writeParameter.ModifiedparameterData.HiddenParameters)
                 {
                     hiddenPar = new ParameterRowDescriptor();
+                    hiddenPar.Id = hiddenTemp.Id;
+                    hiddenPar.Address = hiddenTemp.Address;
+                    hiddenPar.Size = hiddenTemp.Size;
+                    hiddenPar.BitMask = hiddenTemp.BitMask;
+                    hiddenPar.TableIdx = writeParameter.ModifiedparameterData.TableIdx;
                     if(hiddenTemp.Id == _Hidden_MemOvr_IDX)
                     {
                         // This aliases the hidden row's own array, so the masking below also

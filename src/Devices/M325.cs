@@ -241,11 +241,11 @@ namespace PRG007_V3.Devices
             // Default buffer, sized to the value. The code key branch and the text box branch
             // replace it.
             byte[] toSend = new byte[writeParameter.ModifiedparameterData.Value.Length];
-            // Learning parameter: a write happens only when the masked bit is 0. Any other state
-            // returns SKIP and sends the zero-filled buffer.
+            // Learning parameter: a write happens only when the box is ticked (masked bit set).
+            // Otherwise it returns SKIP and sends the zero-filled buffer.
             if (writeParameter.ModifiedparameterData.Id == this._Learning_IDX)
             {
-                if ((writeParameter.ModifiedparameterData.Value[0] & writeParameter.ModifiedparameterData.BitMask) == 0)
+                if ((writeParameter.ModifiedparameterData.Value[0] & writeParameter.ModifiedparameterData.BitMask) != 0)
                 {
                     #region Casi particolari
                     //---------------------------------------------------------------------------

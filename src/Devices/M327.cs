@@ -234,18 +234,18 @@ namespace PRG007_V3.Devices
 
         #region WriteParamers
         /// <summary>
-        /// Builds MsgToSend for one edited parameter. It returns SKIP only when the learning bit is
-        /// already set.
+        /// Builds MsgToSend for one edited parameter. It returns SKIP only when the learning box is
+        /// not ticked.
         /// </summary>
         public WriteOpType WriteParameters(ref WriteData writeParameter, ref List<ParameterRowDescriptor> hiddenParameters)
         {
             WriteOpType res = WriteOpType.WRITE_TYPE_NONE;
             byte[] toSend = new byte[writeParameter.ModifiedparameterData.Value.Length];
-            // Learning parameter: a write happens only when the masked bit is 0. Otherwise the
-            // result is SKIP and the buffer stays all zero.
+            // Learning parameter: a write happens only when the box is ticked (masked bit set).
+            // Otherwise the result is SKIP and the buffer stays all zero.
             if (writeParameter.ModifiedparameterData.Id == this._Learning_IDX)
             {
-                if ((writeParameter.ModifiedparameterData.Value[0] & writeParameter.ModifiedparameterData.BitMask) == 0)
+                if ((writeParameter.ModifiedparameterData.Value[0] & writeParameter.ModifiedparameterData.BitMask) != 0)
                 {
                     #region Casi particolari
                     //---------------------------------------------------------------------------

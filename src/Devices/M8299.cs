@@ -294,6 +294,7 @@ namespace PRG007_V3.Devices
             else if (writeParameter.ModifiedparameterData.Id == _Can_Prot_IDX) // Whenever this parameter change we need to send also other information
             {
                 // Fill the protocol only since the structure is already full of data
+                temp = new Byte[writeParameter.ModifiedparameterData.Value.Length + 1];
                 temp[0] = writeParameter.ModifiedparameterData.Value[0];
                 // The slot setup message pairs the chosen protocol with the enabled parameter byte
                 // of the current slot.

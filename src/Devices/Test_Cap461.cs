@@ -167,6 +167,8 @@ namespace PRG007_V3.Devices
                 // hundreds, tens and units, e.g. 1,2,7 gives 127. The sum only fits a byte while
                 // it stays at or below 255, which ReadParameters sets as the upper limit.
                 rawVal[0] = (byte)(writeParameter.ModifiedparameterData.Value[0]*100 + writeParameter.ModifiedparameterData.Value[1]*10 + writeParameter.ModifiedparameterData.Value[2]);
+                // One byte on the device, whatever the 3 digits shown.
+                writeParameter.ModifiedparameterData.Size = 1;
             }
             else
             {

@@ -337,13 +337,17 @@ namespace PRG007_V3.Devices
                 foreach (GuiManager.HiddenRowParameter h in writeParameter.ModifiedparameterData.HiddenParameters)
                 {
                     hiddenParameterToUpdate = new GuiManager.ParameterRowDescriptor();
+                    hiddenParameterToUpdate.Id = h.Id;
+                    hiddenParameterToUpdate.Address = h.Address;
+                    hiddenParameterToUpdate.Size = h.Size;
+                    hiddenParameterToUpdate.BitMask = h.BitMask;
+                    hiddenParameterToUpdate.TableIdx = writeParameter.ModifiedparameterData.TableIdx;
 
                     if (h.Id == _Hidden_MemOvr_IDX)
                     {
                         hiddenParameterToUpdate.Value = h.Value;
-                        // The mask is taken from the freshly built descriptor, not from h, so it
-                        // holds that descriptor's default BitMask; the result is written into
-                        // h.Value, which is the same array and not a copy.
+                        // The result is written into h.Value, which is the same array and not a
+                        // copy.
                         byte bitMask = (byte)~hiddenParameterToUpdate.BitMask;
                         hiddenParameterToUpdate.Value[0] &= (byte)(bitMask);
                     }

@@ -22,6 +22,7 @@
 //   DebugLevel(level)                        the debug level of Config.db row 4 (read at the start);
 //                                            the next Plug connects with it
 //   Bank('M')                                the stand-in device's memory (live)
+//   Sim<T>("_SelectedIdx")                   a private field of the stand-in device (live)
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
@@ -398,6 +399,16 @@ namespace PRG007_V3.Tests
         public static byte[] Bank(char bank)
         {
             return HIDInterface.HIDusb.DeviceBank(bank);
+        }
+
+        /// <summary>
+        /// A private field of the stand-in device (SimDevice), e.g. "_SelectedIdx", live.
+        /// </summary>
+        public static T Sim<T>(string field)
+        {
+            object itf = typeof(HIDInterface.HIDusb).GetField("_Interface", Inst).GetValue(typeof(HIDInterface.HIDusb).GetField("_Live", Static).GetValue(null));
+            object device = itf.GetType().GetProperty("Device").GetValue(itf);
+            return (T)device.GetType().GetField(field, Inst).GetValue(device);
         }
         #endregion The stand-in
 

@@ -156,7 +156,8 @@ namespace PRG007_V3.Tests
 
                 // Each query opens the keyed file again, which is slow: texts of the first row and of the combo rows.
                 Assert.Equal("P" + rows[0].Parameter_Id + " long", sql.Query_GetParameterLanguage(rows[0].ParLang_id, "English").LongDescription);
-                foreach (SqlLiteManager.DeviceRowMetaData row in rows.Where(r => r.Type == 0))
+                // (The CAN protocols combo, SpecialType 1, lists the device's slots, not values.)
+                foreach (SqlLiteManager.DeviceRowMetaData row in rows.Where(r => r.Type == 0 && r.SpecialType != 1))
                     Assert.Equal(row.Value.ToString(), sql.Query_GetValueLanguage(row.ValLang_id, "English"));
             }
 
