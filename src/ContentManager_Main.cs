@@ -33,7 +33,10 @@ namespace PRG007_V3
             {
                 // The GUI update sub state runs only when neither CAN request is pending; a
                 // pending request takes priority and routes to its own sub state.
-                CM_ChangeSubState(ContentManager_SubState.CM_SUBS_GUI_UPDATE_DATA);
+                // With a reconnect to follow, the update is stored for after it instead of started
+                // now, so no read is under way when the reconnect begins.
+                if (!((_CmData.Data.IsAuxConnected && _CmData.Data.IsParametersModified) || _PlipManager.IsSetupRequestActive))
+                    CM_ChangeSubState(ContentManager_SubState.CM_SUBS_GUI_UPDATE_DATA);
                 _GUI.LockOptions(false);
                 // Reconnect USB after auxilirary setup
                 if (_CmData.Data.IsAuxConnected && _CmData.Data.IsParametersModified)
@@ -42,6 +45,7 @@ namespace PRG007_V3
                     // click is queued and the device connection runs again.
                     _CmData.PendingActions.SetAction(PendingActions.ActionName.Set_ConnectClickEvent);
                     CM_ChangeState(ContentManager_State.CM_STATE_DEVICE_CONNECTING, true);
+                    CM_StoreSubState(ContentManager_SubState.CM_SUBS_GUI_UPDATE_DATA);
                 }
                 else if(_PlipManager.IsSetupRequestActive)
                 {
@@ -50,6 +54,7 @@ namespace PRG007_V3
                     _PlipManager.IsSetupRequestActive = false;
                     _CmData.PendingActions.SetAction(PendingActions.ActionName.Set_ConnectClickEvent);
                     CM_ChangeState(ContentManager_State.CM_STATE_DEVICE_CONNECTING, true);
+                    CM_StoreSubState(ContentManager_SubState.CM_SUBS_GUI_UPDATE_DATA);
                 }
             }
             //  Recognize name of extern protocol file and start update

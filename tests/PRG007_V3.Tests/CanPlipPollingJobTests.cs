@@ -1,4 +1,4 @@
-// The CAN protocol, PLIP and test command / polling jobs (JOBS.md A12-A15), run through the whole
+// The CAN protocol, PLIP and test command / polling jobs, run through the whole
 // program (ProgramHarness) with the stand-in interface and device.
 using System;
 using System.Collections.Generic;

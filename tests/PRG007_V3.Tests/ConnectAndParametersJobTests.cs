@@ -1,4 +1,4 @@
-// The start, interface, connect and parameter jobs (JOBS.md A1-A7, A21), run through the whole
+// The start, interface, connect and parameter jobs, run through the whole
 // program (ProgramHarness) with the stand-in interface and device.
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// The EEPROM and log jobs (JOBS.md A9-A11), run through the whole program (ProgramHarness) with the
+// The EEPROM and log jobs, run through the whole program (ProgramHarness) with the
 // stand-in interface and device: the EEPROM grid (debug level 1 and up) and the log tab of the four
 // device classes that have one.
 using System;

@@ -1,4 +1,4 @@
-// The firmware update, manual bus message, report and manual update jobs (JOBS.md A16-A19), run
+// The firmware update, manual bus message, report and manual update jobs, run
 // from the GUI's menus through the whole program (ProgramHarness) with the stand-in device.
 using System;
 using System.Collections.Generic;
