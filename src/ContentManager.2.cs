@@ -273,7 +273,7 @@ namespace PRG007_V3
             #endregion
             else
             {
-                MessageBox.Show("Device not implemented on FACTORY method", "Unknow device type", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                _GUI.ShowMessageBox("Device not implemented on FACTORY method", "Unknow device type", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
 
             if (_CmData.GUI.Pages != null)
@@ -347,7 +347,7 @@ namespace PRG007_V3
             }
             else
             {
-                MessageBox.Show("Device not implemented on FACTORY method", "Unknow device type", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                _GUI.ShowMessageBox("Device not implemented on FACTORY method", "Unknow device type", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 Environment.Exit(9);
             }
 

@@ -552,7 +552,7 @@ namespace PRG007_V3
                 }
                 catch (Exception ex)
                 {
-                    MessageBox.Show(ex.Message + "\nin\n" + UpdaterMonitorFile, "Protocol parsing Exception", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    _GUI.ShowMessageBox(ex.Message + "\nin\n" + UpdaterMonitorFile, "Protocol parsing Exception", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 }
             }
        }

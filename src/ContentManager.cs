@@ -641,6 +641,11 @@ namespace PRG007_V3
             // A manual update is described like a downloaded file, with an empty first field and a
             // size of 0, so it goes through the normal update handling.
             DownloadFileInfo downloadFileInfoForCheck = new DownloadFileInfo("", e.Name, e.Version, 0, e.Path);
+            // Each manual update reports only its own result.
+            _UpdatePatchDataInfo.GUInotification_ProtocolsUpdated = false;
+            _UpdatePatchDataInfo.GUInotification_ChangeLogUpdated = false;
+            _UpdatePatchDataInfo.ProtocolsVersion = String.Empty;
+            _UpdatePatchDataInfo.ChangeLog.Clear();
             CM_Update_Manage(downloadFileInfoForCheck);
             _GUI.SetUpdateChange(_UpdatePatchDataInfo);
         }      

@@ -98,6 +98,7 @@ namespace PRG007_V3
         private volatile bool _InterfaceFail;
         private volatile string _InterfaceText;
         private bool _CloseRaised;
+        private byte _ShownDeviceId;
         private const int _MaxLogChars = 200000;
         #endregion Private fields
 
@@ -335,6 +336,9 @@ namespace PRG007_V3
         /// </summary>
         public void ConnectedProductId(int guiIndex, byte deviceId, string name, string versionText, string other)
         {
+            // The module text stays while the same device is shown (a second label update adds to it).
+            bool sameDevice = _IsConnect && deviceId == _ShownDeviceId;
+            _ShownDeviceId = deviceId;
             if (deviceId != 0 && !string.IsNullOrEmpty(name)) _IsConnect = true;
             _EditUnlocked = true;
             RunOnUi(() =>
@@ -342,7 +346,7 @@ namespace PRG007_V3
                 string text = (name ?? "") + "   " + (versionText ?? "");
                 if (!string.IsNullOrEmpty(other) && other != "N/A") text += "   " + other;
                 _ProductLabel.Text = text.Trim();
-                _ModuleLabel.Text = "";
+                if (!sameDevice) _ModuleLabel.Text = "";
                 SelectDevice(guiIndex);
             });
         }
@@ -571,6 +575,22 @@ namespace PRG007_V3
         {
             StringBuilder copy = new StringBuilder(msg == null ? "" : msg.ToString());
             RunOnUi(() => _FormsFactory.MessageFromDevice(copy));
+        }
+
+        /// <summary>
+        /// A message box of the content manager's main loop, shown on the window's thread (Mono's
+        /// forms run one message loop at a time); returns when it is closed.
+        /// </summary>
+        public void ShowMessageBox(string text, string caption, MessageBoxButtons buttons, MessageBoxIcon icon)
+        {
+            if (IsDisposed) return;
+            try
+            {
+                if (Thread.CurrentThread == _UiThread) MessageBox.Show(this, text, caption, buttons, icon);
+                else Invoke((Action)(() => MessageBox.Show(this, text, caption, buttons, icon)));
+            }
+            catch (ObjectDisposedException) { }
+            catch (InvalidOperationException) { }   // the handle went while closing
         }
         #endregion Status line, log, messages
 

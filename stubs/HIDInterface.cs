@@ -408,6 +408,7 @@ namespace HIDInterface
         private ushort _CanUploadCrc;
 
         private const int _PlipCfgAddress = 0x00F8;     // PLIP setup, 3 bytes in bank M
+        private const int _BlePasswordAddress = 0x0580; // BLE42 password (id 48), 4 digit bytes in bank B
 
         // Test mode
         private byte _TestMode;
@@ -431,6 +432,8 @@ namespace HIDInterface
             // A valid PLIP setup (static command, positive command, negative inhibit polarity)
             Array.Copy(new byte[] { 1, 2, 3 }, 0, _BankM, _PlipCfgAddress, 3);
             FillBank(_BankB, 1);
+            // The BLE42 password 4719, one digit per byte as the password prompt reads it
+            Array.Copy(new byte[] { 4, 7, 1, 9 }, 0, _BankB, _BlePasswordAddress, 4);
             FillBank(_BankT, 2);
             InitLogs();
             InitSlots();

@@ -1029,6 +1029,7 @@ namespace PRG007_V3.Device
             /********************FU_Page0*****************************/
             if (modifiedParInfos.Id == _OverrideManager.OverrideLenght_Id)
             {
+                SaveEditedValue(modifiedParInfos, pages);
                 OverrideManager(pages[iPageParam_1]);
                 parToModify.Add(_OverrideManager.OverrideCode_Info);
                 // The override code is written back to the page it was read from (its Page field),
@@ -1050,6 +1051,7 @@ namespace PRG007_V3.Device
             }
             else if (modifiedParInfos.Id == _AntiCarJackingManager.StarterLock_Id)
             {
+                SaveEditedValue(modifiedParInfos, pages);
                 // Getting
                 AntiCarJackingManager(pages[iPageParam_1]);
                 AntiCarJackingManager(pages[iPageParam_2]);

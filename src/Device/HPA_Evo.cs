@@ -319,6 +319,7 @@ namespace PRG007_V3.Device
             // back.
             if (modifiedParInfos.Id == _OverrideManager.OverrideLenght_Id)
             {
+                SaveEditedValue(modifiedParInfos, pages);
                 OverrideManager(pages[(int)ParameterPageType.PAR_PG_GENERAL]);
                 parToModify.Add(_OverrideManager.OverrideCode_Info);
                 pages[_OverrideManager.OverrideCode_Info.Page].ParPage.SetParameterInfo(_OverrideManager.OverrideCode_Id, _OverrideManager.OverrideCode_Info);
@@ -326,6 +327,7 @@ namespace PRG007_V3.Device
             }
             else if (modifiedParInfos.Id == _AntiCarJackingManager.StarterLock_Id)
             {
+                SaveEditedValue(modifiedParInfos, pages);
                 AntiCarJackingManager(pages[(int)ParameterPageType.PAR_PG_GENERAL]);
                 AntiCarJackingManager(pages[(int)ParameterPageType.PAR_PG_SPECIAL]);
                 parToModify.Add(_AntiCarJackingManager.AcjOption_Info);

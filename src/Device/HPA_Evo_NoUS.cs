@@ -350,6 +350,7 @@ namespace PRG007_V3.Device
             // OVERRIDE SPECIAL PARAMETERS PLAY
             if (modifiedParInfos.Id == _OverrideManager.OverrideLenght_Id)
             {
+                SaveEditedValue(modifiedParInfos, pages);
                 OverrideManager(pages[0]);
                 parToModify.Add(_OverrideManager.OverrideCode_Info);   
                 tmpDevPage = pages[_OverrideManager.OverrideCode_Info.Page]; 
@@ -358,6 +359,7 @@ namespace PRG007_V3.Device
             }// ANTICARJACKING SPECIAL PARAMETERS PLAY
             else if (modifiedParInfos.Id == _AntiCarJackingManager.StarterLock_Id)
             {
+                SaveEditedValue(modifiedParInfos, pages);
                 // Scans page 0 and then page 1. The later call overwrites the Info fields, so page
                 // 1 wins whenever it also returns the parameters.
                 AntiCarJackingManager(pages[0]);

@@ -171,6 +171,26 @@ namespace PRG007_V3.Devices
         }
 
         /// <summary>
+        /// Saves an edited row's value in its page row as the device holds it (a value that is not
+        /// text in reverse byte order, as it is written), for a manager that reads the row from the
+        /// page before the edit is saved. Bytes the edit does not cover (a check box carries one)
+        /// keep their value.
+        /// </summary>
+        internal static void SaveEditedValue(ParameterRowDescriptor x, List<DevicePage> pages)
+        {
+            DeviceParameterInfo row = new DeviceParameterInfo();
+            pages[x.TableIdx].ParPage.GetParameterInfo(x.Id, ref row);
+            if (row.Value == null || x.Value == null)
+                return;
+            byte[] value = (byte[])x.Value.Clone();
+            if (x.Type != ControlType.ROW_TEXT_BOX)
+                System.Array.Reverse(value);
+            row.Value = (byte[])row.Value.Clone();
+            System.Array.Copy(value, row.Value, System.Math.Min(value.Length, row.Value.Length));
+            pages[x.TableIdx].ParPage.SetParameterInfo(x.Id, row);
+        }
+
+        /// <summary>
         /// Dictionary keys are the list index, so a second call with pages already added throws on
         /// the duplicate key.
         /// </summary>

@@ -78,6 +78,20 @@ namespace PRG007_V3.Tests
         }
 
         [Fact]
+        public void Edit_OverrideLength_ResizesTheOverrideCodeBeforeSave()
+        {
+            Plug("1", "17,1,30");
+            WaitDrawn();
+            Assert.Equal("False", RowText(19));
+            Assert.Equal(5, RowText(5).Length);
+            byte stored = Bank('M')[RowInfo(19).Address];
+
+            Edit(19, "True");
+            Assert.Equal(3, RowText(5).Length);
+            Assert.Equal(stored, Bank('M')[RowInfo(19).Address]);     // nothing written before Save
+        }
+
+        [Fact]
         public void ManualConnect_WrongDevice_FallsBackToAutomatic()
         {
             Plug("1", "99,1,0");

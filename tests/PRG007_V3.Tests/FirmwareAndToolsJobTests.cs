@@ -153,20 +153,22 @@ namespace PRG007_V3.Tests
         }
 
         [Fact]
-        public void ManualUpdate_ProtocolsNotNewer_AreRefused()
+        public void ManualUpdate_AfterAnAppliedOne_ProtocolsNotNewer_AreRefusedAndReportedSo()
         {
             Plug("0");
-            string installed = WriteOldProtocols();
+            WriteOldProtocols();
+            int applied = ProtocolsVersionRow() + 1;
+            ManualUpdate(WriteNewProtocols(applied.ToString()), applied.ToString());
+            CloseDialogs();
             string source = WriteNewProtocols("0.9.9");
-            int row = ProtocolsVersionRow();
 
             ManualUpdate(source, "0.9.9");
-            CloseDialogs();
 
-            // 99 is not above row 8 (1000 at first): nothing moves, nothing is stored.
-            Assert.True(File.Exists(Path.Combine(installed, "Old.prt")));
+            // 99 is not above row 8: nothing moves, nothing is stored, and the second update reports
+            // its own result, not the first one's.
+            Assert.Equal(new List<string> { "Manual update" }, CloseDialogs());
             Assert.True(File.Exists(Path.Combine(source, "Protocols", "New.prt")));
-            Assert.Equal(row, ProtocolsVersionRow());
+            Assert.Equal(applied, ProtocolsVersionRow());
         }
 
         #region Firmware
