@@ -264,6 +264,9 @@ namespace PRG007_V3.Gui
 
             // Start the new instance with the given arguments.
             Process.Start(info);
+            // Under Mono, Application.Exit called from the modal Info window leaves Application.Run
+            // waiting: the old process ends here, as ExitInternal ends it.
+            if (mi == null) Environment.Exit(0);
         }
 
         /// <summary>
