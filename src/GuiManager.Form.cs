@@ -220,6 +220,22 @@ namespace PRG007_V3
             catch (InvalidOperationException) { }   // the handle went while closing
         }
 
+        /// <summary>
+        /// Runs the action on the UI thread and returns when it has run (Invoke from other threads).
+        /// Without a window handle (closed) the action is dropped.
+        /// </summary>
+        private void RunOnUiAndWait(Action action)
+        {
+            if (IsDisposed) return;
+            try
+            {
+                if (Thread.CurrentThread == _UiThread) action();
+                else Invoke(action);
+            }
+            catch (ObjectDisposedException) { }
+            catch (InvalidOperationException) { }   // the handle went while closing
+        }
+
         private void LoadGuiConfig()
         {
             try
@@ -320,14 +336,7 @@ namespace PRG007_V3
         /// </summary>
         public void ForceReconnect()
         {
-            if (IsDisposed) return;
-            try
-            {
-                if (Thread.CurrentThread == _UiThread) ConnectClick();
-                else Invoke((Action)ConnectClick);
-            }
-            catch (ObjectDisposedException) { }
-            catch (InvalidOperationException) { }   // the handle went while closing
+            RunOnUiAndWait(ConnectClick);
         }
 
         /// <summary>
@@ -583,14 +592,7 @@ namespace PRG007_V3
         /// </summary>
         public void ShowMessageBox(string text, string caption, MessageBoxButtons buttons, MessageBoxIcon icon)
         {
-            if (IsDisposed) return;
-            try
-            {
-                if (Thread.CurrentThread == _UiThread) MessageBox.Show(this, text, caption, buttons, icon);
-                else Invoke((Action)(() => MessageBox.Show(this, text, caption, buttons, icon)));
-            }
-            catch (ObjectDisposedException) { }
-            catch (InvalidOperationException) { }   // the handle went while closing
+            RunOnUiAndWait(() => MessageBox.Show(this, text, caption, buttons, icon));
         }
         #endregion Status line, log, messages
 
