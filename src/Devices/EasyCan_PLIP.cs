@@ -416,7 +416,6 @@ namespace PRG007_V3.Devices
                 polarityTypes posParity = polarityTypes.POL_TYPE_NEGATIVE;
                 polarityTypes negParity = polarityTypes.POL_TYPE_NEGATIVE;
 
-                _IsPlipCfgAlreadymanaged = true;
                 if (writeParameter.ModifiedparameterData.Id == _PlipCommType)
                 {
                     command = (commandTypes)writeParameter.ModifiedparameterData.Value[0];
@@ -451,6 +450,7 @@ namespace PRG007_V3.Devices
                     hiddenPar.Value = valToSend;
                     hiddenPar.Id = _PlipMergedComd_IDX;
                     hiddenParameters.Add(hiddenPar);
+                    _IsPlipCfgAlreadymanaged = true;
                 }
                 retVal = WriteOpType.WRITE_TYPE_SKIP;
             }

@@ -371,11 +371,6 @@ namespace PRG007_V3.Devices
                 polarityTypes commPosition = polarityTypes.POL_TYPE_NEGATIVE;
                 polarityTypes inhibPosition = polarityTypes.POL_TYPE_NEGATIVE;
 
-                // Setting this flag makes a second polarity edit in the same write pass fall
-                // through to the later branches instead of building another merged command. The
-                // flag is cleared only when the merged parameter 255 is written.
-                _IsPlipCfgAlreadymanaged = true;                
-
                 // The merged command is always treated as FGA. Comm polarity and inhibit polarity
                 // are taken from the edited value and from the hidden parameters, and only one of
                 // these branches matches a given id.
@@ -413,6 +408,12 @@ namespace PRG007_V3.Devices
                         hiddenParameterToUpdate.Value = toMsg;
                         hiddenParameterToUpdate.Id = _PlipMergedComd_IDX;
                         hiddenParameters.Add(hiddenParameterToUpdate);
+
+                        // Setting this flag makes a second polarity edit in the same write pass
+                        // fall through to the later branches instead of building another merged
+                        // command. The flag is cleared only when the merged parameter 255 is
+                        // written, so it is set only here, where 255 is queued.
+                        _IsPlipCfgAlreadymanaged = true;
                     }
                 }
 

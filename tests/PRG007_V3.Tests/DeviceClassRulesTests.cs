@@ -388,12 +388,17 @@ namespace PRG007_V3.Tests
             merged.TableIdx = 0;
             Assert.Equal(WriteOpType.WRITE_TYPE_PLIP_CFG, plip.Write(merged, out data, out queued));
             Assert.Equal(new byte[] { 1, 3, 3 }, data.MsgToSend);
-            // An invalid trio (HYU with a positive command polarity) sends nothing.
+            // An invalid trio (HYU with a positive command polarity) sends nothing, and the next
+            // edit is still checked and merged, not sent alone.
             plip.Write(plip.Edit(248, 6), out data, out queued);
             Assert.Empty(queued);
+            Assert.Equal(WriteOpType.WRITE_TYPE_SKIP, plip.Write(plip.Edit(249, 3), out data, out queued));
+            Assert.Equal(new byte[] { 1, 3, 3 }, queued.Single().Value);
 
-            // EasyCan_SLI: FGA, command byte 2.
+            // EasyCan_SLI: FGA, command byte 2; an invalid pair (automatic inhibit) likewise.
             Dev sli = Make("EasyCan_SLI").Read(V(249, 2), V(250, 3));
+            Assert.Equal(WriteOpType.WRITE_TYPE_SKIP, sli.Write(sli.Edit(250, 1), out data, out queued));
+            Assert.Empty(queued);
             Assert.Equal(WriteOpType.WRITE_TYPE_SKIP, sli.Write(sli.Edit(250, 2), out data, out queued));
             Assert.Equal(new byte[] { 2, 2, 2 }, queued.Single().Value);
         }
