@@ -1315,12 +1315,13 @@ namespace PRG007_V3.Device
 
 
                 // The same descriptor struct is reused. Because List.Add copies a struct, each
-                // entry keeps its own fields, but the BitMask and TableIdx set earlier carry over
-                // when they are not reassigned.
+                // entry keeps its own fields, but the TableIdx set earlier carries over, as it is
+                // not reassigned.
                 tempPar.Address = uspcfgList[1].Address;
                 tempPar.Id = uspcfgList[1].Id;
                 tempPar.Size = uspcfgList[1].Size;
                 tempPar.Value = new byte[uspcfgList[1].Size];
+                tempPar.BitMask = uspcfgList[1].BitMask;
                 tempPar.Value[0] = uspcfgList[1].Value[0];
                 multySendParameters.Add(tempPar);
 

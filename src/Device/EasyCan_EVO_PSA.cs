@@ -320,6 +320,7 @@ namespace PRG007_V3.Device
                 tmpParRowDesc.Id = hiddenParameters[1].Id;
                 tmpParRowDesc.Size = hiddenParameters[1].Size;
                 tmpParRowDesc.Value = new byte[hiddenParameters[1].Size];
+                tmpParRowDesc.BitMask = hiddenParameters[1].BitMask;
                 tmpParRowDesc.Value[0] = hiddenParameters[1].Value[0];
 
                 multySendParameters.Add(tmpParRowDesc);

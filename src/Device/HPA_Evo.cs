@@ -358,12 +358,13 @@ namespace PRG007_V3.Device
                 dataToSend.Value[0] = parRow[0].Value[0];
                 multySendParameters.Add(dataToSend);
 
-                // dataToSend is reused for the second row. TableIdx and BitMask are not
-                // reassigned, so the second entry keeps the first row's values for them.
+                // dataToSend is reused for the second row. TableIdx is not reassigned, so the
+                // second entry keeps the first row's value for it.
                 dataToSend.Address = parRow[1].Address;
                 dataToSend.Id = parRow[1].Id;
                 dataToSend.Size = parRow[1].Size;
                 dataToSend.Value = new byte[parRow[1].Size];
+                dataToSend.BitMask = parRow[1].BitMask;
                 dataToSend.Value[0] = parRow[1].Value[0];
                 multySendParameters.Add(dataToSend);
 
