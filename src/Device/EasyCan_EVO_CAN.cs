@@ -1077,9 +1077,9 @@ namespace PRG007_V3.Device
                 // 4 corrisponds to 16
                 if (modifiedParInfos.Id != 0 && modifiedParInfos.Value != null)
                 {
-                    // The value 16 is bit 4 set, which is the heater checked. Any other value
-                    // counts as unchecked: negative AUX is greyed out and its bit 4 is cleared.
-                    bool isChecked = modifiedParInfos.Value[0] != 16;
+                    // The heater is checked when its bit 4 (16) is set, as on the read path:
+                    // negative AUX is then greyed out and its bit 4 is cleared.
+                    bool isChecked = (modifiedParInfos.Value[0] & modifiedParInfos.BitMask) != 0;
                     DeviceParameterInfo tempPar = new DeviceParameterInfo();
                     pages[iPageParam_4].ParPage.GetParameterInfo(_EnableNegativeAUX.EnableNegativeAUX_ID, ref tempPar);
                     tempPar.GuiInfo.Disabled = isChecked;
@@ -1117,18 +1117,18 @@ namespace PRG007_V3.Device
                         _DisabledRSSIMonitor = true;
                         pages[indexCurPagRssi].ParPage.GetParameterInfo(328, ref tempmac1Disabled);
                         pages[indexCurPagRssi].ParPage.GetParameterInfo(336, ref tempmac2Disabled);
-                        pages[indexCurPagRssi].ParPage.GetParameterInfo(332, ref tempmac3Disabled);
+                        pages[indexCurPagRssi].ParPage.GetParameterInfo(340, ref tempmac3Disabled);
                         pages[indexCurPagRssi].ParPage.GetParameterInfo(341, ref tempmac4Disabled);
                         pages[indexCurPagRssi].ParPage.GetParameterInfo(344, ref tempmac5Disabled);
                         pages[indexCurPagRssi].ParPage.GetParameterInfo(332, ref tempCurrentCfg);
                         break;
                     case 336:
                         _DisabledRSSIMonitor = true;
-                        pages[indexCurPagRssi].ParPage.GetParameterInfo(238, ref tempmac1Disabled);
-                        pages[indexCurPagRssi].ParPage.GetParameterInfo(240, ref tempmac2Disabled);
-                        pages[indexCurPagRssi].ParPage.GetParameterInfo(244, ref tempmac3Disabled);
-                        pages[indexCurPagRssi].ParPage.GetParameterInfo(245, ref tempmac4Disabled);
-                        pages[indexCurPagRssi].ParPage.GetParameterInfo(246, ref tempmac5Disabled);
+                        pages[indexCurPagRssi].ParPage.GetParameterInfo(328, ref tempmac1Disabled);
+                        pages[indexCurPagRssi].ParPage.GetParameterInfo(332, ref tempmac2Disabled);
+                        pages[indexCurPagRssi].ParPage.GetParameterInfo(340, ref tempmac3Disabled);
+                        pages[indexCurPagRssi].ParPage.GetParameterInfo(341, ref tempmac4Disabled);
+                        pages[indexCurPagRssi].ParPage.GetParameterInfo(344, ref tempmac5Disabled);
                         pages[indexCurPagRssi].ParPage.GetParameterInfo(336, ref tempCurrentCfg);
                         break;
                     case 340:
@@ -1606,8 +1606,8 @@ namespace PRG007_V3.Device
             foreach (KeyValuePair<int, object> slotInfo in canData.ResidentSlotInfoList)
             {
                 GuiManager.CanSlotInfo tempSlot = (GuiManager.CanSlotInfo)slotInfo.Value;
-                // temp.Value[0] is read here before the null check below.
-                if (tempSlot.DecodeType == temp.Value[0] && tempSlot.DecodeVersion > canData.CurrentSlot_Cfg.DecodeVersion)
+                // Parameter 54 without a value yet matches no slot.
+                if (temp.Value != null && tempSlot.DecodeType == temp.Value[0] && tempSlot.DecodeVersion > canData.CurrentSlot_Cfg.DecodeVersion)
                 {
                     // Version suffix letter, where version 10 gives 'A' and 11 gives 'B'.
                     char postFix = (char)((byte)(canData.CurrentSlot_Cfg.DecodeVersion - 10) + 0x41);
@@ -2236,7 +2236,7 @@ namespace PRG007_V3.Device
                     macInfoCfg.Value[0] = 0x01;
                 else
                     macInfoCfg.Value[0] = 0x00;
-                _MacManager.MAC_1_CFG = macInfoCfg;
+                _MacManager.MAC_2_CFG = macInfoCfg;
             }
             else if (parInfo.Id == _MacManager.MACdisabledInfo_3_Id)
             {
@@ -2254,7 +2254,7 @@ namespace PRG007_V3.Device
                     macInfoCfg.Value[0] = 0x01;
                 else
                     macInfoCfg.Value[0] = 0x00;
-                _MacManager.MAC_1_CFG = macInfoCfg;
+                _MacManager.MAC_3_CFG = macInfoCfg;
             }
             else if (parInfo.Id == _MacManager.MACdisabledInfo_4_Id)
             {
@@ -2272,7 +2272,7 @@ namespace PRG007_V3.Device
                     macInfoCfg.Value[0] = 0x01;
                 else
                     macInfoCfg.Value[0] = 0x00;
-                _MacManager.MAC_1_CFG = macInfoCfg;
+                _MacManager.MAC_4_CFG = macInfoCfg;
             }
 
             else if (parInfo.Id == _MacManager.MACdisabledInfo_5_Id)
@@ -2292,7 +2292,7 @@ namespace PRG007_V3.Device
                     macInfoCfg.Value[0] = 0x01;
                 else
                     macInfoCfg.Value[0] = 0x00;
-                _MacManager.MAC_1_CFG = macInfoCfg;
+                _MacManager.MAC_5_CFG = macInfoCfg;
 
             }
             else if (parInfo.Id == _MacM07.MacDisabled_id)

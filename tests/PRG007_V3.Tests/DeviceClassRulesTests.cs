@@ -136,6 +136,17 @@ namespace PRG007_V3.Tests
                 queued = new List<ParameterRowDescriptor>();
                 return Device.WriteParameters(ref data, ref queued);
             }
+
+            /// <summary>
+            /// UpdateRealTimeParameters as _CM_GUI_ParameterModified calls it for an edited row;
+            /// the rows the GUI is to redraw.
+            /// </summary>
+            public List<DeviceParameterInfo> RealTime(ParameterRowDescriptor edited)
+            {
+                List<DeviceParameterInfo> redraw = new List<DeviceParameterInfo>();
+                Device.UpdateRealTimeParameters(edited, Pages, ref redraw);
+                return redraw;
+            }
         }
 
         private static Dev Make(string name)
@@ -447,5 +458,54 @@ namespace PRG007_V3.Tests
             Assert.Equal(3, s.HiddenParameters[1].Value[0]);
         }
         #endregion UpdateHiddenValues
+
+        #region EasyCan EVO CAN reads and real-time edits
+        [Theory]
+        [InlineData(332, new[] { 328, 336, 340, 341, 344 })]
+        [InlineData(336, new[] { 328, 332, 340, 341, 344 })]
+        public void RealTime_TagSlotConfigLocksTheOtherSlots(int slot, int[] others)
+        {
+            // A tag slot's config changed from what the device holds: the other slots go read-only.
+            Dev d = Make("EasyCan_EVO_CAN").Read();
+            List<DeviceParameterInfo> redraw = d.RealTime(d.Edit(slot, (byte)(d.Row(slot).Value[0] ^ 1)));
+            Assert.Equal(others, redraw.Select(r => r.Id));
+            Assert.All(redraw, r => Assert.True(r.GuiInfo.ReadOnly, r.Id.ToString()));
+        }
+
+        [Fact]
+        public void RealTime_HeaterGreysOutNegativeAux()
+        {
+            // Heater 357 and negative AUX 364 share bit 4 (16) of their bytes. Ticked: 364 greyed
+            // out and its bit cleared; unticked: 364 enabled and left as it is.
+            Dev d = Make("EasyCan_EVO_CAN").Read(V(357, 0x65), V(364, 0x7C));
+            DeviceParameterInfo aux = d.RealTime(d.Edit(357, 0x75)).Single(r => r.Id == 364);
+            Assert.True(aux.GuiInfo.Disabled);
+            Assert.Equal(0x6C, aux.Value[0]);
+
+            d = Make("EasyCan_EVO_CAN").Read(V(357, 0x75), V(364, 0x7C));
+            aux = d.RealTime(d.Edit(357, 0x65)).Single(r => r.Id == 364);
+            Assert.False(aux.GuiInfo.Disabled);
+            Assert.Equal(0x7C, aux.Value[0]);
+        }
+
+        [Fact]
+        public void Read_CanProtocolWithoutValue_WithResidentSlots()
+        {
+            // Parameter 54 not read yet while the content manager holds resident slots: it is
+            // shown disabled.
+            Dev d = Make("EasyCan_EVO_CAN").Read();
+            ParametersPage page = d.Pages[d.Row(54).Page].ParPage;
+            int i = page.Parameters.FindIndex(r => r.Id == 54);
+            DeviceParameterInfo row = page.Parameters[i];
+            row.Value = null;
+            page.Parameters[i] = row;
+            SpecialCanManager can = new SpecialCanManager();
+            can.ResidentSlotInfoList = new Dictionary<int, object> { { 1, new CanSlotInfo { Idx = 1, Name = "CAN1".ToCharArray(), DecodeType = 54, DecodeVersion = 12 } } };
+            can.NonResidentSlotInfoList = new Dictionary<int, object>();
+            can.TempSlotInfoList = new Dictionary<int, object>();
+            d.Pages = d.Device.ReadParameters(d.Pages, can);
+            Assert.True(d.Row(54).GuiInfo.Disabled);
+        }
+        #endregion EasyCan EVO CAN reads and real-time edits
     }
 }
