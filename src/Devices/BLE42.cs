@@ -352,12 +352,14 @@ namespace PRG007_V3.Devices {
             _RssiCurrentManager.RssiCurrente_Id = 59;
 
             _RestoreInfosOnLoad = new Dictionary<int, GuiManager.DeviceParameterInfo>();
-            // Starts as an empty info. UpdateParameters copies its Size back onto parameter 47, so
-            // that value decides the threshold's digit count in text-box mode.
+            // Filled with parameter 47 as loaded once the metadata is parsed. UpdateParameters
+            // copies its Size back onto parameter 47, so that the threshold is converted to digits
+            // again in text-box mode.
             _RestoreInfosOnLoad.Add(_RssiLevelManager.RssiLevelValue_Id, new  GuiManager.DeviceParameterInfo());
 
             Init(maxParametersPerPanel, _MaxSuportedParameterPages);
             ParseMetaData(parametersMetaData); //Parse Metadata from SqlLite
+            _RestoreInfosOnLoad[_RssiLevelManager.RssiLevelValue_Id] = parametersToManage[_RssiLevelManager.RssiLevelValue_Id];
 
             DeviceCommands mycommand = new DeviceCommands();
             // The EEPROM page can only be read: write and reset are No_Command, so GetPages leaves

@@ -148,8 +148,8 @@ namespace PRG007_V3.Devices
             _RssiCurrentManager.RssiCurrente_Id = 59;
 
             _RestoreInfosOnLoad = new Dictionary<int, GuiManager.DeviceParameterInfo>();
-            // Holds the level parameter info as loaded, so UpdateParameters can restore its
-            // original size after the text-box mode widened it.
+            // Holds the level parameter info as loaded (filled once the metadata is parsed), so
+            // UpdateParameters can restore its original size after the text-box mode widened it.
             _RestoreInfosOnLoad.Add(_RssiLevelManager.RssiLevelValue_Id, new GuiManager.DeviceParameterInfo());
 
             Init(maxParametersPerPanel, _MaxSuportedParameterPages);
@@ -157,6 +157,7 @@ namespace PRG007_V3.Devices
             // Wich commands to use, depending on definition in metadata file
 
             ParseMetaData(parametersMetaData);
+            _RestoreInfosOnLoad[_RssiLevelManager.RssiLevelValue_Id] = parametersToManage[_RssiLevelManager.RssiLevelValue_Id];
 
             // The flash page gets only a read command. GetPages enables a button only when its
             // command is non-zero.
