@@ -1180,8 +1180,8 @@ namespace PRG007_V3.Devices {
                 if (_RssiCurrentManager.RssiCurent_info.Value != null)
                 {
                     // Only slots with an address that is not all zero keep a signal value. This
-                    // uses the deactive flags and addresses that the constructor set to true and
-                    // empty.
+                    // uses the deactive flags that the constructor set to true and the addresses
+                    // ManageMAC keeps from the tag page (empty until it is read).
                     if (_MacManager.IsMac1_Deactive && !MacIsVoid(_MacManager.MAC_1_MAC.Value))
                         _RssiCurrentManager.RssiCurent_info.Value = RssiToSens(_RssiCurrentManager.RssiCurent_info.Value, 0);
                     else
@@ -1226,13 +1226,15 @@ namespace PRG007_V3.Devices {
                 _RssiCurrentManager.RssiCurent_info.GuiInfo.Color = GuiManager.ColorGorup.COLOR_GROUP_1;
 
 
-                // Every slot is scaled again here. If it was already scaled above, small levels
-                // become 0.
-                _RssiCurrentManager.RssiCurent_info.Value =  RssiToSens(_RssiCurrentManager.RssiCurent_info.Value, 0);
-                _RssiCurrentManager.RssiCurent_info.Value =  RssiToSens(_RssiCurrentManager.RssiCurent_info.Value, 1);
-                _RssiCurrentManager.RssiCurent_info.Value =  RssiToSens(_RssiCurrentManager.RssiCurent_info.Value, 2);
-                _RssiCurrentManager.RssiCurent_info.Value =  RssiToSens(_RssiCurrentManager.RssiCurent_info.Value, 3);
-                _RssiCurrentManager.RssiCurent_info.Value =  RssiToSens(_RssiCurrentManager.RssiCurent_info.Value, 4);
+                // Every slot is scaled here only when the readout was not scaled above, so levels
+                // are not divided twice.
+                if (!_RssiCurrentManager.IsOperationEnd){
+                    _RssiCurrentManager.RssiCurent_info.Value =  RssiToSens(_RssiCurrentManager.RssiCurent_info.Value, 0);
+                    _RssiCurrentManager.RssiCurent_info.Value =  RssiToSens(_RssiCurrentManager.RssiCurent_info.Value, 1);
+                    _RssiCurrentManager.RssiCurent_info.Value =  RssiToSens(_RssiCurrentManager.RssiCurent_info.Value, 2);
+                    _RssiCurrentManager.RssiCurent_info.Value =  RssiToSens(_RssiCurrentManager.RssiCurent_info.Value, 3);
+                    _RssiCurrentManager.RssiCurent_info.Value =  RssiToSens(_RssiCurrentManager.RssiCurent_info.Value, 4);
+                }
                 _RssiCurrentManager.RssiCurent_info.GuiInfo.TxtBox_Mode = GuiManager.TextBoxMode.TXTBX_MODE_0_9;
                     
                     
@@ -1301,8 +1303,8 @@ namespace PRG007_V3.Devices {
 
         /// <summary>
         /// Prepares one tag slot from its enable-info parameter: the address is shown in hex with
-        /// its bytes reversed, and the mode shows 1 or 0 from the mode flag bit. The three entries
-        /// get a colour, a lock state and DoNotSave.
+        /// its bytes reversed and kept for the signal readout, and the mode shows 1 or 0 from the
+        /// mode flag bit. The three entries get a colour, a lock state and DoNotSave.
         /// </summary>
         private void ManageMAC(bool isReadOnly, GuiManager.ColorGorup colorToSet ,GuiManager.DeviceParameterInfo parInfo, ref List<DevicePage> pages){
             bool isDevEnabled = false;
@@ -1324,6 +1326,7 @@ namespace PRG007_V3.Devices {
                 tempParInfo.GuiInfo.TxtBox_Mode = GuiManager.TextBoxMode.TXTBX_MODE_hex;
                 //END
                 MAC_fromEE2Gui(ref tempParInfo.Value);
+                _MacManager.MAC_1_MAC = tempParInfo;
 
                 //Manage Mac POLMODE
                 tempParPage = pages[1];
@@ -1352,6 +1355,7 @@ namespace PRG007_V3.Devices {
                 tempParInfo.GuiInfo.TxtBox_Mode = GuiManager.TextBoxMode.TXTBX_MODE_hex;
                 //END
                 MAC_fromEE2Gui(ref tempParInfo.Value);
+                _MacManager.MAC_2_MAC = tempParInfo;
 
                 //Manage Mac POLMODE
                 tempParPage = pages[1];
@@ -1379,6 +1383,7 @@ namespace PRG007_V3.Devices {
                 tempParInfo.GuiInfo.TxtBox_Mode = GuiManager.TextBoxMode.TXTBX_MODE_hex;
                 //END
                 MAC_fromEE2Gui(ref tempParInfo.Value);
+                _MacManager.MAC_3_MAC = tempParInfo;
 
                 //Manage Mac POLMODE
                 tempParPage = pages[1];
@@ -1406,6 +1411,7 @@ namespace PRG007_V3.Devices {
                 tempParInfo.GuiInfo.TxtBox_Mode = GuiManager.TextBoxMode.TXTBX_MODE_hex;
                 //END
                 MAC_fromEE2Gui(ref tempParInfo.Value);
+                _MacManager.MAC_4_MAC = tempParInfo;
 
                 //Manage Mac POLMODE
                 tempParPage = pages[1];
@@ -1432,6 +1438,7 @@ namespace PRG007_V3.Devices {
                 tempParInfo.GuiInfo.TxtBox_Mode = GuiManager.TextBoxMode.TXTBX_MODE_hex;
                 //END
                 MAC_fromEE2Gui(ref tempParInfo.Value);
+                _MacManager.MAC_5_MAC = tempParInfo;
 
                 //Manage Mac POLMODE
                 tempParPage = pages[1];

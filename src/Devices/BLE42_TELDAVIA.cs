@@ -1080,11 +1080,16 @@ namespace PRG007_V3.Devices
                 _RssiCurrentManager.RssiCurent_info.GuiInfo.ReadOnly = true;
                 _RssiCurrentManager.RssiCurent_info.GuiInfo.Color = GuiManager.ColorGorup.COLOR_GROUP_1;
 
-                _RssiCurrentManager.RssiCurent_info.Value = RssiToSens(_RssiCurrentManager.RssiCurent_info.Value, 0);
-                _RssiCurrentManager.RssiCurent_info.Value = RssiToSens(_RssiCurrentManager.RssiCurent_info.Value, 1);
-                _RssiCurrentManager.RssiCurent_info.Value = RssiToSens(_RssiCurrentManager.RssiCurent_info.Value, 2);
-                _RssiCurrentManager.RssiCurent_info.Value = RssiToSens(_RssiCurrentManager.RssiCurent_info.Value, 3);
-                _RssiCurrentManager.RssiCurent_info.Value = RssiToSens(_RssiCurrentManager.RssiCurent_info.Value, 4);
+                // Scaled here only when the slots were not already scaled above, so levels are not
+                // divided twice.
+                if (!_RssiCurrentManager.IsOperationEnd)
+                {
+                    _RssiCurrentManager.RssiCurent_info.Value = RssiToSens(_RssiCurrentManager.RssiCurent_info.Value, 0);
+                    _RssiCurrentManager.RssiCurent_info.Value = RssiToSens(_RssiCurrentManager.RssiCurent_info.Value, 1);
+                    _RssiCurrentManager.RssiCurent_info.Value = RssiToSens(_RssiCurrentManager.RssiCurent_info.Value, 2);
+                    _RssiCurrentManager.RssiCurent_info.Value = RssiToSens(_RssiCurrentManager.RssiCurent_info.Value, 3);
+                    _RssiCurrentManager.RssiCurent_info.Value = RssiToSens(_RssiCurrentManager.RssiCurent_info.Value, 4);
+                }
 
                 _RssiCurrentManager.RssiCurent_info.GuiInfo.TxtBox_Mode = GuiManager.TextBoxMode.TXTBX_MODE_0_9;
                 page.ParPage.SetParameterInfo(_RssiCurrentManager.RssiCurrente_Id, _RssiCurrentManager.RssiCurent_info);
@@ -1198,6 +1203,7 @@ namespace PRG007_V3.Devices
                 pMac.GuiInfo.Disabled = disableState;
                 pMac.GuiInfo.TxtBox_Mode = GuiManager.TextBoxMode.TXTBX_MODE_hex;
                 MAC_fromEE2Gui(ref pMac.Value);
+                _MacManager.MAC_1_MAC = pMac;
 
                 pages[pageToWork].ParPage.GetParameterInfo(_MacManager.MAC_1_Cfg_Id, ref pPoll);
                 // The slot's monitor bit sets the initial state of its config checkbox: 1 when
@@ -1223,6 +1229,7 @@ namespace PRG007_V3.Devices
                 pMac.GuiInfo.Disabled = disableState;
                 pMac.GuiInfo.TxtBox_Mode = GuiManager.TextBoxMode.TXTBX_MODE_hex;
                 MAC_fromEE2Gui(ref pMac.Value);
+                _MacManager.MAC_2_MAC = pMac;
 
                 pages[pageToWork].ParPage.GetParameterInfo(_MacManager.MAC_2_Cfg_Id, ref pPoll);
                 pages[pageToWork].ParPage.GetParameterInfo(241, ref pRssi);// Monitor RSSI
@@ -1246,6 +1253,7 @@ namespace PRG007_V3.Devices
                 pMac.GuiInfo.Disabled = disableState;
                 pMac.GuiInfo.TxtBox_Mode = GuiManager.TextBoxMode.TXTBX_MODE_hex;
                 MAC_fromEE2Gui(ref pMac.Value);
+                _MacManager.MAC_3_MAC = pMac;
 
                 pages[pageToWork].ParPage.GetParameterInfo(_MacManager.MAC_3_Cfg_Id, ref pPoll);
                 pages[pageToWork].ParPage.GetParameterInfo(243, ref pRssi);// Monitor RSSI
@@ -1269,6 +1277,7 @@ namespace PRG007_V3.Devices
                 pMac.GuiInfo.Disabled = disableState;
                 pMac.GuiInfo.TxtBox_Mode = GuiManager.TextBoxMode.TXTBX_MODE_hex;
                 MAC_fromEE2Gui(ref pMac.Value);
+                _MacManager.MAC_4_MAC = pMac;
 
                 pages[pageToWork].ParPage.GetParameterInfo(_MacManager.MAC_4_Cfg_Id, ref pPoll);
                 pages[pageToWork].ParPage.GetParameterInfo(245, ref pRssi);// Monitor RSSI
@@ -1292,6 +1301,7 @@ namespace PRG007_V3.Devices
                 pMac.GuiInfo.Disabled = disableState;
                 pMac.GuiInfo.TxtBox_Mode = GuiManager.TextBoxMode.TXTBX_MODE_hex;
                 MAC_fromEE2Gui(ref pMac.Value);
+                _MacManager.MAC_5_MAC = pMac;
 
                 pages[pageToWork].ParPage.GetParameterInfo(_MacManager.MAC_5_Cfg_Id, ref pPoll);
                 pages[pageToWork].ParPage.GetParameterInfo(247, ref pRssi);// Monitor RSSI

@@ -1,8 +1,9 @@
 // Rules of the device classes (src/Devices, src/Device) the connect, read and write jobs rest on:
 // DeviceBase.AssembleDBData and the page building from the shipped Devices.db (read with
 // SqlLiteManager.Query_GetDeviceParameters, as CM_DeviceFactory reads it), each class family's
-// WriteParameters encoding, and DeviceBase.UpdateHiddenValues. Each device is built as the factory
-// builds it; a "read" gives every row on its pages a value, as the content manager does.
+// WriteParameters encoding, what ReadParameters shows, and DeviceBase.UpdateHiddenValues. Each device
+// is built as the factory builds it; a "read" gives every row on its pages a value, as the content
+// manager does.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -398,6 +399,18 @@ namespace PRG007_V3.Tests
             Assert.Equal(new byte[] { 2, 2, 2 }, queued.Single().Value);
         }
         #endregion WriteParameters encoding
+
+        #region ReadParameters display
+        [Fact]
+        public void Read_LiveSignalLevelsOfTheTagsWithAnAddress()
+        {
+            // BLE42: the polling row 257 holds [switch, 5 signal levels]; the readout 59 shows each
+            // on the 0..10 scale (level / 25, above 250: 10), 0 for a tag slot without an address
+            // (tag 2, row 37).
+            Dev ble = Make("BLE42").Read(V(257, 0, 130, 200, 250, 255, 60), V(37, 0, 0, 0));
+            Assert.Equal(new byte[] { 5, 0, 10, 10, 2 }, ble.Row(59).Value);
+        }
+        #endregion ReadParameters display
 
         #region UpdateHiddenValues
         private static void UpdateHiddenValues(Dev d, ParameterRowDescriptor x)
