@@ -741,7 +741,7 @@ namespace PRG007_V3.Devices
 
         /// <summary>
         /// Runs only on the first read of a cycle, so reversing the passkey bytes happens once and
-        /// is not undone on a later refresh.
+        /// is not undone on a later refresh. A passkey not loaded (no value) is not reversed.
         /// </summary>
         private DevicePage ManageAppPassKey(bool isReadOnlyForced, DevicePage page)
         {
@@ -749,7 +749,8 @@ namespace PRG007_V3.Devices
             {
                 page.ParPage.GetParameterInfo(_AppPassKey.Password_Id,
                     ref _AppPassKey.Password_Info);
-                Array.Reverse(_AppPassKey.Password_Info.Value);
+                if (_AppPassKey.Password_Info.Value != null)
+                    Array.Reverse(_AppPassKey.Password_Info.Value);
                 _AppPassKey.Password_Info.GuiInfo.TxtBox_Mode =
                     GuiManager.TextBoxMode.TXTBX_MODE_dec;
                 _AppPassKey.Password_Info.GuiInfo.ReadOnly =

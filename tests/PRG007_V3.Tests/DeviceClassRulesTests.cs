@@ -410,6 +410,16 @@ namespace PRG007_V3.Tests
             Dev ble = Make("BLE42").Read(V(257, 0, 130, 200, 250, 255, 60), V(37, 0, 0, 0));
             Assert.Equal(new byte[] { 5, 0, 10, 10, 2 }, ble.Row(59).Value);
         }
+
+        [Fact]
+        public void Read_FirstPassWithRowsNotLoaded()
+        {
+            // A read that ends before the rows arrive (a failed first read) still passes the pages
+            // to the class; rows without a value keep none.
+            Dev defcom = Make("DEFCOM");
+            defcom.Pages = defcom.Device.ReadParameters(defcom.Pages, new SpecialCanManager());
+            Assert.Null(defcom.Row(301).Value);
+        }
         #endregion ReadParameters display
 
         #region UpdateHiddenValues
