@@ -336,7 +336,7 @@ namespace PRG007_V3.Devices
             // writeParameter.MsgToSend. opType stays WRITE_TYPE_NONE on every path.
             if (writeParameter.ModifiedparameterData.Id == _SensSys_IDX)
             {
-                data = Manage_SystemSensibility(writeParameter, hiddenParameters);
+                data = Manage_SystemSensibility(ref writeParameter, hiddenParameters);
             }
             else if (writeParameter.ModifiedparameterData.Id == _OffA_IDX || writeParameter.ModifiedparameterData.Id == _OffB_IDX || writeParameter.ModifiedparameterData.Id == _OffC_IDX || writeParameter.ModifiedparameterData.Id == _OffD_IDX)
             {
@@ -612,14 +612,15 @@ namespace PRG007_V3.Devices
         }
 
         /// <summary>
-        /// The sensitivity value is sent as a single byte. The bits of HiddenParameters[0] under
+        /// The sensitivity value is edited as two digits, limited to 0..10 in ReadParameters, and
+        /// sent as a single byte. For example 1,0 gives 10. The bits of HiddenParameters[0] under
         /// its BitMask are cleared and queued as a hidden write.
         /// </summary>
-        private byte[] Manage_SystemSensibility(WriteData writeParameter, List<ParameterRowDescriptor> hiddenParameters)
+        private byte[] Manage_SystemSensibility(ref WriteData writeParameter, List<ParameterRowDescriptor> hiddenParameters)
         {
             byte[] data = new byte[1];
             writeParameter.ModifiedparameterData.Size = 1;
-            data[0] = writeParameter.ModifiedparameterData.Value[0];
+            data[0] = (byte)(writeParameter.ModifiedparameterData.Value[0] * 10 + writeParameter.ModifiedparameterData.Value[1]);
 
             ParameterRowDescriptor hParameter = new ParameterRowDescriptor();
 

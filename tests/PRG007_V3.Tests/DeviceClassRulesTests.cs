@@ -359,6 +359,14 @@ namespace PRG007_V3.Tests
             Assert.Equal(new[] { 173, 260 }, queued.Select(q => q.Id));
             Assert.Equal(new byte[] { 0x0C, 20 }, queued.Select(q => q.Value[0]));
 
+            // ActivePark Plus system sensitivity (0..10): 2 digits -> 1 byte, its flag (228) cleared.
+            Dev app = Make("ActiveParkPlus").Read(V(228, 0x0F));
+            Assert.Equal(WriteOpType.WRITE_TYPE_NONE, app.Write(app.Edit(227, 1, 0), out data, out queued));
+            Assert.Equal(1, data.ModifiedparameterData.Size);
+            Assert.Equal(new byte[] { 10 }, data.MsgToSend);
+            Assert.Equal(new[] { 228 }, queued.Select(q => q.Id));
+            Assert.Equal(0x0E, queued[0].Value[0]);
+
             // Easy CAN override code: sent as typed; its hidden rows go to their own addresses:
             // 88 = 0, 89 with its mask bits cleared, 90 (retries) = 3.
             foreach (string name in new[] { "EasyCan_CAN", "EasyCan_PLIP", "EasyCan_SLI" })
