@@ -307,9 +307,14 @@ namespace PRG007_V3.Devices
             }
             else if (writeParameter.ModifiedparameterData.Id == 268)
             {
-                // Two decimal digits make the percentage, which is sent doubled. For example,
-                // {4,5} sends 90, the reverse of the halving done when reading.
-                Byte perc_TimeOut = (Byte)((writeParameter.ModifiedparameterData.Value[0] * 10) + writeParameter.ModifiedparameterData.Value[1]);
+                // Two decimal digits (or one byte, as in UpdateRealTimeParameters) make the
+                // percentage, which is sent doubled. For example, {4,5} sends 90, the reverse of
+                // the halving done when reading.
+                Byte perc_TimeOut;
+                if (writeParameter.ModifiedparameterData.Value.Length == 2)
+                    perc_TimeOut = (Byte)((writeParameter.ModifiedparameterData.Value[0] * 10) + writeParameter.ModifiedparameterData.Value[1]);
+                else
+                    perc_TimeOut = writeParameter.ModifiedparameterData.Value[0];
                 temp[0] = (Byte)(perc_TimeOut * 2);
             }
             
