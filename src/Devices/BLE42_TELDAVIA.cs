@@ -148,8 +148,8 @@ namespace PRG007_V3.Devices
             _RssiCurrentManager.RssiCurrente_Id = 59;
 
             _RestoreInfosOnLoad = new Dictionary<int, GuiManager.DeviceParameterInfo>();
-            // Holds the level parameter info as loaded, so UpdateParameters can restore its
-            // original size after the text-box mode widened it.
+            // Holds the level parameter info as loaded (filled once the metadata is parsed), so
+            // UpdateParameters can restore its original size after the text-box mode widened it.
             _RestoreInfosOnLoad.Add(_RssiLevelManager.RssiLevelValue_Id, new GuiManager.DeviceParameterInfo());
 
             Init(maxParametersPerPanel, _MaxSuportedParameterPages);
@@ -157,6 +157,7 @@ namespace PRG007_V3.Devices
             // Wich commands to use, depending on definition in metadata file
 
             ParseMetaData(parametersMetaData);
+            _RestoreInfosOnLoad[_RssiLevelManager.RssiLevelValue_Id] = parametersToManage[_RssiLevelManager.RssiLevelValue_Id];
 
             // The flash page gets only a read command. GetPages enables a button only when its
             // command is non-zero.
@@ -1079,11 +1080,16 @@ namespace PRG007_V3.Devices
                 _RssiCurrentManager.RssiCurent_info.GuiInfo.ReadOnly = true;
                 _RssiCurrentManager.RssiCurent_info.GuiInfo.Color = GuiManager.ColorGorup.COLOR_GROUP_1;
 
-                _RssiCurrentManager.RssiCurent_info.Value = RssiToSens(_RssiCurrentManager.RssiCurent_info.Value, 0);
-                _RssiCurrentManager.RssiCurent_info.Value = RssiToSens(_RssiCurrentManager.RssiCurent_info.Value, 1);
-                _RssiCurrentManager.RssiCurent_info.Value = RssiToSens(_RssiCurrentManager.RssiCurent_info.Value, 2);
-                _RssiCurrentManager.RssiCurent_info.Value = RssiToSens(_RssiCurrentManager.RssiCurent_info.Value, 3);
-                _RssiCurrentManager.RssiCurent_info.Value = RssiToSens(_RssiCurrentManager.RssiCurent_info.Value, 4);
+                // Scaled here only when the slots were not already scaled above, so levels are not
+                // divided twice.
+                if (!_RssiCurrentManager.IsOperationEnd)
+                {
+                    _RssiCurrentManager.RssiCurent_info.Value = RssiToSens(_RssiCurrentManager.RssiCurent_info.Value, 0);
+                    _RssiCurrentManager.RssiCurent_info.Value = RssiToSens(_RssiCurrentManager.RssiCurent_info.Value, 1);
+                    _RssiCurrentManager.RssiCurent_info.Value = RssiToSens(_RssiCurrentManager.RssiCurent_info.Value, 2);
+                    _RssiCurrentManager.RssiCurent_info.Value = RssiToSens(_RssiCurrentManager.RssiCurent_info.Value, 3);
+                    _RssiCurrentManager.RssiCurent_info.Value = RssiToSens(_RssiCurrentManager.RssiCurent_info.Value, 4);
+                }
 
                 _RssiCurrentManager.RssiCurent_info.GuiInfo.TxtBox_Mode = GuiManager.TextBoxMode.TXTBX_MODE_0_9;
                 page.ParPage.SetParameterInfo(_RssiCurrentManager.RssiCurrente_Id, _RssiCurrentManager.RssiCurent_info);
@@ -1197,6 +1203,7 @@ namespace PRG007_V3.Devices
                 pMac.GuiInfo.Disabled = disableState;
                 pMac.GuiInfo.TxtBox_Mode = GuiManager.TextBoxMode.TXTBX_MODE_hex;
                 MAC_fromEE2Gui(ref pMac.Value);
+                _MacManager.MAC_1_MAC = pMac;
 
                 pages[pageToWork].ParPage.GetParameterInfo(_MacManager.MAC_1_Cfg_Id, ref pPoll);
                 // The slot's monitor bit sets the initial state of its config checkbox: 1 when
@@ -1222,6 +1229,7 @@ namespace PRG007_V3.Devices
                 pMac.GuiInfo.Disabled = disableState;
                 pMac.GuiInfo.TxtBox_Mode = GuiManager.TextBoxMode.TXTBX_MODE_hex;
                 MAC_fromEE2Gui(ref pMac.Value);
+                _MacManager.MAC_2_MAC = pMac;
 
                 pages[pageToWork].ParPage.GetParameterInfo(_MacManager.MAC_2_Cfg_Id, ref pPoll);
                 pages[pageToWork].ParPage.GetParameterInfo(241, ref pRssi);// Monitor RSSI
@@ -1245,6 +1253,7 @@ namespace PRG007_V3.Devices
                 pMac.GuiInfo.Disabled = disableState;
                 pMac.GuiInfo.TxtBox_Mode = GuiManager.TextBoxMode.TXTBX_MODE_hex;
                 MAC_fromEE2Gui(ref pMac.Value);
+                _MacManager.MAC_3_MAC = pMac;
 
                 pages[pageToWork].ParPage.GetParameterInfo(_MacManager.MAC_3_Cfg_Id, ref pPoll);
                 pages[pageToWork].ParPage.GetParameterInfo(243, ref pRssi);// Monitor RSSI
@@ -1268,6 +1277,7 @@ namespace PRG007_V3.Devices
                 pMac.GuiInfo.Disabled = disableState;
                 pMac.GuiInfo.TxtBox_Mode = GuiManager.TextBoxMode.TXTBX_MODE_hex;
                 MAC_fromEE2Gui(ref pMac.Value);
+                _MacManager.MAC_4_MAC = pMac;
 
                 pages[pageToWork].ParPage.GetParameterInfo(_MacManager.MAC_4_Cfg_Id, ref pPoll);
                 pages[pageToWork].ParPage.GetParameterInfo(245, ref pRssi);// Monitor RSSI
@@ -1291,6 +1301,7 @@ namespace PRG007_V3.Devices
                 pMac.GuiInfo.Disabled = disableState;
                 pMac.GuiInfo.TxtBox_Mode = GuiManager.TextBoxMode.TXTBX_MODE_hex;
                 MAC_fromEE2Gui(ref pMac.Value);
+                _MacManager.MAC_5_MAC = pMac;
 
                 pages[pageToWork].ParPage.GetParameterInfo(_MacManager.MAC_5_Cfg_Id, ref pPoll);
                 pages[pageToWork].ParPage.GetParameterInfo(247, ref pRssi);// Monitor RSSI

@@ -1,8 +1,9 @@
 // Rules of the device classes (src/Devices, src/Device) the connect, read and write jobs rest on:
 // DeviceBase.AssembleDBData and the page building from the shipped Devices.db (read with
 // SqlLiteManager.Query_GetDeviceParameters, as CM_DeviceFactory reads it), each class family's
-// WriteParameters encoding, and DeviceBase.UpdateHiddenValues. Each device is built as the factory
-// builds it; a "read" gives every row on its pages a value, as the content manager does.
+// WriteParameters encoding, what ReadParameters shows, and DeviceBase.UpdateHiddenValues. Each device
+// is built as the factory builds it; a "read" gives every row on its pages a value, as the content
+// manager does.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -369,6 +370,14 @@ namespace PRG007_V3.Tests
             Assert.Equal(new[] { 173, 260 }, queued.Select(q => q.Id));
             Assert.Equal(new byte[] { 0x0C, 20 }, queued.Select(q => q.Value[0]));
 
+            // ActivePark Plus system sensitivity (0..10): 2 digits -> 1 byte, its flag (228) cleared.
+            Dev app = Make("ActiveParkPlus").Read(V(228, 0x0F));
+            Assert.Equal(WriteOpType.WRITE_TYPE_NONE, app.Write(app.Edit(227, 1, 0), out data, out queued));
+            Assert.Equal(1, data.ModifiedparameterData.Size);
+            Assert.Equal(new byte[] { 10 }, data.MsgToSend);
+            Assert.Equal(new[] { 228 }, queued.Select(q => q.Id));
+            Assert.Equal(0x0E, queued[0].Value[0]);
+
             // Easy CAN override code: sent as typed; its hidden rows go to their own addresses:
             // 88 = 0, 89 with its mask bits cleared, 90 (retries) = 3.
             foreach (string name in new[] { "EasyCan_CAN", "EasyCan_PLIP", "EasyCan_SLI" })
@@ -414,6 +423,28 @@ namespace PRG007_V3.Tests
             Assert.Equal(new byte[] { 2, 2, 2 }, queued.Single().Value);
         }
         #endregion WriteParameters encoding
+
+        #region ReadParameters display
+        [Fact]
+        public void Read_LiveSignalLevelsOfTheTagsWithAnAddress()
+        {
+            // BLE42: the polling row 257 holds [switch, 5 signal levels]; the readout 59 shows each
+            // on the 0..10 scale (level / 25, above 250: 10), 0 for a tag slot without an address
+            // (tag 2, row 37).
+            Dev ble = Make("BLE42").Read(V(257, 0, 130, 200, 250, 255, 60), V(37, 0, 0, 0));
+            Assert.Equal(new byte[] { 5, 0, 10, 10, 2 }, ble.Row(59).Value);
+        }
+
+        [Fact]
+        public void Read_FirstPassWithRowsNotLoaded()
+        {
+            // A read that ends before the rows arrive (a failed first read) still passes the pages
+            // to the class; rows without a value keep none.
+            Dev defcom = Make("DEFCOM");
+            defcom.Pages = defcom.Device.ReadParameters(defcom.Pages, new SpecialCanManager());
+            Assert.Null(defcom.Row(301).Value);
+        }
+        #endregion ReadParameters display
 
         #region UpdateHiddenValues
         private static void UpdateHiddenValues(Dev d, ParameterRowDescriptor x)
