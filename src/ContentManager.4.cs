@@ -154,6 +154,7 @@ namespace PRG007_V3
                             if (!IsSlotLine)
                             {
                                 byte[] hexCrypt = _CanManager.Cmd_ExternProtocolUpdate.HexTools.StringToByte(_CanManager.Cmd_ExternProtocolUpdate.TxtCript, 0);
+                                _CanManager.Cmd_ExternProtocolUpdate.CheckEmptyRow = 0;
                                 for (int i = 0; i < hexCrypt.Length; i++) _CanManager.Cmd_ExternProtocolUpdate.CheckEmptyRow += hexCrypt[i];
 
                                 // A row whose byte sum equals 2912 gets no command. Nothing is

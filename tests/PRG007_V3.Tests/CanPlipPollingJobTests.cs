@@ -69,6 +69,36 @@ namespace PRG007_V3.Tests
         }
 
         [Fact]
+        public void CanProtocol_FileWithEmptyRows_IsFlashedWithoutThem()
+        {
+            Plug("1", "50,1,0", null, "20");
+            WaitDrawn();
+            string empty = string.Concat(Enumerable.Repeat("B6", 16));          // byte sum 2912: an empty row
+            string[] data = { Hex("EXT PROT 09   ") + "4101", "09010000000000000000000000000000", empty, "0123456789ABCDEF0123456789ABCDEF", empty };
+            string file = WriteProtocol("prot09e.txt", new[] { "@SLOT140100" }.Concat(data).ToArray());
+            try
+            {
+                Click("_BtnLoad");
+                WaitIdle();
+                Edit(86, "9");
+                Click("_BtnSave");
+                WaitFor(() => Field<bool>("_OptionsLocked"), "the options to lock");
+                WaitIdle();
+
+                // The device's CRC covers the rows it took: the data rows only.
+                ushort crc = 0xFFFF;
+                foreach (string line in data.Where(l => l != empty))
+                    crc = HexFile.Crc16(new HexFile().StringToByte(line), 0, line.Length / 2, crc);
+                Assert.Equal(9, DeviceSelectedSlot());
+                Assert.StartsWith("009  EXT " + crc.ToString("X4") + "  Ver. 1", RowText(86));
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        [Fact]
         public void CanProtocol_MalformedFile_ShowsTheParsingMessageAndIsNotListed()
         {
             Plug("1", "50,1,0", null, "20");
