@@ -729,6 +729,8 @@ namespace PRG007_V3
                     if (!CM_USB_IsLocked())
                     {                        
                         MtBusCmd.MtBusCommands writeCommand = MtBusCmd.MtBusCommands.No_Command;
+                        // Each item builds its own message; a skipped or delayed one has none.
+                        TxMsg = null;
 
                         // Retrieve Parameter's info.
                         DevicePage L_Page = _CmData.GUI.Pages[pData.ModifiedparameterData.TableIdx];

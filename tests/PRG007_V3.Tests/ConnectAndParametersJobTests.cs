@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 using static PRG007_V3.Tests.ProgramHarness;
@@ -62,6 +63,31 @@ namespace PRG007_V3.Tests
             Click("_BtnLoad");
             WaitIdle();
             Assert.Equal("7", RowText(1));
+        }
+
+        [Fact]
+        public void Save_LevelAfterAnotherParameter_OnlyItsHiddenRowsAreSent()
+        {
+            Plug("1", "99,1,0");
+            WaitDrawn();
+            GuiManager.DebugLevel level = Field<GuiManager.DebugLevel>("_DebugLvl");
+            SetGuiDebugLevel(GuiManager.DebugLevel.DEBUG_LVL_1);         // the log shows texts
+            try
+            {
+                Edit(1, "3");
+                Edit(12, "5");                                          // the level: two hidden rows
+                Click("_BtnSave");
+                WaitIdle();
+                string log = Ui(() => Field<RichTextBox>("_LogBox").Text);
+                Assert.Contains("TX -> Update Parameter id: 1 ", log);
+                Assert.DoesNotContain("TX -> Update Parameter id: 12 ", log);
+                Assert.Equal(3, Bank('M')[RowInfo(1).Address]);
+                Assert.Equal("5", RowText(12));
+            }
+            finally
+            {
+                SetGuiDebugLevel(level);
+            }
         }
 
         [Fact]
@@ -148,6 +174,11 @@ namespace PRG007_V3.Tests
         private static string Text(string label)
         {
             return Ui(() => Field<Label>(label).Text);
+        }
+
+        private static void SetGuiDebugLevel(GuiManager.DebugLevel level)
+        {
+            typeof(GuiManager).GetField("_DebugLvl", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(ProgramHarness.Gui, level);
         }
 
         private static void EnterPassword(Form prompt, string text)
