@@ -193,6 +193,7 @@ namespace PRG007_V3.Gui
             _InfosBuilder.Form.ShowDialog();
             // This runs only after the dialog has been closed.
             label1.Focus();
+            _InfosBuilder.Form.Dispose();
         }
 
 
@@ -302,9 +303,9 @@ namespace PRG007_V3.Gui
             _PsswrdBuilder.PasswordBox1.PasswordChar = '*';
             _PsswrdBuilder.PasswordBox1.Size = new System.Drawing.Size(111, 20);
             _PsswrdBuilder.PasswordBox1.TabIndex = 0;
-            // The length limit is the number of bytes in the code, not the length of the decimal
-            // string built from it.
-            _PsswrdBuilder.PasswordBox1.MaxLength = password.Length;
+            // The length limit is the length of the decimal string built from the code, which is
+            // what the user types.
+            _PsswrdBuilder.PasswordBox1.MaxLength = _PsswrdBuilder.DevicePassword.Length;
 
             // 
             // button1
@@ -341,6 +342,7 @@ namespace PRG007_V3.Gui
             _PsswrdBuilder.PasswordForm.Icon = Resources._lock;
             _PsswrdBuilder.PasswordForm.StartPosition = FormStartPosition.CenterParent;
            _PsswrdBuilder.PasswordForm.ShowDialog();
+            _PsswrdBuilder.PasswordForm.Dispose();
         }
 
         private void ButtonPasswordOk_Click(object sender, EventArgs e)

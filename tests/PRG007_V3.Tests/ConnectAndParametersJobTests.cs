@@ -149,6 +149,32 @@ namespace PRG007_V3.Tests
         }
 
         [Fact]
+        public void Password_WithTwoDigitCodeBytes_CanBeTypedInFull()
+        {
+            Plug("1", "42,1,0");
+            Dialog("Enter Password");
+            WaitDrawn();
+            Assert.Equal(new[] { "Enter Password" }, CloseDialogs());
+            WaitIdle();
+            GuiManager.DeviceParameterInfo pwd = RowInfo(48);
+            byte[] code = { 47, 19, 0, 5 };                             // typed as 471905
+            Array.Copy(code, 0, Bank('B'), pwd.Address, code.Length);
+
+            Click("_ConnectButton");
+            Form prompt = Dialog("Enter Password");
+            WaitDrawn();
+            Ui(() =>
+            {
+                Control panel = prompt.Controls[0];
+                TypeKeys(panel.Controls.OfType<TextBox>().Single(), "471905");
+                panel.Controls.OfType<Button>().Single().PerformClick();
+            });
+            WaitIdle();
+            Assert.False(Ui(() => prompt.Visible));
+            Assert.False(Ui(() => ((TextBox)RowInput(46)).ReadOnly));
+        }
+
+        [Fact]
         public void ParametersFile_SavedAndLoadedBack()
         {
             Plug("1", "99,1,0");
@@ -174,6 +200,16 @@ namespace PRG007_V3.Tests
         private static string Text(string label)
         {
             return Ui(() => Field<Label>(label).Text);
+        }
+
+        /// <summary>
+        /// Each character as a key the user types (a WM_CHAR to the box), so the box's own limits apply.
+        /// </summary>
+        private static void TypeKeys(TextBox box, string text)
+        {
+            MethodInfo wndProc = typeof(TextBox).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance);
+            foreach (char c in text)
+                wndProc.Invoke(box, new object[] { Message.Create(box.Handle, 0x0102, (IntPtr)c, IntPtr.Zero) });
         }
 
         private static void SetGuiDebugLevel(GuiManager.DebugLevel level)
