@@ -190,9 +190,9 @@ namespace PRG007_V3
             else if (_CmData.Data.DeviceInfos.Name == "ActivePark")
             {
                 #region Active Park
-                // Both bytes must be within their limit. For example, raw[2] = 1 with raw[3] = 40
-                // goes to ActiveParkPlus.
-                if (_CmData.Data.DeviceInfos.DevInfo_Raw[2] <= 2 && _CmData.Data.DeviceInfos.DevInfo_Raw[3] <= 30)   // if version < 3.10
+                // The major byte decides, whatever the minor byte. For example, raw[2] = 2 with
+                // raw[3] = 40 stays ActivePark 14, and raw[2] = 3 goes to ActiveParkPlus.
+                if (_CmData.Data.DeviceInfos.DevInfo_Raw[2] <= 2)   // if major version < 3
                 {
                     Devices.ActivePark14 tempDevice = new Devices.ActivePark14(tempDeviceParameter, _MAX_PARAMETERS_PER_PANEL);
                     _CmData.PluggedDeviceObject = tempDevice;

@@ -66,6 +66,14 @@ namespace PRG007_V3.Tests
         }
 
         [Fact]
+        public void AutomaticConnect_ActiveParkOfMajorVersionTwo_IsTheActivePark14()
+        {
+            Plug("1", "14,2,40", "1200");
+            WaitDrawn();
+            Assert.StartsWith("ActivePark 14", Text("_ProductLabel"));
+        }
+
+        [Fact]
         public void Save_LevelAfterAnotherParameter_OnlyItsHiddenRowsAreSent()
         {
             Plug("1", "99,1,0");
