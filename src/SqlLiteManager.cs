@@ -59,10 +59,11 @@ namespace PRG007_V3
                     {
                         try
                         {
-                            // Strips the trailing "\Config.db" so that only the folder part is
-                            // passed to Create_ConfigDB. The pattern is a regex, so the dot in
-                            // "Config.db" matches any character.
-                            string path = Regex.Replace(dbName, "\\\\" + "Config.db", "");
+                            // Strips the trailing "\Config.db" (or "/Config.db") from the full path
+                            // so that only the folder part is passed to Create_ConfigDB, the
+                            // current directory for a bare name. The pattern is a regex, so the
+                            // dot in "Config.db" matches any character.
+                            string path = Regex.Replace(filePath, "[\\\\/]" + "Config.db", "");
                             Create_ConfigDB(path, "Config.db");
                         }
                         catch (Exception ex)
@@ -91,7 +92,7 @@ namespace PRG007_V3
                     Thread.Sleep(500);
                     File.Delete(filePath);
 
-                    string path = Regex.Replace(dbName, "\\\\" + "Config.db", "");
+                    string path = Regex.Replace(filePath, "[\\\\/]" + "Config.db", "");
                     Create_ConfigDB(path, "Config.db");
                     Sql_con = new SQLiteConnection("Data Source=" + dbName + ";Version=3;New=False;Compress=True;Password=" + _password + ";");
                 }
@@ -675,6 +676,7 @@ namespace PRG007_V3
             }
             catch (Exception ex)
             {
+                Sql_con.Close();
                 throw new Exception("Query_Load_GetFileID : " + ex.Message);
             }
 

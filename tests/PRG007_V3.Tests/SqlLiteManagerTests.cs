@@ -207,6 +207,25 @@ namespace PRG007_V3.Tests
         }
 
         [Fact]
+        public void ConfigDb_BareName_CreatedInTheCurrentDirectory()
+        {
+            Directory.CreateDirectory(_configDir);
+            string current = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = _configDir;
+            try
+            {
+                SqlLiteManager sql = new SqlLiteManager(true);
+                sql.Connect("Config.db", true);
+                Assert.Equal(8, sql.Query_GetGUIConfig().Count);
+                Assert.True(File.Exists(Path.Combine(_configDir, "Config.db")));
+            }
+            finally
+            {
+                Environment.CurrentDirectory = current;
+            }
+        }
+
+        [Fact]
         public void ConfigDb_Recreated_WhenRowCountIsNotEight()
         {
             OpenConfig().Query_SetGUIConfig(4, 3);
