@@ -429,13 +429,15 @@ namespace PRG007_V3
                 int tout = 0;
                 openGUIs = Process.GetProcessesByName(currentProcessName);
 
-                // Wait for interfaces destruction
-                while ( (openGUIs.Length > 0) && (tout < 5) )
+                // Wait for interfaces destruction: the list holds this process as well
+                while ( (openGUIs.Length > 1) && (tout < 5) )
                 {
                     Thread.Sleep(250);
                     tout++;
+                    openGUIs = Process.GetProcessesByName(currentProcessName);
                 }                
-                args.Initialize();
+                // The restart marker is no external file path.
+                args = new String[0];
             }
 
             // Check if we have already a GUI opened for the current user
