@@ -275,9 +275,13 @@ namespace PRG007_V3
             byte[] toWrite; //message to write
             bool retVal = false;
             DevicePage tPage = _CmData.GUI.Pages[tabPageIdx];
-            // When neither phase is active, log reading is selected first.
+            // When neither phase is active, log reading is selected first, or register reading
+            // when there are no logs to read.
             if (!tPage.ParPage.Logs.IsReadingLog && !tPage.ParPage.Logs.IsReadingReg)
-                tPage.ParPage.Logs.IsReadingLog = true; //set state machine.
+            {
+                if (tPage.ParPage.Logs.MaxLog > 0) tPage.ParPage.Logs.IsReadingLog = true; //set state machine.
+                else tPage.ParPage.Logs.IsReadingReg = true;
+            }
             if (!CM_USB_IsLocked())
             {
                 // Each phase only sends while its counter is below its maximum; the counter is
