@@ -909,11 +909,11 @@ namespace PRG007_V3
             Array.Copy(cmd, _Tx_Polling_Data, cmd.Length);
             _Polling_MessageInfo = specOpParameters;
 
-            // If the worker is already running, only the command and the operation info are
-            // replaced, and it picks them up on its next pass.
+            // If the worker is still running, as in its pause after a stop, it is only set active
+            // again, and it picks up the command and the operation info on its next pass.
+            CM_ChangePollingThState(PollingThread_State.POLLING_TH_ACTIVE);
             if (!_POLLING_ReadThread.IsBusy)
             {
-                CM_ChangePollingThState(PollingThread_State.POLLING_TH_ACTIVE);
                 _POLLING_ReadThread.RunWorkerAsync();
                 CM_UpdateLog("Polling thread Start.....");
             }

@@ -183,6 +183,34 @@ namespace PRG007_V3.Tests
         }
 
         [Fact]
+        public void Rssi_SwitchedOffAndOnAgainAtOnce_KeepsPolling()
+        {
+            Plug("1", "42,46,3");
+            WaitDrawn();
+            Edit(257, "True");
+            Click("_BtnSave");
+            WaitIdle();
+            string before = RowText(59);
+            WaitFor(() => RowText(59) != before, "a first reading");
+
+            // Right after a reading the polling worker pauses 1.5 s: off and on again within it.
+            Edit(257, "False");
+            Click("_BtnSave");
+            WaitIdle();
+            Edit(257, "True");
+            Click("_BtnSave");
+            WaitIdle();
+            string again = RowText(59);
+            WaitFor(() => RowText(59) != again, "a reading after the polling was switched on again", 10);
+            Assert.True(Polling());
+
+            Edit(257, "False");
+            Click("_BtnSave");
+            WaitIdle();
+            WaitFor(() => !Polling(), "the polling to stop");
+        }
+
+        [Fact]
         public void TagMode_ChangedAndSaved_RunsThePairingAndReportsIt()
         {
             Plug("1", "109,2,1");
