@@ -17,9 +17,9 @@ namespace PRG007_V3
         public event EventHandler Retry;
 
         /// <summary>
-        /// Static, so each new UsbManager replaces the timer that earlier instances used.
+        /// Each UsbManager has its own retry timer.
         /// </summary>
-        private static System.Timers.Timer _Timer_100ms;
+        private System.Timers.Timer _Timer_100ms;
 
         private byte classVersion = 2;
         private byte classSubVersion = 0;
