@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 using static PRG007_V3.Tests.ProgramHarness;
@@ -65,6 +66,39 @@ namespace PRG007_V3.Tests
         }
 
         [Fact]
+        public void AutomaticConnect_ActiveParkOfMajorVersionTwo_IsTheActivePark14()
+        {
+            Plug("1", "14,2,40", "1200");
+            WaitDrawn();
+            Assert.StartsWith("ActivePark 14", Text("_ProductLabel"));
+        }
+
+        [Fact]
+        public void Save_LevelAfterAnotherParameter_OnlyItsHiddenRowsAreSent()
+        {
+            Plug("1", "99,1,0");
+            WaitDrawn();
+            GuiManager.DebugLevel level = Field<GuiManager.DebugLevel>("_DebugLvl");
+            SetGuiDebugLevel(GuiManager.DebugLevel.DEBUG_LVL_1);         // the log shows texts
+            try
+            {
+                Edit(1, "3");
+                Edit(12, "5");                                          // the level: two hidden rows
+                Click("_BtnSave");
+                WaitIdle();
+                string log = Ui(() => Field<RichTextBox>("_LogBox").Text);
+                Assert.Contains("TX -> Update Parameter id: 1 ", log);
+                Assert.DoesNotContain("TX -> Update Parameter id: 12 ", log);
+                Assert.Equal(3, Bank('M')[RowInfo(1).Address]);
+                Assert.Equal("5", RowText(12));
+            }
+            finally
+            {
+                SetGuiDebugLevel(level);
+            }
+        }
+
+        [Fact]
         public void Edit_CyclicTimeOut_RecomputesTheMaxTimeOut()
         {
             Plug("1", "99,1,0");
@@ -123,6 +157,32 @@ namespace PRG007_V3.Tests
         }
 
         [Fact]
+        public void Password_WithTwoDigitCodeBytes_CanBeTypedInFull()
+        {
+            Plug("1", "42,1,0");
+            Dialog("Enter Password");
+            WaitDrawn();
+            Assert.Equal(new[] { "Enter Password" }, CloseDialogs());
+            WaitIdle();
+            GuiManager.DeviceParameterInfo pwd = RowInfo(48);
+            byte[] code = { 47, 19, 0, 5 };                             // typed as 471905
+            Array.Copy(code, 0, Bank('B'), pwd.Address, code.Length);
+
+            Click("_ConnectButton");
+            Form prompt = Dialog("Enter Password");
+            WaitDrawn();
+            Ui(() =>
+            {
+                Control panel = prompt.Controls[0];
+                TypeKeys(panel.Controls.OfType<TextBox>().Single(), "471905");
+                panel.Controls.OfType<Button>().Single().PerformClick();
+            });
+            WaitIdle();
+            Assert.False(Ui(() => prompt.Visible));
+            Assert.False(Ui(() => ((TextBox)RowInput(46)).ReadOnly));
+        }
+
+        [Fact]
         public void ParametersFile_SavedAndLoadedBack()
         {
             Plug("1", "99,1,0");
@@ -148,6 +208,21 @@ namespace PRG007_V3.Tests
         private static string Text(string label)
         {
             return Ui(() => Field<Label>(label).Text);
+        }
+
+        /// <summary>
+        /// Each character as a key the user types (a WM_CHAR to the box), so the box's own limits apply.
+        /// </summary>
+        private static void TypeKeys(TextBox box, string text)
+        {
+            MethodInfo wndProc = typeof(TextBox).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance);
+            foreach (char c in text)
+                wndProc.Invoke(box, new object[] { Message.Create(box.Handle, 0x0102, (IntPtr)c, IntPtr.Zero) });
+        }
+
+        private static void SetGuiDebugLevel(GuiManager.DebugLevel level)
+        {
+            typeof(GuiManager).GetField("_DebugLvl", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(ProgramHarness.Gui, level);
         }
 
         private static void EnterPassword(Form prompt, string text)
