@@ -108,9 +108,9 @@ namespace PRG007_V3
                         {
                             // Bytes 0x05..0x0A are printed in reverse order as hex. For example,
                             // bytes 01 02 03 04 05 06 give "060504030201".
-                            string str = _prodData[(int)0x0A].ToString("X2") + _prodData[(int)0x09].ToString("X2") +
-                                         _prodData[(int)0x08].ToString("X2") + _prodData[(int)0x07].ToString("X2") +
-                                         _prodData[(int)0x06].ToString("X2") + _prodData[(int)0x05].ToString("X2");
+                            string str = _prodData[0x0A].ToString("X2") + _prodData[0x09].ToString("X2") +
+                                         _prodData[0x08].ToString("X2") + _prodData[0x07].ToString("X2") +
+                                         _prodData[0x06].ToString("X2") + _prodData[0x05].ToString("X2");
 
                             _CmData.Data.DeviceInfos.Name = "BLE42 " + str;
                             _CM_UpdateProductLabel(_CmData.Data.DeviceInfos.Name, _CmData.Data.DeviceInfos.DevInfo_Raw, "");

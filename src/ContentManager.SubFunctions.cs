@@ -375,7 +375,7 @@ namespace PRG007_V3
                 // The loop body always breaks, so at most one row is examined per call.
                 while (_CmData.GUI.CurParameterRowIdx < tPage.ParPage.Parameters.Count)
                 {
-                    GuiManager.DeviceParameterInfo row = (GuiManager.DeviceParameterInfo)tPage.ParPage.Parameters[_CmData.GUI.CurParameterRowIdx];
+                    GuiManager.DeviceParameterInfo row = tPage.ParPage.Parameters[_CmData.GUI.CurParameterRowIdx];
                     // Rows that are unmodified CAN protocol rows or unmodified plain rows are
                     // stepped over; other rows leave the index where it is.
                     if ((row.SpecialParameter == GuiManager.SpecialType.ROW_SPECIAL_CAN_PROTOCOLS &&
