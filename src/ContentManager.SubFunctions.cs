@@ -661,7 +661,6 @@ namespace PRG007_V3
             }
             else if (CM_USB_IfReceivedUnlock())
             { //Unlock: USB - MtBus - OperationCode OK -DataToRead
-                byte[] eeData = _CmData.USB.GetMsgDataField();
                 CM_UpdateLog("RX <- OK.", MtBusCmd.PrintMsg(_CmData.USB.GetMtBusMsg()).ToString() + "\r\n", null, false);
                 CM_ChangeSubState(ContentManager_SubState.CM_SUBS_ACTIVATE_SERIALCOM);
 
@@ -701,7 +700,6 @@ namespace PRG007_V3
             }
             else if (CM_USB_IfReceivedUnlock())
             { //Unlock: USB - MtBus - OperationCode OK -DataToRead
-                byte[] eeData = _CmData.USB.GetMsgDataField();
                 CM_UpdateLog("RX <- OK.", MtBusCmd.PrintMsg(_CmData.USB.GetMtBusMsg()).ToString() + "\r\n", null, false);
                 CM_ChangeSubState(ContentManager_SubState.CM_SUBS_GET_DEV_ID);
                 // Same rule as the baud change: the wait is doubled with the auxiliary link.

@@ -626,7 +626,6 @@ namespace PRG007_V3
 
         static void CM_ReconnectToDevice(object sender, DoWorkEventArgs e)
         {
-            bool Result = false;
             bool ReconnectSuccess = false;
             _CmData.USB.Reset();
 
@@ -644,7 +643,6 @@ namespace PRG007_V3
             if (_CheckComunication_TimeOut_Timer500ms != 0)
             {
                 _CmData.Data.IsAuxConnected = false;
-                Result = true;
             }
 
             _MtBusParallelCmd_USBmultiTaskActive_500ms.Stop();

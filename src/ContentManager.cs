@@ -78,7 +78,6 @@ namespace PRG007_V3
             _CanManager.TempSlotInfoList = new Dictionary<int, object>();
 
             _NonResidentProtocols = new Dictionary<string, string[]>();
-            string _ExePath = Assembly.GetExecutingAssembly().Location;
             _ProtocolsPath = SystemCfg.ApplicationRootPath + _ProtocolsDirectory;
 
             Console.WriteLine("Protocols Path : " + _ProtocolsPath + "\r\n");
@@ -119,8 +118,6 @@ namespace PRG007_V3
         {
             Console.WriteLine("Start Init GUI");
             
-            bool IsNewGui = false;
-                      
             // Each timer is created, wired and then stopped at once, so it exists with its handler
             // attached but stays idle until a transfer or a drawing pass starts it.
             _CountDownTimer_2s = new System.Timers.Timer(2000);
@@ -309,8 +306,6 @@ namespace PRG007_V3
             
             do
             {
-                // This i is never used.
-                int i = 0;
                 if (!CM_USB_IsLocked())
                 {
                     msg.Init();
@@ -810,8 +805,6 @@ namespace PRG007_V3
                             CM_UpdateLog("RX <- OK", MtBusCmd.PrintMsg(_CmData.USB.GetRxMessage()).ToString() + "\r\n");
 
                             Thread.Sleep(guiPollingMaxRetry);                                         
-
-                            byte[] returnMessage = _CmData.USB.GetMsgDataField();
 
                             // CAN protocol writes mark only the CAN data as modified; all others
                             // mark the parameters, which decides what the later update refreshes.
