@@ -461,8 +461,7 @@ namespace PRG007_V3
                     // chance to rework all pages from the values just read.
                     _CmData.GUI.CurParameterRowIdx = 0;
 
-                    List<DevicePage> tempPageParameters = _CmData.GUI.Pages;
-                    _CmData.GUI.Pages = _CmData.PluggedDeviceObject.ReadParameters(tempPageParameters, _CanManager);
+                    _CmData.GUI.Pages = _CmData.PluggedDeviceObject.ReadParameters(_CmData.GUI.Pages, _CanManager);
                 }
             }
             return ret;

@@ -388,8 +388,7 @@ namespace PRG007_V3
                             _CmData.GUI.CurParameterRowIdx++;
                         else
                         {
-                            List<DevicePage> temp = _CmData.GUI.Pages;
-                            _CmData.GUI.Pages = _CmData.PluggedDeviceObject.ReadParameters(temp, _CanManager);
+                            _CmData.GUI.Pages = _CmData.PluggedDeviceObject.ReadParameters(_CmData.GUI.Pages, _CanManager);
                             retVal = false;
                         }
                     }
@@ -587,8 +586,7 @@ namespace PRG007_V3
             Array.Sort(id);
             for (int i = 0; i < id.Length; i++)
             {//The Gui.DB index (i) isn't DB.element position
-                int ii = id[i];
-                _GUI.AddSuportedDevice(i, _CmData.Data.SuportedDevices[ii].Name);
+                _GUI.AddSuportedDevice(i, _CmData.Data.SuportedDevices[id[i]].Name);
             }
             Thread.Sleep(400);
             _CmData.DebugLevel = _GUI.DebugLvl;
