@@ -58,7 +58,6 @@ namespace PRG007_V3
                 _CmData.Data.AuxInfos.Name             = ModInfo.Name;
                 _CmData.Data.AuxInfos.UnlockFlashCode  = ModInfo.UnlockFlashCode;
                 _CmData.Data.AuxInfos.BytePerSlot      = ModInfo.BytePerSlot;
-                _CmData.Data.AuxInfos.BytePerSlot      = ModInfo.BytePerSlot;
                 _GUI.ModuleId(_CmData.Data.AuxInfos.Name, _CmData.Data.AuxInfos.AuxInfo_Raw);
 
                 // A null name means the module id was not found in the database. The module is
