@@ -691,7 +691,7 @@ namespace PRG007_V3
 
                 // The write delay of the device is used as the pause, in ms, after each
                 // acknowledged write.
-                int guiPollingMaxRetry = _CmData.PluggedDeviceObject.GetWriteDelay();
+                int writeDelay = _CmData.PluggedDeviceObject.GetWriteDelay();
 
                 _USB_CheckState_500ms.Start();
 
@@ -804,7 +804,7 @@ namespace PRG007_V3
                         {
                             CM_UpdateLog("RX <- OK", MtBusCmd.PrintMsg(_CmData.USB.GetRxMessage()).ToString() + "\r\n");
 
-                            Thread.Sleep(guiPollingMaxRetry);                                         
+                            Thread.Sleep(writeDelay);                                         
 
                             // CAN protocol writes mark only the CAN data as modified; all others
                             // mark the parameters, which decides what the later update refreshes.
