@@ -677,10 +677,10 @@ namespace PRG007_V3
         {
             UpdateFinalCheck updateCheck = UpdateFinalCheck.UPDATE_NONE;
 
-            string fileName = "";
+            string failMsg = "";
             string newDirName = "";
             string oldDirName;
-            string manageFolderPath;
+            string changeLogPath;
 
             try
             {
@@ -691,9 +691,9 @@ namespace PRG007_V3
                         newDirName = Path.Combine(item.StoringPath, "Protocols");
                         oldDirName = _ProtocolsPath;
 
-                        manageFolderPath = Path.Combine(newDirName, "ChangeLog.txt");
+                        changeLogPath = Path.Combine(newDirName, "ChangeLog.txt");
 
-                        updateCheck = CM_Update_FinalCheck(item, ref fileName, manageFolderPath, UpdateFileCfgIdx.CFGIDX_PROTOCOLS);
+                        updateCheck = CM_Update_FinalCheck(item, ref failMsg, changeLogPath, UpdateFileCfgIdx.CFGIDX_PROTOCOLS);
 
                         // The old protocols folder is deleted only after the change log has passed
                         // its check. The move then fails if the target still exists, so the delete
@@ -707,9 +707,9 @@ namespace PRG007_V3
                         }
                         break;
                     case "ChangeLog.zip":
-                        manageFolderPath = Path.Combine(item.StoringPath, "ChangeLog.txt");
+                        changeLogPath = Path.Combine(item.StoringPath, "ChangeLog.txt");
 
-                        updateCheck = CM_Update_FinalCheck(item, ref fileName, manageFolderPath, UpdateFileCfgIdx.CFGIDX_NONE);
+                        updateCheck = CM_Update_FinalCheck(item, ref failMsg, changeLogPath, UpdateFileCfgIdx.CFGIDX_NONE);
                         break;
 
                     default:
@@ -719,12 +719,12 @@ namespace PRG007_V3
             catch (Exception e)
             {
                 updateCheck = UpdateFinalCheck.UPDATE_FAIL;
-                fileName = e.Message;
+                failMsg = e.Message;
             }
             
             if (updateCheck == UpdateFinalCheck.UPDATE_FAIL)
             {
-                CM_Update_RestoreCfgBkp(fileName, newDirName);
+                CM_Update_RestoreCfgBkp(failMsg, newDirName);
             }
         }
 
