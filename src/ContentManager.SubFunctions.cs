@@ -505,7 +505,7 @@ namespace PRG007_V3
         /// <param name="tempState"></param>
         private static void CM_StoreState(ContentManager_SubState tempSubState, ContentManager_State tempState)
         {
-            CM_StoreSubState(tempState);
+            CM_StoreMainState(tempState);
             CM_StoreSubState(tempSubState);
             // The auxiliary connection flag is saved with the state.
             _CmData.State.PrevAuxConnection = _CmData.Data.IsAuxConnected;
@@ -525,7 +525,7 @@ namespace PRG007_V3
         /// Function called for storage actual Content manager state(main)
         /// </summary>
         /// <param name="stateToStore"></param>
-        private static void CM_StoreSubState(ContentManager_State stateToStore)
+        private static void CM_StoreMainState(ContentManager_State stateToStore)
         {
             _CmData.State.PrevMainState = stateToStore;
         }
