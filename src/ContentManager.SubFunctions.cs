@@ -565,7 +565,7 @@ namespace PRG007_V3
         /// </summary>
         private static void CM_WaitAllIstances()
         {
-            bool addElement = true;
+            bool onlyEnabled = true;
 
             // Polls every 800 ms until both the GUI and USB instances exist; nothing below can run
             // before that.
@@ -577,9 +577,9 @@ namespace PRG007_V3
             _USB.EnableRetryTimer(true);
             _GUI.IsUsbConnected(false);
 
-            // The extra element is left out of the device query when _IsMSPROG is set.
-            if (_IsMSPROG) addElement = false;
-            _CmData.Data.SuportedDevices = _SQL.Query_GetDevices(addElement);
+            // Disabled devices are listed too when _IsMSPROG is set.
+            if (_IsMSPROG) onlyEnabled = false;
+            _CmData.Data.SuportedDevices = _SQL.Query_GetDevices(onlyEnabled);
             //LOAD devices by SORTED DEC.Id Sequence
             int[] id = new int[_CmData.Data.SuportedDevices.Count];
             _CmData.Data.SuportedDevices.Keys.CopyTo(id, 0);
