@@ -296,7 +296,7 @@ namespace PRG007_V3
                 {
                     // Eavaluate Data offset address
                     int tempFlashAddressDest = fwUpdateStruct.HexSectorOffset;
-                    int tempFlashAddress_16kSector;
+                    int tempFlashAddress_64kSector;
                     int tempFlashAddressInSector;
 
                     // Decode the offset
@@ -307,10 +307,10 @@ namespace PRG007_V3
                     // The destination address is split into three bytes. For example, 0x012345
                     // gives MSB 0x01, MidSB 0x23 and LSB 0x45. The MSB keeps only the low 8 bits
                     // of the 64 KB block number.
-                    tempFlashAddress_16kSector = tempFlashAddressDest / 65536;
+                    tempFlashAddress_64kSector = tempFlashAddressDest / 65536;
                     tempFlashAddressInSector = tempFlashAddressDest % 65536;
 
-                    fwUpdateStruct.FwPacket.Address_MSB = (byte)(tempFlashAddress_16kSector % 256);
+                    fwUpdateStruct.FwPacket.Address_MSB = (byte)(tempFlashAddress_64kSector % 256);
                     fwUpdateStruct.FwPacket.Address_MidSB = (byte)(tempFlashAddressInSector / 256);
                     fwUpdateStruct.FwPacket.Address_LSB = (byte)(tempFlashAddressInSector % 256);
 
