@@ -480,7 +480,7 @@ namespace PRG007_V3
         /// <summary>
         /// Counts the reconnect timeout down by one every 500 ms, stopping at zero.
         /// </summary>
-        private static void _Save_CheckReconnectState_500ms_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
+        private static void _CheckComunication_500ms_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
             // Decremet timeout on device connection
             if (_CheckComunication_TimeOut_Timer500ms > 0) _CheckComunication_TimeOut_Timer500ms--;    

@@ -102,7 +102,7 @@ namespace PRG007_V3
             _CmData.USB.Reset();
 
             // Initialize the timeout timer
-            _MtBusParallelCmd_USBmultiTaskActive_500ms.Start();
+            _CheckComunication_500ms.Start();
             // The counter is in 500 ms ticks, so 6 ticks give 3 seconds. The loop below ends on a
             // reply, when the count reaches zero, or when the USB link drops.
             _CheckComunication_TimeOut_Timer500ms = 6; // Set temeout to 3 seconds
@@ -133,7 +133,7 @@ namespace PRG007_V3
                 }
             }
 
-            _MtBusParallelCmd_USBmultiTaskActive_500ms.Stop();
+            _CheckComunication_500ms.Stop();
 
             return fOk;
         }

@@ -628,7 +628,7 @@ namespace PRG007_V3
             bool ReconnectSuccess = false;
             _CmData.USB.Reset();
 
-            _MtBusParallelCmd_USBmultiTaskActive_500ms.Start();
+            _CheckComunication_500ms.Start();
             _CheckComunication_TimeOut_Timer500ms = 6;
 
             // The sub-state is forced to idle during identification and restored afterwards,
@@ -644,7 +644,7 @@ namespace PRG007_V3
                 _CmData.Data.IsAuxConnected = false;
             }
 
-            _MtBusParallelCmd_USBmultiTaskActive_500ms.Stop();
+            _CheckComunication_500ms.Stop();
         }
 
         /// <summary>

@@ -39,7 +39,7 @@ namespace PRG007_V3
         //Timers
         static private System.Timers.Timer _CountDownTimer_2s;
         static private System.Timers.Timer _USB_CheckState_500ms;
-        static private System.Timers.Timer _MtBusParallelCmd_USBmultiTaskActive_500ms;
+        static private System.Timers.Timer _CheckComunication_500ms;
         
         static private int _CheckUsbState_TimeOut_Timer500ms;
         static private int _CheckGuiEvent_TimeOut_Timer500ms;
@@ -125,12 +125,10 @@ namespace PRG007_V3
             _CountDownTimer_2s.Elapsed += _CountDownTimer_2s_Elapsed;
             _CountDownTimer_2s.Stop();          
           
-            // This timer is named for parallel commands, but its Elapsed handler is the
-            // reconnect-state check; keep the pairing in mind when renaming either one.
-            _MtBusParallelCmd_USBmultiTaskActive_500ms = new System.Timers.Timer(500);
-            _MtBusParallelCmd_USBmultiTaskActive_500ms.Enabled = true;
-            _MtBusParallelCmd_USBmultiTaskActive_500ms.Elapsed += _Save_CheckReconnectState_500ms_Elapsed;
-            _MtBusParallelCmd_USBmultiTaskActive_500ms.Stop();
+            _CheckComunication_500ms = new System.Timers.Timer(500);
+            _CheckComunication_500ms.Enabled = true;
+            _CheckComunication_500ms.Elapsed += _CheckComunication_500ms_Elapsed;
+            _CheckComunication_500ms.Stop();
             
             _USB_CheckState_500ms = new System.Timers.Timer(500);           
             _USB_CheckState_500ms.Enabled = true;            
