@@ -52,8 +52,6 @@ namespace PRG007_V3
         private volatile DebugLevel _DebugLvl = DebugLevel.DEBUG_LVL_0;
         private volatile bool _IsConnect;
         private volatile bool _EditUnlocked = true;     // false from PasswordRequired until PasswordOk
-        private int _MaxParametersPerPanel;
-        private UpdatePatchData _UpdatePatchData;
 
         /// <summary>Implemented in GuiManager.Pages.cs: adds its buttons and menu items.</summary>
         partial void InitPagesUi();
@@ -90,7 +88,6 @@ namespace PRG007_V3
         private volatile int _SelectedDeviceId = -1;
         private volatile string _SelectedDeviceName = "";
         private int _LastDeviceIdx = -1;
-        private bool _SuppressAutoEvent;
         private volatile bool _UsbConnected;
         private volatile bool _UsbStateShown;
         private volatile bool _UsbFail;
@@ -107,8 +104,6 @@ namespace PRG007_V3
                           byte[] contentManagerVersion, byte[] sqlLiteManagerVersion, UpdatePatchData updatePatchData)
         {
             _UiThread = Thread.CurrentThread;
-            _MaxParametersPerPanel = maxParametersPerPanel;
-            _UpdatePatchData = updatePatchData;
             _Infos.UsbVersion = VersionText(usbManagerVersion);
             _Infos.MtBusVersion = VersionText(mtBusVersion);
             _Infos.ContentManagerVersion = VersionText(contentManagerVersion);

@@ -338,7 +338,6 @@ namespace PRG007_V3
             string changeLog = data.ChangeLog == null ? "" : data.ChangeLog.ToString();
             RunOnUi(() =>
             {
-                _UpdatePatchData = data;
                 if (!data.GUInotification_ProtocolsUpdated && !data.GUInotification_ChangeLogUpdated)
                 {
                     MessageBox.Show(this, "No update was applied.", "Manual update", MessageBoxButtons.OK, MessageBoxIcon.Information);
