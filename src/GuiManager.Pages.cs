@@ -1193,7 +1193,7 @@ namespace PRG007_V3
         private string ValueText(int valLangId)
         {
             string key = "V" + valLangId + LanguageColumn;
-            string text = "";
+            string text;
             if (_TextCache.TryGetValue(key, out text)) return text;
             QueryDevicesDb(db => text = db.Query_GetValueLanguage(valLangId, LanguageColumn));
             return _TextCache[key] = (text ?? "").Trim();

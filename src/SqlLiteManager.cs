@@ -104,7 +104,7 @@ namespace PRG007_V3
         #region Internal Functions
         private int Check_ConfigDB()
         {
-            int rows = 0;
+            int rows;
             Sql_con.Open();
             Sql_cmd = Sql_con.CreateCommand();
             string CommandText = "SELECT Count(*) FROM Tb_GUIcfg";
@@ -123,7 +123,7 @@ namespace PRG007_V3
 
         private void Create_ConfigDB(string path, string dbName)
         {
-            string filePath = "";
+            string filePath;
 
             if (!Directory.Exists(path))
             {
@@ -228,7 +228,7 @@ namespace PRG007_V3
 
         public string Query_GetValueLanguage(int valueId, string language)
         {
-            string data = "";
+            string data;
 
             string sql = "SELECT " + language + " FROM Tb_ValuesLanguage WHERE ValLang_Id = " + valueId.ToString() + ";";
 
@@ -256,7 +256,7 @@ namespace PRG007_V3
             Dictionary<int, DeviceDescriptor> DeviceList = new Dictionary<int, DeviceDescriptor>();
             // Starts at 1 because key 0 is reserved for Device_Id 0.
             int lastIndex = 1;
-            string filter = "";
+            string filter;
             if (getOnlyEnabled)
             {
                 filter = "SELECT Device_Id, Name, BaudRate FROM Tb_Devices WHERE Enabled = 1 ORDER BY Name ASC;";
@@ -307,7 +307,7 @@ namespace PRG007_V3
             data.Name = "";
             data.ModuleId = 0;
 
-            string sql = "";
+            string sql;
             // D2 formatting pads the id to two digits, so 5 becomes "05", which SQLite still reads
             // as the number 5. Only the first matching row is used. When nothing matches, the
             // fields stay empty and ModuleId stays 0.
@@ -501,7 +501,7 @@ namespace PRG007_V3
 
             while (sqlite_datareader.Read())
             {
-                int parId = 0;
+                int parId;
                 GuiConfig gui = new GuiConfig();
                 gui.Int();
                 parId = sqlite_datareader.GetInt32(0);
@@ -631,7 +631,7 @@ namespace PRG007_V3
         {
             if (_WritePermissionActive)
             {
-                string sql = "";
+                string sql;
                 int[] keys = new int[ParametersList.Count];
                 ParametersList.Keys.CopyTo(keys, 0);
 
@@ -669,7 +669,7 @@ namespace PRG007_V3
             Sql_con.Open();
             Sql_cmd = Sql_con.CreateCommand();
             Sql_cmd.CommandText = sql;
-            SQLiteDataReader sqlite_datareader = null;
+            SQLiteDataReader sqlite_datareader;
             try
             {
                 sqlite_datareader = Sql_cmd.ExecuteReader();
@@ -700,7 +700,7 @@ namespace PRG007_V3
             int fileDevId = 0;
             int fileDebugLvl = 0;
             Dictionary<int, List<LoadParameter>> data = new Dictionary<int, List<LoadParameter>>();
-            List<LoadParameter> parameterTemp = null;
+            List<LoadParameter> parameterTemp;
 
             Query_Load_GetFileID(ref fileDevId, ref fileDebugLvl);
             // The saved parameters are returned only when both the device and the debug level
