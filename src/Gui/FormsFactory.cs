@@ -116,7 +116,7 @@ namespace PRG007_V3.Gui
             // 
             // button1
             // 
-            button1.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right)));
+            button1.Anchor = (System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right);
             button1.Location = new System.Drawing.Point(493, 307);
             button1.Name = "button_EndInfos";
             button1.Size = new System.Drawing.Size(75, 23);
