@@ -168,9 +168,9 @@ namespace PRG007_V3
             return _RxBuffer;
         }
 
-        public void DisableRx(bool isEnabled)
+        public void DisableRx(bool disable)
         {
-            _DisableRx = isEnabled;
+            _DisableRx = disable;
         }
 
         private void Timer_Tick(object sender, EventArgs e)
