@@ -37,9 +37,7 @@ namespace PRG007_V3
         {
             get
             {
-                string SylanixFilePath = _PrivateExternFilePath + "\\Northwind Devices";
-                
-                return SylanixFilePath;
+                return _PrivateExternFilePath + "\\Northwind Devices";
             }
         }
 
@@ -49,8 +47,7 @@ namespace PRG007_V3
             {
                 // Plain concatenation: the leading backslash in _ProgamFolderPath supplies the
                 // separator.
-                string localPath = _PrivateExternFilePath + _ProgamFolderPath;
-               return localPath;
+                return _PrivateExternFilePath + _ProgamFolderPath;
             }
         }
 
