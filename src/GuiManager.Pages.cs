@@ -338,7 +338,6 @@ namespace PRG007_V3
             string changeLog = data.ChangeLog == null ? "" : data.ChangeLog.ToString();
             RunOnUi(() =>
             {
-                _UpdatePatchData = data;
                 if (!data.GUInotification_ProtocolsUpdated && !data.GUInotification_ChangeLogUpdated)
                 {
                     MessageBox.Show(this, "No update was applied.", "Manual update", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -1194,7 +1193,7 @@ namespace PRG007_V3
         private string ValueText(int valLangId)
         {
             string key = "V" + valLangId + LanguageColumn;
-            string text = "";
+            string text;
             if (_TextCache.TryGetValue(key, out text)) return text;
             QueryDevicesDb(db => text = db.Query_GetValueLanguage(valLangId, LanguageColumn));
             return _TextCache[key] = (text ?? "").Trim();
