@@ -203,7 +203,7 @@ namespace PRG007_V3.Device
             {
                 DevicePage tmpDevicePage = pages[1];
                 ParametersPage tmpParametersPage = tmpDevicePage.ParPage;
-                LogData tmpLogData = tmpParametersPage.Logs; ;
+                LogData tmpLogData = tmpParametersPage.Logs;
                 tmpLogData.IsReadingLog = true;
                 tmpLogData.IsReadingReg = false;
                 tmpLogData.ParsedData.Clear();
