@@ -589,7 +589,7 @@ namespace PRG007_V3.Device
             if (matchParameters)
                 param12_Par.Value[0] = (byte)tmpLevel;
             else
-                param12_Par.Value[0] = (byte)0;
+                param12_Par.Value[0] = 0;
 
             pages.ParPage.SetParameterInfo(12, param12_Par);
         }
@@ -603,8 +603,8 @@ namespace PRG007_V3.Device
         private List<HiddenRowParameter> ManageUSData_Writing(WriteData writeParameter)
         {
             int radioIdx = writeParameter.ModifiedparameterData.Value[0];
-            int idx = (int)_UsCfg[radioIdx, 0];
-            int idx_Value1 = (int)_UsCfg[radioIdx, 1];
+            int idx = _UsCfg[radioIdx, 0];
+            int idx_Value1 = _UsCfg[radioIdx, 1];
             List<HiddenRowParameter> hiddenParameters = writeParameter.ModifiedparameterData.HiddenParameters;
 
             hiddenParameters[0].Value[0] = (byte)idx_Value1;                    // low byte
@@ -966,27 +966,27 @@ namespace PRG007_V3.Device
             // Builds a 32-bit little-endian count from bytes 0..3, read as tenths of a second.
             // Example: 0x00000E11 = 3601 gives decs 1, secs 00, mins 06, hs 00, d 00, y 0, shown
             // as "0\00  00:06.00,1".
-            uint Timestamp = (uint)(rowLog[0]);
+            uint Timestamp = rowLog[0];
             Timestamp += (uint)(rowLog[1] * 256);
             Timestamp += (uint)(rowLog[2] * 65536);
             Timestamp += (uint)(rowLog[3] * 16777216);
             // The first digit is tenths of a second. Each later step divides out the unit just
             // printed, so the order decs, secs, mins, hs, d, y must stay as it is.
-            string decs = ((uint)(Timestamp % 10)).ToString("D1");
+            string decs = (Timestamp % 10).ToString("D1");
             Timestamp = Timestamp / 10;
-            string secs = ((uint)(Timestamp % 60)).ToString("D2");
+            string secs = (Timestamp % 60).ToString("D2");
             Timestamp = Timestamp / 60;
-            string mins = ((uint)(Timestamp % 60)).ToString("D2");
+            string mins = (Timestamp % 60).ToString("D2");
             Timestamp = Timestamp / 60;
-            string hs = ((uint)(Timestamp % 24)).ToString("D2");
+            string hs = (Timestamp % 24).ToString("D2");
             Timestamp = Timestamp / 24;
             // A day count of 100 or more prints as three digits, because "D2" only sets a minimum
             // width.
-            string d = ((uint)(Timestamp % 365)).ToString("D2");
+            string d = (Timestamp % 365).ToString("D2");
             Timestamp = Timestamp / 365;
             // The year field is the remaining quotient taken modulo 365, not modulo a year length
             // in days.
-            string y = ((uint)(Timestamp % 365)).ToString();
+            string y = (Timestamp % 365).ToString();
 
             // The result reads as year\day  hh:mm.ss,t with a literal backslash between year and
             // day.
