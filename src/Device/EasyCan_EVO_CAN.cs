@@ -819,7 +819,7 @@ namespace PRG007_V3.Device
             int unprotectedParId_2 = 21;
             bool existUpdatedReceived = false;
 
-            Console.WriteLine((int)_OpModeCurrValue);
+            Console.WriteLine(_OpModeCurrValue);
             // Only the page given by _CycleCounter is reordered on each call. After a full pass,
             // every page has had these ids moved to the second column.
             OrderPageManager(ref pages, _CycleCounter, new int[] { 323, 324, 325, 326, _MacM07.MacDisabled_id, _MacM07.MacAddr_id, _MacB3.MacDisabled_id, _MacB3.MacAddr_id, 354, _RssiLevelManager.RssiLevelValue_Id });
@@ -1988,7 +1988,7 @@ namespace PRG007_V3.Device
                     _RssiLevelManager.RssiValue_info.Size = 3;
                     _RssiLevelManager.RssiValue_info.GuiInfo.TxtBox_MaxVal = 255;
                     _RssiLevelManager.RssiValue_info.GuiInfo.TxtBox_Mode = GuiManager.TextBoxMode.TXTBX_MODE_dec;
-                    byte[] value = new byte[(int)_RssiLevelManager.RssiValue_info.Size];
+                    byte[] value = new byte[_RssiLevelManager.RssiValue_info.Size];
                     // Units, tens and hundreds are split and then reversed so the most significant
                     // digit comes first.
                     value[0] = (byte)(_RssiLevelManager.RssiValue_info.Value[0] % 10);
