@@ -175,8 +175,7 @@ namespace PRG007_V3.Device
 
         public byte[] GetPassword()
         {
-            byte[] Password = new byte[] { };
-            return Password;
+            return new byte[] { };
         }
 
         public bool IsFwUpdateSupported { get { return _IsFwUpdateSupported; } }
@@ -615,7 +614,7 @@ namespace PRG007_V3.Device
 
         private void OrderPageManager(ref List<DevicePage> pages)
         {
-            DeviceParameterInfo tmpParameterInfos = new DeviceParameterInfo();
+            DeviceParameterInfo tmpParameterInfos;
 
             //flip the second column of paramters
             if (pages[0].ParPage.Parameters.Count > 0)
@@ -643,7 +642,6 @@ namespace PRG007_V3.Device
         private void ParseMetaData(Dictionary<int, SqlLiteManager.DeviceRowMetaData> metaData)
         {
             Dictionary<int, DeviceParameterInfo> tmpParameterValues = new Dictionary<int, DeviceParameterInfo>();
-            List<DeviceParameterInfo> parameterInfo = new List<DeviceParameterInfo>();
 
             AssembleDBData(metaData, tmpParameterValues);
         }
@@ -990,9 +988,7 @@ namespace PRG007_V3.Device
 
             // The result reads as year\day  hh:mm.ss,t with a literal backslash between year and
             // day.
-            string timeS = y + "\\" + d + "  " + hs + ":" + mins + "." + secs + "," + decs;
-
-            return timeS;
+            return y + "\\" + d + "  " + hs + ":" + mins + "." + secs + "," + decs;
         }
     }
 }
