@@ -760,8 +760,7 @@ namespace PRG007_V3.Device
         /// </summary>
         public byte[] GetPassword()
         {
-            byte[] retVal = new byte[0];
-            return retVal;
+            return new byte[0];
         }
         public bool IsFwUpdateSupported { get { return _IsFwUpdateSupported; } }
         public bool ExistModule { get { return _ExistModule; } }
@@ -954,11 +953,9 @@ namespace PRG007_V3.Device
                 && tempPag.ParPage.Parameters[0].Value != null
                 && _CycleCounter == iPageParam_3)
             {
-                ColorGorup testColor = ColorGorup.COLOR_DEFAULT;
+                ColorGorup testColor;
                 for (int i = 0; i < _ArrayMACsDisabledInfo.Length; i++)
                 {
-                    List<DeviceParameterInfo> lstPram = new List<DeviceParameterInfo>();
-
                     tempPag.ParPage.GetParameterInfo(_ArrayMACsDisabledInfo[i], ref tempparDisabled);
 
                     // Odd and even positions alternate between two colour groups so that
@@ -1264,7 +1261,6 @@ namespace PRG007_V3.Device
         {
             WriteOpType writeOperation = WriteOpType.WRITE_TYPE_NONE;
             byte[] data = new byte[writeParameter.ModifiedparameterData.Value.Length];
-            byte[] macToTx = null;
 
             _CycleCounter = 0;
             _MacManager.Reset();
@@ -1474,8 +1470,7 @@ namespace PRG007_V3.Device
             {
                 // The GUI holds a MAC as hex nibbles. It is packed into bytes in reverse order
                 // (see MAC_fromGui2EE).
-                macToTx = MAC_fromGui2EE(writeParameter);
-                data = macToTx;
+                data = MAC_fromGui2EE(writeParameter);
             }
             else if (writeParameter.ModifiedparameterData.Id == _RssiLevelManager.RssiLevelValue_Id)
             {
@@ -1486,16 +1481,13 @@ namespace PRG007_V3.Device
             {
                 // Other non-text parameters are sent with their bytes reversed. For example, a
                 // 2-byte value [0x12, 0x34] is sent as 34 12.
-                int i = 0;
-
-                i = writeParameter.ModifiedparameterData.Size - 1;
+                int i = writeParameter.ModifiedparameterData.Size - 1;
                 for (int counter = 0; counter < writeParameter.ModifiedparameterData.Size; counter++)
                     data[counter] = writeParameter.ModifiedparameterData.Value[i--];
             }
             else
             {
-                macToTx = writeParameter.ModifiedparameterData.Value;
-                data = macToTx;
+                data = writeParameter.ModifiedparameterData.Value;
             }
             writeParameter.MsgToSend = data;
 
@@ -1600,7 +1592,7 @@ namespace PRG007_V3.Device
         /// </summary>
         private DeviceParameterInfo ManageCanData(List<DevicePage> pages, DeviceParameterInfo temp, ref SpecialCanManager canData)
         {
-            string forceCanSetup = "";
+            string forceCanSetup;
             DevicePage pageTemp = pages[iPageParam_1];
             pageTemp.ParPage.GetParameterInfo(54, ref (temp));
             foreach (KeyValuePair<int, object> slotInfo in canData.ResidentSlotInfoList)
@@ -1884,7 +1876,7 @@ namespace PRG007_V3.Device
         private void _OrderPageManager(ref List<DevicePage> pages)
         {
 
-            DeviceParameterInfo devPar = default(DeviceParameterInfo);
+            DeviceParameterInfo devPar;
             if (pages[0].ParPage.Parameters.Count > 0)
             {
                 for (int i = 16; i < pages[0].ParPage.Parameters.Count; i++)
@@ -1932,9 +1924,9 @@ namespace PRG007_V3.Device
         private void OrderPageManager(ref List<DevicePage> pages, int pageIdx, int[] secondColonIds)
         {
 
-            DeviceParameterInfo devPar = default(DeviceParameterInfo);
+            DeviceParameterInfo devPar;
 
-            bool IsOrderedParameter = false;
+            bool IsOrderedParameter;
             if (pages[pageIdx].ParPage.Parameters != null && pages[pageIdx].ParPage.Parameters.Count > 0)
             {
                 for (int i = 0; i < pages[pageIdx].ParPage.Parameters.Count; i++)
@@ -1962,7 +1954,6 @@ namespace PRG007_V3.Device
         private void ParseMetaData(Dictionary<int, PRG007_V3.SqlLiteManager.DeviceRowMetaData> metaData)
         {
             Dictionary<int, DeviceParameterInfo> buildedMetadata = new Dictionary<int, DeviceParameterInfo>();
-            List<DeviceParameterInfo> hiddenColumn = new List<DeviceParameterInfo>();
             AssembleDBData(metaData, buildedMetadata);
         }
 
@@ -2194,7 +2185,7 @@ namespace PRG007_V3.Device
         private void ManageMAC(bool isReadOnly, ColorGorup colorToSet, DeviceParameterInfo parInfo, ref List<DevicePage> pages)
         {
 
-            bool isDisabled_par = false;
+            bool isDisabled_par;
             DeviceParameterInfo macInfo = default(DeviceParameterInfo);
             DeviceParameterInfo macInfoCfg = new DeviceParameterInfo();
             DeviceParameterInfo macInfoCfgBit2 = new DeviceParameterInfo();
@@ -2683,8 +2674,7 @@ namespace PRG007_V3.Device
             temp = temp / 365;
             // The year is the remainder after dividing by 365, so it stays below 365.
             string yearVal = (temp % 365).ToString();
-            string rDate = yearVal + @"\" + dayVal + "  " + hourVal + ":" + minVal + "." + secDec + "," + msDec;
-            return rDate;
+            return yearVal + @"\" + dayVal + "  " + hourVal + ":" + minVal + "." + secDec + "," + msDec;
         }
         #endregion
     }
