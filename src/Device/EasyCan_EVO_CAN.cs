@@ -2455,7 +2455,7 @@ namespace PRG007_V3.Device
                     // row with the same byte 4 is dropped.
                     int timeStamp = currRow[itime];
                     // manage special 255 LOG ID, for now, do not save
-                    if (timeStamp != 0x00 && currRow[iLogType] < 20)
+                    if (timeStamp != 0x00 && currRow[iLogType] < (int)LOG_ECE_2019.LOG_M8299_HIGHER_LIMIT)
                     {
                         if (!timeStampLookUp.ContainsKey(timeStamp)) timeStampLookUp.Add(timeStamp, currRow);
                     }
@@ -2589,7 +2589,7 @@ namespace PRG007_V3.Device
                     int timeStamp = currRow[itime];
                     // Same filtering as the events: byte 4 nonzero, code below 5, and the first
                     // row per key wins.
-                    if (timeStamp != 0x00 && currRow[iReg_Type] < 5 && !timeStampLookUp.ContainsKey(timeStamp)) timeStampLookUp.Add(timeStamp, currRow);
+                    if (timeStamp != 0x00 && currRow[iReg_Type] < (int)REG_ECE19.RESET_ECE19_HIGHER_LIMIT && !timeStampLookUp.ContainsKey(timeStamp)) timeStampLookUp.Add(timeStamp, currRow);
                 }
             }
             int counterX = 1;
