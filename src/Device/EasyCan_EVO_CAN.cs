@@ -953,7 +953,7 @@ namespace PRG007_V3.Device
                 && tempPag.ParPage.Parameters[0].Value != null
                 && _CycleCounter == iPageParam_3)
             {
-                ColorGorup testColor;
+                ColorGorup groupColor;
                 for (int i = 0; i < _ArrayMACsDisabledInfo.Length; i++)
                 {
                     tempPag.ParPage.GetParameterInfo(_ArrayMACsDisabledInfo[i], ref tempparDisabled);
@@ -961,10 +961,10 @@ namespace PRG007_V3.Device
                     // Odd and even positions alternate between two colour groups so that
                     // neighbouring accessories look different.
                     if (i % 2 != 0)
-                        testColor = ColorGorup.COLOR_GROUP_2;
+                        groupColor = ColorGorup.COLOR_GROUP_2;
                     else
-                        testColor = ColorGorup.COLOR_GROUP_4;
-                    ManageMAC(existUpdatedReceived, testColor, tempparDisabled, ref pages);
+                        groupColor = ColorGorup.COLOR_GROUP_4;
+                    ManageMAC(existUpdatedReceived, groupColor, tempparDisabled, ref pages);
                     Console.WriteLine("cycleCounter=" + _CycleCounter);
                 }
                 _maManagerPrinted = true;
@@ -1561,10 +1561,10 @@ namespace PRG007_V3.Device
         }
         //*****************************************
         //*************** MANAGER DATA ************
-        private void OverrideManager(DevicePage parameterPages)
+        private void OverrideManager(DevicePage page)
         {
-            parameterPages.ParPage.GetParameterInfo(_OverrideManager.OverrideCode_Id, ref (_OverrideManager.OverrideCode_Info));
-            parameterPages.ParPage.GetParameterInfo(_OverrideManager.OverrideLenght_Id, ref (_OverrideManager.OverrideLenght_Info));
+            page.ParPage.GetParameterInfo(_OverrideManager.OverrideCode_Id, ref (_OverrideManager.OverrideCode_Info));
+            page.ParPage.GetParameterInfo(_OverrideManager.OverrideLenght_Id, ref (_OverrideManager.OverrideLenght_Info));
             // Getting PageIdx , do it only at the first call
             if (_OverrideManager.OverrideCode_Info.Id != 0 && _OverrideManager.OverrideCode_Info.Value != null)
                 _OverrideManager.PageIdx_Code = _OverrideManager.OverrideCode_Info.Page;
@@ -1818,28 +1818,28 @@ namespace PRG007_V3.Device
         /// Works out the ultrasonic level (parameter 12) from its three hidden parameters. If no
         /// table row matches exactly, level 0 (none) is shown.
         /// </summary>
-        private void ManageUSData_Reading(DevicePage pages)
+        private void ManageUSData_Reading(DevicePage page)
         {
-            DeviceParameterInfo valueLvl2Found = new DeviceParameterInfo();
-            DeviceParameterInfo valueLvl3Found = new DeviceParameterInfo();
-            DeviceParameterInfo valueLvl5Found = new DeviceParameterInfo();
+            DeviceParameterInfo par274 = new DeviceParameterInfo();
+            DeviceParameterInfo par273 = new DeviceParameterInfo();
+            DeviceParameterInfo par367 = new DeviceParameterInfo();
             DeviceParameterInfo usSescn_cfg_level = new DeviceParameterInfo();
 
-            pages.ParPage.GetParameterInfo(273, ref (valueLvl3Found));
-            pages.ParPage.GetParameterInfo(274, ref (valueLvl2Found));
-            pages.ParPage.GetParameterInfo(367, ref (valueLvl5Found));
-            pages.ParPage.GetParameterInfo(12, ref (usSescn_cfg_level));
+            page.ParPage.GetParameterInfo(273, ref (par273));
+            page.ParPage.GetParameterInfo(274, ref (par274));
+            page.ParPage.GetParameterInfo(367, ref (par367));
+            page.ParPage.GetParameterInfo(12, ref (usSescn_cfg_level));
 
             bool isFound = false;
             usSensLevels i = usSensLevels.US_LVL_NONE;
 
-            if (valueLvl2Found.Value != null && valueLvl3Found.Value != null && valueLvl5Found.Value != null)
+            if (par274.Value != null && par273.Value != null && par367.Value != null)
             {
                 for (i = usSensLevels.US_LVL_1; i <= usSensLevels.US_LVL_8; i++)
                 {
-                    if (valueLvl2Found.Value[0] == _UsCfg[(int)i, 0]
-                        && valueLvl3Found.Value[0] == _UsCfg[(int)i, 1]
-                        && valueLvl5Found.Value[0] == _UsCfg[(int)i, 2])
+                    if (par274.Value[0] == _UsCfg[(int)i, 0]
+                        && par273.Value[0] == _UsCfg[(int)i, 1]
+                        && par367.Value[0] == _UsCfg[(int)i, 2])
                     {
                         isFound = true;
                         break;
@@ -1850,7 +1850,7 @@ namespace PRG007_V3.Device
                 usSescn_cfg_level.Value[0] = (byte)i;
             else
                 usSescn_cfg_level.Value[0] = 0x00; //NONE
-            pages.ParPage.SetParameterInfo(12, usSescn_cfg_level);
+            page.ParPage.SetParameterInfo(12, usSescn_cfg_level);
         }
         /// <summary>
         /// The list order of the hidden parameters is 273, 274, 367. For example, level 3 writes
@@ -1860,14 +1860,14 @@ namespace PRG007_V3.Device
         {
             // The level byte indexes _UsCfg directly and must be 0..8.
             int index = writeParameter.ModifiedparameterData.Value[0];
-            byte valueLvl2Found = _UsCfg[index, 0];
-            byte valueLvl3Found = _UsCfg[index, 1];
-            byte valueLvl5Found = _UsCfg[index, 2];
+            byte value274 = _UsCfg[index, 0];
+            byte value273 = _UsCfg[index, 1];
+            byte value367 = _UsCfg[index, 2];
             List<HiddenRowParameter> retVal = writeParameter.ModifiedparameterData.HiddenParameters;
             /********************CFG AUDIBLE US/DO SENSIBILITY*********/
-            retVal[0].Value[0] = valueLvl3Found;
-            retVal[1].Value[0] = valueLvl2Found;
-            retVal[2].Value[0] = valueLvl5Found;
+            retVal[0].Value[0] = value273;
+            retVal[1].Value[0] = value274;
+            retVal[2].Value[0] = value367;
             return retVal;
 
         }
