@@ -413,10 +413,10 @@ namespace PRG007_V3.Device
         /// Reads the override code and length parameters from one page, and sets the input length
         /// of the code text box from the length option.
         /// </summary>
-        private void OverrideManager(DevicePage parameterPages)
+        private void OverrideManager(DevicePage page)
         {
-            parameterPages.ParPage.GetParameterInfo(_OverrideManager.OverrideCode_Id, ref _OverrideManager.OverrideCode_Info);
-            parameterPages.ParPage.GetParameterInfo(_OverrideManager.OverrideLenght_Id, ref _OverrideManager.OverrideLenght_Info);
+            page.ParPage.GetParameterInfo(_OverrideManager.OverrideCode_Id, ref _OverrideManager.OverrideCode_Info);
+            page.ParPage.GetParameterInfo(_OverrideManager.OverrideLenght_Id, ref _OverrideManager.OverrideLenght_Info);
 
             if (_OverrideManager.OverrideCode_Info.Id != 0 && _OverrideManager.OverrideCode_Info.Value != null)
                 _OverrideManager.PageIdx_Code = _OverrideManager.OverrideCode_Info.Page;
@@ -556,14 +556,14 @@ namespace PRG007_V3.Device
         /// Derives the displayed ultrasonic level (parameter 12) from the two raw register bytes,
         /// parameters 273 and 274. Example: 274 = 0x06 and 273 = 0x15 give level 7.
         /// </summary>
-        private void ManageUSData_Reading(DevicePage pages)
+        private void ManageUSData_Reading(DevicePage page)
         {
             DeviceParameterInfo param273_Par = new DeviceParameterInfo();      //low byte
             DeviceParameterInfo param274_Par = new DeviceParameterInfo();      //high byte
             DeviceParameterInfo param12_Par = new DeviceParameterInfo();
-            pages.ParPage.GetParameterInfo(273, ref param273_Par);
-            pages.ParPage.GetParameterInfo(274, ref param274_Par);
-            pages.ParPage.GetParameterInfo(12, ref param12_Par);
+            page.ParPage.GetParameterInfo(273, ref param273_Par);
+            page.ParPage.GetParameterInfo(274, ref param274_Par);
+            page.ParPage.GetParameterInfo(12, ref param12_Par);
 
             bool matchParameters = false;
             usSensLevels tmpLevel = usSensLevels.US_LVL_NONE;
@@ -590,7 +590,7 @@ namespace PRG007_V3.Device
             else
                 param12_Par.Value[0] = 0;
 
-            pages.ParPage.SetParameterInfo(12, param12_Par);
+            page.ParPage.SetParameterInfo(12, param12_Par);
         }
 
         /// <summary>
@@ -602,12 +602,12 @@ namespace PRG007_V3.Device
         private List<HiddenRowParameter> ManageUSData_Writing(WriteData writeParameter)
         {
             int radioIdx = writeParameter.ModifiedparameterData.Value[0];
-            int idx = _UsCfg[radioIdx, 0];
-            int idx_Value1 = _UsCfg[radioIdx, 1];
+            int highByte = _UsCfg[radioIdx, 0];
+            int lowByte = _UsCfg[radioIdx, 1];
             List<HiddenRowParameter> hiddenParameters = writeParameter.ModifiedparameterData.HiddenParameters;
 
-            hiddenParameters[0].Value[0] = (byte)idx_Value1;                    // low byte
-            hiddenParameters[1].Value[0] = (byte)idx;                           // high byte
+            hiddenParameters[0].Value[0] = (byte)lowByte;                       // low byte
+            hiddenParameters[1].Value[0] = (byte)highByte;                      // high byte
 
             return hiddenParameters;
         }
