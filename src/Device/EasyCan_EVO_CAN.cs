@@ -760,8 +760,7 @@ namespace PRG007_V3.Device
         /// </summary>
         public byte[] GetPassword()
         {
-            byte[] retVal = new byte[0];
-            return retVal;
+            return new byte[0];
         }
         public bool IsFwUpdateSupported { get { return _IsFwUpdateSupported; } }
         public bool ExistModule { get { return _ExistModule; } }
@@ -819,7 +818,7 @@ namespace PRG007_V3.Device
             int unprotectedParId_2 = 21;
             bool existUpdatedReceived = false;
 
-            Console.WriteLine((int)_OpModeCurrValue);
+            Console.WriteLine(_OpModeCurrValue);
             // Only the page given by _CycleCounter is reordered on each call. After a full pass,
             // every page has had these ids moved to the second column.
             OrderPageManager(ref pages, _CycleCounter, new int[] { 323, 324, 325, 326, _MacM07.MacDisabled_id, _MacM07.MacAddr_id, _MacB3.MacDisabled_id, _MacB3.MacAddr_id, 354, _RssiLevelManager.RssiLevelValue_Id });
@@ -954,20 +953,18 @@ namespace PRG007_V3.Device
                 && tempPag.ParPage.Parameters[0].Value != null
                 && _CycleCounter == iPageParam_3)
             {
-                ColorGorup testColor = ColorGorup.COLOR_DEFAULT;
+                ColorGorup groupColor;
                 for (int i = 0; i < _ArrayMACsDisabledInfo.Length; i++)
                 {
-                    List<DeviceParameterInfo> lstPram = new List<DeviceParameterInfo>();
-
                     tempPag.ParPage.GetParameterInfo(_ArrayMACsDisabledInfo[i], ref tempparDisabled);
 
                     // Odd and even positions alternate between two colour groups so that
                     // neighbouring accessories look different.
                     if (i % 2 != 0)
-                        testColor = ColorGorup.COLOR_GROUP_2;
+                        groupColor = ColorGorup.COLOR_GROUP_2;
                     else
-                        testColor = ColorGorup.COLOR_GROUP_4;
-                    ManageMAC(existUpdatedReceived, testColor, tempparDisabled, ref pages);
+                        groupColor = ColorGorup.COLOR_GROUP_4;
+                    ManageMAC(existUpdatedReceived, groupColor, tempparDisabled, ref pages);
                     Console.WriteLine("cycleCounter=" + _CycleCounter);
                 }
                 _maManagerPrinted = true;
@@ -1264,7 +1261,6 @@ namespace PRG007_V3.Device
         {
             WriteOpType writeOperation = WriteOpType.WRITE_TYPE_NONE;
             byte[] data = new byte[writeParameter.ModifiedparameterData.Value.Length];
-            byte[] macToTx = null;
 
             _CycleCounter = 0;
             _MacManager.Reset();
@@ -1474,8 +1470,7 @@ namespace PRG007_V3.Device
             {
                 // The GUI holds a MAC as hex nibbles. It is packed into bytes in reverse order
                 // (see MAC_fromGui2EE).
-                macToTx = MAC_fromGui2EE(writeParameter);
-                data = macToTx;
+                data = MAC_fromGui2EE(writeParameter);
             }
             else if (writeParameter.ModifiedparameterData.Id == _RssiLevelManager.RssiLevelValue_Id)
             {
@@ -1486,16 +1481,13 @@ namespace PRG007_V3.Device
             {
                 // Other non-text parameters are sent with their bytes reversed. For example, a
                 // 2-byte value [0x12, 0x34] is sent as 34 12.
-                int i = 0;
-
-                i = writeParameter.ModifiedparameterData.Size - 1;
+                int i = writeParameter.ModifiedparameterData.Size - 1;
                 for (int counter = 0; counter < writeParameter.ModifiedparameterData.Size; counter++)
                     data[counter] = writeParameter.ModifiedparameterData.Value[i--];
             }
             else
             {
-                macToTx = writeParameter.ModifiedparameterData.Value;
-                data = macToTx;
+                data = writeParameter.ModifiedparameterData.Value;
             }
             writeParameter.MsgToSend = data;
 
@@ -1569,10 +1561,10 @@ namespace PRG007_V3.Device
         }
         //*****************************************
         //*************** MANAGER DATA ************
-        private void OverrideManager(DevicePage parameterPages)
+        private void OverrideManager(DevicePage page)
         {
-            parameterPages.ParPage.GetParameterInfo(_OverrideManager.OverrideCode_Id, ref (_OverrideManager.OverrideCode_Info));
-            parameterPages.ParPage.GetParameterInfo(_OverrideManager.OverrideLenght_Id, ref (_OverrideManager.OverrideLenght_Info));
+            page.ParPage.GetParameterInfo(_OverrideManager.OverrideCode_Id, ref (_OverrideManager.OverrideCode_Info));
+            page.ParPage.GetParameterInfo(_OverrideManager.OverrideLenght_Id, ref (_OverrideManager.OverrideLenght_Info));
             // Getting PageIdx , do it only at the first call
             if (_OverrideManager.OverrideCode_Info.Id != 0 && _OverrideManager.OverrideCode_Info.Value != null)
                 _OverrideManager.PageIdx_Code = _OverrideManager.OverrideCode_Info.Page;
@@ -1600,7 +1592,7 @@ namespace PRG007_V3.Device
         /// </summary>
         private DeviceParameterInfo ManageCanData(List<DevicePage> pages, DeviceParameterInfo temp, ref SpecialCanManager canData)
         {
-            string forceCanSetup = "";
+            string forceCanSetup;
             DevicePage pageTemp = pages[iPageParam_1];
             pageTemp.ParPage.GetParameterInfo(54, ref (temp));
             foreach (KeyValuePair<int, object> slotInfo in canData.ResidentSlotInfoList)
@@ -1826,28 +1818,28 @@ namespace PRG007_V3.Device
         /// Works out the ultrasonic level (parameter 12) from its three hidden parameters. If no
         /// table row matches exactly, level 0 (none) is shown.
         /// </summary>
-        private void ManageUSData_Reading(DevicePage pages)
+        private void ManageUSData_Reading(DevicePage page)
         {
-            DeviceParameterInfo valueLvl2Found = new DeviceParameterInfo();
-            DeviceParameterInfo valueLvl3Found = new DeviceParameterInfo();
-            DeviceParameterInfo valueLvl5Found = new DeviceParameterInfo();
+            DeviceParameterInfo par274 = new DeviceParameterInfo();
+            DeviceParameterInfo par273 = new DeviceParameterInfo();
+            DeviceParameterInfo par367 = new DeviceParameterInfo();
             DeviceParameterInfo usSescn_cfg_level = new DeviceParameterInfo();
 
-            pages.ParPage.GetParameterInfo(273, ref (valueLvl3Found));
-            pages.ParPage.GetParameterInfo(274, ref (valueLvl2Found));
-            pages.ParPage.GetParameterInfo(367, ref (valueLvl5Found));
-            pages.ParPage.GetParameterInfo(12, ref (usSescn_cfg_level));
+            page.ParPage.GetParameterInfo(273, ref (par273));
+            page.ParPage.GetParameterInfo(274, ref (par274));
+            page.ParPage.GetParameterInfo(367, ref (par367));
+            page.ParPage.GetParameterInfo(12, ref (usSescn_cfg_level));
 
             bool isFound = false;
             usSensLevels i = usSensLevels.US_LVL_NONE;
 
-            if (valueLvl2Found.Value != null && valueLvl3Found.Value != null && valueLvl5Found.Value != null)
+            if (par274.Value != null && par273.Value != null && par367.Value != null)
             {
                 for (i = usSensLevels.US_LVL_1; i <= usSensLevels.US_LVL_8; i++)
                 {
-                    if (valueLvl2Found.Value[0] == _UsCfg[(int)i, 0]
-                        && valueLvl3Found.Value[0] == _UsCfg[(int)i, 1]
-                        && valueLvl5Found.Value[0] == _UsCfg[(int)i, 2])
+                    if (par274.Value[0] == _UsCfg[(int)i, 0]
+                        && par273.Value[0] == _UsCfg[(int)i, 1]
+                        && par367.Value[0] == _UsCfg[(int)i, 2])
                     {
                         isFound = true;
                         break;
@@ -1858,7 +1850,7 @@ namespace PRG007_V3.Device
                 usSescn_cfg_level.Value[0] = (byte)i;
             else
                 usSescn_cfg_level.Value[0] = 0x00; //NONE
-            pages.ParPage.SetParameterInfo(12, usSescn_cfg_level);
+            page.ParPage.SetParameterInfo(12, usSescn_cfg_level);
         }
         /// <summary>
         /// The list order of the hidden parameters is 273, 274, 367. For example, level 3 writes
@@ -1868,14 +1860,14 @@ namespace PRG007_V3.Device
         {
             // The level byte indexes _UsCfg directly and must be 0..8.
             int index = writeParameter.ModifiedparameterData.Value[0];
-            byte valueLvl2Found = _UsCfg[index, 0];
-            byte valueLvl3Found = _UsCfg[index, 1];
-            byte valueLvl5Found = _UsCfg[index, 2];
+            byte value274 = _UsCfg[index, 0];
+            byte value273 = _UsCfg[index, 1];
+            byte value367 = _UsCfg[index, 2];
             List<HiddenRowParameter> retVal = writeParameter.ModifiedparameterData.HiddenParameters;
             /********************CFG AUDIBLE US/DO SENSIBILITY*********/
-            retVal[0].Value[0] = valueLvl3Found;
-            retVal[1].Value[0] = valueLvl2Found;
-            retVal[2].Value[0] = valueLvl5Found;
+            retVal[0].Value[0] = value273;
+            retVal[1].Value[0] = value274;
+            retVal[2].Value[0] = value367;
             return retVal;
 
         }
@@ -1884,7 +1876,7 @@ namespace PRG007_V3.Device
         private void _OrderPageManager(ref List<DevicePage> pages)
         {
 
-            DeviceParameterInfo devPar = default(DeviceParameterInfo);
+            DeviceParameterInfo devPar;
             if (pages[0].ParPage.Parameters.Count > 0)
             {
                 for (int i = 16; i < pages[0].ParPage.Parameters.Count; i++)
@@ -1932,9 +1924,9 @@ namespace PRG007_V3.Device
         private void OrderPageManager(ref List<DevicePage> pages, int pageIdx, int[] secondColonIds)
         {
 
-            DeviceParameterInfo devPar = default(DeviceParameterInfo);
+            DeviceParameterInfo devPar;
 
-            bool IsOrderedParameter = false;
+            bool IsOrderedParameter;
             if (pages[pageIdx].ParPage.Parameters != null && pages[pageIdx].ParPage.Parameters.Count > 0)
             {
                 for (int i = 0; i < pages[pageIdx].ParPage.Parameters.Count; i++)
@@ -1962,7 +1954,6 @@ namespace PRG007_V3.Device
         private void ParseMetaData(Dictionary<int, PRG007_V3.SqlLiteManager.DeviceRowMetaData> metaData)
         {
             Dictionary<int, DeviceParameterInfo> buildedMetadata = new Dictionary<int, DeviceParameterInfo>();
-            List<DeviceParameterInfo> hiddenColumn = new List<DeviceParameterInfo>();
             AssembleDBData(metaData, buildedMetadata);
         }
 
@@ -1988,7 +1979,7 @@ namespace PRG007_V3.Device
                     _RssiLevelManager.RssiValue_info.Size = 3;
                     _RssiLevelManager.RssiValue_info.GuiInfo.TxtBox_MaxVal = 255;
                     _RssiLevelManager.RssiValue_info.GuiInfo.TxtBox_Mode = GuiManager.TextBoxMode.TXTBX_MODE_dec;
-                    byte[] value = new byte[(int)_RssiLevelManager.RssiValue_info.Size];
+                    byte[] value = new byte[_RssiLevelManager.RssiValue_info.Size];
                     // Units, tens and hundreds are split and then reversed so the most significant
                     // digit comes first.
                     value[0] = (byte)(_RssiLevelManager.RssiValue_info.Value[0] % 10);
@@ -2194,7 +2185,7 @@ namespace PRG007_V3.Device
         private void ManageMAC(bool isReadOnly, ColorGorup colorToSet, DeviceParameterInfo parInfo, ref List<DevicePage> pages)
         {
 
-            bool isDisabled_par = false;
+            bool isDisabled_par;
             DeviceParameterInfo macInfo = default(DeviceParameterInfo);
             DeviceParameterInfo macInfoCfg = new DeviceParameterInfo();
             DeviceParameterInfo macInfoCfgBit2 = new DeviceParameterInfo();
@@ -2464,7 +2455,7 @@ namespace PRG007_V3.Device
                     // row with the same byte 4 is dropped.
                     int timeStamp = currRow[itime];
                     // manage special 255 LOG ID, for now, do not save
-                    if (timeStamp != 0x00 && currRow[iLogType] < 20)
+                    if (timeStamp != 0x00 && currRow[iLogType] < (int)LOG_ECE_2019.LOG_M8299_HIGHER_LIMIT)
                     {
                         if (!timeStampLookUp.ContainsKey(timeStamp)) timeStampLookUp.Add(timeStamp, currRow);
                     }
@@ -2598,7 +2589,7 @@ namespace PRG007_V3.Device
                     int timeStamp = currRow[itime];
                     // Same filtering as the events: byte 4 nonzero, code below 5, and the first
                     // row per key wins.
-                    if (timeStamp != 0x00 && currRow[iReg_Type] < 5 && !timeStampLookUp.ContainsKey(timeStamp)) timeStampLookUp.Add(timeStamp, currRow);
+                    if (timeStamp != 0x00 && currRow[iReg_Type] < (int)REG_ECE19.RESET_ECE19_HIGHER_LIMIT && !timeStampLookUp.ContainsKey(timeStamp)) timeStampLookUp.Add(timeStamp, currRow);
                 }
             }
             int counterX = 1;
@@ -2683,8 +2674,7 @@ namespace PRG007_V3.Device
             temp = temp / 365;
             // The year is the remainder after dividing by 365, so it stays below 365.
             string yearVal = (temp % 365).ToString();
-            string rDate = yearVal + @"\" + dayVal + "  " + hourVal + ":" + minVal + "." + secDec + "," + msDec;
-            return rDate;
+            return yearVal + @"\" + dayVal + "  " + hourVal + ":" + minVal + "." + secDec + "," + msDec;
         }
         #endregion
     }

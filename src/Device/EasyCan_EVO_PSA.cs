@@ -175,8 +175,7 @@ namespace PRG007_V3.Device
 
         public byte[] GetPassword()
         {
-            byte[] Password = new byte[] { };
-            return Password;
+            return new byte[] { };
         }
 
         public bool IsFwUpdateSupported { get { return _IsFwUpdateSupported; } }
@@ -203,7 +202,7 @@ namespace PRG007_V3.Device
             {
                 DevicePage tmpDevicePage = pages[1];
                 ParametersPage tmpParametersPage = tmpDevicePage.ParPage;
-                LogData tmpLogData = tmpParametersPage.Logs; ;
+                LogData tmpLogData = tmpParametersPage.Logs;
                 tmpLogData.IsReadingLog = true;
                 tmpLogData.IsReadingReg = false;
                 tmpLogData.ParsedData.Clear();
@@ -414,10 +413,10 @@ namespace PRG007_V3.Device
         /// Reads the override code and length parameters from one page, and sets the input length
         /// of the code text box from the length option.
         /// </summary>
-        private void OverrideManager(DevicePage parameterPages)
+        private void OverrideManager(DevicePage page)
         {
-            parameterPages.ParPage.GetParameterInfo(_OverrideManager.OverrideCode_Id, ref _OverrideManager.OverrideCode_Info);
-            parameterPages.ParPage.GetParameterInfo(_OverrideManager.OverrideLenght_Id, ref _OverrideManager.OverrideLenght_Info);
+            page.ParPage.GetParameterInfo(_OverrideManager.OverrideCode_Id, ref _OverrideManager.OverrideCode_Info);
+            page.ParPage.GetParameterInfo(_OverrideManager.OverrideLenght_Id, ref _OverrideManager.OverrideLenght_Info);
 
             if (_OverrideManager.OverrideCode_Info.Id != 0 && _OverrideManager.OverrideCode_Info.Value != null)
                 _OverrideManager.PageIdx_Code = _OverrideManager.OverrideCode_Info.Page;
@@ -557,14 +556,14 @@ namespace PRG007_V3.Device
         /// Derives the displayed ultrasonic level (parameter 12) from the two raw register bytes,
         /// parameters 273 and 274. Example: 274 = 0x06 and 273 = 0x15 give level 7.
         /// </summary>
-        private void ManageUSData_Reading(DevicePage pages)
+        private void ManageUSData_Reading(DevicePage page)
         {
             DeviceParameterInfo param273_Par = new DeviceParameterInfo();      //low byte
             DeviceParameterInfo param274_Par = new DeviceParameterInfo();      //high byte
             DeviceParameterInfo param12_Par = new DeviceParameterInfo();
-            pages.ParPage.GetParameterInfo(273, ref param273_Par);
-            pages.ParPage.GetParameterInfo(274, ref param274_Par);
-            pages.ParPage.GetParameterInfo(12, ref param12_Par);
+            page.ParPage.GetParameterInfo(273, ref param273_Par);
+            page.ParPage.GetParameterInfo(274, ref param274_Par);
+            page.ParPage.GetParameterInfo(12, ref param12_Par);
 
             bool matchParameters = false;
             usSensLevels tmpLevel = usSensLevels.US_LVL_NONE;
@@ -589,9 +588,9 @@ namespace PRG007_V3.Device
             if (matchParameters)
                 param12_Par.Value[0] = (byte)tmpLevel;
             else
-                param12_Par.Value[0] = (byte)0;
+                param12_Par.Value[0] = 0;
 
-            pages.ParPage.SetParameterInfo(12, param12_Par);
+            page.ParPage.SetParameterInfo(12, param12_Par);
         }
 
         /// <summary>
@@ -603,19 +602,19 @@ namespace PRG007_V3.Device
         private List<HiddenRowParameter> ManageUSData_Writing(WriteData writeParameter)
         {
             int radioIdx = writeParameter.ModifiedparameterData.Value[0];
-            int idx = (int)_UsCfg[radioIdx, 0];
-            int idx_Value1 = (int)_UsCfg[radioIdx, 1];
+            int highByte = _UsCfg[radioIdx, 0];
+            int lowByte = _UsCfg[radioIdx, 1];
             List<HiddenRowParameter> hiddenParameters = writeParameter.ModifiedparameterData.HiddenParameters;
 
-            hiddenParameters[0].Value[0] = (byte)idx_Value1;                    // low byte
-            hiddenParameters[1].Value[0] = (byte)idx;                           // high byte
+            hiddenParameters[0].Value[0] = (byte)lowByte;                       // low byte
+            hiddenParameters[1].Value[0] = (byte)highByte;                      // high byte
 
             return hiddenParameters;
         }
 
         private void OrderPageManager(ref List<DevicePage> pages)
         {
-            DeviceParameterInfo tmpParameterInfos = new DeviceParameterInfo();
+            DeviceParameterInfo tmpParameterInfos;
 
             //flip the second column of paramters
             if (pages[0].ParPage.Parameters.Count > 0)
@@ -643,7 +642,6 @@ namespace PRG007_V3.Device
         private void ParseMetaData(Dictionary<int, SqlLiteManager.DeviceRowMetaData> metaData)
         {
             Dictionary<int, DeviceParameterInfo> tmpParameterValues = new Dictionary<int, DeviceParameterInfo>();
-            List<DeviceParameterInfo> parameterInfo = new List<DeviceParameterInfo>();
 
             AssembleDBData(metaData, tmpParameterValues);
         }
@@ -966,33 +964,31 @@ namespace PRG007_V3.Device
             // Builds a 32-bit little-endian count from bytes 0..3, read as tenths of a second.
             // Example: 0x00000E11 = 3601 gives decs 1, secs 00, mins 06, hs 00, d 00, y 0, shown
             // as "0\00  00:06.00,1".
-            uint Timestamp = (uint)(rowLog[0]);
+            uint Timestamp = rowLog[0];
             Timestamp += (uint)(rowLog[1] * 256);
             Timestamp += (uint)(rowLog[2] * 65536);
             Timestamp += (uint)(rowLog[3] * 16777216);
             // The first digit is tenths of a second. Each later step divides out the unit just
             // printed, so the order decs, secs, mins, hs, d, y must stay as it is.
-            string decs = ((uint)(Timestamp % 10)).ToString("D1");
+            string decs = (Timestamp % 10).ToString("D1");
             Timestamp = Timestamp / 10;
-            string secs = ((uint)(Timestamp % 60)).ToString("D2");
+            string secs = (Timestamp % 60).ToString("D2");
             Timestamp = Timestamp / 60;
-            string mins = ((uint)(Timestamp % 60)).ToString("D2");
+            string mins = (Timestamp % 60).ToString("D2");
             Timestamp = Timestamp / 60;
-            string hs = ((uint)(Timestamp % 24)).ToString("D2");
+            string hs = (Timestamp % 24).ToString("D2");
             Timestamp = Timestamp / 24;
             // A day count of 100 or more prints as three digits, because "D2" only sets a minimum
             // width.
-            string d = ((uint)(Timestamp % 365)).ToString("D2");
+            string d = (Timestamp % 365).ToString("D2");
             Timestamp = Timestamp / 365;
             // The year field is the remaining quotient taken modulo 365, not modulo a year length
             // in days.
-            string y = ((uint)(Timestamp % 365)).ToString();
+            string y = (Timestamp % 365).ToString();
 
             // The result reads as year\day  hh:mm.ss,t with a literal backslash between year and
             // day.
-            string timeS = y + "\\" + d + "  " + hs + ":" + mins + "." + secs + "," + decs;
-
-            return timeS;
+            return y + "\\" + d + "  " + hs + ":" + mins + "." + secs + "," + decs;
         }
     }
 }
