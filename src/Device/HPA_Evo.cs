@@ -657,7 +657,7 @@ namespace PRG007_V3.Device
             }
 
             if (foundLvl) par_USLvl.Value[0] = (byte)US_Lvl;
-            else par_USLvl.Value[0] = (byte)0;
+            else par_USLvl.Value[0] = 0;
 
             pages.ParPage.SetParameterInfo(_IDPar_USOption_LVL, par_USLvl);
         }
@@ -665,7 +665,7 @@ namespace PRG007_V3.Device
         {
             // The level value indexes _UsCfg directly, so it must be in the range 0..8. Any higher
             // value throws IndexOutOfRangeException.
-            int indexUSlvl = (int)writeParameter.ModifiedparameterData.Value[0];
+            int indexUSlvl = writeParameter.ModifiedparameterData.Value[0];
             byte csVal = _UsCfg[indexUSlvl, 0];
             byte cfVal = _UsCfg[indexUSlvl, 1];
 

@@ -806,7 +806,7 @@ namespace PRG007_V3.Device
 
 
             // DECODE RAW LOG STREAM
-            for (int i = (int)logCnt-1; i >= 0; i--)
+            for (int i = logCnt-1; i >= 0; i--)
             {
                 LOG_HPA_2017 eventType = (LOG_HPA_2017)dataLog[0][i];
                 // Empty slots are filtered out here, so the EMPTY case inside the switch is never
