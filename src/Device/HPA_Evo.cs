@@ -237,7 +237,7 @@ namespace PRG007_V3.Device
             const int _IDPar_USOption_CS = 0x0014;
             const int _IDPar_USOption_CF = 0x0015;
 
-            DeviceParameterInfo tmpPar = new DeviceParameterInfo();
+            DeviceParameterInfo tmpPar;
             _OverrideManager.Reset();
             _AntiCarJackingManager.Reset();
 
@@ -304,7 +304,7 @@ namespace PRG007_V3.Device
             // edit.
             _OverrideManager.Reset();
             _AntiCarJackingManager.Reset();
-            DeviceParameterInfo paramInfo = new DeviceParameterInfo();
+            DeviceParameterInfo paramInfo;
 
             if (ThirdButtonManager(pages))
             {
@@ -681,7 +681,7 @@ namespace PRG007_V3.Device
         }
         private void OrderPageManager(ref List<DevicePage> pages)
         {
-            DeviceParameterInfo p = new DeviceParameterInfo();
+            DeviceParameterInfo p;
             // From the 17th parameter on (index 16 and above), entries move to the second column
             // of the page.
             if (pages[(int)ParameterPageType.PAR_PG_GENERAL].ParPage.Parameters.Count > 0)
@@ -840,11 +840,11 @@ namespace PRG007_V3.Device
                 }
             }
 
-            StringBuilder builder_German = new StringBuilder();
-            StringBuilder builder_English = new StringBuilder();
-            StringBuilder builder_Spanish = new StringBuilder();
-            StringBuilder builder_French = new StringBuilder();
-            StringBuilder builder_Italian = new StringBuilder();
+            StringBuilder builder_German;
+            StringBuilder builder_English;
+            StringBuilder builder_Spanish;
+            StringBuilder builder_French;
+            StringBuilder builder_Italian;
 
             if (_eventsDecoded.Count > 0)
             {
@@ -885,11 +885,11 @@ namespace PRG007_V3.Device
         {
             Dictionary<Languages, StringBuilder> _retDecoded = new Dictionary<Languages, StringBuilder>();
 
-            StringBuilder builder_German = new StringBuilder();
-            StringBuilder builder_English = new StringBuilder();
-            StringBuilder builder_Spanish = new StringBuilder();
-            StringBuilder builder_French = new StringBuilder();
-            StringBuilder builder_Italian = new StringBuilder();
+            StringBuilder builder_German;
+            StringBuilder builder_English;
+            StringBuilder builder_Spanish;
+            StringBuilder builder_French;
+            StringBuilder builder_Italian;
 
             string indent = "    ";
             builder_German = new StringBuilder("---------------------------------------------------------------------------\r\n");
@@ -903,7 +903,7 @@ namespace PRG007_V3.Device
             for (int i = 17; i <= 20; i++)
             {
                 string decoded = "";
-                string cellBorder = "";
+                string cellBorder;
 
                 if (i == 17) decoded = indent + "WDG_ARM :  ";
                 else if (i == 18) decoded = indent + "PSO_ARM :  ";

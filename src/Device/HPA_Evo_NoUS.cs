@@ -225,7 +225,7 @@ namespace PRG007_V3.Device
             int AcjTowTime_Id = 20;
             int AcjTowActivationTime_Id = 21;
 
-            DeviceParameterInfo parameterInfo = new DeviceParameterInfo();
+            DeviceParameterInfo parameterInfo;
             // Runs before the managers below, which read from the same pages. It dereferences
             // Parameters for pages 0 and 1 without a null check, even though the checks below
             // allow for null.
@@ -328,7 +328,7 @@ namespace PRG007_V3.Device
                                                 ref List<DeviceParameterInfo> parToModify)
         {
             bool fieldsModified = false;
-            DeviceParameterInfo info = new DeviceParameterInfo();
+            DeviceParameterInfo info;
             DevicePage tmpDevPage;            
             
             // Init internal variables
@@ -635,7 +635,7 @@ namespace PRG007_V3.Device
         }
         void OrderPageManager(ref List<DevicePage> pages)
         {
-            DeviceParameterInfo info = new DeviceParameterInfo();
+            DeviceParameterInfo info;
             //second page start from
             if (pages[0].ParPage.Parameters.Count > 0)
             {
@@ -882,11 +882,11 @@ namespace PRG007_V3.Device
                 }
             }
             // DECODE APPLICATION STREAM USING 
-            StringBuilder LogGermanDesc = new StringBuilder();
-            StringBuilder LogEnglishDesc = new StringBuilder();
-            StringBuilder LogSpanishDesc = new StringBuilder();
-            StringBuilder LogFrenchDesc = new StringBuilder();
-            StringBuilder LogItalianDesc = new StringBuilder();
+            StringBuilder LogGermanDesc;
+            StringBuilder LogEnglishDesc;
+            StringBuilder LogSpanishDesc;
+            StringBuilder LogFrenchDesc;
+            StringBuilder LogItalianDesc;
 
             // When every slot is empty or logCnt is zero, each language gets only the
             // LOG_EMPTY_LOGMEM label instead of a table.
@@ -937,11 +937,11 @@ namespace PRG007_V3.Device
         private Dictionary<Languages, StringBuilder> LogRegistersDecode(List<byte[]> dataLog)
         {
             Dictionary<Languages, StringBuilder> returnVal = new Dictionary<Languages, StringBuilder>();
-            StringBuilder LogGermanDesc = new StringBuilder();
-            StringBuilder LogEnglishDesc = new StringBuilder();
-            StringBuilder LogSpanishDesc = new StringBuilder();
-            StringBuilder LogFrenchDesc = new StringBuilder();
-            StringBuilder LogItalianDesc = new StringBuilder();
+            StringBuilder LogGermanDesc;
+            StringBuilder LogEnglishDesc;
+            StringBuilder LogSpanishDesc;
+            StringBuilder LogFrenchDesc;
+            StringBuilder LogItalianDesc;
             string space = "    ";
 
             LogGermanDesc = new StringBuilder("---------------------------------------------------------------------------\r\n");
@@ -955,7 +955,7 @@ namespace PRG007_V3.Device
             for (int i = 17; i <= 20; i++)
             {
                 string first = "";
-                string towrite = "";
+                string towrite;
                 if (i == 17)
                     first = space + "WDG_ARM :  ";
                 else if (i == 18)

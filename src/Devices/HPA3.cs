@@ -425,7 +425,7 @@ namespace PRG007_V3.Devices
         /// </summary>
         void OrderPageManager(ref List<DevicePage> pages)
         {
-            GuiManager.DeviceParameterInfo lParameterInfo = new GuiManager.DeviceParameterInfo();
+            GuiManager.DeviceParameterInfo lParameterInfo;
 
             //Reorder first page
             if (pages[0].ParPage.Parameters.Count > 0)
