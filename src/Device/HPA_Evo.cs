@@ -703,7 +703,6 @@ namespace PRG007_V3.Device
         private void ParseMetaData(Dictionary<int, SqlLiteManager.DeviceRowMetaData> metaData)
         {
             Dictionary<int, DeviceParameterInfo> parameters = new Dictionary<int, DeviceParameterInfo>();
-            List<DeviceParameterInfo> guiInfo = new List<DeviceParameterInfo>();
             AssembleDBData(metaData, parameters);
         }
         private void Init(int maxParameter, int maxparameterPerPg)

@@ -664,9 +664,7 @@ namespace PRG007_V3.Device
         }
         void ParseMetaData(Dictionary<int, SqlLiteManager.DeviceRowMetaData> metaData)
         {
-            bool found = false;
             Dictionary<int, DeviceParameterInfo> parameterListTmp = new Dictionary<int, DeviceParameterInfo>();
-            List<DeviceParameterInfo> ownerParameters = new List<DeviceParameterInfo>();
 
 
             byte[,] pageCheckArray = new byte[10,1];
@@ -692,10 +690,6 @@ namespace PRG007_V3.Device
                 {
                     break;
                 }
-
-                //Getfirmware version
-                if (metaData[i].Parameter_Id == 9)
-                    found = true;
 
                 // The same parameter appears in one row per value-language pair. The first row
                 // builds the info, and later rows only add entries to Values. A repeated

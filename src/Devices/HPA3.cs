@@ -462,7 +462,6 @@ namespace PRG007_V3.Devices
             // Only AssembleDBData affects state here. setMetaBit and mapIDs are built locally and
             // go no further than this method.
             Dictionary<int, GuiManager.DeviceParameterInfo> mapIDs = new Dictionary<int, GuiManager.DeviceParameterInfo>();
-            List<GuiManager.DeviceParameterInfo> dynamicParameterInfo = new List<GuiManager.DeviceParameterInfo>();
 
             // Clear Bit matrix ----------------------------------------------------------------------------            
             byte[,] setMetaBit = new byte[10, 1];
