@@ -186,8 +186,7 @@ namespace PRG007_V3.Device
         public byte[] GetPassword()
         {
             // This model has no password, so an empty array is returned.
-            byte[] temp = new byte[0];
-            return temp;
+            return new byte[0];
         }
 
         public bool IsFwUpdateSupported
@@ -422,9 +421,8 @@ namespace PRG007_V3.Device
             }
             for (int i = 0; i < eePages.Count; i++)
             {
-                GuiManager.EEpromPage eepage = eePages[i];
                 DevicePage page = new DevicePage();
-                page.EePage = eepage;
+                page.EePage = eePages[i];
                 page.Commands = _Command_EEprom;
 
                 // The EEPROM page's buttons are enabled only for commands that exist. With

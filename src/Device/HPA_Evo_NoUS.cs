@@ -444,9 +444,8 @@ namespace PRG007_V3.Device
 
             for (int i = 0; i < eePg.Count; i++)
             {
-                EEpromPage eEpPg = eePg[i];
                 DevicePage page = new DevicePage();
-                page.EePage = eEpPg;
+                page.EePage = eePg[i];
                 page.Commands = _Command_EEprom;
                 if (_Command_EEprom.ReadPage != MtBusCommands.No_Command)
                     page.EePage.GuiButtonsState.EnableLoad = true;

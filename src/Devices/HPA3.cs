@@ -146,8 +146,7 @@ namespace PRG007_V3.Devices
         /// </summary>
         public byte[] GetPassword()
         {
-            byte[] lPass = new byte[0];
-            return lPass;
+            return new byte[0];
         }
 
         public bool IsFwUpdateSupported { get { return _IsFwUpdateSupported; } }
@@ -276,9 +275,7 @@ namespace PRG007_V3.Devices
             List<DevicePage> pages,
             ref List<GuiManager.DeviceParameterInfo> parToModify)
         {
-            bool lNeedToReloadParams = false;
-
-            return lNeedToReloadParams;
+            return false;
         }
 
         /// <summary>
@@ -383,9 +380,8 @@ namespace PRG007_V3.Devices
             // Create EEProm Pages
             for (int pageIdx = 0; pageIdx < eepPages.Count; pageIdx++)
             {
-                GuiManager.EEpromPage eePage = eepPages[pageIdx];
                 DevicePage page = new DevicePage();
-                page.EePage = eePage;
+                page.EePage = eepPages[pageIdx];
 
                 // Management Button
                 page.Commands = _Command_EEprom;
@@ -399,10 +395,8 @@ namespace PRG007_V3.Devices
             //Create Test Pages 
             for (int pageIdx = 0; pageIdx < testPages.Count; pageIdx++)
             {
-                GuiManager.TestModePage testPage = testPages[pageIdx];
-
                 DevicePage page = new DevicePage();
-                page.TestPage = testPage;
+                page.TestPage = testPages[pageIdx];
                 // Test pages get no command set, so no buttons are enabled for them.
                 DevicePages.Add(page);
             }
