@@ -483,10 +483,10 @@ namespace PRG007_V3.Device
                 IsOperationEnd = false;
             }
         }
-        private void OverrideManager(DevicePage parameterPages)
+        private void OverrideManager(DevicePage page)
         {
-            parameterPages.ParPage.GetParameterInfo(_OverrideManager.OverrideCode_Id, ref _OverrideManager.OverrideCode_Info);
-            parameterPages.ParPage.GetParameterInfo(_OverrideManager.OverrideLenght_Id, ref _OverrideManager.OverrideLenght_Info);
+            page.ParPage.GetParameterInfo(_OverrideManager.OverrideCode_Id, ref _OverrideManager.OverrideCode_Info);
+            page.ParPage.GetParameterInfo(_OverrideManager.OverrideLenght_Id, ref _OverrideManager.OverrideLenght_Info);
 
             if (_OverrideManager.OverrideCode_Info.Id != 0x0000 && _OverrideManager.OverrideCode_Info.Value != null)
                 _OverrideManager.PageIdx_Code = _OverrideManager.OverrideCode_Info.Page;
@@ -617,7 +617,7 @@ namespace PRG007_V3.Device
         {
             return (b & (1 << bitNumber)) != 0;
         }
-        private void ManageUSData_Reading(DevicePage pages)
+        private void ManageUSData_Reading(DevicePage page)
         {
             const int _IDPar_USOption_CS = 0x0111;
             const int _IDPar_USOption_CF = 0x0112;
@@ -627,9 +627,9 @@ namespace PRG007_V3.Device
             DeviceParameterInfo par_USCF = new DeviceParameterInfo();
             DeviceParameterInfo par_USLvl = new DeviceParameterInfo();
 
-            pages.ParPage.GetParameterInfo(_IDPar_USOption_CS, ref par_USCS);
-            pages.ParPage.GetParameterInfo(_IDPar_USOption_CF, ref par_USCF);
-            pages.ParPage.GetParameterInfo(_IDPar_USOption_LVL, ref par_USLvl);
+            page.ParPage.GetParameterInfo(_IDPar_USOption_CS, ref par_USCS);
+            page.ParPage.GetParameterInfo(_IDPar_USOption_CF, ref par_USCF);
+            page.ParPage.GetParameterInfo(_IDPar_USOption_LVL, ref par_USLvl);
 
             bool foundLvl = false;
             usSensLevels US_Lvl = usSensLevels.US_LVL_NONE;
@@ -657,7 +657,7 @@ namespace PRG007_V3.Device
             if (foundLvl) par_USLvl.Value[0] = (byte)US_Lvl;
             else par_USLvl.Value[0] = 0;
 
-            pages.ParPage.SetParameterInfo(_IDPar_USOption_LVL, par_USLvl);
+            page.ParPage.SetParameterInfo(_IDPar_USOption_LVL, par_USLvl);
         }
         private List<HiddenRowParameter> ManageUSData_Writing(WriteData writeParameter)
         {
@@ -703,9 +703,9 @@ namespace PRG007_V3.Device
             Dictionary<int, DeviceParameterInfo> parameters = new Dictionary<int, DeviceParameterInfo>();
             AssembleDBData(metaData, parameters);
         }
-        private void Init(int maxParameter, int maxparameterPerPg)
+        private void Init(int maxNumOfParameters, int maxParameterPages)
         {
-            base.Init(maxParameter, maxparameterPerPg);
+            base.Init(maxNumOfParameters, maxParameterPages);
         }
         private void CreateEEpages(DeviceCommands command_EEprom)
         {

@@ -468,12 +468,12 @@ namespace PRG007_V3.Device
 
         #region "PrivateMethod's"
 
-        void OverrideManager(DevicePage parameterPages)
+        void OverrideManager(DevicePage page)
         {
-            parameterPages.ParPage.GetParameterInfo(_OverrideManager.OverrideCode_Id,
+            page.ParPage.GetParameterInfo(_OverrideManager.OverrideCode_Id,
                                                      ref _OverrideManager.OverrideCode_Info);
 
-            parameterPages.ParPage.GetParameterInfo(_OverrideManager.OverrideLenght_Id,
+            page.ParPage.GetParameterInfo(_OverrideManager.OverrideLenght_Id,
                                                      ref _OverrideManager.OverrideLenght_Info);
 
             
@@ -718,9 +718,9 @@ namespace PRG007_V3.Device
             }
             parametersToManage = parameterListTmp;
         }
-        void Init(int maxParameter, int maxparameterPerPg)
+        void Init(int maxNumOfParameters, int maxParameterPages)
         {
-            base.Init(maxParameter, maxparameterPerPg);         
+            base.Init(maxNumOfParameters, maxParameterPages);         
         }
 
         /// <summary>

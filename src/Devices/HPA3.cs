@@ -408,9 +408,9 @@ namespace PRG007_V3.Devices
 
         #region PRIVATE FUNCTION
 
-        void Init(int maxParameter, int maxparameterPerPg)
+        void Init(int maxNumOfParameters, int maxParameterPages)
         {
-            base.Init(maxParameter, maxparameterPerPg);
+            base.Init(maxNumOfParameters, maxParameterPages);
         }
 
         /// <summary>
