@@ -132,18 +132,18 @@ namespace PRG007_V3.Device
             ParseMetaData(parametersMetaData);
 
             // ORA SI CREANO I COMANDI
-            DeviceCommands _Command_EEprom = new DeviceCommands();
-            _Command_EEprom.ReadPage = MtBusCommands.Device_EEpromBlockRead_ID_13;
-            _Command_EEprom.WritePage = MtBusCommands.Device_EEpromBlockWrite_ID_14;
-            _Command_EEprom.ResetPage = MtBusCommands.No_Command;
-            DeviceCommands _Command_Log = new DeviceCommands();
-            _Command_Log.ReadPage = MtBusCommands.Device_EEreadLog_ID_121;
-            _Command_Log.WritePage = MtBusCommands.No_Command;
-            _Command_Log.ResetPage = MtBusCommands.Device_EEclearLog_ID_121;
-            _Command_Log.ResetPage_protected = MtBusCommands.Device_EEclearReg_ID_121;
+            DeviceCommands cmdEE = new DeviceCommands();
+            cmdEE.ReadPage = MtBusCommands.Device_EEpromBlockRead_ID_13;
+            cmdEE.WritePage = MtBusCommands.Device_EEpromBlockWrite_ID_14;
+            cmdEE.ResetPage = MtBusCommands.No_Command;
+            DeviceCommands cmdLog = new DeviceCommands();
+            cmdLog.ReadPage = MtBusCommands.Device_EEreadLog_ID_121;
+            cmdLog.WritePage = MtBusCommands.No_Command;
+            cmdLog.ResetPage = MtBusCommands.Device_EEclearLog_ID_121;
+            cmdLog.ResetPage_protected = MtBusCommands.Device_EEclearReg_ID_121;
             
-            CreateEEpages(_Command_EEprom);
-            CreateParametersPages(_Command_EEprom, _Command_Log);
+            CreateEEpages(cmdEE);
+            CreateParametersPages(cmdEE, cmdLog);
             CreateTestPages();
 
         }
@@ -406,7 +406,7 @@ namespace PRG007_V3.Device
         /// </summary>
         public List<DevicePage> GetPages()
         {            
-            List<DevicePage> thereIsByte = new List<DevicePage>();
+            List<DevicePage> retList = new List<DevicePage>();
             Dictionary<int, ParametersPage> parameterPg = this.ParameterPages;           
             Dictionary<int, EEpromPage> eePg = this.EEpromPages;
             Dictionary<int, TestModePage> testPg = this.TestPages;            
@@ -439,7 +439,7 @@ namespace PRG007_V3.Device
                 if (page.Commands.ResetPage_protected != MtBusCommands.No_Command)
                     page.ParPage.EnableReset_Special = true;
 
-                thereIsByte.Add(page);
+                retList.Add(page);
             }
 
             for (int i = 0; i < eePg.Count; i++)
@@ -453,16 +453,16 @@ namespace PRG007_V3.Device
                     page.EePage.GuiButtonsState.EnableStore = true;
                 if (_Command_EEprom.ResetPage != MtBusCommands.No_Command)
                     page.EePage.GuiButtonsState.EnableReset = true;
-                thereIsByte.Add(page);
+                retList.Add(page);
             }
             for (int i = 0; i < testPg.Count; i++)
             {
                 DevicePage page = new DevicePage();
                 page.TestPage = testPg[i];
-                thereIsByte.Add(page);
+                retList.Add(page);
             }
 
-            return thereIsByte;
+            return retList;
         }
         #endregion
 
