@@ -664,16 +664,16 @@ namespace PRG007_V3.Device
             // The level value indexes _UsCfg directly, so it must be in the range 0..8. Any higher
             // value throws IndexOutOfRangeException.
             int indexUSlvl = writeParameter.ModifiedparameterData.Value[0];
-            byte csVal = _UsCfg[indexUSlvl, 0];
-            byte cfVal = _UsCfg[indexUSlvl, 1];
+            byte cfVal = _UsCfg[indexUSlvl, 0];
+            byte csVal = _UsCfg[indexUSlvl, 1];
 
             List<HiddenRowParameter> parRow = writeParameter.ModifiedparameterData.HiddenParameters;
             // Hidden row 0 gets column 1 of _UsCfg and hidden row 1 gets column 0.
             // ManageUSData_Reading compares CF with column 0 and CS with column 1, so this order
             // decides which register each byte lands in. Both are set from one row; for level 1,
             // row 0 gets 0x1A and row 1 gets 0x01.
-            parRow[0].Value[0] = cfVal;
-            parRow[1].Value[0] = csVal;
+            parRow[0].Value[0] = csVal;
+            parRow[1].Value[0] = cfVal;
 
             return parRow;
         }
