@@ -186,8 +186,7 @@ namespace PRG007_V3.Device
         public byte[] GetPassword()
         {
             // This model has no password, so an empty array is returned.
-            byte[] temp = new byte[0];
-            return temp;
+            return new byte[0];
         }
 
         public bool IsFwUpdateSupported
@@ -237,7 +236,7 @@ namespace PRG007_V3.Device
             const int _IDPar_USOption_CS = 0x0014;
             const int _IDPar_USOption_CF = 0x0015;
 
-            DeviceParameterInfo tmpPar = new DeviceParameterInfo();
+            DeviceParameterInfo tmpPar;
             _OverrideManager.Reset();
             _AntiCarJackingManager.Reset();
 
@@ -304,7 +303,7 @@ namespace PRG007_V3.Device
             // edit.
             _OverrideManager.Reset();
             _AntiCarJackingManager.Reset();
-            DeviceParameterInfo paramInfo = new DeviceParameterInfo();
+            DeviceParameterInfo paramInfo;
 
             if (ThirdButtonManager(pages))
             {
@@ -422,9 +421,8 @@ namespace PRG007_V3.Device
             }
             for (int i = 0; i < eePages.Count; i++)
             {
-                GuiManager.EEpromPage eepage = eePages[i];
                 DevicePage page = new DevicePage();
-                page.EePage = eepage;
+                page.EePage = eePages[i];
                 page.Commands = _Command_EEprom;
 
                 // The EEPROM page's buttons are enabled only for commands that exist. With
@@ -485,10 +483,10 @@ namespace PRG007_V3.Device
                 IsOperationEnd = false;
             }
         }
-        private void OverrideManager(DevicePage parameterPages)
+        private void OverrideManager(DevicePage page)
         {
-            parameterPages.ParPage.GetParameterInfo(_OverrideManager.OverrideCode_Id, ref _OverrideManager.OverrideCode_Info);
-            parameterPages.ParPage.GetParameterInfo(_OverrideManager.OverrideLenght_Id, ref _OverrideManager.OverrideLenght_Info);
+            page.ParPage.GetParameterInfo(_OverrideManager.OverrideCode_Id, ref _OverrideManager.OverrideCode_Info);
+            page.ParPage.GetParameterInfo(_OverrideManager.OverrideLenght_Id, ref _OverrideManager.OverrideLenght_Info);
 
             if (_OverrideManager.OverrideCode_Info.Id != 0x0000 && _OverrideManager.OverrideCode_Info.Value != null)
                 _OverrideManager.PageIdx_Code = _OverrideManager.OverrideCode_Info.Page;
@@ -619,7 +617,7 @@ namespace PRG007_V3.Device
         {
             return (b & (1 << bitNumber)) != 0;
         }
-        private void ManageUSData_Reading(DevicePage pages)
+        private void ManageUSData_Reading(DevicePage page)
         {
             const int _IDPar_USOption_CS = 0x0111;
             const int _IDPar_USOption_CF = 0x0112;
@@ -629,9 +627,9 @@ namespace PRG007_V3.Device
             DeviceParameterInfo par_USCF = new DeviceParameterInfo();
             DeviceParameterInfo par_USLvl = new DeviceParameterInfo();
 
-            pages.ParPage.GetParameterInfo(_IDPar_USOption_CS, ref par_USCS);
-            pages.ParPage.GetParameterInfo(_IDPar_USOption_CF, ref par_USCF);
-            pages.ParPage.GetParameterInfo(_IDPar_USOption_LVL, ref par_USLvl);
+            page.ParPage.GetParameterInfo(_IDPar_USOption_CS, ref par_USCS);
+            page.ParPage.GetParameterInfo(_IDPar_USOption_CF, ref par_USCF);
+            page.ParPage.GetParameterInfo(_IDPar_USOption_LVL, ref par_USLvl);
 
             bool foundLvl = false;
             usSensLevels US_Lvl = usSensLevels.US_LVL_NONE;
@@ -657,31 +655,31 @@ namespace PRG007_V3.Device
             }
 
             if (foundLvl) par_USLvl.Value[0] = (byte)US_Lvl;
-            else par_USLvl.Value[0] = (byte)0;
+            else par_USLvl.Value[0] = 0;
 
-            pages.ParPage.SetParameterInfo(_IDPar_USOption_LVL, par_USLvl);
+            page.ParPage.SetParameterInfo(_IDPar_USOption_LVL, par_USLvl);
         }
         private List<HiddenRowParameter> ManageUSData_Writing(WriteData writeParameter)
         {
             // The level value indexes _UsCfg directly, so it must be in the range 0..8. Any higher
             // value throws IndexOutOfRangeException.
-            int indexUSlvl = (int)writeParameter.ModifiedparameterData.Value[0];
-            byte csVal = _UsCfg[indexUSlvl, 0];
-            byte cfVal = _UsCfg[indexUSlvl, 1];
+            int indexUSlvl = writeParameter.ModifiedparameterData.Value[0];
+            byte cfVal = _UsCfg[indexUSlvl, 0];
+            byte csVal = _UsCfg[indexUSlvl, 1];
 
             List<HiddenRowParameter> parRow = writeParameter.ModifiedparameterData.HiddenParameters;
             // Hidden row 0 gets column 1 of _UsCfg and hidden row 1 gets column 0.
             // ManageUSData_Reading compares CF with column 0 and CS with column 1, so this order
             // decides which register each byte lands in. Both are set from one row; for level 1,
             // row 0 gets 0x1A and row 1 gets 0x01.
-            parRow[0].Value[0] = cfVal;
-            parRow[1].Value[0] = csVal;
+            parRow[0].Value[0] = csVal;
+            parRow[1].Value[0] = cfVal;
 
             return parRow;
         }
         private void OrderPageManager(ref List<DevicePage> pages)
         {
-            DeviceParameterInfo p = new DeviceParameterInfo();
+            DeviceParameterInfo p;
             // From the 17th parameter on (index 16 and above), entries move to the second column
             // of the page.
             if (pages[(int)ParameterPageType.PAR_PG_GENERAL].ParPage.Parameters.Count > 0)
@@ -703,12 +701,11 @@ namespace PRG007_V3.Device
         private void ParseMetaData(Dictionary<int, SqlLiteManager.DeviceRowMetaData> metaData)
         {
             Dictionary<int, DeviceParameterInfo> parameters = new Dictionary<int, DeviceParameterInfo>();
-            List<DeviceParameterInfo> guiInfo = new List<DeviceParameterInfo>();
             AssembleDBData(metaData, parameters);
         }
-        private void Init(int maxParameter, int maxparameterPerPg)
+        private void Init(int maxNumOfParameters, int maxParameterPages)
         {
-            base.Init(maxParameter, maxparameterPerPg);
+            base.Init(maxNumOfParameters, maxParameterPages);
         }
         private void CreateEEpages(DeviceCommands command_EEprom)
         {
@@ -840,11 +837,11 @@ namespace PRG007_V3.Device
                 }
             }
 
-            StringBuilder builder_German = new StringBuilder();
-            StringBuilder builder_English = new StringBuilder();
-            StringBuilder builder_Spanish = new StringBuilder();
-            StringBuilder builder_French = new StringBuilder();
-            StringBuilder builder_Italian = new StringBuilder();
+            StringBuilder builder_German;
+            StringBuilder builder_English;
+            StringBuilder builder_Spanish;
+            StringBuilder builder_French;
+            StringBuilder builder_Italian;
 
             if (_eventsDecoded.Count > 0)
             {
@@ -885,11 +882,11 @@ namespace PRG007_V3.Device
         {
             Dictionary<Languages, StringBuilder> _retDecoded = new Dictionary<Languages, StringBuilder>();
 
-            StringBuilder builder_German = new StringBuilder();
-            StringBuilder builder_English = new StringBuilder();
-            StringBuilder builder_Spanish = new StringBuilder();
-            StringBuilder builder_French = new StringBuilder();
-            StringBuilder builder_Italian = new StringBuilder();
+            StringBuilder builder_German;
+            StringBuilder builder_English;
+            StringBuilder builder_Spanish;
+            StringBuilder builder_French;
+            StringBuilder builder_Italian;
 
             string indent = "    ";
             builder_German = new StringBuilder("---------------------------------------------------------------------------\r\n");
@@ -903,7 +900,7 @@ namespace PRG007_V3.Device
             for (int i = 17; i <= 20; i++)
             {
                 string decoded = "";
-                string cellBorder = "";
+                string cellBorder;
 
                 if (i == 17) decoded = indent + "WDG_ARM :  ";
                 else if (i == 18) decoded = indent + "PSO_ARM :  ";

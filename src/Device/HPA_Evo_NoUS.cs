@@ -132,18 +132,18 @@ namespace PRG007_V3.Device
             ParseMetaData(parametersMetaData);
 
             // ORA SI CREANO I COMANDI
-            DeviceCommands _Command_EEprom = new DeviceCommands();
-            _Command_EEprom.ReadPage = MtBusCommands.Device_EEpromBlockRead_ID_13;
-            _Command_EEprom.WritePage = MtBusCommands.Device_EEpromBlockWrite_ID_14;
-            _Command_EEprom.ResetPage = MtBusCommands.No_Command;
-            DeviceCommands _Command_Log = new DeviceCommands();
-            _Command_Log.ReadPage = MtBusCommands.Device_EEreadLog_ID_121;
-            _Command_Log.WritePage = MtBusCommands.No_Command;
-            _Command_Log.ResetPage = MtBusCommands.Device_EEclearLog_ID_121;
-            _Command_Log.ResetPage_protected = MtBusCommands.Device_EEclearReg_ID_121;
+            DeviceCommands cmdEE = new DeviceCommands();
+            cmdEE.ReadPage = MtBusCommands.Device_EEpromBlockRead_ID_13;
+            cmdEE.WritePage = MtBusCommands.Device_EEpromBlockWrite_ID_14;
+            cmdEE.ResetPage = MtBusCommands.No_Command;
+            DeviceCommands cmdLog = new DeviceCommands();
+            cmdLog.ReadPage = MtBusCommands.Device_EEreadLog_ID_121;
+            cmdLog.WritePage = MtBusCommands.No_Command;
+            cmdLog.ResetPage = MtBusCommands.Device_EEclearLog_ID_121;
+            cmdLog.ResetPage_protected = MtBusCommands.Device_EEclearReg_ID_121;
             
-            CreateEEpages(_Command_EEprom);
-            CreateParametersPages(_Command_EEprom, _Command_Log);
+            CreateEEpages(cmdEE);
+            CreateParametersPages(cmdEE, cmdLog);
             CreateTestPages();
 
         }
@@ -225,7 +225,7 @@ namespace PRG007_V3.Device
             int AcjTowTime_Id = 20;
             int AcjTowActivationTime_Id = 21;
 
-            DeviceParameterInfo parameterInfo = new DeviceParameterInfo();
+            DeviceParameterInfo parameterInfo;
             // Runs before the managers below, which read from the same pages. It dereferences
             // Parameters for pages 0 and 1 without a null check, even though the checks below
             // allow for null.
@@ -328,7 +328,7 @@ namespace PRG007_V3.Device
                                                 ref List<DeviceParameterInfo> parToModify)
         {
             bool fieldsModified = false;
-            DeviceParameterInfo info = new DeviceParameterInfo();
+            DeviceParameterInfo info;
             DevicePage tmpDevPage;            
             
             // Init internal variables
@@ -406,7 +406,7 @@ namespace PRG007_V3.Device
         /// </summary>
         public List<DevicePage> GetPages()
         {            
-            List<DevicePage> thereIsByte = new List<DevicePage>();
+            List<DevicePage> retList = new List<DevicePage>();
             Dictionary<int, ParametersPage> parameterPg = this.ParameterPages;           
             Dictionary<int, EEpromPage> eePg = this.EEpromPages;
             Dictionary<int, TestModePage> testPg = this.TestPages;            
@@ -439,14 +439,13 @@ namespace PRG007_V3.Device
                 if (page.Commands.ResetPage_protected != MtBusCommands.No_Command)
                     page.ParPage.EnableReset_Special = true;
 
-                thereIsByte.Add(page);
+                retList.Add(page);
             }
 
             for (int i = 0; i < eePg.Count; i++)
             {
-                EEpromPage eEpPg = eePg[i];
                 DevicePage page = new DevicePage();
-                page.EePage = eEpPg;
+                page.EePage = eePg[i];
                 page.Commands = _Command_EEprom;
                 if (_Command_EEprom.ReadPage != MtBusCommands.No_Command)
                     page.EePage.GuiButtonsState.EnableLoad = true;
@@ -454,27 +453,27 @@ namespace PRG007_V3.Device
                     page.EePage.GuiButtonsState.EnableStore = true;
                 if (_Command_EEprom.ResetPage != MtBusCommands.No_Command)
                     page.EePage.GuiButtonsState.EnableReset = true;
-                thereIsByte.Add(page);
+                retList.Add(page);
             }
             for (int i = 0; i < testPg.Count; i++)
             {
                 DevicePage page = new DevicePage();
                 page.TestPage = testPg[i];
-                thereIsByte.Add(page);
+                retList.Add(page);
             }
 
-            return thereIsByte;
+            return retList;
         }
         #endregion
 
         #region "PrivateMethod's"
 
-        void OverrideManager(DevicePage parameterPages)
+        void OverrideManager(DevicePage page)
         {
-            parameterPages.ParPage.GetParameterInfo(_OverrideManager.OverrideCode_Id,
+            page.ParPage.GetParameterInfo(_OverrideManager.OverrideCode_Id,
                                                      ref _OverrideManager.OverrideCode_Info);
 
-            parameterPages.ParPage.GetParameterInfo(_OverrideManager.OverrideLenght_Id,
+            page.ParPage.GetParameterInfo(_OverrideManager.OverrideLenght_Id,
                                                      ref _OverrideManager.OverrideLenght_Info);
 
             
@@ -635,7 +634,7 @@ namespace PRG007_V3.Device
         }
         void OrderPageManager(ref List<DevicePage> pages)
         {
-            DeviceParameterInfo info = new DeviceParameterInfo();
+            DeviceParameterInfo info;
             //second page start from
             if (pages[0].ParPage.Parameters.Count > 0)
             {
@@ -664,9 +663,7 @@ namespace PRG007_V3.Device
         }
         void ParseMetaData(Dictionary<int, SqlLiteManager.DeviceRowMetaData> metaData)
         {
-            bool found = false;
             Dictionary<int, DeviceParameterInfo> parameterListTmp = new Dictionary<int, DeviceParameterInfo>();
-            List<DeviceParameterInfo> ownerParameters = new List<DeviceParameterInfo>();
 
 
             byte[,] pageCheckArray = new byte[10,1];
@@ -692,10 +689,6 @@ namespace PRG007_V3.Device
                 {
                     break;
                 }
-
-                //Getfirmware version
-                if (metaData[i].Parameter_Id == 9)
-                    found = true;
 
                 // The same parameter appears in one row per value-language pair. The first row
                 // builds the info, and later rows only add entries to Values. A repeated
@@ -725,9 +718,9 @@ namespace PRG007_V3.Device
             }
             parametersToManage = parameterListTmp;
         }
-        void Init(int maxParameter, int maxparameterPerPg)
+        void Init(int maxNumOfParameters, int maxParameterPages)
         {
-            base.Init(maxParameter, maxparameterPerPg);         
+            base.Init(maxNumOfParameters, maxParameterPages);         
         }
 
         /// <summary>
@@ -806,7 +799,7 @@ namespace PRG007_V3.Device
 
 
             // DECODE RAW LOG STREAM
-            for (int i = (int)logCnt-1; i >= 0; i--)
+            for (int i = logCnt-1; i >= 0; i--)
             {
                 LOG_HPA_2017 eventType = (LOG_HPA_2017)dataLog[0][i];
                 // Empty slots are filtered out here, so the EMPTY case inside the switch is never
@@ -882,11 +875,11 @@ namespace PRG007_V3.Device
                 }
             }
             // DECODE APPLICATION STREAM USING 
-            StringBuilder LogGermanDesc = new StringBuilder();
-            StringBuilder LogEnglishDesc = new StringBuilder();
-            StringBuilder LogSpanishDesc = new StringBuilder();
-            StringBuilder LogFrenchDesc = new StringBuilder();
-            StringBuilder LogItalianDesc = new StringBuilder();
+            StringBuilder LogGermanDesc;
+            StringBuilder LogEnglishDesc;
+            StringBuilder LogSpanishDesc;
+            StringBuilder LogFrenchDesc;
+            StringBuilder LogItalianDesc;
 
             // When every slot is empty or logCnt is zero, each language gets only the
             // LOG_EMPTY_LOGMEM label instead of a table.
@@ -937,11 +930,11 @@ namespace PRG007_V3.Device
         private Dictionary<Languages, StringBuilder> LogRegistersDecode(List<byte[]> dataLog)
         {
             Dictionary<Languages, StringBuilder> returnVal = new Dictionary<Languages, StringBuilder>();
-            StringBuilder LogGermanDesc = new StringBuilder();
-            StringBuilder LogEnglishDesc = new StringBuilder();
-            StringBuilder LogSpanishDesc = new StringBuilder();
-            StringBuilder LogFrenchDesc = new StringBuilder();
-            StringBuilder LogItalianDesc = new StringBuilder();
+            StringBuilder LogGermanDesc;
+            StringBuilder LogEnglishDesc;
+            StringBuilder LogSpanishDesc;
+            StringBuilder LogFrenchDesc;
+            StringBuilder LogItalianDesc;
             string space = "    ";
 
             LogGermanDesc = new StringBuilder("---------------------------------------------------------------------------\r\n");
@@ -955,7 +948,7 @@ namespace PRG007_V3.Device
             for (int i = 17; i <= 20; i++)
             {
                 string first = "";
-                string towrite = "";
+                string towrite;
                 if (i == 17)
                     first = space + "WDG_ARM :  ";
                 else if (i == 18)
