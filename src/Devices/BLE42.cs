@@ -50,7 +50,7 @@ namespace PRG007_V3.Devices {
         /// it into test command 6 with payload 0x28, and each tag-mode write queues it as a
         /// follow-up send.
         /// </summary>
-        private int _B9Config_PollingID = 2147483647;
+        private int _B9Config_PollingID = int.MaxValue;
         /// <summary>
         /// Test command id for signal polling. Writes of parameter 257 are sent with this id, and
         /// replies with this id carry one status byte followed by five signal bytes.
