@@ -563,7 +563,7 @@ namespace PRG007_V3.Devices {
                      modifiedParInfos.Id == _MacManager.MAC_3_Cfg_Id ||
                      modifiedParInfos.Id == _MacManager.MAC_4_Cfg_Id ||
                      modifiedParInfos.Id == 245 ||
-                     modifiedParInfos.Id == 246 )
+                     modifiedParInfos.Id == _MacManager.MAC_5_Cfg_Id )
             {
                 
                 GuiManager.DeviceParameterInfo tempDeviceParReadOp =   new GuiManager.DeviceParameterInfo();
@@ -899,7 +899,7 @@ namespace PRG007_V3.Devices {
             else if (writeParameter.ModifiedparameterData.Id == 237)
                 msgArray = writeParameter.ModifiedparameterData.Value;
 
-            else if (writeParameter.ModifiedparameterData.Id == 59)//Current rssi
+            else if (writeParameter.ModifiedparameterData.Id == _RssiCurrentManager.RssiCurrente_Id)//Current rssi
                 retVal = WriteOpType.WRITE_TYPE_SKIP;
 
             else if (writeParameter.ModifiedparameterData.Id == 46) {

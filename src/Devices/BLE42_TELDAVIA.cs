@@ -347,7 +347,7 @@ namespace PRG007_V3.Devices
                 _IsPollingActive = 0;
                 modificationsToDo = false;
             }
-            else if (modifiedParInfos.Id == 238 || modifiedParInfos.Id == 240 || modifiedParInfos.Id == 242 || modifiedParInfos.Id == 244 || modifiedParInfos.Id == 245 || modifiedParInfos.Id == 246)
+            else if (modifiedParInfos.Id == _MacManager.MAC_1_Cfg_Id || modifiedParInfos.Id == _MacManager.MAC_2_Cfg_Id || modifiedParInfos.Id == _MacManager.MAC_3_Cfg_Id || modifiedParInfos.Id == _MacManager.MAC_4_Cfg_Id || modifiedParInfos.Id == 245 || modifiedParInfos.Id == _MacManager.MAC_5_Cfg_Id)
             {
                 int pageIdx = 0;
 
@@ -449,7 +449,7 @@ namespace PRG007_V3.Devices
                 DevicePage pag = pages[0];
                 GuiManager.DeviceParameterInfo rssiReadingSave = new GuiManager.DeviceParameterInfo();
 
-                pag.ParPage.GetParameterInfo(59, ref rssiReadingSave);
+                pag.ParPage.GetParameterInfo(_RssiCurrentManager.RssiCurrente_Id, ref rssiReadingSave);
                 // The copy starts at offset 1 to skip the flag byte. The count comes from the size
                 // of parameter 59, so that size must not exceed 5.
                 Array.Copy(modifiedParInfos.Value, 1, rssiReadingSave.Value, 0, rssiReadingSave.Size);
@@ -467,7 +467,7 @@ namespace PRG007_V3.Devices
                 modifiedParInfos.Value[0] = 0;
 
                 pag = pages[0];
-                pag.ParPage.SetParameterInfo(59, rssiReadingSave);
+                pag.ParPage.SetParameterInfo(_RssiCurrentManager.RssiCurrente_Id, rssiReadingSave);
 
                 // Only while polling is active does the refreshed reading go back to the GUI.
                 if (_IsPollingActive == 1)
@@ -705,7 +705,7 @@ namespace PRG007_V3.Devices
             {
                 msg = writeParameter.ModifiedparameterData.Value;
             }
-            else if (writeParameter.ModifiedparameterData.Id == 59)
+            else if (writeParameter.ModifiedparameterData.Id == _RssiCurrentManager.RssiCurrente_Id)
             {
                 // Parameter 59 is a read-only display and is never written.
                 isToSend = WriteOpType.WRITE_TYPE_SKIP;
@@ -724,7 +724,7 @@ namespace PRG007_V3.Devices
                 msg[3] = 0;
                 msg[4] = 0;
             }
-            else if (writeParameter.ModifiedparameterData.Id == 47) // RSSI set level in sens
+            else if (writeParameter.ModifiedparameterData.Id == _RssiLevelManager.RssiLevelValue_Id) // RSSI set level in sens
             {
                 // In text-box mode the value holds decimal digits, most significant first. They
                 // are reversed and summed by powers of ten. For example, digits 2,0,5 are reversed
@@ -756,11 +756,11 @@ namespace PRG007_V3.Devices
 
                 msg = msgRevert;
             }
-            else if (writeParameter.ModifiedparameterData.Id == 36 ||
-                writeParameter.ModifiedparameterData.Id == 37 ||
-                writeParameter.ModifiedparameterData.Id == 38 ||
-                writeParameter.ModifiedparameterData.Id == 39 ||
-                writeParameter.ModifiedparameterData.Id == 40)
+            else if (writeParameter.ModifiedparameterData.Id == _MacManager.MAC_1_Id ||
+                writeParameter.ModifiedparameterData.Id == _MacManager.MAC_2_Id ||
+                writeParameter.ModifiedparameterData.Id == _MacManager.MAC_3_Id ||
+                writeParameter.ModifiedparameterData.Id == _MacManager.MAC_4_Id ||
+                writeParameter.ModifiedparameterData.Id == _MacManager.MAC_5_Id)
             {
                 // MAC rows are edited as nibbles in the GUI and packed back to device byte order.
                 msgRevert = MAC_fromGui2EE(writeParameter);
