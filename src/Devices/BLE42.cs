@@ -474,7 +474,6 @@ namespace PRG007_V3.Devices {
                 GuiManager.ColorGorup tempColorToSet = GuiManager.ColorGorup.COLOR_DEFAULT;
 
                 for (int i = 0; i < _ArrayMACsDisabledInfo.Length; i++){
-                    List<GuiManager.DeviceParameterInfo> infos = new List<GuiManager.DeviceParameterInfo>();
                     tempParPage.ParPage.GetParameterInfo(_ArrayMACsDisabledInfo[i], ref tempPar);
                     // Alternate slots get different colour groups: slots 1, 3 and 5 use group 4,
                     // and slots 2 and 4 use group 2.
@@ -1209,12 +1208,6 @@ namespace PRG007_V3.Devices {
                     else
                         _RssiCurrentManager.RssiCurent_info.Value[4] = 0;
 
-                    int tempPing0 = _RssiCurrentManager.RssiCurent_info.Value[0];
-                    int tempPing1 = _RssiCurrentManager.RssiCurent_info.Value[1];
-                    int tempPing2 = _RssiCurrentManager.RssiCurent_info.Value[2];
-                    int tempPing3 = _RssiCurrentManager.RssiCurent_info.Value[3];
-                    int tempPing4 = _RssiCurrentManager.RssiCurent_info.Value[4];
-
                     _RssiCurrentManager.IsOperationEnd = true;
                 }
                 else
@@ -1489,7 +1482,6 @@ namespace PRG007_V3.Devices {
         private void ParseMetaData(Dictionary<int,  SqlLiteManager.DeviceRowMetaData> metaData) {
             //Get all parameters.
             Dictionary<int, GuiManager.DeviceParameterInfo> result = new Dictionary<int, GuiManager.DeviceParameterInfo>();
-            List<GuiManager.DeviceParameterInfo> tempParList = new List<GuiManager.DeviceParameterInfo>();
 
             base.AssembleDBData(metaData, result);
         }
