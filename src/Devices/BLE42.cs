@@ -946,8 +946,7 @@ namespace PRG007_V3.Devices {
             {
                 // A tag address typed as hex digits is packed into bytes in reverse order, so that
                 // it matches the device byte order.
-                temp = MAC_fromGui2EE(writeParameter);
-                msgArray = temp;
+                msgArray = MAC_fromGui2EE(writeParameter);
             }
             else if (writeParameter.ModifiedparameterData.Type != GuiManager.ControlType.ROW_TEXT_BOX)
             {
@@ -957,8 +956,7 @@ namespace PRG007_V3.Devices {
             }
             else
             {
-                temp = writeParameter.ModifiedparameterData.Value;
-                msgArray = temp;
+                msgArray = writeParameter.ModifiedparameterData.Value;
             }
             writeParameter.MsgToSend = msgArray;
 

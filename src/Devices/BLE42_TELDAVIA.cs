@@ -763,9 +763,7 @@ namespace PRG007_V3.Devices
                 writeParameter.ModifiedparameterData.Id == _MacManager.MAC_5_Id)
             {
                 // MAC rows are edited as nibbles in the GUI and packed back to device byte order.
-                msgRevert = MAC_fromGui2EE(writeParameter);
-
-                msg = msgRevert;
+                msg = MAC_fromGui2EE(writeParameter);
             }
             else if (writeParameter.ModifiedparameterData.Type != GuiManager.ControlType.ROW_TEXT_BOX)
             {
@@ -775,8 +773,7 @@ namespace PRG007_V3.Devices
             }
             else
             {
-                msgRevert = writeParameter.ModifiedparameterData.Value;
-                msg = msgRevert;
+                msg = writeParameter.ModifiedparameterData.Value;
             }
 
             writeParameter.MsgToSend = msg;
