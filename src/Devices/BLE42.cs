@@ -786,7 +786,7 @@ namespace PRG007_V3.Devices {
         public WriteOpType WriteParameters(ref WriteData writeParameter, ref List<GuiManager.ParameterRowDescriptor> multySendParameters){
 
             byte[] msgArray = new byte[writeParameter.ModifiedparameterData.Value.Length];
-            byte[] temp = null;
+            byte[] temp;
             WriteOpType retVal = WriteOpType.WRITE_TYPE_NONE;
             GuiManager.ParameterRowDescriptor tempmultipleSend = new GuiManager.ParameterRowDescriptor();
             _CycleCounter = 0;
@@ -920,12 +920,11 @@ namespace PRG007_V3.Devices {
                 // example 1,2,8 gives 128. The sum is computed in bytes, so values above 255 wrap
                 // around.
                 if (_EnableRSSI_byTextBox) {
-                    byte[] arrayData = new byte[writeParameter.ModifiedparameterData.Value.Length];
-                    arrayData = (byte[])writeParameter.ModifiedparameterData.Value.Clone();
+                    byte[] arrayData = (byte[])writeParameter.ModifiedparameterData.Value.Clone();
                     Array.Reverse(arrayData);
                     temp = new byte[1];
                     for (int i = 0; i < arrayData.Length; i++) {
-                        byte tempValTmp = 0;
+                        byte tempValTmp;
                         double tempMulti = Math.Pow(10, i);
                         if (i == 0)
                             tempValTmp = arrayData[i];

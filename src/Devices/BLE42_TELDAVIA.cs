@@ -578,7 +578,7 @@ namespace PRG007_V3.Devices
         public WriteOpType WriteParameters(ref WriteData writeParameter, ref List<GuiManager.ParameterRowDescriptor> multySendParameters)
         {
             byte[] msg = new byte[writeParameter.ModifiedparameterData.Value.Length];
-            byte[] msgRevert = null;
+            byte[] msgRevert;
             WriteOpType isToSend = WriteOpType.WRITE_TYPE_NONE;
             GuiManager.ParameterRowDescriptor pollingCfg = new GuiManager.ParameterRowDescriptor();
 
@@ -732,8 +732,7 @@ namespace PRG007_V3.Devices
                 // result fits one byte.
                 if (_EnableRSSI_byTextBox)
                 {
-                    byte[] valToSave = new byte[writeParameter.ModifiedparameterData.Value.Length];
-                    valToSave = (byte[])writeParameter.ModifiedparameterData.Value.Clone();
+                    byte[] valToSave = (byte[])writeParameter.ModifiedparameterData.Value.Clone();
 
                     Array.Reverse(valToSave);
 
@@ -741,7 +740,7 @@ namespace PRG007_V3.Devices
 
                     for (int i = 0; i < valToSave.Length; i++)
                     {
-                        byte workVal = 0;
+                        byte workVal;
                         double power = Math.Pow(10, i);
                         if (i == 0)
                             workVal = valToSave[i];
