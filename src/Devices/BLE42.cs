@@ -1297,7 +1297,7 @@ namespace PRG007_V3.Devices {
         /// mode flag bit. The three entries get a colour, a lock state and DoNotSave.
         /// </summary>
         private void ManageMAC(bool isReadOnly, GuiManager.ColorGorup colorToSet ,GuiManager.DeviceParameterInfo parInfo, ref List<DevicePage> pages){
-            bool isDevEnabled = false;
+            bool isDevDisabled = false;
             DevicePage tempParPage;
             GuiManager.DeviceParameterInfo tempParInfo = new GuiManager.DeviceParameterInfo();
             GuiManager.DeviceParameterInfo macPolModDevInfo = new GuiManager.DeviceParameterInfo();
@@ -1307,12 +1307,12 @@ namespace PRG007_V3.Devices {
             {
                 // Slot 1 treats any set masked bit as enabled (>= 1). Slots 2 to 5 use > 1
                 // instead.
-                isDevEnabled = (parInfo.Value[0] & parInfo.BitMask) >= 1;
+                isDevDisabled = (parInfo.Value[0] & parInfo.BitMask) >= 1;
 
                 //Read Related MAC Value
                 tempParPage = pages[1];
                 tempParPage.ParPage.GetParameterInfo(_MacManager.MAC_1_Id, ref tempParInfo);
-                tempParInfo.GuiInfo.Disabled = isDevEnabled;
+                tempParInfo.GuiInfo.Disabled = isDevDisabled;
                 tempParInfo.GuiInfo.TxtBox_Mode = GuiManager.TextBoxMode.TXTBX_MODE_hex;
                 //END
                 MAC_fromEE2Gui(ref tempParInfo.Value);
@@ -1324,7 +1324,7 @@ namespace PRG007_V3.Devices {
                 tempParPage = pages[1];
                 tempParPage.ParPage.GetParameterInfo(239, ref macPolModConfig);
                 macPolModDevInfo.GuiInfo.Color = colorToSet;
-                macPolModDevInfo.GuiInfo.Disabled = isDevEnabled;
+                macPolModDevInfo.GuiInfo.Disabled = isDevDisabled;
                 macPolModDevInfo.Value = new byte[1];
                 if ((macPolModConfig.Value[0] & macPolModConfig.BitMask) >= 1)
                     macPolModDevInfo.Value[0] = 1;
@@ -1336,12 +1336,12 @@ namespace PRG007_V3.Devices {
 
             else if (parInfo.Id == _MacManager.MACdisabledInfo_2_Id)
             {
-                isDevEnabled = (parInfo.Value[0] & parInfo.BitMask) > 1;
+                isDevDisabled = (parInfo.Value[0] & parInfo.BitMask) > 1;
 
                 //Read Related MAC Value
                 tempParPage = pages[1];
                 tempParPage.ParPage.GetParameterInfo(_MacManager.MAC_2_Id, ref tempParInfo);
-                tempParInfo.GuiInfo.Disabled = isDevEnabled;
+                tempParInfo.GuiInfo.Disabled = isDevDisabled;
                 tempParInfo.GuiInfo.TxtBox_Mode = GuiManager.TextBoxMode.TXTBX_MODE_hex;
                 //END
                 MAC_fromEE2Gui(ref tempParInfo.Value);
@@ -1353,7 +1353,7 @@ namespace PRG007_V3.Devices {
                 tempParPage = pages[1];
                 tempParPage.ParPage.GetParameterInfo(241, ref macPolModConfig);
                 macPolModDevInfo.GuiInfo.Color = colorToSet;
-                macPolModDevInfo.GuiInfo.Disabled = isDevEnabled;
+                macPolModDevInfo.GuiInfo.Disabled = isDevDisabled;
                 macPolModDevInfo.Value = new byte[1];
                 if ((macPolModConfig.Value[0] & macPolModConfig.BitMask) >= 1)
                     macPolModDevInfo.Value[0] = 1;
@@ -1364,12 +1364,12 @@ namespace PRG007_V3.Devices {
             }
 
             else if (parInfo.Id == _MacManager.MACdisabledInfo_3_Id){
-                isDevEnabled = (parInfo.Value[0] & parInfo.BitMask) > 1;
+                isDevDisabled = (parInfo.Value[0] & parInfo.BitMask) > 1;
 
                 //Read Related MAC Value
                 tempParPage = pages[1];
                 tempParPage.ParPage.GetParameterInfo(_MacManager.MAC_3_Id, ref tempParInfo);
-                tempParInfo.GuiInfo.Disabled = isDevEnabled;
+                tempParInfo.GuiInfo.Disabled = isDevDisabled;
                 tempParInfo.GuiInfo.TxtBox_Mode = GuiManager.TextBoxMode.TXTBX_MODE_hex;
                 //END
                 MAC_fromEE2Gui(ref tempParInfo.Value);
@@ -1381,7 +1381,7 @@ namespace PRG007_V3.Devices {
                 tempParPage = pages[1];
                 tempParPage.ParPage.GetParameterInfo(243, ref macPolModConfig);
                 macPolModDevInfo.GuiInfo.Color = colorToSet;
-                macPolModDevInfo.GuiInfo.Disabled = isDevEnabled;
+                macPolModDevInfo.GuiInfo.Disabled = isDevDisabled;
                 macPolModDevInfo.Value = new byte[1];
                 if ((macPolModConfig.Value[0] & macPolModConfig.BitMask) >= 1)
                     macPolModDevInfo.Value[0] = 1;
@@ -1392,12 +1392,12 @@ namespace PRG007_V3.Devices {
             }
             else if (parInfo.Id == _MacManager.MACdisabledInfo_4_Id)
             {
-                isDevEnabled = (parInfo.Value[0] & parInfo.BitMask) > 1;
+                isDevDisabled = (parInfo.Value[0] & parInfo.BitMask) > 1;
 
                 //Read Related MAC Value
                 tempParPage = pages[1];
                 tempParPage.ParPage.GetParameterInfo(_MacManager.MAC_4_Id, ref tempParInfo);
-                tempParInfo.GuiInfo.Disabled = isDevEnabled;
+                tempParInfo.GuiInfo.Disabled = isDevDisabled;
                 tempParInfo.GuiInfo.TxtBox_Mode = GuiManager.TextBoxMode.TXTBX_MODE_hex;
                 //END
                 MAC_fromEE2Gui(ref tempParInfo.Value);
@@ -1409,7 +1409,7 @@ namespace PRG007_V3.Devices {
                 tempParPage = pages[1];
                 tempParPage.ParPage.GetParameterInfo(245, ref macPolModConfig);
                 macPolModDevInfo.GuiInfo.Color = colorToSet;
-                macPolModDevInfo.GuiInfo.Disabled = isDevEnabled;
+                macPolModDevInfo.GuiInfo.Disabled = isDevDisabled;
                 macPolModDevInfo.Value = new byte[1];
                 if ((macPolModConfig.Value[0] & macPolModConfig.BitMask) >= 1)
                     macPolModDevInfo.Value[0] = 1;
@@ -1419,12 +1419,12 @@ namespace PRG007_V3.Devices {
                 //MAC POLMODE END
             }
             else if (parInfo.Id == _MacManager.MACdisabledInfo_5_Id){
-                isDevEnabled = (parInfo.Value[0] & parInfo.BitMask) > 1;
+                isDevDisabled = (parInfo.Value[0] & parInfo.BitMask) > 1;
 
                 //Read Related MAC Value
                 tempParPage = pages[1];
                 tempParPage.ParPage.GetParameterInfo(_MacManager.MAC_5_Id, ref tempParInfo);
-                tempParInfo.GuiInfo.Disabled = isDevEnabled;
+                tempParInfo.GuiInfo.Disabled = isDevDisabled;
                 tempParInfo.GuiInfo.TxtBox_Mode = GuiManager.TextBoxMode.TXTBX_MODE_hex;
                 //END
                 MAC_fromEE2Gui(ref tempParInfo.Value);
@@ -1436,7 +1436,7 @@ namespace PRG007_V3.Devices {
                 tempParPage = pages[1];
                 tempParPage.ParPage.GetParameterInfo(247, ref macPolModConfig);
                 macPolModDevInfo.GuiInfo.Color = colorToSet;
-                macPolModDevInfo.GuiInfo.Disabled = isDevEnabled;
+                macPolModDevInfo.GuiInfo.Disabled = isDevDisabled;
                 macPolModDevInfo.Value = new byte[1];
                 if ((macPolModConfig.Value[0] & macPolModConfig.BitMask) >= 1)
                     macPolModDevInfo.Value[0] = 1;
