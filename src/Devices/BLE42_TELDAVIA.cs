@@ -351,71 +351,71 @@ namespace PRG007_V3.Devices
             {
                 int pageIdx = 0;
 
-                GuiManager.DeviceParameterInfo par238Mod = new GuiManager.DeviceParameterInfo();
-                GuiManager.DeviceParameterInfo par240 = new GuiManager.DeviceParameterInfo();
-                GuiManager.DeviceParameterInfo par242 = new GuiManager.DeviceParameterInfo();
-                GuiManager.DeviceParameterInfo par244 = new GuiManager.DeviceParameterInfo();
-                GuiManager.DeviceParameterInfo par245 = new GuiManager.DeviceParameterInfo();
-                GuiManager.DeviceParameterInfo par246 = new GuiManager.DeviceParameterInfo();
+                GuiManager.DeviceParameterInfo parCurrOp = new GuiManager.DeviceParameterInfo();
+                GuiManager.DeviceParameterInfo parOtherOp1 = new GuiManager.DeviceParameterInfo();
+                GuiManager.DeviceParameterInfo parOtherOp2 = new GuiManager.DeviceParameterInfo();
+                GuiManager.DeviceParameterInfo parOtherOp3 = new GuiManager.DeviceParameterInfo();
+                GuiManager.DeviceParameterInfo parOtherOp4 = new GuiManager.DeviceParameterInfo();
+                GuiManager.DeviceParameterInfo parOtherOp5 = new GuiManager.DeviceParameterInfo();
 
                 switch (modifiedParInfos.Id)
                 {
                     case 238:
                         _DisabledRSSIMonitor = true;
-                        pages[pageIdx].ParPage.GetParameterInfo(240, ref par240);
-                        pages[pageIdx].ParPage.GetParameterInfo(242, ref par242);
-                        pages[pageIdx].ParPage.GetParameterInfo(244, ref par244);
-                        pages[pageIdx].ParPage.GetParameterInfo(245, ref par245);
-                        pages[pageIdx].ParPage.GetParameterInfo(246, ref par246);
-                        pages[pageIdx].ParPage.GetParameterInfo(238, ref par238Mod);
+                        pages[pageIdx].ParPage.GetParameterInfo(240, ref parOtherOp1);
+                        pages[pageIdx].ParPage.GetParameterInfo(242, ref parOtherOp2);
+                        pages[pageIdx].ParPage.GetParameterInfo(244, ref parOtherOp3);
+                        pages[pageIdx].ParPage.GetParameterInfo(245, ref parOtherOp4);
+                        pages[pageIdx].ParPage.GetParameterInfo(246, ref parOtherOp5);
+                        pages[pageIdx].ParPage.GetParameterInfo(238, ref parCurrOp);
                         break;
                     case 240:
                         _DisabledRSSIMonitor = true;
-                        pages[pageIdx].ParPage.GetParameterInfo(238, ref par240);
-                        pages[pageIdx].ParPage.GetParameterInfo(242, ref par242);
-                        pages[pageIdx].ParPage.GetParameterInfo(244, ref par244);
-                        pages[pageIdx].ParPage.GetParameterInfo(245, ref par245);
-                        pages[pageIdx].ParPage.GetParameterInfo(246, ref par246);
-                        pages[pageIdx].ParPage.GetParameterInfo(240, ref par238Mod);
+                        pages[pageIdx].ParPage.GetParameterInfo(238, ref parOtherOp1);
+                        pages[pageIdx].ParPage.GetParameterInfo(242, ref parOtherOp2);
+                        pages[pageIdx].ParPage.GetParameterInfo(244, ref parOtherOp3);
+                        pages[pageIdx].ParPage.GetParameterInfo(245, ref parOtherOp4);
+                        pages[pageIdx].ParPage.GetParameterInfo(246, ref parOtherOp5);
+                        pages[pageIdx].ParPage.GetParameterInfo(240, ref parCurrOp);
                         break;
                     case 242:
                         _DisabledRSSIMonitor = true;
-                        pages[pageIdx].ParPage.GetParameterInfo(238, ref par240);
-                        pages[pageIdx].ParPage.GetParameterInfo(240, ref par242);
-                        pages[pageIdx].ParPage.GetParameterInfo(244, ref par244);
-                        pages[pageIdx].ParPage.GetParameterInfo(245, ref par245);
-                        pages[pageIdx].ParPage.GetParameterInfo(246, ref par246);
-                        pages[pageIdx].ParPage.GetParameterInfo(242, ref par238Mod);
+                        pages[pageIdx].ParPage.GetParameterInfo(238, ref parOtherOp1);
+                        pages[pageIdx].ParPage.GetParameterInfo(240, ref parOtherOp2);
+                        pages[pageIdx].ParPage.GetParameterInfo(244, ref parOtherOp3);
+                        pages[pageIdx].ParPage.GetParameterInfo(245, ref parOtherOp4);
+                        pages[pageIdx].ParPage.GetParameterInfo(246, ref parOtherOp5);
+                        pages[pageIdx].ParPage.GetParameterInfo(242, ref parCurrOp);
                         break;
                     case 244:
                         _DisabledRSSIMonitor = true;
-                        pages[pageIdx].ParPage.GetParameterInfo(238, ref par240);
-                        pages[pageIdx].ParPage.GetParameterInfo(240, ref par242);
-                        pages[pageIdx].ParPage.GetParameterInfo(242, ref par244);
-                        pages[pageIdx].ParPage.GetParameterInfo(245, ref par245);
-                        pages[pageIdx].ParPage.GetParameterInfo(246, ref par246);
-                        pages[pageIdx].ParPage.GetParameterInfo(244, ref par238Mod);
+                        pages[pageIdx].ParPage.GetParameterInfo(238, ref parOtherOp1);
+                        pages[pageIdx].ParPage.GetParameterInfo(240, ref parOtherOp2);
+                        pages[pageIdx].ParPage.GetParameterInfo(242, ref parOtherOp3);
+                        pages[pageIdx].ParPage.GetParameterInfo(245, ref parOtherOp4);
+                        pages[pageIdx].ParPage.GetParameterInfo(246, ref parOtherOp5);
+                        pages[pageIdx].ParPage.GetParameterInfo(244, ref parCurrOp);
                         break;
                     case 245:
-                        pages[pageIdx].ParPage.GetParameterInfo(238, ref par240);
-                        pages[pageIdx].ParPage.GetParameterInfo(240, ref par242);
-                        pages[pageIdx].ParPage.GetParameterInfo(242, ref par244);
-                        pages[pageIdx].ParPage.GetParameterInfo(244, ref par245);
-                        pages[pageIdx].ParPage.GetParameterInfo(246, ref par246);
-                        pages[pageIdx].ParPage.GetParameterInfo(245, ref par238Mod);
+                        pages[pageIdx].ParPage.GetParameterInfo(238, ref parOtherOp1);
+                        pages[pageIdx].ParPage.GetParameterInfo(240, ref parOtherOp2);
+                        pages[pageIdx].ParPage.GetParameterInfo(242, ref parOtherOp3);
+                        pages[pageIdx].ParPage.GetParameterInfo(244, ref parOtherOp4);
+                        pages[pageIdx].ParPage.GetParameterInfo(246, ref parOtherOp5);
+                        pages[pageIdx].ParPage.GetParameterInfo(245, ref parCurrOp);
                         break;
                     case 246:
                         _DisabledRSSIMonitor = true;
-                        pages[pageIdx].ParPage.GetParameterInfo(238, ref par240);
-                        pages[pageIdx].ParPage.GetParameterInfo(240, ref par242);
-                        pages[pageIdx].ParPage.GetParameterInfo(242, ref par244);
-                        pages[pageIdx].ParPage.GetParameterInfo(244, ref par245);
-                        pages[pageIdx].ParPage.GetParameterInfo(245, ref par246);
-                        pages[pageIdx].ParPage.GetParameterInfo(246, ref par238Mod);
+                        pages[pageIdx].ParPage.GetParameterInfo(238, ref parOtherOp1);
+                        pages[pageIdx].ParPage.GetParameterInfo(240, ref parOtherOp2);
+                        pages[pageIdx].ParPage.GetParameterInfo(242, ref parOtherOp3);
+                        pages[pageIdx].ParPage.GetParameterInfo(244, ref parOtherOp4);
+                        pages[pageIdx].ParPage.GetParameterInfo(245, ref parOtherOp5);
+                        pages[pageIdx].ParPage.GetParameterInfo(246, ref parCurrOp);
                         break;
                 }
 
-                if (!_ReadOnlyOpMode && modifiedParInfos.Value[0] != par238Mod.Value[0])
+                if (!_ReadOnlyOpMode && modifiedParInfos.Value[0] != parCurrOp.Value[0])
                 {
                     _ReadOnlyOpMode = true;
                     _OpModeCurrValue = modifiedParInfos.Value[0];
@@ -423,24 +423,24 @@ namespace PRG007_V3.Devices
                 else if (_OpModeCurrValue != modifiedParInfos.Value[0])
                     _ReadOnlyOpMode = false;
 
-                par240.GuiInfo.ReadOnly = _ReadOnlyOpMode;
+                parOtherOp1.GuiInfo.ReadOnly = _ReadOnlyOpMode;
                 // EventsDisabled stops these programmatic updates from raising further change
                 // events back into this method.
-                par240.GuiInfo.EventsDisabled = true;
-                par242.GuiInfo.ReadOnly = _ReadOnlyOpMode;
-                par242.GuiInfo.EventsDisabled = true;
-                par244.GuiInfo.ReadOnly = _ReadOnlyOpMode;
-                par244.GuiInfo.EventsDisabled = true;
-                par245.GuiInfo.ReadOnly = _ReadOnlyOpMode;
-                par245.GuiInfo.EventsDisabled = true;
-                par246.GuiInfo.ReadOnly = _ReadOnlyOpMode;
-                par246.GuiInfo.EventsDisabled = true;
+                parOtherOp1.GuiInfo.EventsDisabled = true;
+                parOtherOp2.GuiInfo.ReadOnly = _ReadOnlyOpMode;
+                parOtherOp2.GuiInfo.EventsDisabled = true;
+                parOtherOp3.GuiInfo.ReadOnly = _ReadOnlyOpMode;
+                parOtherOp3.GuiInfo.EventsDisabled = true;
+                parOtherOp4.GuiInfo.ReadOnly = _ReadOnlyOpMode;
+                parOtherOp4.GuiInfo.EventsDisabled = true;
+                parOtherOp5.GuiInfo.ReadOnly = _ReadOnlyOpMode;
+                parOtherOp5.GuiInfo.EventsDisabled = true;
 
-                parToModify.Add(par240);
-                parToModify.Add(par242);
-                parToModify.Add(par244);
-                parToModify.Add(par245);
-                parToModify.Add(par246);
+                parToModify.Add(parOtherOp1);
+                parToModify.Add(parOtherOp2);
+                parToModify.Add(parOtherOp3);
+                parToModify.Add(parOtherOp4);
+                parToModify.Add(parOtherOp5);
 
                 modificationsToDo = true;
             }
