@@ -850,9 +850,9 @@ namespace PRG007_V3.Devices
             Message.Type = type;
             messages.Add(Message);
 
-            var p = MsgToGui;
-            if (p != null)
-                p(this, new MessageFromDevice(messages));
+            var handler = MsgToGui;
+            if (handler != null)
+                handler(this, new MessageFromDevice(messages));
         }
 
         /// <summary>
