@@ -766,9 +766,9 @@ namespace PRG007_V3.Devices
             }
             else if (writeParameter.ModifiedparameterData.Type != GuiManager.ControlType.ROW_TEXT_BOX)
             {
-                int invertedId = writeParameter.ModifiedparameterData.Size - 1;
+                int invertedIdx = writeParameter.ModifiedparameterData.Size - 1;
                 for (int j = 0; j < writeParameter.ModifiedparameterData.Size; j++)
-                    msg[j] = writeParameter.ModifiedparameterData.Value[invertedId--];
+                    msg[j] = writeParameter.ModifiedparameterData.Value[invertedIdx--];
             }
             else
             {
