@@ -50,7 +50,7 @@ namespace PRG007_V3.Devices {
         /// it into test command 6 with payload 0x28, and each tag-mode write queues it as a
         /// follow-up send.
         /// </summary>
-        private int _B9Config_PollingID = 2147483647;
+        private int _B9Config_PollingID = int.MaxValue;
         /// <summary>
         /// Test command id for signal polling. Writes of parameter 257 are sent with this id, and
         /// replies with this id carry one status byte followed by five signal bytes.
@@ -474,7 +474,6 @@ namespace PRG007_V3.Devices {
                 GuiManager.ColorGorup tempColorToSet = GuiManager.ColorGorup.COLOR_DEFAULT;
 
                 for (int i = 0; i < _ArrayMACsDisabledInfo.Length; i++){
-                    List<GuiManager.DeviceParameterInfo> infos = new List<GuiManager.DeviceParameterInfo>();
                     tempParPage.ParPage.GetParameterInfo(_ArrayMACsDisabledInfo[i], ref tempPar);
                     // Alternate slots get different colour groups: slots 1, 3 and 5 use group 4,
                     // and slots 2 and 4 use group 2.
@@ -563,7 +562,7 @@ namespace PRG007_V3.Devices {
                      modifiedParInfos.Id == _MacManager.MAC_3_Cfg_Id ||
                      modifiedParInfos.Id == _MacManager.MAC_4_Cfg_Id ||
                      modifiedParInfos.Id == 245 ||
-                     modifiedParInfos.Id == 246 )
+                     modifiedParInfos.Id == _MacManager.MAC_5_Cfg_Id )
             {
                 
                 GuiManager.DeviceParameterInfo tempDeviceParReadOp =   new GuiManager.DeviceParameterInfo();
@@ -787,7 +786,7 @@ namespace PRG007_V3.Devices {
         public WriteOpType WriteParameters(ref WriteData writeParameter, ref List<GuiManager.ParameterRowDescriptor> multySendParameters){
 
             byte[] msgArray = new byte[writeParameter.ModifiedparameterData.Value.Length];
-            byte[] temp = null;
+            byte[] temp;
             WriteOpType retVal = WriteOpType.WRITE_TYPE_NONE;
             GuiManager.ParameterRowDescriptor tempmultipleSend = new GuiManager.ParameterRowDescriptor();
             _CycleCounter = 0;
@@ -899,7 +898,7 @@ namespace PRG007_V3.Devices {
             else if (writeParameter.ModifiedparameterData.Id == 237)
                 msgArray = writeParameter.ModifiedparameterData.Value;
 
-            else if (writeParameter.ModifiedparameterData.Id == 59)//Current rssi
+            else if (writeParameter.ModifiedparameterData.Id == _RssiCurrentManager.RssiCurrente_Id)//Current rssi
                 retVal = WriteOpType.WRITE_TYPE_SKIP;
 
             else if (writeParameter.ModifiedparameterData.Id == 46) {
@@ -921,12 +920,11 @@ namespace PRG007_V3.Devices {
                 // example 1,2,8 gives 128. The sum is computed in bytes, so values above 255 wrap
                 // around.
                 if (_EnableRSSI_byTextBox) {
-                    byte[] arrayData = new byte[writeParameter.ModifiedparameterData.Value.Length];
-                    arrayData = (byte[])writeParameter.ModifiedparameterData.Value.Clone();
+                    byte[] arrayData = (byte[])writeParameter.ModifiedparameterData.Value.Clone();
                     Array.Reverse(arrayData);
                     temp = new byte[1];
                     for (int i = 0; i < arrayData.Length; i++) {
-                        byte tempValTmp = 0;
+                        byte tempValTmp;
                         double tempMulti = Math.Pow(10, i);
                         if (i == 0)
                             tempValTmp = arrayData[i];
@@ -947,8 +945,7 @@ namespace PRG007_V3.Devices {
             {
                 // A tag address typed as hex digits is packed into bytes in reverse order, so that
                 // it matches the device byte order.
-                temp = MAC_fromGui2EE(writeParameter);
-                msgArray = temp;
+                msgArray = MAC_fromGui2EE(writeParameter);
             }
             else if (writeParameter.ModifiedparameterData.Type != GuiManager.ControlType.ROW_TEXT_BOX)
             {
@@ -958,8 +955,7 @@ namespace PRG007_V3.Devices {
             }
             else
             {
-                temp = writeParameter.ModifiedparameterData.Value;
-                msgArray = temp;
+                msgArray = writeParameter.ModifiedparameterData.Value;
             }
             writeParameter.MsgToSend = msgArray;
 
@@ -1209,12 +1205,6 @@ namespace PRG007_V3.Devices {
                     else
                         _RssiCurrentManager.RssiCurent_info.Value[4] = 0;
 
-                    int tempPing0 = _RssiCurrentManager.RssiCurent_info.Value[0];
-                    int tempPing1 = _RssiCurrentManager.RssiCurent_info.Value[1];
-                    int tempPing2 = _RssiCurrentManager.RssiCurent_info.Value[2];
-                    int tempPing3 = _RssiCurrentManager.RssiCurent_info.Value[3];
-                    int tempPing4 = _RssiCurrentManager.RssiCurent_info.Value[4];
-
                     _RssiCurrentManager.IsOperationEnd = true;
                 }
                 else
@@ -1307,7 +1297,7 @@ namespace PRG007_V3.Devices {
         /// mode flag bit. The three entries get a colour, a lock state and DoNotSave.
         /// </summary>
         private void ManageMAC(bool isReadOnly, GuiManager.ColorGorup colorToSet ,GuiManager.DeviceParameterInfo parInfo, ref List<DevicePage> pages){
-            bool isDevEnabled = false;
+            bool isDevDisabled = false;
             DevicePage tempParPage;
             GuiManager.DeviceParameterInfo tempParInfo = new GuiManager.DeviceParameterInfo();
             GuiManager.DeviceParameterInfo macPolModDevInfo = new GuiManager.DeviceParameterInfo();
@@ -1317,12 +1307,12 @@ namespace PRG007_V3.Devices {
             {
                 // Slot 1 treats any set masked bit as enabled (>= 1). Slots 2 to 5 use > 1
                 // instead.
-                isDevEnabled = (parInfo.Value[0] & parInfo.BitMask) >= 1;
+                isDevDisabled = (parInfo.Value[0] & parInfo.BitMask) >= 1;
 
                 //Read Related MAC Value
                 tempParPage = pages[1];
                 tempParPage.ParPage.GetParameterInfo(_MacManager.MAC_1_Id, ref tempParInfo);
-                tempParInfo.GuiInfo.Disabled = isDevEnabled;
+                tempParInfo.GuiInfo.Disabled = isDevDisabled;
                 tempParInfo.GuiInfo.TxtBox_Mode = GuiManager.TextBoxMode.TXTBX_MODE_hex;
                 //END
                 MAC_fromEE2Gui(ref tempParInfo.Value);
@@ -1334,7 +1324,7 @@ namespace PRG007_V3.Devices {
                 tempParPage = pages[1];
                 tempParPage.ParPage.GetParameterInfo(239, ref macPolModConfig);
                 macPolModDevInfo.GuiInfo.Color = colorToSet;
-                macPolModDevInfo.GuiInfo.Disabled = isDevEnabled;
+                macPolModDevInfo.GuiInfo.Disabled = isDevDisabled;
                 macPolModDevInfo.Value = new byte[1];
                 if ((macPolModConfig.Value[0] & macPolModConfig.BitMask) >= 1)
                     macPolModDevInfo.Value[0] = 1;
@@ -1346,12 +1336,12 @@ namespace PRG007_V3.Devices {
 
             else if (parInfo.Id == _MacManager.MACdisabledInfo_2_Id)
             {
-                isDevEnabled = (parInfo.Value[0] & parInfo.BitMask) > 1;
+                isDevDisabled = (parInfo.Value[0] & parInfo.BitMask) > 1;
 
                 //Read Related MAC Value
                 tempParPage = pages[1];
                 tempParPage.ParPage.GetParameterInfo(_MacManager.MAC_2_Id, ref tempParInfo);
-                tempParInfo.GuiInfo.Disabled = isDevEnabled;
+                tempParInfo.GuiInfo.Disabled = isDevDisabled;
                 tempParInfo.GuiInfo.TxtBox_Mode = GuiManager.TextBoxMode.TXTBX_MODE_hex;
                 //END
                 MAC_fromEE2Gui(ref tempParInfo.Value);
@@ -1363,7 +1353,7 @@ namespace PRG007_V3.Devices {
                 tempParPage = pages[1];
                 tempParPage.ParPage.GetParameterInfo(241, ref macPolModConfig);
                 macPolModDevInfo.GuiInfo.Color = colorToSet;
-                macPolModDevInfo.GuiInfo.Disabled = isDevEnabled;
+                macPolModDevInfo.GuiInfo.Disabled = isDevDisabled;
                 macPolModDevInfo.Value = new byte[1];
                 if ((macPolModConfig.Value[0] & macPolModConfig.BitMask) >= 1)
                     macPolModDevInfo.Value[0] = 1;
@@ -1374,12 +1364,12 @@ namespace PRG007_V3.Devices {
             }
 
             else if (parInfo.Id == _MacManager.MACdisabledInfo_3_Id){
-                isDevEnabled = (parInfo.Value[0] & parInfo.BitMask) > 1;
+                isDevDisabled = (parInfo.Value[0] & parInfo.BitMask) > 1;
 
                 //Read Related MAC Value
                 tempParPage = pages[1];
                 tempParPage.ParPage.GetParameterInfo(_MacManager.MAC_3_Id, ref tempParInfo);
-                tempParInfo.GuiInfo.Disabled = isDevEnabled;
+                tempParInfo.GuiInfo.Disabled = isDevDisabled;
                 tempParInfo.GuiInfo.TxtBox_Mode = GuiManager.TextBoxMode.TXTBX_MODE_hex;
                 //END
                 MAC_fromEE2Gui(ref tempParInfo.Value);
@@ -1391,7 +1381,7 @@ namespace PRG007_V3.Devices {
                 tempParPage = pages[1];
                 tempParPage.ParPage.GetParameterInfo(243, ref macPolModConfig);
                 macPolModDevInfo.GuiInfo.Color = colorToSet;
-                macPolModDevInfo.GuiInfo.Disabled = isDevEnabled;
+                macPolModDevInfo.GuiInfo.Disabled = isDevDisabled;
                 macPolModDevInfo.Value = new byte[1];
                 if ((macPolModConfig.Value[0] & macPolModConfig.BitMask) >= 1)
                     macPolModDevInfo.Value[0] = 1;
@@ -1402,12 +1392,12 @@ namespace PRG007_V3.Devices {
             }
             else if (parInfo.Id == _MacManager.MACdisabledInfo_4_Id)
             {
-                isDevEnabled = (parInfo.Value[0] & parInfo.BitMask) > 1;
+                isDevDisabled = (parInfo.Value[0] & parInfo.BitMask) > 1;
 
                 //Read Related MAC Value
                 tempParPage = pages[1];
                 tempParPage.ParPage.GetParameterInfo(_MacManager.MAC_4_Id, ref tempParInfo);
-                tempParInfo.GuiInfo.Disabled = isDevEnabled;
+                tempParInfo.GuiInfo.Disabled = isDevDisabled;
                 tempParInfo.GuiInfo.TxtBox_Mode = GuiManager.TextBoxMode.TXTBX_MODE_hex;
                 //END
                 MAC_fromEE2Gui(ref tempParInfo.Value);
@@ -1419,7 +1409,7 @@ namespace PRG007_V3.Devices {
                 tempParPage = pages[1];
                 tempParPage.ParPage.GetParameterInfo(245, ref macPolModConfig);
                 macPolModDevInfo.GuiInfo.Color = colorToSet;
-                macPolModDevInfo.GuiInfo.Disabled = isDevEnabled;
+                macPolModDevInfo.GuiInfo.Disabled = isDevDisabled;
                 macPolModDevInfo.Value = new byte[1];
                 if ((macPolModConfig.Value[0] & macPolModConfig.BitMask) >= 1)
                     macPolModDevInfo.Value[0] = 1;
@@ -1429,12 +1419,12 @@ namespace PRG007_V3.Devices {
                 //MAC POLMODE END
             }
             else if (parInfo.Id == _MacManager.MACdisabledInfo_5_Id){
-                isDevEnabled = (parInfo.Value[0] & parInfo.BitMask) > 1;
+                isDevDisabled = (parInfo.Value[0] & parInfo.BitMask) > 1;
 
                 //Read Related MAC Value
                 tempParPage = pages[1];
                 tempParPage.ParPage.GetParameterInfo(_MacManager.MAC_5_Id, ref tempParInfo);
-                tempParInfo.GuiInfo.Disabled = isDevEnabled;
+                tempParInfo.GuiInfo.Disabled = isDevDisabled;
                 tempParInfo.GuiInfo.TxtBox_Mode = GuiManager.TextBoxMode.TXTBX_MODE_hex;
                 //END
                 MAC_fromEE2Gui(ref tempParInfo.Value);
@@ -1446,7 +1436,7 @@ namespace PRG007_V3.Devices {
                 tempParPage = pages[1];
                 tempParPage.ParPage.GetParameterInfo(247, ref macPolModConfig);
                 macPolModDevInfo.GuiInfo.Color = colorToSet;
-                macPolModDevInfo.GuiInfo.Disabled = isDevEnabled;
+                macPolModDevInfo.GuiInfo.Disabled = isDevDisabled;
                 macPolModDevInfo.Value = new byte[1];
                 if ((macPolModConfig.Value[0] & macPolModConfig.BitMask) >= 1)
                     macPolModDevInfo.Value[0] = 1;
@@ -1489,7 +1479,6 @@ namespace PRG007_V3.Devices {
         private void ParseMetaData(Dictionary<int,  SqlLiteManager.DeviceRowMetaData> metaData) {
             //Get all parameters.
             Dictionary<int, GuiManager.DeviceParameterInfo> result = new Dictionary<int, GuiManager.DeviceParameterInfo>();
-            List<GuiManager.DeviceParameterInfo> tempParList = new List<GuiManager.DeviceParameterInfo>();
 
             base.AssembleDBData(metaData, result);
         }

@@ -76,14 +76,14 @@ namespace PRG007_V3.Devices
             if(_addCommandPwd) _AssignParameterToPages.Add(48, ParPagePos);
             if (!ContentManager.TELDAVIA_LAYER) _AssignParameterToPages.Add(41, ParPagePos);
             if (!ContentManager.TELDAVIA_LAYER) _AssignParameterToPages.Add(42, ParPagePos);
-            if (!ContentManager.TELDAVIA_LAYER) _AssignParameterToPages.Add(43, 1);
-            if (!ContentManager.TELDAVIA_LAYER) _AssignParameterToPages.Add(44, 1);
-            if (mngFunction6) _AssignParameterToPages.Add(45, 1);
-            if (!ContentManager.TELDAVIA_LAYER) _AssignParameterToPages.Add(237, 1);
-            if (!ContentManager.TELDAVIA_LAYER) _AssignParameterToPages.Add(46, 1);
-            if (!ContentManager.TELDAVIA_LAYER) _AssignParameterToPages.Add(47, 1);
-            if (!ContentManager.TELDAVIA_LAYER) _AssignParameterToPages.Add(257, 1);
-            if (!ContentManager.TELDAVIA_LAYER) _AssignParameterToPages.Add(59, 1);
+            if (!ContentManager.TELDAVIA_LAYER) _AssignParameterToPages.Add(43, ParPagePos);
+            if (!ContentManager.TELDAVIA_LAYER) _AssignParameterToPages.Add(44, ParPagePos);
+            if (mngFunction6) _AssignParameterToPages.Add(45, ParPagePos);
+            if (!ContentManager.TELDAVIA_LAYER) _AssignParameterToPages.Add(237, ParPagePos);
+            if (!ContentManager.TELDAVIA_LAYER) _AssignParameterToPages.Add(46, ParPagePos);
+            if (!ContentManager.TELDAVIA_LAYER) _AssignParameterToPages.Add(47, ParPagePos);
+            if (!ContentManager.TELDAVIA_LAYER) _AssignParameterToPages.Add(257, ParPagePos);
+            if (!ContentManager.TELDAVIA_LAYER) _AssignParameterToPages.Add(59, ParPagePos);
             _AssignParameterToPages.Add(49, ParPagePos);
             _AssignParameterToPages.Add(238, ParPagePos);
             _AssignParameterToPages.Add(239, ParPagePos);
@@ -347,75 +347,75 @@ namespace PRG007_V3.Devices
                 _IsPollingActive = 0;
                 modificationsToDo = false;
             }
-            else if (modifiedParInfos.Id == 238 || modifiedParInfos.Id == 240 || modifiedParInfos.Id == 242 || modifiedParInfos.Id == 244 || modifiedParInfos.Id == 245 || modifiedParInfos.Id == 246)
+            else if (modifiedParInfos.Id == _MacManager.MAC_1_Cfg_Id || modifiedParInfos.Id == _MacManager.MAC_2_Cfg_Id || modifiedParInfos.Id == _MacManager.MAC_3_Cfg_Id || modifiedParInfos.Id == _MacManager.MAC_4_Cfg_Id || modifiedParInfos.Id == 245 || modifiedParInfos.Id == _MacManager.MAC_5_Cfg_Id)
             {
                 int pageIdx = 0;
 
-                GuiManager.DeviceParameterInfo par238Mod = new GuiManager.DeviceParameterInfo();
-                GuiManager.DeviceParameterInfo par240 = new GuiManager.DeviceParameterInfo();
-                GuiManager.DeviceParameterInfo par242 = new GuiManager.DeviceParameterInfo();
-                GuiManager.DeviceParameterInfo par244 = new GuiManager.DeviceParameterInfo();
-                GuiManager.DeviceParameterInfo par245 = new GuiManager.DeviceParameterInfo();
-                GuiManager.DeviceParameterInfo par246 = new GuiManager.DeviceParameterInfo();
+                GuiManager.DeviceParameterInfo parCurrOp = new GuiManager.DeviceParameterInfo();
+                GuiManager.DeviceParameterInfo parOtherOp1 = new GuiManager.DeviceParameterInfo();
+                GuiManager.DeviceParameterInfo parOtherOp2 = new GuiManager.DeviceParameterInfo();
+                GuiManager.DeviceParameterInfo parOtherOp3 = new GuiManager.DeviceParameterInfo();
+                GuiManager.DeviceParameterInfo parOtherOp4 = new GuiManager.DeviceParameterInfo();
+                GuiManager.DeviceParameterInfo parOtherOp5 = new GuiManager.DeviceParameterInfo();
 
                 switch (modifiedParInfos.Id)
                 {
                     case 238:
                         _DisabledRSSIMonitor = true;
-                        pages[pageIdx].ParPage.GetParameterInfo(240, ref par240);
-                        pages[pageIdx].ParPage.GetParameterInfo(242, ref par242);
-                        pages[pageIdx].ParPage.GetParameterInfo(244, ref par244);
-                        pages[pageIdx].ParPage.GetParameterInfo(245, ref par245);
-                        pages[pageIdx].ParPage.GetParameterInfo(246, ref par246);
-                        pages[pageIdx].ParPage.GetParameterInfo(238, ref par238Mod);
+                        pages[pageIdx].ParPage.GetParameterInfo(240, ref parOtherOp1);
+                        pages[pageIdx].ParPage.GetParameterInfo(242, ref parOtherOp2);
+                        pages[pageIdx].ParPage.GetParameterInfo(244, ref parOtherOp3);
+                        pages[pageIdx].ParPage.GetParameterInfo(245, ref parOtherOp4);
+                        pages[pageIdx].ParPage.GetParameterInfo(246, ref parOtherOp5);
+                        pages[pageIdx].ParPage.GetParameterInfo(238, ref parCurrOp);
                         break;
                     case 240:
                         _DisabledRSSIMonitor = true;
-                        pages[pageIdx].ParPage.GetParameterInfo(238, ref par240);
-                        pages[pageIdx].ParPage.GetParameterInfo(242, ref par242);
-                        pages[pageIdx].ParPage.GetParameterInfo(244, ref par244);
-                        pages[pageIdx].ParPage.GetParameterInfo(245, ref par245);
-                        pages[pageIdx].ParPage.GetParameterInfo(246, ref par246);
-                        pages[pageIdx].ParPage.GetParameterInfo(240, ref par238Mod);
+                        pages[pageIdx].ParPage.GetParameterInfo(238, ref parOtherOp1);
+                        pages[pageIdx].ParPage.GetParameterInfo(242, ref parOtherOp2);
+                        pages[pageIdx].ParPage.GetParameterInfo(244, ref parOtherOp3);
+                        pages[pageIdx].ParPage.GetParameterInfo(245, ref parOtherOp4);
+                        pages[pageIdx].ParPage.GetParameterInfo(246, ref parOtherOp5);
+                        pages[pageIdx].ParPage.GetParameterInfo(240, ref parCurrOp);
                         break;
                     case 242:
                         _DisabledRSSIMonitor = true;
-                        pages[pageIdx].ParPage.GetParameterInfo(238, ref par240);
-                        pages[pageIdx].ParPage.GetParameterInfo(240, ref par242);
-                        pages[pageIdx].ParPage.GetParameterInfo(244, ref par244);
-                        pages[pageIdx].ParPage.GetParameterInfo(245, ref par245);
-                        pages[pageIdx].ParPage.GetParameterInfo(246, ref par246);
-                        pages[pageIdx].ParPage.GetParameterInfo(242, ref par238Mod);
+                        pages[pageIdx].ParPage.GetParameterInfo(238, ref parOtherOp1);
+                        pages[pageIdx].ParPage.GetParameterInfo(240, ref parOtherOp2);
+                        pages[pageIdx].ParPage.GetParameterInfo(244, ref parOtherOp3);
+                        pages[pageIdx].ParPage.GetParameterInfo(245, ref parOtherOp4);
+                        pages[pageIdx].ParPage.GetParameterInfo(246, ref parOtherOp5);
+                        pages[pageIdx].ParPage.GetParameterInfo(242, ref parCurrOp);
                         break;
                     case 244:
                         _DisabledRSSIMonitor = true;
-                        pages[pageIdx].ParPage.GetParameterInfo(238, ref par240);
-                        pages[pageIdx].ParPage.GetParameterInfo(240, ref par242);
-                        pages[pageIdx].ParPage.GetParameterInfo(242, ref par244);
-                        pages[pageIdx].ParPage.GetParameterInfo(245, ref par245);
-                        pages[pageIdx].ParPage.GetParameterInfo(246, ref par246);
-                        pages[pageIdx].ParPage.GetParameterInfo(244, ref par238Mod);
+                        pages[pageIdx].ParPage.GetParameterInfo(238, ref parOtherOp1);
+                        pages[pageIdx].ParPage.GetParameterInfo(240, ref parOtherOp2);
+                        pages[pageIdx].ParPage.GetParameterInfo(242, ref parOtherOp3);
+                        pages[pageIdx].ParPage.GetParameterInfo(245, ref parOtherOp4);
+                        pages[pageIdx].ParPage.GetParameterInfo(246, ref parOtherOp5);
+                        pages[pageIdx].ParPage.GetParameterInfo(244, ref parCurrOp);
                         break;
                     case 245:
-                        pages[pageIdx].ParPage.GetParameterInfo(238, ref par240);
-                        pages[pageIdx].ParPage.GetParameterInfo(240, ref par242);
-                        pages[pageIdx].ParPage.GetParameterInfo(242, ref par244);
-                        pages[pageIdx].ParPage.GetParameterInfo(244, ref par245);
-                        pages[pageIdx].ParPage.GetParameterInfo(246, ref par246);
-                        pages[pageIdx].ParPage.GetParameterInfo(245, ref par238Mod);
+                        pages[pageIdx].ParPage.GetParameterInfo(238, ref parOtherOp1);
+                        pages[pageIdx].ParPage.GetParameterInfo(240, ref parOtherOp2);
+                        pages[pageIdx].ParPage.GetParameterInfo(242, ref parOtherOp3);
+                        pages[pageIdx].ParPage.GetParameterInfo(244, ref parOtherOp4);
+                        pages[pageIdx].ParPage.GetParameterInfo(246, ref parOtherOp5);
+                        pages[pageIdx].ParPage.GetParameterInfo(245, ref parCurrOp);
                         break;
                     case 246:
                         _DisabledRSSIMonitor = true;
-                        pages[pageIdx].ParPage.GetParameterInfo(238, ref par240);
-                        pages[pageIdx].ParPage.GetParameterInfo(240, ref par242);
-                        pages[pageIdx].ParPage.GetParameterInfo(242, ref par244);
-                        pages[pageIdx].ParPage.GetParameterInfo(244, ref par245);
-                        pages[pageIdx].ParPage.GetParameterInfo(245, ref par246);
-                        pages[pageIdx].ParPage.GetParameterInfo(246, ref par238Mod);
+                        pages[pageIdx].ParPage.GetParameterInfo(238, ref parOtherOp1);
+                        pages[pageIdx].ParPage.GetParameterInfo(240, ref parOtherOp2);
+                        pages[pageIdx].ParPage.GetParameterInfo(242, ref parOtherOp3);
+                        pages[pageIdx].ParPage.GetParameterInfo(244, ref parOtherOp4);
+                        pages[pageIdx].ParPage.GetParameterInfo(245, ref parOtherOp5);
+                        pages[pageIdx].ParPage.GetParameterInfo(246, ref parCurrOp);
                         break;
                 }
 
-                if (!_ReadOnlyOpMode && modifiedParInfos.Value[0] != par238Mod.Value[0])
+                if (!_ReadOnlyOpMode && modifiedParInfos.Value[0] != parCurrOp.Value[0])
                 {
                     _ReadOnlyOpMode = true;
                     _OpModeCurrValue = modifiedParInfos.Value[0];
@@ -423,24 +423,24 @@ namespace PRG007_V3.Devices
                 else if (_OpModeCurrValue != modifiedParInfos.Value[0])
                     _ReadOnlyOpMode = false;
 
-                par240.GuiInfo.ReadOnly = _ReadOnlyOpMode;
+                parOtherOp1.GuiInfo.ReadOnly = _ReadOnlyOpMode;
                 // EventsDisabled stops these programmatic updates from raising further change
                 // events back into this method.
-                par240.GuiInfo.EventsDisabled = true;
-                par242.GuiInfo.ReadOnly = _ReadOnlyOpMode;
-                par242.GuiInfo.EventsDisabled = true;
-                par244.GuiInfo.ReadOnly = _ReadOnlyOpMode;
-                par244.GuiInfo.EventsDisabled = true;
-                par245.GuiInfo.ReadOnly = _ReadOnlyOpMode;
-                par245.GuiInfo.EventsDisabled = true;
-                par246.GuiInfo.ReadOnly = _ReadOnlyOpMode;
-                par246.GuiInfo.EventsDisabled = true;
+                parOtherOp1.GuiInfo.EventsDisabled = true;
+                parOtherOp2.GuiInfo.ReadOnly = _ReadOnlyOpMode;
+                parOtherOp2.GuiInfo.EventsDisabled = true;
+                parOtherOp3.GuiInfo.ReadOnly = _ReadOnlyOpMode;
+                parOtherOp3.GuiInfo.EventsDisabled = true;
+                parOtherOp4.GuiInfo.ReadOnly = _ReadOnlyOpMode;
+                parOtherOp4.GuiInfo.EventsDisabled = true;
+                parOtherOp5.GuiInfo.ReadOnly = _ReadOnlyOpMode;
+                parOtherOp5.GuiInfo.EventsDisabled = true;
 
-                parToModify.Add(par240);
-                parToModify.Add(par242);
-                parToModify.Add(par244);
-                parToModify.Add(par245);
-                parToModify.Add(par246);
+                parToModify.Add(parOtherOp1);
+                parToModify.Add(parOtherOp2);
+                parToModify.Add(parOtherOp3);
+                parToModify.Add(parOtherOp4);
+                parToModify.Add(parOtherOp5);
 
                 modificationsToDo = true;
             }
@@ -449,7 +449,7 @@ namespace PRG007_V3.Devices
                 DevicePage pag = pages[0];
                 GuiManager.DeviceParameterInfo rssiReadingSave = new GuiManager.DeviceParameterInfo();
 
-                pag.ParPage.GetParameterInfo(59, ref rssiReadingSave);
+                pag.ParPage.GetParameterInfo(_RssiCurrentManager.RssiCurrente_Id, ref rssiReadingSave);
                 // The copy starts at offset 1 to skip the flag byte. The count comes from the size
                 // of parameter 59, so that size must not exceed 5.
                 Array.Copy(modifiedParInfos.Value, 1, rssiReadingSave.Value, 0, rssiReadingSave.Size);
@@ -467,7 +467,7 @@ namespace PRG007_V3.Devices
                 modifiedParInfos.Value[0] = 0;
 
                 pag = pages[0];
-                pag.ParPage.SetParameterInfo(59, rssiReadingSave);
+                pag.ParPage.SetParameterInfo(_RssiCurrentManager.RssiCurrente_Id, rssiReadingSave);
 
                 // Only while polling is active does the refreshed reading go back to the GUI.
                 if (_IsPollingActive == 1)
@@ -578,7 +578,7 @@ namespace PRG007_V3.Devices
         public WriteOpType WriteParameters(ref WriteData writeParameter, ref List<GuiManager.ParameterRowDescriptor> multySendParameters)
         {
             byte[] msg = new byte[writeParameter.ModifiedparameterData.Value.Length];
-            byte[] msgRevert = null;
+            byte[] msgRevert;
             WriteOpType isToSend = WriteOpType.WRITE_TYPE_NONE;
             GuiManager.ParameterRowDescriptor pollingCfg = new GuiManager.ParameterRowDescriptor();
 
@@ -705,7 +705,7 @@ namespace PRG007_V3.Devices
             {
                 msg = writeParameter.ModifiedparameterData.Value;
             }
-            else if (writeParameter.ModifiedparameterData.Id == 59)
+            else if (writeParameter.ModifiedparameterData.Id == _RssiCurrentManager.RssiCurrente_Id)
             {
                 // Parameter 59 is a read-only display and is never written.
                 isToSend = WriteOpType.WRITE_TYPE_SKIP;
@@ -724,7 +724,7 @@ namespace PRG007_V3.Devices
                 msg[3] = 0;
                 msg[4] = 0;
             }
-            else if (writeParameter.ModifiedparameterData.Id == 47) // RSSI set level in sens
+            else if (writeParameter.ModifiedparameterData.Id == _RssiLevelManager.RssiLevelValue_Id) // RSSI set level in sens
             {
                 // In text-box mode the value holds decimal digits, most significant first. They
                 // are reversed and summed by powers of ten. For example, digits 2,0,5 are reversed
@@ -732,8 +732,7 @@ namespace PRG007_V3.Devices
                 // result fits one byte.
                 if (_EnableRSSI_byTextBox)
                 {
-                    byte[] valToSave = new byte[writeParameter.ModifiedparameterData.Value.Length];
-                    valToSave = (byte[])writeParameter.ModifiedparameterData.Value.Clone();
+                    byte[] valToSave = (byte[])writeParameter.ModifiedparameterData.Value.Clone();
 
                     Array.Reverse(valToSave);
 
@@ -741,7 +740,7 @@ namespace PRG007_V3.Devices
 
                     for (int i = 0; i < valToSave.Length; i++)
                     {
-                        byte workVal = 0;
+                        byte workVal;
                         double power = Math.Pow(10, i);
                         if (i == 0)
                             workVal = valToSave[i];
@@ -756,27 +755,24 @@ namespace PRG007_V3.Devices
 
                 msg = msgRevert;
             }
-            else if (writeParameter.ModifiedparameterData.Id == 36 ||
-                writeParameter.ModifiedparameterData.Id == 37 ||
-                writeParameter.ModifiedparameterData.Id == 38 ||
-                writeParameter.ModifiedparameterData.Id == 39 ||
-                writeParameter.ModifiedparameterData.Id == 40)
+            else if (writeParameter.ModifiedparameterData.Id == _MacManager.MAC_1_Id ||
+                writeParameter.ModifiedparameterData.Id == _MacManager.MAC_2_Id ||
+                writeParameter.ModifiedparameterData.Id == _MacManager.MAC_3_Id ||
+                writeParameter.ModifiedparameterData.Id == _MacManager.MAC_4_Id ||
+                writeParameter.ModifiedparameterData.Id == _MacManager.MAC_5_Id)
             {
                 // MAC rows are edited as nibbles in the GUI and packed back to device byte order.
-                msgRevert = MAC_fromGui2EE(writeParameter);
-
-                msg = msgRevert;
+                msg = MAC_fromGui2EE(writeParameter);
             }
             else if (writeParameter.ModifiedparameterData.Type != GuiManager.ControlType.ROW_TEXT_BOX)
             {
-                int invertedId = writeParameter.ModifiedparameterData.Size - 1;
+                int invertedIdx = writeParameter.ModifiedparameterData.Size - 1;
                 for (int j = 0; j < writeParameter.ModifiedparameterData.Size; j++)
-                    msg[j] = writeParameter.ModifiedparameterData.Value[invertedId--];
+                    msg[j] = writeParameter.ModifiedparameterData.Value[invertedIdx--];
             }
             else
             {
-                msgRevert = writeParameter.ModifiedparameterData.Value;
-                msg = msgRevert;
+                msg = writeParameter.ModifiedparameterData.Value;
             }
 
             writeParameter.MsgToSend = msg;
@@ -854,9 +850,9 @@ namespace PRG007_V3.Devices
             Message.Type = type;
             messages.Add(Message);
 
-            var p = MsgToGui;
-            if (p != null)
-                p(this, new MessageFromDevice(messages));
+            var handler = MsgToGui;
+            if (handler != null)
+                handler(this, new MessageFromDevice(messages));
         }
 
         /// <summary>
