@@ -481,7 +481,6 @@ namespace PRG007_V3.Devices
         private void ParseMetaData(Dictionary<int, DeviceRowMetaData> metaData)
         {
             Dictionary<int, DeviceParameterInfo> parameters = new Dictionary<int, DeviceParameterInfo>();
-            List<DeviceParameterInfo> hiddenParameters = new List<DeviceParameterInfo>();
 
             AssembleDBData(metaData, parameters);
 

@@ -503,7 +503,6 @@ namespace PRG007_V3.Devices
         private void ParseMetaData(Dictionary<int,DeviceRowMetaData> metaData)
         {
             Dictionary<int, DeviceParameterInfo> dictParMetaData = new Dictionary<int, DeviceParameterInfo>();
-            List<DeviceParameterInfo> parLit = new List<DeviceParameterInfo>();
 
             AssembleDBData(metaData, dictParMetaData);
         }

@@ -1051,8 +1051,6 @@ namespace PRG007_V3.Devices
         {
             var hiddenPar = new
                     Dictionary<int, GuiManager.DeviceParameterInfo>();
-            var parsedPar = new
-                    List<GuiManager.DeviceParameterInfo>();
 
             AssembleDBData(metaData, hiddenPar);
 

@@ -280,7 +280,6 @@ namespace PRG007_V3.Devices
         private void ParseMetaData(Dictionary<int, SqlLiteManager.DeviceRowMetaData> metaData)
         {
             Dictionary<int, DeviceParameterInfo>     guiInfos = new Dictionary<int, DeviceParameterInfo>();
-            List<DeviceParameterInfo>                columns  = new List<DeviceParameterInfo>();
 
             AssembleDBData(metaData, guiInfos);
             return;
