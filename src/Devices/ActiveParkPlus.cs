@@ -348,7 +348,7 @@ namespace PRG007_V3.Devices
               
                 data = Manage_VolBuzzer(ref writeParameter, hiddenParameters, writeParameter.ModifiedparameterData.Id);
             }
-            else if ((writeParameter.ModifiedparameterData.Id >= (byte)0xbe) && (writeParameter.ModifiedparameterData.Id <= 0xc5))
+            else if ((writeParameter.ModifiedparameterData.Id >= 0xbe) && (writeParameter.ModifiedparameterData.Id <= 0xc5))
             {
                 //calc frequency based on 3 ascii parameter aaa, bbb, ccc => aaa * 100 + bbb * 10 + ccc
                 writeParameter.ModifiedparameterData.Size = 1;
@@ -369,7 +369,7 @@ namespace PRG007_V3.Devices
                 writeParameter.ModifiedparameterData.Size = 1;
                 data[0] = (byte)(writeParameter.ModifiedparameterData.Value[0] * 10 + writeParameter.ModifiedparameterData.Value[1]);
             }
-            else if(writeParameter.ModifiedparameterData.Id == (byte)0xeb)
+            else if(writeParameter.ModifiedparameterData.Id == 0xeb)
             {
                 // The five-digit value is sent as two bytes, low byte first as the device stores
                 // it (ReadParameters swaps it back). For example 1,2,3,4,5 gives 12345 = 0x3039,
