@@ -225,8 +225,8 @@ namespace PRG007_V3.Devices
             SpecialCanManager canData)
         {
             DeviceParameterInfo parInfo = new DeviceParameterInfo();
-            int idx = 0;
-            int pagIdx = 0;
+            int idx;
+            int pagIdx;
 
             // Column layout is set before the limits below are applied; both steps write back into
             // the same Parameters lists.
@@ -490,7 +490,7 @@ namespace PRG007_V3.Devices
         /// </summary>
         private void OrderPageManager(ref List<DevicePage> pages)
         {
-            DeviceParameterInfo parInfo = new DeviceParameterInfo();
+            DeviceParameterInfo parInfo;
             bool Col2 = false;
 
             // Parameters from id 194 onward on the first page go to the second column; the flag

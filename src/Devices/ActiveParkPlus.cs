@@ -190,14 +190,14 @@ namespace PRG007_V3.Devices
         public List<DevicePage> ReadParameters(List<DevicePage> pages,SpecialCanManager canData)
         {
             GuiManager.DeviceParameterInfo ParInfo = new DeviceParameterInfo();
-            int parId = 0;
+            int parId;
 
             // The column layout must be set before the ranges below are applied. The pages are
             // modified in place and the same list is returned.
             OrderPageManager(ref pages);
 
             #region Page 1 : parameterPage_1
-            int firstIndex = 0;
+            int firstIndex;
             int page = 1;
 
             //TEST SOFTWARE
@@ -509,7 +509,7 @@ namespace PRG007_V3.Devices
 
         private void OrderPageManager(ref List<DevicePage> pages)
         {
-            DeviceParameterInfo ParInfo = new DeviceParameterInfo();
+            DeviceParameterInfo ParInfo;
 
             #region Page 1 : parameterPage_1
             bool setNextGroup = false;

@@ -462,11 +462,11 @@ namespace PRG007_V3.Devices
             List<byte[]> dataLog)
         {
             var tobeReturned = new Dictionary<GuiManager.Languages, StringBuilder>();
-            var de /*language*/ = new StringBuilder();
-            var ei /*language*/ = new StringBuilder();
-            var is_ /*language*/ = new StringBuilder();
-            var fr /*language*/ = new StringBuilder();
-            var it /*language*/ = new StringBuilder();
+            StringBuilder de /*language*/;
+            StringBuilder ei /*language*/;
+            StringBuilder is_ /*language*/;
+            StringBuilder fr /*language*/;
+            StringBuilder it /*language*/;
             var pointer = "    ";
             de /*language*/ = new StringBuilder("---------------------------------------------------------------------------\r\n");
             ei /*language*/ = new StringBuilder("---------------------------------------------------------------------------\r\n");
@@ -478,7 +478,7 @@ namespace PRG007_V3.Devices
             {
 
                 string parameter = "";
-                string completeText = "";
+                string completeText;
 
                 if (i == 17)
                     parameter = pointer + "WDG_ARM :  ";
@@ -596,11 +596,11 @@ namespace PRG007_V3.Devices
                     }
                 }
             }
-            var de /*language*/ = new StringBuilder();
-            var ei /*language*/ = new StringBuilder();
-            var is_ /*language*/ = new StringBuilder();
-            var fr /*language*/ = new StringBuilder();
-            var it /*language*/ = new StringBuilder();
+            StringBuilder de /*language*/;
+            StringBuilder ei /*language*/;
+            StringBuilder is_ /*language*/;
+            StringBuilder fr /*language*/;
+            StringBuilder it /*language*/;
             if (logEvents.Count > 0)
             {
                 de = new StringBuilder("------------------------------------------------------------------------------------------------\r\n");
@@ -933,8 +933,8 @@ namespace PRG007_V3.Devices
         void OrderPageManager(ref List<DevicePage> pages, int pageIdx,
                                         int[] secondColonIds)
         {
-            var par = new GuiManager.DeviceParameterInfo();
-            bool isId = false;
+            GuiManager.DeviceParameterInfo par;
+            bool isId;
             if (pages[pageIdx].ParPage.Parameters.Count > 0)
             {
                 for (int i = 0; i < pages[pageIdx].ParPage.Parameters.Count; i++)
@@ -1135,7 +1135,7 @@ namespace PRG007_V3.Devices
         /// </summary>
         private void _ManagePage(List<DevicePage> pages, int pageToManage)
         {
-            var par = new GuiManager.DeviceParameterInfo();
+            GuiManager.DeviceParameterInfo par;
             for (int i = 0; i < pages[pageToManage].ParPage.Parameters.Count; i++)
             {
                 par = pages[pageToManage].ParPage.Parameters[i];
