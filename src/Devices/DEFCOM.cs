@@ -462,17 +462,17 @@ namespace PRG007_V3.Devices
             List<byte[]> dataLog)
         {
             var tobeReturned = new Dictionary<GuiManager.Languages, StringBuilder>();
-            StringBuilder de /*language*/;
-            StringBuilder ei /*language*/;
-            StringBuilder is_ /*language*/;
-            StringBuilder fr /*language*/;
-            StringBuilder it /*language*/;
+            StringBuilder de;
+            StringBuilder ei;
+            StringBuilder is_;
+            StringBuilder fr;
+            StringBuilder it;
             var pointer = "    ";
-            de /*language*/ = new StringBuilder("---------------------------------------------------------------------------\r\n");
-            ei /*language*/ = new StringBuilder("---------------------------------------------------------------------------\r\n");
-            is_ /*language*/ = new StringBuilder("---------------------------------------------------------------------------\r\n");
-            fr /*language*/ = new StringBuilder("---------------------------------------------------------------------------\r\n");
-            it /*language*/ = new StringBuilder("---------------------------------------------------------------------------\r\n");
+            de = new StringBuilder("---------------------------------------------------------------------------\r\n");
+            ei = new StringBuilder("---------------------------------------------------------------------------\r\n");
+            is_ = new StringBuilder("---------------------------------------------------------------------------\r\n");
+            fr = new StringBuilder("---------------------------------------------------------------------------\r\n");
+            it = new StringBuilder("---------------------------------------------------------------------------\r\n");
 
             for (int i = 17; i <= 20; i++)
             {
@@ -491,19 +491,19 @@ namespace PRG007_V3.Devices
 
                 completeText = pointer + parameter + dataLog[0][i] 
                     + " \r\n---------------------------------------------------------------------------\r\n";
-                de /*language*/.Append(completeText);
-                ei /*language*/.Append(completeText);
-                is_ /*language*/.Append(completeText);
-                fr /*language*/.Append(completeText);
-                it /*language*/.Append(completeText);
+                de.Append(completeText);
+                ei.Append(completeText);
+                is_.Append(completeText);
+                fr.Append(completeText);
+                it.Append(completeText);
             }
 
 
-            tobeReturned.Add(GuiManager.Languages.LANG_GERMAN, de /*language*/);
-            tobeReturned.Add(GuiManager.Languages.LANG_ENGLISH, ei /*language*/);
-            tobeReturned.Add(GuiManager.Languages.LANG_SPANISH, is_ /*language*/);
-            tobeReturned.Add(GuiManager.Languages.LANG_FRENCH, fr /*language*/);
-            tobeReturned.Add(GuiManager.Languages.LANG_ITALIAN, it /*language*/);
+            tobeReturned.Add(GuiManager.Languages.LANG_GERMAN, de);
+            tobeReturned.Add(GuiManager.Languages.LANG_ENGLISH, ei);
+            tobeReturned.Add(GuiManager.Languages.LANG_SPANISH, is_);
+            tobeReturned.Add(GuiManager.Languages.LANG_FRENCH, fr);
+            tobeReturned.Add(GuiManager.Languages.LANG_ITALIAN, it);
 
             return tobeReturned;
         }
@@ -596,11 +596,11 @@ namespace PRG007_V3.Devices
                     }
                 }
             }
-            StringBuilder de /*language*/;
-            StringBuilder ei /*language*/;
-            StringBuilder is_ /*language*/;
-            StringBuilder fr /*language*/;
-            StringBuilder it /*language*/;
+            StringBuilder de;
+            StringBuilder ei;
+            StringBuilder is_;
+            StringBuilder fr;
+            StringBuilder it;
             if (logEvents.Count > 0)
             {
                 de = new StringBuilder("------------------------------------------------------------------------------------------------\r\n");
