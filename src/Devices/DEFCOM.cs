@@ -463,14 +463,14 @@ namespace PRG007_V3.Devices
         {
             var tobeReturned = new Dictionary<GuiManager.Languages, StringBuilder>();
             StringBuilder de;
-            StringBuilder ei;
-            StringBuilder is_;
+            StringBuilder en;
+            StringBuilder es;
             StringBuilder fr;
             StringBuilder it;
             var pointer = "    ";
             de = new StringBuilder("---------------------------------------------------------------------------\r\n");
-            ei = new StringBuilder("---------------------------------------------------------------------------\r\n");
-            is_ = new StringBuilder("---------------------------------------------------------------------------\r\n");
+            en = new StringBuilder("---------------------------------------------------------------------------\r\n");
+            es = new StringBuilder("---------------------------------------------------------------------------\r\n");
             fr = new StringBuilder("---------------------------------------------------------------------------\r\n");
             it = new StringBuilder("---------------------------------------------------------------------------\r\n");
 
@@ -492,16 +492,16 @@ namespace PRG007_V3.Devices
                 completeText = pointer + parameter + dataLog[0][i] 
                     + " \r\n---------------------------------------------------------------------------\r\n";
                 de.Append(completeText);
-                ei.Append(completeText);
-                is_.Append(completeText);
+                en.Append(completeText);
+                es.Append(completeText);
                 fr.Append(completeText);
                 it.Append(completeText);
             }
 
 
             tobeReturned.Add(GuiManager.Languages.LANG_GERMAN, de);
-            tobeReturned.Add(GuiManager.Languages.LANG_ENGLISH, ei);
-            tobeReturned.Add(GuiManager.Languages.LANG_SPANISH, is_);
+            tobeReturned.Add(GuiManager.Languages.LANG_ENGLISH, en);
+            tobeReturned.Add(GuiManager.Languages.LANG_SPANISH, es);
             tobeReturned.Add(GuiManager.Languages.LANG_FRENCH, fr);
             tobeReturned.Add(GuiManager.Languages.LANG_ITALIAN, it);
 
@@ -597,15 +597,15 @@ namespace PRG007_V3.Devices
                 }
             }
             StringBuilder de;
-            StringBuilder ei;
-            StringBuilder is_;
+            StringBuilder en;
+            StringBuilder es;
             StringBuilder fr;
             StringBuilder it;
             if (logEvents.Count > 0)
             {
                 de = new StringBuilder("------------------------------------------------------------------------------------------------\r\n");
-                ei = new StringBuilder("------------------------------------------------------------------------------------------------\r\n");
-                is_ = new StringBuilder("------------------------------------------------------------------------------------------------\r\n");
+                en = new StringBuilder("------------------------------------------------------------------------------------------------\r\n");
+                es = new StringBuilder("------------------------------------------------------------------------------------------------\r\n");
                 fr = new StringBuilder("------------------------------------------------------------------------------------------------\r\n");
                 it = new StringBuilder("------------------------------------------------------------------------------------------------\r\n");
 
@@ -616,10 +616,10 @@ namespace PRG007_V3.Devices
                     de.Append(pointer + iterator +
                               "\t\t   " + allStrings.German[item] +
                               "\r\n------------------------------------------------------------------------------------------------\r\n");
-                    ei.Append(pointer + iterator +
+                    en.Append(pointer + iterator +
                               "\t\t   " + allStrings.English[item] +
                               "\r\n------------------------------------------------------------------------------------------------\r\n");
-                    is_.Append(pointer + iterator +
+                    es.Append(pointer + iterator +
                                "\t\t   " + allStrings.Spanish[item] +
                                "\r\n------------------------------------------------------------------------------------------------\r\n");
                     fr.Append(pointer + iterator +
@@ -635,14 +635,14 @@ namespace PRG007_V3.Devices
             else
             {
                 de = new StringBuilder(allStrings.German[SqlLiteManager.LogDecoded.LOG_EMPTY_LOGMEM]);
-                ei = new StringBuilder(allStrings.English[SqlLiteManager.LogDecoded.LOG_EMPTY_LOGMEM]);
-                is_ = new StringBuilder(allStrings.Spanish[SqlLiteManager.LogDecoded.LOG_EMPTY_LOGMEM]);
+                en = new StringBuilder(allStrings.English[SqlLiteManager.LogDecoded.LOG_EMPTY_LOGMEM]);
+                es = new StringBuilder(allStrings.Spanish[SqlLiteManager.LogDecoded.LOG_EMPTY_LOGMEM]);
                 fr = new StringBuilder(allStrings.French[SqlLiteManager.LogDecoded.LOG_EMPTY_LOGMEM]);
                 it = new StringBuilder(allStrings.Italian[SqlLiteManager.LogDecoded.LOG_EMPTY_LOGMEM]);
             }
             tobeReturned.Add(GuiManager.Languages.LANG_GERMAN, de);
-            tobeReturned.Add(GuiManager.Languages.LANG_ENGLISH, ei);
-            tobeReturned.Add(GuiManager.Languages.LANG_SPANISH, is_);
+            tobeReturned.Add(GuiManager.Languages.LANG_ENGLISH, en);
+            tobeReturned.Add(GuiManager.Languages.LANG_SPANISH, es);
             tobeReturned.Add(GuiManager.Languages.LANG_FRENCH, fr);
             tobeReturned.Add(GuiManager.Languages.LANG_ITALIAN, it);
 
