@@ -525,10 +525,10 @@ namespace PRG007_V3.Devices
             var allStrings = _SQL.Query_GetLogInfo();
             for (int ev = NR_LOG_BYTE_USED - 1; ev >= 0; ev--)
             {
-                LOG_HPA_2017 enuC = (LOG_HPA_2017)dataLog[0][ev];
-                if (enuC != LOG_HPA_2017.LOG_HPA17_EMPTY)
+                LOG_HPA_2017 eventCode = (LOG_HPA_2017)dataLog[0][ev];
+                if (eventCode != LOG_HPA_2017.LOG_HPA17_EMPTY)
                 {
-                    switch (enuC)
+                    switch (eventCode)
                     {
                         case LOG_HPA_2017.LOG_HPA17_EMPTY:
                             logEvents.Add(SqlLiteManager.LogDecoded.LOG_EMPTY);
@@ -712,7 +712,7 @@ namespace PRG007_V3.Devices
                 // fields keep their previous state.
                 if (bitPsetPar.Value == null)
                     continue;
-                var b = IsBitSet(bitPsetPar.Value[0], bitPosBlocked[i]);
+                var isBlocked = IsBitSet(bitPsetPar.Value[0], bitPosBlocked[i]);
 
                 bitPsetPar.GuiInfo.Color = (GuiManager.ColorGorup)colors.GetValue(curColor);
                 parPage.ParPage.SetParameterInfo(macBlockedIds[i], bitPsetPar);
@@ -721,7 +721,7 @@ namespace PRG007_V3.Devices
                 var priParInfo = new GuiManager.DeviceParameterInfo();
                 var secParInfo = new GuiManager.DeviceParameterInfo();
                 parPage.ParPage.GetParameterInfo(priRadioIds[i], ref priParInfo);
-                priParInfo.GuiInfo.Disabled = b;
+                priParInfo.GuiInfo.Disabled = isBlocked;
                 priParInfo.GuiInfo.Color = (GuiManager.ColorGorup)colors.GetValue(curColor);
                 parPage.ParPage.SetParameterInfo(priRadioIds[i], priParInfo);
                 //secMAC
@@ -729,7 +729,7 @@ namespace PRG007_V3.Devices
                 parPage.ParPage.GetParameterInfo(seconRadioIds[i], ref secParInfo);
                 secParInfo.GuiInfo.TxtBox_Mode = GuiManager.TextBoxMode.TXTBX_MODE_hex;
                 secParInfo.GuiInfo.Color = (GuiManager.ColorGorup)colors.GetValue(curColor);
-                secParInfo.GuiInfo.Disabled = b;
+                secParInfo.GuiInfo.Disabled = isBlocked;
                 // Secondary values are shown reversed; MAC_fromGui2EE undoes this when the value
                 // is written.
                 if (secParInfo.Value != null)
@@ -855,7 +855,7 @@ namespace PRG007_V3.Devices
         }
         public WriteOpType WriteParameters(ref WriteData writeParameter, ref List<GuiManager.ParameterRowDescriptor> hiddenParameters)
         {
-            var isPasskeyWrite = WriteOpType.WRITE_TYPE_NONE;
+            var writeOp = WriteOpType.WRITE_TYPE_NONE;
             byte[] writeData = new byte[writeParameter.ModifiedparameterData.Value.Length];
             _CycleCounter = 0;
             // The modified value is taken as one 0..15 nibble per byte, high nibble first; the
@@ -924,7 +924,7 @@ namespace PRG007_V3.Devices
                     writeData[j] = writeParameter.ModifiedparameterData.Value[i--];
             }
             writeParameter.MsgToSend = writeData;
-            return isPasskeyWrite;
+            return writeOp;
         }
         /// <summary>
         /// Sets the given ids to show in the second column; DeviceParameterInfo is copied out and
@@ -1049,10 +1049,10 @@ namespace PRG007_V3.Devices
         private void ParseMetaData(Dictionary<int,
                                     SqlLiteManager.DeviceRowMetaData> metaData)
         {
-            var hiddenPar = new
+            var parameters = new
                     Dictionary<int, GuiManager.DeviceParameterInfo>();
 
-            AssembleDBData(metaData, hiddenPar);
+            AssembleDBData(metaData, parameters);
 
         }
 
