@@ -178,9 +178,9 @@ namespace PRG007_V3.Devices
                     // device, so the buffer is filled from the last value byte backwards. For Size
                     // 2 and Value {0x12,0x34} the result is {0x34,0x12}. Size must not exceed
                     // Value.Length or the read runs past the buffer.
-                    int rawIdxa = writeParameter.ModifiedparameterData.Size-1;
+                    int valueIdx = writeParameter.ModifiedparameterData.Size-1;
                     for(int i = 0; i < writeParameter.ModifiedparameterData.Size; i++)
-                        rawVal[i] = writeParameter.ModifiedparameterData.Value[rawIdxa--];
+                        rawVal[i] = writeParameter.ModifiedparameterData.Value[valueIdx--];
                 }
                 else
                     rawVal = writeParameter.ModifiedparameterData.Value;
