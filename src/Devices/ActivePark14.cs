@@ -250,7 +250,7 @@ namespace PRG007_V3.Devices
             }
 
             // correzione sensibilità
-            pages[pagIdx].ParPage.GetParameterInfo(172, ref parInfo);
+            pages[pagIdx].ParPage.GetParameterInfo(_SensSys_IDX, ref parInfo);
             // An Id of 0 means GetParameterInfo did not find the parameter, so the limits are
             // applied only when it exists on the page.
             if (parInfo.Id != 0)
@@ -259,18 +259,18 @@ namespace PRG007_V3.Devices
                 parInfo.GuiInfo.TxtBox_MaxVal = 9;
                 parInfo.GuiInfo.TxtBox_MinVal = 0;
                 parInfo.GuiInfo.TxtBox_Mode = TextBoxMode.TXTBX_MODE_dec;
-                pages[pagIdx].ParPage.SetParameterInfo(172, parInfo);
+                pages[pagIdx].ParPage.SetParameterInfo(_SensSys_IDX, parInfo);
             }
 
             // correzione volume buzzer
-            pages[pagIdx].ParPage.GetParameterInfo(186, ref parInfo);
+            pages[pagIdx].ParPage.GetParameterInfo(_VolBuzzer_IDX, ref parInfo);
             if (parInfo.Id != 0)
             {
                 parInfo.Size = 1;
                 parInfo.GuiInfo.TxtBox_MaxVal = 7;
                 parInfo.GuiInfo.TxtBox_MinVal = 1;
                 parInfo.GuiInfo.TxtBox_Mode = TextBoxMode.TXTBX_MODE_dec;
-                pages[pagIdx].ParPage.SetParameterInfo(186, parInfo);
+                pages[pagIdx].ParPage.SetParameterInfo(_VolBuzzer_IDX, parInfo);
             }
 
             // offset first page

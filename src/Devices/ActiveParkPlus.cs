@@ -303,14 +303,14 @@ namespace PRG007_V3.Devices
             pg = pages[0];
             // The buzzer volume is limited to 1..7. Its size is left as it comes from the
             // metadata.
-            pg.ParPage.GetParameterInfo(0xe5, ref ParInfo);
+            pg.ParPage.GetParameterInfo(_VolBuzzer_IDX, ref ParInfo);
             if (ParInfo.Id != 0)
             {
                 ParInfo.GuiInfo.TxtBox_MaxVal = 0x07;
                 ParInfo.GuiInfo.TxtBox_MinVal = 0x01;
                 ParInfo.GuiInfo.TxtBox_Mode = TextBoxMode.TXTBX_MODE_dec;
                 pg = pages[0];
-                pg.ParPage.SetParameterInfo(0xe5, ParInfo);
+                pg.ParPage.SetParameterInfo(_VolBuzzer_IDX, ParInfo);
             }
             #endregion
 
