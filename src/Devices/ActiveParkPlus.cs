@@ -190,14 +190,14 @@ namespace PRG007_V3.Devices
         public List<DevicePage> ReadParameters(List<DevicePage> pages,SpecialCanManager canData)
         {
             GuiManager.DeviceParameterInfo ParInfo = new DeviceParameterInfo();
-            int parId = 0;
+            int parId;
 
             // The column layout must be set before the ranges below are applied. The pages are
             // modified in place and the same list is returned.
             OrderPageManager(ref pages);
 
             #region Page 1 : parameterPage_1
-            int firstIndex = 0;
+            int firstIndex;
             int page = 1;
 
             //TEST SOFTWARE
@@ -303,14 +303,14 @@ namespace PRG007_V3.Devices
             pg = pages[0];
             // The buzzer volume is limited to 1..7. Its size is left as it comes from the
             // metadata.
-            pg.ParPage.GetParameterInfo(0xe5, ref ParInfo);
+            pg.ParPage.GetParameterInfo(_VolBuzzer_IDX, ref ParInfo);
             if (ParInfo.Id != 0)
             {
                 ParInfo.GuiInfo.TxtBox_MaxVal = 0x07;
                 ParInfo.GuiInfo.TxtBox_MinVal = 0x01;
                 ParInfo.GuiInfo.TxtBox_Mode = TextBoxMode.TXTBX_MODE_dec;
                 pg = pages[0];
-                pg.ParPage.SetParameterInfo(0xe5, ParInfo);
+                pg.ParPage.SetParameterInfo(_VolBuzzer_IDX, ParInfo);
             }
             #endregion
 
@@ -348,7 +348,7 @@ namespace PRG007_V3.Devices
               
                 data = Manage_VolBuzzer(ref writeParameter, hiddenParameters, writeParameter.ModifiedparameterData.Id);
             }
-            else if ((writeParameter.ModifiedparameterData.Id >= (byte)0xbe) && (writeParameter.ModifiedparameterData.Id <= 0xc5))
+            else if ((writeParameter.ModifiedparameterData.Id >= 0xbe) && (writeParameter.ModifiedparameterData.Id <= 0xc5))
             {
                 //calc frequency based on 3 ascii parameter aaa, bbb, ccc => aaa * 100 + bbb * 10 + ccc
                 writeParameter.ModifiedparameterData.Size = 1;
@@ -369,7 +369,7 @@ namespace PRG007_V3.Devices
                 writeParameter.ModifiedparameterData.Size = 1;
                 data[0] = (byte)(writeParameter.ModifiedparameterData.Value[0] * 10 + writeParameter.ModifiedparameterData.Value[1]);
             }
-            else if(writeParameter.ModifiedparameterData.Id == (byte)0xeb)
+            else if(writeParameter.ModifiedparameterData.Id == 0xeb)
             {
                 // The five-digit value is sent as two bytes, low byte first as the device stores
                 // it (ReadParameters swaps it back). For example 1,2,3,4,5 gives 12345 = 0x3039,
@@ -503,14 +503,13 @@ namespace PRG007_V3.Devices
         private void ParseMetaData(Dictionary<int,DeviceRowMetaData> metaData)
         {
             Dictionary<int, DeviceParameterInfo> dictParMetaData = new Dictionary<int, DeviceParameterInfo>();
-            List<DeviceParameterInfo> parLit = new List<DeviceParameterInfo>();
 
             AssembleDBData(metaData, dictParMetaData);
         }
 
         private void OrderPageManager(ref List<DevicePage> pages)
         {
-            DeviceParameterInfo ParInfo = new DeviceParameterInfo();
+            DeviceParameterInfo ParInfo;
 
             #region Page 1 : parameterPage_1
             bool setNextGroup = false;

@@ -462,23 +462,23 @@ namespace PRG007_V3.Devices
             List<byte[]> dataLog)
         {
             var tobeReturned = new Dictionary<GuiManager.Languages, StringBuilder>();
-            var de /*language*/ = new StringBuilder();
-            var ei /*language*/ = new StringBuilder();
-            var is_ /*language*/ = new StringBuilder();
-            var fr /*language*/ = new StringBuilder();
-            var it /*language*/ = new StringBuilder();
+            StringBuilder de;
+            StringBuilder en;
+            StringBuilder es;
+            StringBuilder fr;
+            StringBuilder it;
             var pointer = "    ";
-            de /*language*/ = new StringBuilder("---------------------------------------------------------------------------\r\n");
-            ei /*language*/ = new StringBuilder("---------------------------------------------------------------------------\r\n");
-            is_ /*language*/ = new StringBuilder("---------------------------------------------------------------------------\r\n");
-            fr /*language*/ = new StringBuilder("---------------------------------------------------------------------------\r\n");
-            it /*language*/ = new StringBuilder("---------------------------------------------------------------------------\r\n");
+            de = new StringBuilder("---------------------------------------------------------------------------\r\n");
+            en = new StringBuilder("---------------------------------------------------------------------------\r\n");
+            es = new StringBuilder("---------------------------------------------------------------------------\r\n");
+            fr = new StringBuilder("---------------------------------------------------------------------------\r\n");
+            it = new StringBuilder("---------------------------------------------------------------------------\r\n");
 
             for (int i = 17; i <= 20; i++)
             {
 
                 string parameter = "";
-                string completeText = "";
+                string completeText;
 
                 if (i == 17)
                     parameter = pointer + "WDG_ARM :  ";
@@ -491,19 +491,19 @@ namespace PRG007_V3.Devices
 
                 completeText = pointer + parameter + dataLog[0][i] 
                     + " \r\n---------------------------------------------------------------------------\r\n";
-                de /*language*/.Append(completeText);
-                ei /*language*/.Append(completeText);
-                is_ /*language*/.Append(completeText);
-                fr /*language*/.Append(completeText);
-                it /*language*/.Append(completeText);
+                de.Append(completeText);
+                en.Append(completeText);
+                es.Append(completeText);
+                fr.Append(completeText);
+                it.Append(completeText);
             }
 
 
-            tobeReturned.Add(GuiManager.Languages.LANG_GERMAN, de /*language*/);
-            tobeReturned.Add(GuiManager.Languages.LANG_ENGLISH, ei /*language*/);
-            tobeReturned.Add(GuiManager.Languages.LANG_SPANISH, is_ /*language*/);
-            tobeReturned.Add(GuiManager.Languages.LANG_FRENCH, fr /*language*/);
-            tobeReturned.Add(GuiManager.Languages.LANG_ITALIAN, it /*language*/);
+            tobeReturned.Add(GuiManager.Languages.LANG_GERMAN, de);
+            tobeReturned.Add(GuiManager.Languages.LANG_ENGLISH, en);
+            tobeReturned.Add(GuiManager.Languages.LANG_SPANISH, es);
+            tobeReturned.Add(GuiManager.Languages.LANG_FRENCH, fr);
+            tobeReturned.Add(GuiManager.Languages.LANG_ITALIAN, it);
 
             return tobeReturned;
         }
@@ -525,10 +525,10 @@ namespace PRG007_V3.Devices
             var allStrings = _SQL.Query_GetLogInfo();
             for (int ev = NR_LOG_BYTE_USED - 1; ev >= 0; ev--)
             {
-                LOG_HPA_2017 enuC = (LOG_HPA_2017)dataLog[0][ev];
-                if (enuC != LOG_HPA_2017.LOG_HPA17_EMPTY)
+                LOG_HPA_2017 eventCode = (LOG_HPA_2017)dataLog[0][ev];
+                if (eventCode != LOG_HPA_2017.LOG_HPA17_EMPTY)
                 {
-                    switch (enuC)
+                    switch (eventCode)
                     {
                         case LOG_HPA_2017.LOG_HPA17_EMPTY:
                             logEvents.Add(SqlLiteManager.LogDecoded.LOG_EMPTY);
@@ -596,16 +596,16 @@ namespace PRG007_V3.Devices
                     }
                 }
             }
-            var de /*language*/ = new StringBuilder();
-            var ei /*language*/ = new StringBuilder();
-            var is_ /*language*/ = new StringBuilder();
-            var fr /*language*/ = new StringBuilder();
-            var it /*language*/ = new StringBuilder();
+            StringBuilder de;
+            StringBuilder en;
+            StringBuilder es;
+            StringBuilder fr;
+            StringBuilder it;
             if (logEvents.Count > 0)
             {
                 de = new StringBuilder("------------------------------------------------------------------------------------------------\r\n");
-                ei = new StringBuilder("------------------------------------------------------------------------------------------------\r\n");
-                is_ = new StringBuilder("------------------------------------------------------------------------------------------------\r\n");
+                en = new StringBuilder("------------------------------------------------------------------------------------------------\r\n");
+                es = new StringBuilder("------------------------------------------------------------------------------------------------\r\n");
                 fr = new StringBuilder("------------------------------------------------------------------------------------------------\r\n");
                 it = new StringBuilder("------------------------------------------------------------------------------------------------\r\n");
 
@@ -616,10 +616,10 @@ namespace PRG007_V3.Devices
                     de.Append(pointer + iterator +
                               "\t\t   " + allStrings.German[item] +
                               "\r\n------------------------------------------------------------------------------------------------\r\n");
-                    ei.Append(pointer + iterator +
+                    en.Append(pointer + iterator +
                               "\t\t   " + allStrings.English[item] +
                               "\r\n------------------------------------------------------------------------------------------------\r\n");
-                    is_.Append(pointer + iterator +
+                    es.Append(pointer + iterator +
                                "\t\t   " + allStrings.Spanish[item] +
                                "\r\n------------------------------------------------------------------------------------------------\r\n");
                     fr.Append(pointer + iterator +
@@ -635,14 +635,14 @@ namespace PRG007_V3.Devices
             else
             {
                 de = new StringBuilder(allStrings.German[SqlLiteManager.LogDecoded.LOG_EMPTY_LOGMEM]);
-                ei = new StringBuilder(allStrings.English[SqlLiteManager.LogDecoded.LOG_EMPTY_LOGMEM]);
-                is_ = new StringBuilder(allStrings.Spanish[SqlLiteManager.LogDecoded.LOG_EMPTY_LOGMEM]);
+                en = new StringBuilder(allStrings.English[SqlLiteManager.LogDecoded.LOG_EMPTY_LOGMEM]);
+                es = new StringBuilder(allStrings.Spanish[SqlLiteManager.LogDecoded.LOG_EMPTY_LOGMEM]);
                 fr = new StringBuilder(allStrings.French[SqlLiteManager.LogDecoded.LOG_EMPTY_LOGMEM]);
                 it = new StringBuilder(allStrings.Italian[SqlLiteManager.LogDecoded.LOG_EMPTY_LOGMEM]);
             }
             tobeReturned.Add(GuiManager.Languages.LANG_GERMAN, de);
-            tobeReturned.Add(GuiManager.Languages.LANG_ENGLISH, ei);
-            tobeReturned.Add(GuiManager.Languages.LANG_SPANISH, is_);
+            tobeReturned.Add(GuiManager.Languages.LANG_ENGLISH, en);
+            tobeReturned.Add(GuiManager.Languages.LANG_SPANISH, es);
             tobeReturned.Add(GuiManager.Languages.LANG_FRENCH, fr);
             tobeReturned.Add(GuiManager.Languages.LANG_ITALIAN, it);
 
@@ -712,7 +712,7 @@ namespace PRG007_V3.Devices
                 // fields keep their previous state.
                 if (bitPsetPar.Value == null)
                     continue;
-                var b = IsBitSet(bitPsetPar.Value[0], bitPosBlocked[i]);
+                var isBlocked = IsBitSet(bitPsetPar.Value[0], bitPosBlocked[i]);
 
                 bitPsetPar.GuiInfo.Color = (GuiManager.ColorGorup)colors.GetValue(curColor);
                 parPage.ParPage.SetParameterInfo(macBlockedIds[i], bitPsetPar);
@@ -721,7 +721,7 @@ namespace PRG007_V3.Devices
                 var priParInfo = new GuiManager.DeviceParameterInfo();
                 var secParInfo = new GuiManager.DeviceParameterInfo();
                 parPage.ParPage.GetParameterInfo(priRadioIds[i], ref priParInfo);
-                priParInfo.GuiInfo.Disabled = b;
+                priParInfo.GuiInfo.Disabled = isBlocked;
                 priParInfo.GuiInfo.Color = (GuiManager.ColorGorup)colors.GetValue(curColor);
                 parPage.ParPage.SetParameterInfo(priRadioIds[i], priParInfo);
                 //secMAC
@@ -729,7 +729,7 @@ namespace PRG007_V3.Devices
                 parPage.ParPage.GetParameterInfo(seconRadioIds[i], ref secParInfo);
                 secParInfo.GuiInfo.TxtBox_Mode = GuiManager.TextBoxMode.TXTBX_MODE_hex;
                 secParInfo.GuiInfo.Color = (GuiManager.ColorGorup)colors.GetValue(curColor);
-                secParInfo.GuiInfo.Disabled = b;
+                secParInfo.GuiInfo.Disabled = isBlocked;
                 // Secondary values are shown reversed; MAC_fromGui2EE undoes this when the value
                 // is written.
                 if (secParInfo.Value != null)
@@ -855,7 +855,7 @@ namespace PRG007_V3.Devices
         }
         public WriteOpType WriteParameters(ref WriteData writeParameter, ref List<GuiManager.ParameterRowDescriptor> hiddenParameters)
         {
-            var isPasskeyWrite = WriteOpType.WRITE_TYPE_NONE;
+            var writeOp = WriteOpType.WRITE_TYPE_NONE;
             byte[] writeData = new byte[writeParameter.ModifiedparameterData.Value.Length];
             _CycleCounter = 0;
             // The modified value is taken as one 0..15 nibble per byte, high nibble first; the
@@ -924,7 +924,7 @@ namespace PRG007_V3.Devices
                     writeData[j] = writeParameter.ModifiedparameterData.Value[i--];
             }
             writeParameter.MsgToSend = writeData;
-            return isPasskeyWrite;
+            return writeOp;
         }
         /// <summary>
         /// Sets the given ids to show in the second column; DeviceParameterInfo is copied out and
@@ -933,8 +933,8 @@ namespace PRG007_V3.Devices
         void OrderPageManager(ref List<DevicePage> pages, int pageIdx,
                                         int[] secondColonIds)
         {
-            var par = new GuiManager.DeviceParameterInfo();
-            bool isId = false;
+            GuiManager.DeviceParameterInfo par;
+            bool isId;
             if (pages[pageIdx].ParPage.Parameters.Count > 0)
             {
                 for (int i = 0; i < pages[pageIdx].ParPage.Parameters.Count; i++)
@@ -1049,12 +1049,10 @@ namespace PRG007_V3.Devices
         private void ParseMetaData(Dictionary<int,
                                     SqlLiteManager.DeviceRowMetaData> metaData)
         {
-            var hiddenPar = new
+            var parameters = new
                     Dictionary<int, GuiManager.DeviceParameterInfo>();
-            var parsedPar = new
-                    List<GuiManager.DeviceParameterInfo>();
 
-            AssembleDBData(metaData, hiddenPar);
+            AssembleDBData(metaData, parameters);
 
         }
 
@@ -1137,7 +1135,7 @@ namespace PRG007_V3.Devices
         /// </summary>
         private void _ManagePage(List<DevicePage> pages, int pageToManage)
         {
-            var par = new GuiManager.DeviceParameterInfo();
+            GuiManager.DeviceParameterInfo par;
             for (int i = 0; i < pages[pageToManage].ParPage.Parameters.Count; i++)
             {
                 par = pages[pageToManage].ParPage.Parameters[i];
