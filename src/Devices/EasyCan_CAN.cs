@@ -26,7 +26,7 @@ namespace PRG007_V3.Devices
         private byte _MaxLogNumber = 16;
 
         private byte _Can_Protocols_IDX = 86;
-        private byte _Can_Transponder_IDX = (byte)55;
+        private byte _Can_Transponder_IDX = 55;
         private byte _LampIns_IDX = 73;
         private byte _LampDis_IDX = 74;
         private byte _FreeOvr_IDX = 76;

@@ -449,7 +449,7 @@ namespace PRG007_V3.Devices
             if (isTech)
                 sensValueUs.Value[0] = (Byte)lvlFound;
             else
-                sensValueUs.Value[0] = (Byte)0;
+                sensValueUs.Value[0] = 0;
 
             pages.ParPage.SetParameterInfo(12, sensValueUs);
         }

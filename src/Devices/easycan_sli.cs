@@ -316,7 +316,7 @@ namespace PRG007_V3.Devices
                 {
                     toMsg[0] = 255; 
                     
-                    GuiManager.HiddenRowParameter workOnHiddenPar = (GuiManager.HiddenRowParameter)writeParameter.ModifiedparameterData.HiddenParameters[0];
+                    GuiManager.HiddenRowParameter workOnHiddenPar = writeParameter.ModifiedparameterData.HiddenParameters[0];
                     hiddenParameterToUpdate = new GuiManager.ParameterRowDescriptor();
                     hiddenParameterToUpdate.Address = workOnHiddenPar.Address;
                     hiddenParameterToUpdate.Id = workOnHiddenPar.Id;
@@ -349,7 +349,7 @@ namespace PRG007_V3.Devices
                         // The result is written into h.Value, which is the same array and not a
                         // copy.
                         byte bitMask = (byte)~hiddenParameterToUpdate.BitMask;
-                        hiddenParameterToUpdate.Value[0] &= (byte)(bitMask);
+                        hiddenParameterToUpdate.Value[0] &= bitMask;
                     }
                     else if (h.Id == _Hidden_OvrRetry_IDX)
                     {
