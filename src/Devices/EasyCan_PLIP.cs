@@ -212,14 +212,14 @@ namespace PRG007_V3.Devices
             temp = new DeviceParameterInfo();
 
             pages[1].ParPage.GetParameterInfo(_LampIns_IDX, ref temp);
-            temp.GuiInfo.TxtBox_Mode = TextBoxMode.TXTBX_MODE_dec; ;
+            temp.GuiInfo.TxtBox_Mode = TextBoxMode.TXTBX_MODE_dec;
             // Shown as two decimal digits, but WriteParameters packs them back into one byte.
             temp.Size = 2;
             pages[1].ParPage.SetParameterInfo(_LampIns_IDX, temp);
 
             temp = new DeviceParameterInfo();
             pages[1].ParPage.GetParameterInfo(_LampDis_IDX, ref temp);
-            temp.GuiInfo.TxtBox_Mode = TextBoxMode.TXTBX_MODE_dec; ;
+            temp.GuiInfo.TxtBox_Mode = TextBoxMode.TXTBX_MODE_dec;
             temp.Size = 2;
             pages[1].ParPage.SetParameterInfo(_LampDis_IDX, temp);
 
@@ -545,7 +545,7 @@ namespace PRG007_V3.Devices
             for (int idx = 0; idx < testModePages.Count; idx++)
             {
                 DevicePage tempPage = new DevicePage();
-                tempPage.TestPage = testModePages[idx]; ;
+                tempPage.TestPage = testModePages[idx];
                 pages.Add(tempPage);
             }
             return pages;

@@ -97,7 +97,7 @@ namespace PRG007_V3.Devices
             // test pages. CreateParametersPages stores the command sets that GetPages later reads
             // to enable the page buttons.
             this.CreateEEpages(ee_commands);
-            this.CreateParametersPages(ee_commands, p_commands);;
+            this.CreateParametersPages(ee_commands, p_commands);
             this.CreateTestPages();
         }
 

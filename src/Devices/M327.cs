@@ -94,7 +94,7 @@ namespace PRG007_V3.Devices
             // Pages are built in this order: EEPROM, then parameters, then test pages.
             // CreateParametersPages stores the command sets that GetPages reads to enable buttons.
             this.CreateEEpages(ee_commands);
-            this.CreateParametersPages(ee_commands, p_commands);;
+            this.CreateParametersPages(ee_commands, p_commands);
             this.CreateTestPages();
         }
 
