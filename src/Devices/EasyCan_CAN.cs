@@ -545,7 +545,6 @@ namespace PRG007_V3.Devices
         {
             Dictionary<int, GuiManager.DeviceParameterInfo> parameterInformationDictionary =
                                                                        new Dictionary<int, GuiManager.DeviceParameterInfo>();
-            List<GuiManager.DeviceParameterInfo> listRealTimePar = new List<GuiManager.DeviceParameterInfo>();
             AssembleDBData(metaData, parameterInformationDictionary);
         }
         void CreateEEpages(DeviceCommands command_EEprom)

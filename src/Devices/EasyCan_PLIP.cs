@@ -684,7 +684,6 @@ namespace PRG007_V3.Devices
         private void ParseMetaData(Dictionary<int, DeviceRowMetaData> metaData)
         {
             Dictionary<int, DeviceParameterInfo> metaData_sectionTypeValue = new Dictionary<int, DeviceParameterInfo>();
-            List<DeviceParameterInfo> metaData_RowCtrlType_ID = new List<DeviceParameterInfo>();
 
             AssembleDBData(metaData, metaData_sectionTypeValue);
 
