@@ -161,7 +161,7 @@ namespace PRG007_V3.Devices
         {            
             GuiManager.DeviceParameterInfo temp = new GuiManager.DeviceParameterInfo();
             /***************************************************************/
-            temp = ManageCanData(pages, temp, ref canData);
+            ManageCanData(pages, temp, ref canData);
             /***************************************************************/
             temp = new GuiManager.DeviceParameterInfo();
             pages[1].ParPage.GetParameterInfo(_LampIns_IDX, ref temp);
@@ -225,7 +225,7 @@ namespace PRG007_V3.Devices
                                                              GuiManager.DeviceParameterInfo temp,
                                                              ref SpecialCanManager canData)
         {
-            string toPrint = "";
+            string toPrint;
             /***************************************************************/
             pages[1].ParPage.GetParameterInfo(_Can_Protocols_IDX, ref temp);
             foreach (KeyValuePair<int, object> temp_Slot in canData.ResidentSlotInfoList)
@@ -288,7 +288,7 @@ namespace PRG007_V3.Devices
                                            ref List<GuiManager.ParameterRowDescriptor> hiddenParameters)
         {
             WriteOpType writeOpType = WriteOpType.WRITE_TYPE_NONE;
-            GuiManager.ParameterRowDescriptor tempHiddenParameter = new GuiManager.ParameterRowDescriptor();
+            GuiManager.ParameterRowDescriptor tempHiddenParameter;
             // Hidden values are updated before the message is built, so the branches below see the
             // current hidden state.
             UpdateHiddenValues(writeParameter.ModifiedparameterData);

@@ -209,7 +209,6 @@ namespace PRG007_V3.Devices
         public List<DevicePage> ReadParameters(List<DevicePage> pages, SpecialCanManager canData)
         {
             DeviceParameterInfo temp = new DeviceParameterInfo();
-            temp = new DeviceParameterInfo();
 
             pages[1].ParPage.GetParameterInfo(_LampIns_IDX, ref temp);
             temp.GuiInfo.TxtBox_Mode = TextBoxMode.TXTBX_MODE_dec;

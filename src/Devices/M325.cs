@@ -468,7 +468,7 @@ namespace PRG007_V3.Devices
         /// </summary>
         private void _ManagePage(List<DevicePage> pages, int pageToManage)
         {
-            DeviceParameterInfo parInfo = new DeviceParameterInfo();
+            DeviceParameterInfo parInfo;
 
             #region Mostro solo l'ultimo byte dei parametri salvati a 32bit
             for (int i = 0; i < pages[pageToManage].ParPage.Parameters.Count; i++)

@@ -463,7 +463,7 @@ namespace PRG007_V3.Devices
         private void _ManagePage(List<DevicePage> pages, int pageToManage)
         {
             bool res = false;
-            DeviceParameterInfo parInfo = new DeviceParameterInfo();
+            DeviceParameterInfo parInfo;
             #region Visualizzazione sulla seconda colonna
             for (int i = 0; i < pages[pageToManage].ParPage.Parameters.Count; i++)
             {

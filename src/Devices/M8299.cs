@@ -118,8 +118,8 @@ namespace PRG007_V3.Devices
         {
             DeviceParameterInfo modify;
             modify = new DeviceParameterInfo();
-            Byte maxPercTimeOut = 0;
-            Byte maxCiclicTimeOut = 0;
+            Byte maxPercTimeOut;
+            Byte maxCiclicTimeOut;
 
             // Conversions on page 0 assume the raw device values. Running them twice would halve
             // 271 again.
@@ -219,8 +219,8 @@ namespace PRG007_V3.Devices
                 DeviceParameterInfo dataToSend;
                 dataToSend = new DeviceParameterInfo();
 
-                Byte ciclicTimeOut = 0;
-                Byte percTimeOut = 0;
+                Byte ciclicTimeOut;
+                Byte percTimeOut;
 
                 if (modifiedParInfos.Id == 268)
                 {

@@ -186,7 +186,6 @@ namespace PRG007_V3.Devices
             /* Set Proper guiStyle */
             GuiManager.DeviceParameterInfo temp = new GuiManager.DeviceParameterInfo();
 
-            temp = new GuiManager.DeviceParameterInfo();
             pages[1].ParPage.GetParameterInfo(_LampIns_IDX, ref temp);
             temp.GuiInfo.TxtBox_Mode = GuiManager.TextBoxMode.TXTBX_MODE_dec;
             // The lamp parameters are shown as two decimal digits, so their size becomes 2 here;
