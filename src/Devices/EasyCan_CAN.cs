@@ -280,9 +280,8 @@ namespace PRG007_V3.Devices
                                              List<DevicePage> pages,
                                              ref List<GuiManager.DeviceParameterInfo> parToModify)
         {
-            bool lable = false;
             /***************************************************************/
-            return lable;
+            return false;
         }
         public WriteOpType WriteParameters(ref WriteData writeParameter,
                                            ref List<GuiManager.ParameterRowDescriptor> hiddenParameters)

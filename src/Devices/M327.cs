@@ -226,9 +226,7 @@ namespace PRG007_V3.Devices
         #region UpdateRealTimeParameters
         public bool UpdateRealTimeParameters(ParameterRowDescriptor modifiedParInfos, List<DevicePage> pages, ref List<DeviceParameterInfo> parToModify)
         {
-            bool res = false;
-
-            return res;
+            return false;
         }
         #endregion
 
@@ -254,11 +252,9 @@ namespace PRG007_V3.Devices
                     // salvato il valore 255 in opportuni registri. Devo quindi effettuare un    |
                     // ulteriore aggiunta nella lista dei parametri nascosti da aggiornare.      |
                     //------------------------------------------------------------------------------
-                    byte sp1Save = writeParameter.ModifiedParameterInfo.Value[0];
-
                     // Only the first byte comes from ModifiedParameterInfo. The other bytes stay
                     // zero.
-                    toSend[0] = sp1Save;
+                    toSend[0] = writeParameter.ModifiedParameterInfo.Value[0];
                     ParameterRowDescriptor par = new ParameterRowDescriptor();
                     // The first linked hidden row gets 0xFF in its first byte so that the caller
                     // writes that register as well. HiddenParameters must not be empty.
