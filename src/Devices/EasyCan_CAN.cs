@@ -200,12 +200,12 @@ namespace PRG007_V3.Devices
             }
             /***************************************************************/
             temp = new GuiManager.DeviceParameterInfo();
-            pages[1].ParPage.GetParameterInfo(87, ref temp);
+            pages[1].ParPage.GetParameterInfo(_Ovr_IDX, ref temp);
             if (temp.Value != null)
             {
                 // The override entry only accepts the digits 0 to 9.
                 temp.GuiInfo.TxtBox_Mode = GuiManager.TextBoxMode.TXTBX_MODE_0_9;
-                pages[1].ParPage.SetParameterInfo(87, temp);
+                pages[1].ParPage.SetParameterInfo(_Ovr_IDX, temp);
             }
             /***************************************************************/
             PreventOverrideSaving(pages, temp);
@@ -513,9 +513,9 @@ namespace PRG007_V3.Devices
         void PreventOverrideSaving(List<DevicePage> pages, GuiManager.DeviceParameterInfo temp)
         {
             /***************************************************************/
-            pages[1].ParPage.GetParameterInfo(87, ref temp);
+            pages[1].ParPage.GetParameterInfo(_Ovr_IDX, ref temp);
             temp.GuiInfo.DoNotSave = true;
-            pages[1].ParPage.SetParameterInfo(87, temp);
+            pages[1].ParPage.SetParameterInfo(_Ovr_IDX, temp);
 
             /***************************************************************/
             pages[1].ParPage.GetParameterInfo(88, ref temp);
@@ -523,14 +523,14 @@ namespace PRG007_V3.Devices
             pages[1].ParPage.SetParameterInfo(88, temp);
 
             /***************************************************************/
-            pages[1].ParPage.GetParameterInfo(89, ref temp);
+            pages[1].ParPage.GetParameterInfo(_Hidden_MemOvr_IDX, ref temp);
             temp.GuiInfo.DoNotSave = true;
-            pages[1].ParPage.SetParameterInfo(89, temp);
+            pages[1].ParPage.SetParameterInfo(_Hidden_MemOvr_IDX, temp);
 
             /***************************************************************/
-            pages[1].ParPage.GetParameterInfo(90, ref temp);
+            pages[1].ParPage.GetParameterInfo(_Hidden_OvrRetry_IDX, ref temp);
             temp.GuiInfo.DoNotSave = true;
-            pages[1].ParPage.SetParameterInfo(90, temp);
+            pages[1].ParPage.SetParameterInfo(_Hidden_OvrRetry_IDX, temp);
         }
         void ReorderParametersIdx(List<DevicePage> pages, GuiManager.DeviceParameterInfo temp)
         {

@@ -63,7 +63,7 @@ namespace PRG007_V3.Devices
         private byte[] _OvrHidden89_value;
         /// <summary>
         /// Parameter IDs 248, 249 and 250 are the values that UpdateRealTimeParameters compares
-        /// against as literals, so these fields and those literals must change together.
+        /// against.
         /// </summary>
         private byte _PlipCommType = 248;
         private byte _PlipCommPolarity = 249;
@@ -271,7 +271,7 @@ namespace PRG007_V3.Devices
             pages[1].ParPage.GetParameterInfo(_PlipCommPolarity, ref posParity);
             pages[1].ParPage.GetParameterInfo(_PlipInhibitpolarity, ref negParity);
 
-            if (modifiedParInfos.Id == 248) /* commandTypes */
+            if (modifiedParInfos.Id == _PlipCommType) /* commandTypes */
             {
                 // Only a real change is handled. Re-selecting the same command adds nothing and
                 // leaves toUpdate false.
@@ -303,7 +303,7 @@ namespace PRG007_V3.Devices
             }
             // An invalid command polarity is flagged as an error and not stored. A valid one is
             // copied into the page row.
-            if (modifiedParInfos.Id == 249) /* polarityTypes */
+            if (modifiedParInfos.Id == _PlipCommPolarity) /* polarityTypes */
             {
                 if (!CheckPlipCfg((commandTypes)commandPar.Value[0], (polarityTypes)modifiedParInfos.Value[0], (polarityTypes)negParity.Value[0]))
                 {
@@ -320,7 +320,7 @@ namespace PRG007_V3.Devices
             }
             // Only an invalid inhibit polarity produces a row to update. A valid value adds
             // nothing here.
-            if (modifiedParInfos.Id == 250) /* polarityTypes */
+            if (modifiedParInfos.Id == _PlipInhibitpolarity) /* polarityTypes */
             {
                 if (!CheckPlipCfg((commandTypes)commandPar.Value[0], (polarityTypes)posParity.Value[0], (polarityTypes)modifiedParInfos.Value[0]))
                 {
@@ -588,21 +588,21 @@ namespace PRG007_V3.Devices
         /// </summary>
         private void PreventOverrideSaving(List<DevicePage> pages, DeviceParameterInfo temp)
         {
-            pages[1].ParPage.GetParameterInfo(87, ref temp);
+            pages[1].ParPage.GetParameterInfo(_Ovr_IDX, ref temp);
             temp.GuiInfo.DoNotSave = true;
-            pages[1].ParPage.SetParameterInfo(87, temp);
+            pages[1].ParPage.SetParameterInfo(_Ovr_IDX, temp);
 
             pages[1].ParPage.GetParameterInfo(88, ref temp);
             temp.GuiInfo.DoNotSave = true;
             pages[1].ParPage.SetParameterInfo(88, temp);
 
-            pages[1].ParPage.GetParameterInfo(89, ref temp);
+            pages[1].ParPage.GetParameterInfo(_Hidden_MemOvr_IDX, ref temp);
             temp.GuiInfo.DoNotSave = true;
-            pages[1].ParPage.SetParameterInfo(89, temp);
+            pages[1].ParPage.SetParameterInfo(_Hidden_MemOvr_IDX, temp);
 
-            pages[1].ParPage.GetParameterInfo(90, ref temp);
+            pages[1].ParPage.GetParameterInfo(_Hidden_OvrRetry_IDX, ref temp);
             temp.GuiInfo.DoNotSave = true;
-            pages[1].ParPage.SetParameterInfo(90, temp);
+            pages[1].ParPage.SetParameterInfo(_Hidden_OvrRetry_IDX, temp);
         }
         private void ReorderParametersIdx(List<DevicePage> pages, DeviceParameterInfo temp)
         {
