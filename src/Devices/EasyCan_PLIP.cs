@@ -265,11 +265,11 @@ namespace PRG007_V3.Devices
         {
             bool toUpdate = false;
             DeviceParameterInfo commandPar = new DeviceParameterInfo();
-            DeviceParameterInfo posParity = new DeviceParameterInfo();
-            DeviceParameterInfo negParity = new DeviceParameterInfo();
+            DeviceParameterInfo commPolarityPar = new DeviceParameterInfo();
+            DeviceParameterInfo inhibitPolarityPar = new DeviceParameterInfo();
             pages[1].ParPage.GetParameterInfo(_PlipCommType, ref commandPar);
-            pages[1].ParPage.GetParameterInfo(_PlipCommPolarity, ref posParity);
-            pages[1].ParPage.GetParameterInfo(_PlipInhibitpolarity, ref negParity);
+            pages[1].ParPage.GetParameterInfo(_PlipCommPolarity, ref commPolarityPar);
+            pages[1].ParPage.GetParameterInfo(_PlipInhibitpolarity, ref inhibitPolarityPar);
 
             if (modifiedParInfos.Id == _PlipCommType) /* commandTypes */
             {
@@ -284,20 +284,20 @@ namespace PRG007_V3.Devices
                     // are replaced with the pair that command accepts. HYU gets negative/negative,
                     // and every other type gets positive/negative, which STATIC and FGA also
                     // accept.
-                    if (!CheckPlipCfg((commandTypes)commandPar.Value[0], (polarityTypes)posParity.Value[0], (polarityTypes)negParity.Value[0]))
+                    if (!CheckPlipCfg((commandTypes)commandPar.Value[0], (polarityTypes)commPolarityPar.Value[0], (polarityTypes)inhibitPolarityPar.Value[0]))
                     {
                         if ((commandTypes)commandPar.Value[0] == commandTypes.CMD_TYPE_HYU)
                         {
-                            posParity.Value[0] = (byte)polarityTypes.POL_TYPE_NEGATIVE;
-                            negParity.Value[0] = (byte)polarityTypes.POL_TYPE_NEGATIVE;
+                            commPolarityPar.Value[0] = (byte)polarityTypes.POL_TYPE_NEGATIVE;
+                            inhibitPolarityPar.Value[0] = (byte)polarityTypes.POL_TYPE_NEGATIVE;
                         }
                         else
                         {
-                            posParity.Value[0] = (byte)polarityTypes.POL_TYPE_POSITIVE;
-                            negParity.Value[0] = (byte)polarityTypes.POL_TYPE_NEGATIVE;
+                            commPolarityPar.Value[0] = (byte)polarityTypes.POL_TYPE_POSITIVE;
+                            inhibitPolarityPar.Value[0] = (byte)polarityTypes.POL_TYPE_NEGATIVE;
                         }
-                        parToModify.Add(posParity);
-                        parToModify.Add(negParity);
+                        parToModify.Add(commPolarityPar);
+                        parToModify.Add(inhibitPolarityPar);
                     }
                 }
             }
@@ -305,28 +305,28 @@ namespace PRG007_V3.Devices
             // copied into the page row.
             if (modifiedParInfos.Id == _PlipCommPolarity) /* polarityTypes */
             {
-                if (!CheckPlipCfg((commandTypes)commandPar.Value[0], (polarityTypes)modifiedParInfos.Value[0], (polarityTypes)negParity.Value[0]))
+                if (!CheckPlipCfg((commandTypes)commandPar.Value[0], (polarityTypes)modifiedParInfos.Value[0], (polarityTypes)inhibitPolarityPar.Value[0]))
                 {
                     toUpdate = true;
-                    posParity.GuiInfo.ErrorOnParameter = true;
-                    parToModify.Add(posParity);
+                    commPolarityPar.GuiInfo.ErrorOnParameter = true;
+                    parToModify.Add(commPolarityPar);
                 }
                 else
                 {
                     toUpdate = true;
-                    posParity.Value = modifiedParInfos.Value;
-                    parToModify.Add(posParity);
+                    commPolarityPar.Value = modifiedParInfos.Value;
+                    parToModify.Add(commPolarityPar);
                 }
             }
             // Only an invalid inhibit polarity produces a row to update. A valid value adds
             // nothing here.
             if (modifiedParInfos.Id == _PlipInhibitpolarity) /* polarityTypes */
             {
-                if (!CheckPlipCfg((commandTypes)commandPar.Value[0], (polarityTypes)posParity.Value[0], (polarityTypes)modifiedParInfos.Value[0]))
+                if (!CheckPlipCfg((commandTypes)commandPar.Value[0], (polarityTypes)commPolarityPar.Value[0], (polarityTypes)modifiedParInfos.Value[0]))
                 {
                     toUpdate = true;
-                    negParity.GuiInfo.ErrorOnParameter = true;
-                    parToModify.Add(negParity);
+                    inhibitPolarityPar.GuiInfo.ErrorOnParameter = true;
+                    parToModify.Add(inhibitPolarityPar);
                 }
             }
 
@@ -412,39 +412,39 @@ namespace PRG007_V3.Devices
                 // These defaults are replaced in every branch below. They apply only if the ID
                 // test and the branch test disagree.
                 commandTypes command = commandTypes.CMD_TYPE_STATIC;
-                polarityTypes posParity = polarityTypes.POL_TYPE_NEGATIVE;
-                polarityTypes negParity = polarityTypes.POL_TYPE_NEGATIVE;
+                polarityTypes commPolarity = polarityTypes.POL_TYPE_NEGATIVE;
+                polarityTypes inhibitPolarity = polarityTypes.POL_TYPE_NEGATIVE;
 
                 if (writeParameter.ModifiedparameterData.Id == _PlipCommType)
                 {
                     command = (commandTypes)writeParameter.ModifiedparameterData.Value[0];
-                    posParity = (polarityTypes)writeParameter.ModifiedparameterData.HiddenParameters[0].Value[0];
-                    negParity = (polarityTypes)writeParameter.ModifiedparameterData.HiddenParameters[1].Value[0];
+                    commPolarity = (polarityTypes)writeParameter.ModifiedparameterData.HiddenParameters[0].Value[0];
+                    inhibitPolarity = (polarityTypes)writeParameter.ModifiedparameterData.HiddenParameters[1].Value[0];
                 }
                 else if (writeParameter.ModifiedparameterData.Id == _PlipCommPolarity)
                 {
-                    posParity = (polarityTypes)writeParameter.ModifiedparameterData.Value[0];
+                    commPolarity = (polarityTypes)writeParameter.ModifiedparameterData.Value[0];
                     command = (commandTypes)writeParameter.ModifiedparameterData.HiddenParameters[0].Value[0];
-                    negParity = (polarityTypes)writeParameter.ModifiedparameterData.HiddenParameters[1].Value[0];
+                    inhibitPolarity = (polarityTypes)writeParameter.ModifiedparameterData.HiddenParameters[1].Value[0];
                 }
                 else if (writeParameter.ModifiedparameterData.Id == _PlipInhibitpolarity)
                 {
-                    negParity = (polarityTypes)writeParameter.ModifiedparameterData.Value[0];
+                    inhibitPolarity = (polarityTypes)writeParameter.ModifiedparameterData.Value[0];
                     command = (commandTypes)writeParameter.ModifiedparameterData.HiddenParameters[0].Value[0];
-                    posParity = (polarityTypes)writeParameter.ModifiedparameterData.HiddenParameters[1].Value[0];
+                    commPolarity = (polarityTypes)writeParameter.ModifiedparameterData.HiddenParameters[1].Value[0];
                 }
 
                 // The merged write is queued only when the trio is valid. The edited parameter
                 // itself is always skipped, so 248, 249 and 250 never reach the device alone.
-                if(CheckPlipCfg(command,posParity,negParity) && writeParameter.ModifiedparameterData.HiddenParameters.Count > 0)
+                if(CheckPlipCfg(command,commPolarity,inhibitPolarity) && writeParameter.ModifiedparameterData.HiddenParameters.Count > 0)
                 {
                     // Layout of the merged write: byte 0 is the command type, byte 1 is the
                     // command polarity, and byte 2 is the inhibit polarity. For example, PSA,
                     // positive, negative gives {2, 2, 3}.
                     valToSend = new Byte[3];
                     valToSend[0] = (byte)command;
-                    valToSend[1] = (byte)posParity;
-                    valToSend[2] = (byte)negParity;
+                    valToSend[1] = (byte)commPolarity;
+                    valToSend[2] = (byte)inhibitPolarity;
 
                     hiddenPar.Value = valToSend;
                     hiddenPar.Id = _PlipMergedComd_IDX;
