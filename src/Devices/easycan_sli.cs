@@ -244,12 +244,12 @@ namespace PRG007_V3.Devices
         public bool UpdateRealTimeParameters(GuiManager.ParameterRowDescriptor modifiedParInfos, System.Collections.Generic.List<DevicePage> pages, ref System.Collections.Generic.List<GuiManager.DeviceParameterInfo> parToModify)
         {
             bool parChanged = false;
-            GuiManager.DeviceParameterInfo info = new GuiManager.DeviceParameterInfo();
+            GuiManager.DeviceParameterInfo info_plipCommPolarity = new GuiManager.DeviceParameterInfo();
             GuiManager.DeviceParameterInfo info_plipInibitPolarity = new GuiManager.DeviceParameterInfo();
             
             // Both polarity rows are read on every change because each check needs the partner
             // value. Their Value must not be empty, since index 0 is read.
-            pages[1].ParPage.GetParameterInfo(_PlipCommPolarity, ref info);
+            pages[1].ParPage.GetParameterInfo(_PlipCommPolarity, ref info_plipCommPolarity);
             pages[1].ParPage.GetParameterInfo(_PlipInhibitpolarity, ref info_plipInibitPolarity);
 
             if (modifiedParInfos.Id == _PlipCommPolarity)
@@ -260,21 +260,21 @@ namespace PRG007_V3.Devices
                 if (!CheckPlipCfg(commandTypes.CMD_TYPE_FGA, (polarityTypes)modifiedParInfos.Value[0], (polarityTypes)info_plipInibitPolarity.Value[0]))
                 {
                     parChanged = true;
-                    info.GuiInfo.ErrorOnParameter = true;
-                    parToModify.Add(info);
+                    info_plipCommPolarity.GuiInfo.ErrorOnParameter = true;
+                    parToModify.Add(info_plipCommPolarity);
                 }
                 else
                 {
                     parChanged = true;
-                    info.Value = modifiedParInfos.Value;
-                    parToModify.Add(info);
+                    info_plipCommPolarity.Value = modifiedParInfos.Value;
+                    parToModify.Add(info_plipCommPolarity);
                 }
             }
             if (modifiedParInfos.Id == _PlipInhibitpolarity)
             {
                 // A valid inhibit change adds nothing here, so only the error case is reported
                 // back to the GUI.
-                if (!CheckPlipCfg(commandTypes.CMD_TYPE_FGA, (polarityTypes)info.Value[0], (polarityTypes)modifiedParInfos.Value[0]))
+                if (!CheckPlipCfg(commandTypes.CMD_TYPE_FGA, (polarityTypes)info_plipCommPolarity.Value[0], (polarityTypes)modifiedParInfos.Value[0]))
                 {
                     parChanged = true;
                     info_plipInibitPolarity.GuiInfo.ErrorOnParameter = true;
