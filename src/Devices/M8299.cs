@@ -427,7 +427,7 @@ namespace PRG007_V3.Devices
             pages.ParPage.GetParameterInfo(274, ref sensUS_matrx);
             pages.ParPage.GetParameterInfo(12, ref sensValueUs);
 
-            Boolean isTech = false;
+            Boolean isLevelFound = false;
             usSensLevels lvlFound = usSensLevels.US_LVL_NONE;
 
             // Finds the level whose matrix and sensitivity pair matches the device. Without a
@@ -440,13 +440,13 @@ namespace PRG007_V3.Devices
                     if (sensUS_matrx.Value[0] == _UsCfg[(int)lvlFound, 0]
                     && sensUS.Value[0] == _UsCfg[(int)lvlFound, 1])
                     {
-                        isTech = true;
+                        isLevelFound = true;
                         break;
                     }
                 }
             }
 
-            if (isTech)
+            if (isLevelFound)
                 sensValueUs.Value[0] = (Byte)lvlFound;
             else
                 sensValueUs.Value[0] = 0;
