@@ -26,7 +26,7 @@ namespace PRG007_V3.Devices
         private byte _MaxLogNumber = 16;
 
         private byte _Can_Protocols_IDX = 86;
-        private byte _Can_Transponder_IDX = (byte)55;
+        private byte _Can_Transponder_IDX = 55;
         private byte _LampIns_IDX = 73;
         private byte _LampDis_IDX = 74;
         private byte _FreeOvr_IDX = 76;
@@ -161,7 +161,7 @@ namespace PRG007_V3.Devices
         {            
             GuiManager.DeviceParameterInfo temp = new GuiManager.DeviceParameterInfo();
             /***************************************************************/
-            temp = ManageCanData(pages, temp, ref canData);
+            ManageCanData(pages, temp, ref canData);
             /***************************************************************/
             temp = new GuiManager.DeviceParameterInfo();
             pages[1].ParPage.GetParameterInfo(_LampIns_IDX, ref temp);
@@ -200,12 +200,12 @@ namespace PRG007_V3.Devices
             }
             /***************************************************************/
             temp = new GuiManager.DeviceParameterInfo();
-            pages[1].ParPage.GetParameterInfo(87, ref temp);
+            pages[1].ParPage.GetParameterInfo(_Ovr_IDX, ref temp);
             if (temp.Value != null)
             {
                 // The override entry only accepts the digits 0 to 9.
                 temp.GuiInfo.TxtBox_Mode = GuiManager.TextBoxMode.TXTBX_MODE_0_9;
-                pages[1].ParPage.SetParameterInfo(87, temp);
+                pages[1].ParPage.SetParameterInfo(_Ovr_IDX, temp);
             }
             /***************************************************************/
             PreventOverrideSaving(pages, temp);
@@ -225,7 +225,7 @@ namespace PRG007_V3.Devices
                                                              GuiManager.DeviceParameterInfo temp,
                                                              ref SpecialCanManager canData)
         {
-            string toPrint = "";
+            string toPrint;
             /***************************************************************/
             pages[1].ParPage.GetParameterInfo(_Can_Protocols_IDX, ref temp);
             foreach (KeyValuePair<int, object> temp_Slot in canData.ResidentSlotInfoList)
@@ -280,15 +280,14 @@ namespace PRG007_V3.Devices
                                              List<DevicePage> pages,
                                              ref List<GuiManager.DeviceParameterInfo> parToModify)
         {
-            bool lable = false;
             /***************************************************************/
-            return lable;
+            return false;
         }
         public WriteOpType WriteParameters(ref WriteData writeParameter,
                                            ref List<GuiManager.ParameterRowDescriptor> hiddenParameters)
         {
             WriteOpType writeOpType = WriteOpType.WRITE_TYPE_NONE;
-            GuiManager.ParameterRowDescriptor tempHiddenParameter = new GuiManager.ParameterRowDescriptor();
+            GuiManager.ParameterRowDescriptor tempHiddenParameter;
             // Hidden values are updated before the message is built, so the branches below see the
             // current hidden state.
             UpdateHiddenValues(writeParameter.ModifiedparameterData);
@@ -514,9 +513,9 @@ namespace PRG007_V3.Devices
         void PreventOverrideSaving(List<DevicePage> pages, GuiManager.DeviceParameterInfo temp)
         {
             /***************************************************************/
-            pages[1].ParPage.GetParameterInfo(87, ref temp);
+            pages[1].ParPage.GetParameterInfo(_Ovr_IDX, ref temp);
             temp.GuiInfo.DoNotSave = true;
-            pages[1].ParPage.SetParameterInfo(87, temp);
+            pages[1].ParPage.SetParameterInfo(_Ovr_IDX, temp);
 
             /***************************************************************/
             pages[1].ParPage.GetParameterInfo(88, ref temp);
@@ -524,14 +523,14 @@ namespace PRG007_V3.Devices
             pages[1].ParPage.SetParameterInfo(88, temp);
 
             /***************************************************************/
-            pages[1].ParPage.GetParameterInfo(89, ref temp);
+            pages[1].ParPage.GetParameterInfo(_Hidden_MemOvr_IDX, ref temp);
             temp.GuiInfo.DoNotSave = true;
-            pages[1].ParPage.SetParameterInfo(89, temp);
+            pages[1].ParPage.SetParameterInfo(_Hidden_MemOvr_IDX, temp);
 
             /***************************************************************/
-            pages[1].ParPage.GetParameterInfo(90, ref temp);
+            pages[1].ParPage.GetParameterInfo(_Hidden_OvrRetry_IDX, ref temp);
             temp.GuiInfo.DoNotSave = true;
-            pages[1].ParPage.SetParameterInfo(90, temp);
+            pages[1].ParPage.SetParameterInfo(_Hidden_OvrRetry_IDX, temp);
         }
         void ReorderParametersIdx(List<DevicePage> pages, GuiManager.DeviceParameterInfo temp)
         {
@@ -545,7 +544,6 @@ namespace PRG007_V3.Devices
         {
             Dictionary<int, GuiManager.DeviceParameterInfo> parameterInformationDictionary =
                                                                        new Dictionary<int, GuiManager.DeviceParameterInfo>();
-            List<GuiManager.DeviceParameterInfo> listRealTimePar = new List<GuiManager.DeviceParameterInfo>();
             AssembleDBData(metaData, parameterInformationDictionary);
         }
         void CreateEEpages(DeviceCommands command_EEprom)

@@ -63,7 +63,7 @@ namespace PRG007_V3.Devices
         private byte[] _OvrHidden89_value;
         /// <summary>
         /// Parameter IDs 248, 249 and 250 are the values that UpdateRealTimeParameters compares
-        /// against as literals, so these fields and those literals must change together.
+        /// against.
         /// </summary>
         private byte _PlipCommType = 248;
         private byte _PlipCommPolarity = 249;
@@ -209,17 +209,16 @@ namespace PRG007_V3.Devices
         public List<DevicePage> ReadParameters(List<DevicePage> pages, SpecialCanManager canData)
         {
             DeviceParameterInfo temp = new DeviceParameterInfo();
-            temp = new DeviceParameterInfo();
 
             pages[1].ParPage.GetParameterInfo(_LampIns_IDX, ref temp);
-            temp.GuiInfo.TxtBox_Mode = TextBoxMode.TXTBX_MODE_dec; ;
+            temp.GuiInfo.TxtBox_Mode = TextBoxMode.TXTBX_MODE_dec;
             // Shown as two decimal digits, but WriteParameters packs them back into one byte.
             temp.Size = 2;
             pages[1].ParPage.SetParameterInfo(_LampIns_IDX, temp);
 
             temp = new DeviceParameterInfo();
             pages[1].ParPage.GetParameterInfo(_LampDis_IDX, ref temp);
-            temp.GuiInfo.TxtBox_Mode = TextBoxMode.TXTBX_MODE_dec; ;
+            temp.GuiInfo.TxtBox_Mode = TextBoxMode.TXTBX_MODE_dec;
             temp.Size = 2;
             pages[1].ParPage.SetParameterInfo(_LampDis_IDX, temp);
 
@@ -266,13 +265,13 @@ namespace PRG007_V3.Devices
         {
             bool toUpdate = false;
             DeviceParameterInfo commandPar = new DeviceParameterInfo();
-            DeviceParameterInfo posParity = new DeviceParameterInfo();
-            DeviceParameterInfo negParity = new DeviceParameterInfo();
+            DeviceParameterInfo commPolarityPar = new DeviceParameterInfo();
+            DeviceParameterInfo inhibitPolarityPar = new DeviceParameterInfo();
             pages[1].ParPage.GetParameterInfo(_PlipCommType, ref commandPar);
-            pages[1].ParPage.GetParameterInfo(_PlipCommPolarity, ref posParity);
-            pages[1].ParPage.GetParameterInfo(_PlipInhibitpolarity, ref negParity);
+            pages[1].ParPage.GetParameterInfo(_PlipCommPolarity, ref commPolarityPar);
+            pages[1].ParPage.GetParameterInfo(_PlipInhibitpolarity, ref inhibitPolarityPar);
 
-            if (modifiedParInfos.Id == 248) /* commandTypes */
+            if (modifiedParInfos.Id == _PlipCommType) /* commandTypes */
             {
                 // Only a real change is handled. Re-selecting the same command adds nothing and
                 // leaves toUpdate false.
@@ -285,49 +284,49 @@ namespace PRG007_V3.Devices
                     // are replaced with the pair that command accepts. HYU gets negative/negative,
                     // and every other type gets positive/negative, which STATIC and FGA also
                     // accept.
-                    if (!CheckPlipCfg((commandTypes)commandPar.Value[0], (polarityTypes)posParity.Value[0], (polarityTypes)negParity.Value[0]))
+                    if (!CheckPlipCfg((commandTypes)commandPar.Value[0], (polarityTypes)commPolarityPar.Value[0], (polarityTypes)inhibitPolarityPar.Value[0]))
                     {
                         if ((commandTypes)commandPar.Value[0] == commandTypes.CMD_TYPE_HYU)
                         {
-                            posParity.Value[0] = (byte)polarityTypes.POL_TYPE_NEGATIVE;
-                            negParity.Value[0] = (byte)polarityTypes.POL_TYPE_NEGATIVE;
+                            commPolarityPar.Value[0] = (byte)polarityTypes.POL_TYPE_NEGATIVE;
+                            inhibitPolarityPar.Value[0] = (byte)polarityTypes.POL_TYPE_NEGATIVE;
                         }
                         else
                         {
-                            posParity.Value[0] = (byte)polarityTypes.POL_TYPE_POSITIVE;
-                            negParity.Value[0] = (byte)polarityTypes.POL_TYPE_NEGATIVE;
+                            commPolarityPar.Value[0] = (byte)polarityTypes.POL_TYPE_POSITIVE;
+                            inhibitPolarityPar.Value[0] = (byte)polarityTypes.POL_TYPE_NEGATIVE;
                         }
-                        parToModify.Add(posParity);
-                        parToModify.Add(negParity);
+                        parToModify.Add(commPolarityPar);
+                        parToModify.Add(inhibitPolarityPar);
                     }
                 }
             }
             // An invalid command polarity is flagged as an error and not stored. A valid one is
             // copied into the page row.
-            if (modifiedParInfos.Id == 249) /* polarityTypes */
+            if (modifiedParInfos.Id == _PlipCommPolarity) /* polarityTypes */
             {
-                if (!CheckPlipCfg((commandTypes)commandPar.Value[0], (polarityTypes)modifiedParInfos.Value[0], (polarityTypes)negParity.Value[0]))
+                if (!CheckPlipCfg((commandTypes)commandPar.Value[0], (polarityTypes)modifiedParInfos.Value[0], (polarityTypes)inhibitPolarityPar.Value[0]))
                 {
                     toUpdate = true;
-                    posParity.GuiInfo.ErrorOnParameter = true;
-                    parToModify.Add(posParity);
+                    commPolarityPar.GuiInfo.ErrorOnParameter = true;
+                    parToModify.Add(commPolarityPar);
                 }
                 else
                 {
                     toUpdate = true;
-                    posParity.Value = modifiedParInfos.Value;
-                    parToModify.Add(posParity);
+                    commPolarityPar.Value = modifiedParInfos.Value;
+                    parToModify.Add(commPolarityPar);
                 }
             }
             // Only an invalid inhibit polarity produces a row to update. A valid value adds
             // nothing here.
-            if (modifiedParInfos.Id == 250) /* polarityTypes */
+            if (modifiedParInfos.Id == _PlipInhibitpolarity) /* polarityTypes */
             {
-                if (!CheckPlipCfg((commandTypes)commandPar.Value[0], (polarityTypes)posParity.Value[0], (polarityTypes)modifiedParInfos.Value[0]))
+                if (!CheckPlipCfg((commandTypes)commandPar.Value[0], (polarityTypes)commPolarityPar.Value[0], (polarityTypes)modifiedParInfos.Value[0]))
                 {
                     toUpdate = true;
-                    negParity.GuiInfo.ErrorOnParameter = true;
-                    parToModify.Add(negParity);
+                    inhibitPolarityPar.GuiInfo.ErrorOnParameter = true;
+                    parToModify.Add(inhibitPolarityPar);
                 }
             }
 
@@ -413,39 +412,39 @@ namespace PRG007_V3.Devices
                 // These defaults are replaced in every branch below. They apply only if the ID
                 // test and the branch test disagree.
                 commandTypes command = commandTypes.CMD_TYPE_STATIC;
-                polarityTypes posParity = polarityTypes.POL_TYPE_NEGATIVE;
-                polarityTypes negParity = polarityTypes.POL_TYPE_NEGATIVE;
+                polarityTypes commPolarity = polarityTypes.POL_TYPE_NEGATIVE;
+                polarityTypes inhibitPolarity = polarityTypes.POL_TYPE_NEGATIVE;
 
                 if (writeParameter.ModifiedparameterData.Id == _PlipCommType)
                 {
                     command = (commandTypes)writeParameter.ModifiedparameterData.Value[0];
-                    posParity = (polarityTypes)writeParameter.ModifiedparameterData.HiddenParameters[0].Value[0];
-                    negParity = (polarityTypes)writeParameter.ModifiedparameterData.HiddenParameters[1].Value[0];
+                    commPolarity = (polarityTypes)writeParameter.ModifiedparameterData.HiddenParameters[0].Value[0];
+                    inhibitPolarity = (polarityTypes)writeParameter.ModifiedparameterData.HiddenParameters[1].Value[0];
                 }
                 else if (writeParameter.ModifiedparameterData.Id == _PlipCommPolarity)
                 {
-                    posParity = (polarityTypes)writeParameter.ModifiedparameterData.Value[0];
+                    commPolarity = (polarityTypes)writeParameter.ModifiedparameterData.Value[0];
                     command = (commandTypes)writeParameter.ModifiedparameterData.HiddenParameters[0].Value[0];
-                    negParity = (polarityTypes)writeParameter.ModifiedparameterData.HiddenParameters[1].Value[0];
+                    inhibitPolarity = (polarityTypes)writeParameter.ModifiedparameterData.HiddenParameters[1].Value[0];
                 }
                 else if (writeParameter.ModifiedparameterData.Id == _PlipInhibitpolarity)
                 {
-                    negParity = (polarityTypes)writeParameter.ModifiedparameterData.Value[0];
+                    inhibitPolarity = (polarityTypes)writeParameter.ModifiedparameterData.Value[0];
                     command = (commandTypes)writeParameter.ModifiedparameterData.HiddenParameters[0].Value[0];
-                    posParity = (polarityTypes)writeParameter.ModifiedparameterData.HiddenParameters[1].Value[0];
+                    commPolarity = (polarityTypes)writeParameter.ModifiedparameterData.HiddenParameters[1].Value[0];
                 }
 
                 // The merged write is queued only when the trio is valid. The edited parameter
                 // itself is always skipped, so 248, 249 and 250 never reach the device alone.
-                if(CheckPlipCfg(command,posParity,negParity) && writeParameter.ModifiedparameterData.HiddenParameters.Count > 0)
+                if(CheckPlipCfg(command,commPolarity,inhibitPolarity) && writeParameter.ModifiedparameterData.HiddenParameters.Count > 0)
                 {
                     // Layout of the merged write: byte 0 is the command type, byte 1 is the
                     // command polarity, and byte 2 is the inhibit polarity. For example, PSA,
                     // positive, negative gives {2, 2, 3}.
                     valToSend = new Byte[3];
                     valToSend[0] = (byte)command;
-                    valToSend[1] = (byte)posParity;
-                    valToSend[2] = (byte)negParity;
+                    valToSend[1] = (byte)commPolarity;
+                    valToSend[2] = (byte)inhibitPolarity;
 
                     hiddenPar.Value = valToSend;
                     hiddenPar.Id = _PlipMergedComd_IDX;
@@ -545,7 +544,7 @@ namespace PRG007_V3.Devices
             for (int idx = 0; idx < testModePages.Count; idx++)
             {
                 DevicePage tempPage = new DevicePage();
-                tempPage.TestPage = testModePages[idx]; ;
+                tempPage.TestPage = testModePages[idx];
                 pages.Add(tempPage);
             }
             return pages;
@@ -589,21 +588,21 @@ namespace PRG007_V3.Devices
         /// </summary>
         private void PreventOverrideSaving(List<DevicePage> pages, DeviceParameterInfo temp)
         {
-            pages[1].ParPage.GetParameterInfo(87, ref temp);
+            pages[1].ParPage.GetParameterInfo(_Ovr_IDX, ref temp);
             temp.GuiInfo.DoNotSave = true;
-            pages[1].ParPage.SetParameterInfo(87, temp);
+            pages[1].ParPage.SetParameterInfo(_Ovr_IDX, temp);
 
             pages[1].ParPage.GetParameterInfo(88, ref temp);
             temp.GuiInfo.DoNotSave = true;
             pages[1].ParPage.SetParameterInfo(88, temp);
 
-            pages[1].ParPage.GetParameterInfo(89, ref temp);
+            pages[1].ParPage.GetParameterInfo(_Hidden_MemOvr_IDX, ref temp);
             temp.GuiInfo.DoNotSave = true;
-            pages[1].ParPage.SetParameterInfo(89, temp);
+            pages[1].ParPage.SetParameterInfo(_Hidden_MemOvr_IDX, temp);
 
-            pages[1].ParPage.GetParameterInfo(90, ref temp);
+            pages[1].ParPage.GetParameterInfo(_Hidden_OvrRetry_IDX, ref temp);
             temp.GuiInfo.DoNotSave = true;
-            pages[1].ParPage.SetParameterInfo(90, temp);
+            pages[1].ParPage.SetParameterInfo(_Hidden_OvrRetry_IDX, temp);
         }
         private void ReorderParametersIdx(List<DevicePage> pages, DeviceParameterInfo temp)
         {
@@ -684,7 +683,6 @@ namespace PRG007_V3.Devices
         private void ParseMetaData(Dictionary<int, DeviceRowMetaData> metaData)
         {
             Dictionary<int, DeviceParameterInfo> metaData_sectionTypeValue = new Dictionary<int, DeviceParameterInfo>();
-            List<DeviceParameterInfo> metaData_RowCtrlType_ID = new List<DeviceParameterInfo>();
 
             AssembleDBData(metaData, metaData_sectionTypeValue);
 

@@ -94,7 +94,7 @@ namespace PRG007_V3.Devices
             // Pages are built in this order: EEPROM, then parameters, then test pages.
             // CreateParametersPages stores the command sets that GetPages reads to enable buttons.
             this.CreateEEpages(ee_commands);
-            this.CreateParametersPages(ee_commands, p_commands);;
+            this.CreateParametersPages(ee_commands, p_commands);
             this.CreateTestPages();
         }
 
@@ -226,9 +226,7 @@ namespace PRG007_V3.Devices
         #region UpdateRealTimeParameters
         public bool UpdateRealTimeParameters(ParameterRowDescriptor modifiedParInfos, List<DevicePage> pages, ref List<DeviceParameterInfo> parToModify)
         {
-            bool res = false;
-
-            return res;
+            return false;
         }
         #endregion
 
@@ -254,11 +252,9 @@ namespace PRG007_V3.Devices
                     // salvato il valore 255 in opportuni registri. Devo quindi effettuare un    |
                     // ulteriore aggiunta nella lista dei parametri nascosti da aggiornare.      |
                     //------------------------------------------------------------------------------
-                    byte sp1Save = writeParameter.ModifiedParameterInfo.Value[0];
-
                     // Only the first byte comes from ModifiedParameterInfo. The other bytes stay
                     // zero.
-                    toSend[0] = sp1Save;
+                    toSend[0] = writeParameter.ModifiedParameterInfo.Value[0];
                     ParameterRowDescriptor par = new ParameterRowDescriptor();
                     // The first linked hidden row gets 0xFF in its first byte so that the caller
                     // writes that register as well. HiddenParameters must not be empty.
@@ -463,7 +459,7 @@ namespace PRG007_V3.Devices
         private void _ManagePage(List<DevicePage> pages, int pageToManage)
         {
             bool res = false;
-            DeviceParameterInfo parInfo = new DeviceParameterInfo();
+            DeviceParameterInfo parInfo;
             #region Visualizzazione sulla seconda colonna
             for (int i = 0; i < pages[pageToManage].ParPage.Parameters.Count; i++)
             {

@@ -118,8 +118,8 @@ namespace PRG007_V3.Devices
         {
             DeviceParameterInfo modify;
             modify = new DeviceParameterInfo();
-            Byte maxPercTimeOut = 0;
-            Byte maxCiclicTimeOut = 0;
+            Byte maxPercTimeOut;
+            Byte maxCiclicTimeOut;
 
             // Conversions on page 0 assume the raw device values. Running them twice would halve
             // 271 again.
@@ -219,8 +219,8 @@ namespace PRG007_V3.Devices
                 DeviceParameterInfo dataToSend;
                 dataToSend = new DeviceParameterInfo();
 
-                Byte ciclicTimeOut = 0;
-                Byte percTimeOut = 0;
+                Byte ciclicTimeOut;
+                Byte percTimeOut;
 
                 if (modifiedParInfos.Id == 268)
                 {
@@ -427,7 +427,7 @@ namespace PRG007_V3.Devices
             pages.ParPage.GetParameterInfo(274, ref sensUS_matrx);
             pages.ParPage.GetParameterInfo(12, ref sensValueUs);
 
-            Boolean isTech = false;
+            Boolean isLevelFound = false;
             usSensLevels lvlFound = usSensLevels.US_LVL_NONE;
 
             // Finds the level whose matrix and sensitivity pair matches the device. Without a
@@ -440,16 +440,16 @@ namespace PRG007_V3.Devices
                     if (sensUS_matrx.Value[0] == _UsCfg[(int)lvlFound, 0]
                     && sensUS.Value[0] == _UsCfg[(int)lvlFound, 1])
                     {
-                        isTech = true;
+                        isLevelFound = true;
                         break;
                     }
                 }
             }
 
-            if (isTech)
+            if (isLevelFound)
                 sensValueUs.Value[0] = (Byte)lvlFound;
             else
-                sensValueUs.Value[0] = (Byte)0;
+                sensValueUs.Value[0] = 0;
 
             pages.ParPage.SetParameterInfo(12, sensValueUs);
         }
