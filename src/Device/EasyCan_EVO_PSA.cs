@@ -244,8 +244,8 @@ namespace PRG007_V3.Device
         public bool UpdateRealTimeParameters(GuiManager.ParameterRowDescriptor modifiedParInfos, List<DevicePage> pages, ref List<DeviceParameterInfo> parToModify)
         {
             bool NeedToUpdateGui = false;
-            // Both managers are reset on every call. Their Id fields are never assigned in the
-            // shown code, so they stay at their default value, and the Id comparisons below depend
+            // Both managers are reset on every call. Their Id fields are never assigned in this
+            // class, so they stay at their default value, and the Id comparisons below depend
             // on that.
             _OverrideManager.Reset();
             _AntiCarJackingManager.Reset();

@@ -82,7 +82,7 @@ namespace PRG007_V3.Devices
 
                      NewPar.Value = new byte[metaData[i].Size];
                      // The first row of a parameter also supplies its first language value; later
-                     // rows only add values at line 110.
+                     // rows only add values in the else branch below.
                      NewPar.Values.Add(metaData[i].ValLang_id, metaData[i].Value);
 
                      // A HiddenUnder_ParId of zero means the parameter is not hidden under another
@@ -122,7 +122,7 @@ namespace PRG007_V3.Devices
                 }
             }//for
 
-            // Each parent id must be a key in Rows, or the lookup at line 119 throws.
+            // Each parent id must be a key in Rows, or the Rows[key] lookup below throws.
             int[] keys = new int[HiddenParameters.Count];
             HiddenParameters.Keys.CopyTo(keys, 0);
             for (int i = 0; i < keys.Length; i++)
@@ -227,7 +227,7 @@ namespace PRG007_V3.Devices
             for (int i = 0; i < pagesToBuild.Count; i++)
             {
                 // Pages past the maximum are dropped, so a parameter mapped to one of them throws
-                // at line 185.
+                // in the page lookup below.
                 if (i < _MaxParameterPages)
                 {
                     ParametersPage pg = new ParametersPage();

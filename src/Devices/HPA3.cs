@@ -453,8 +453,8 @@ namespace PRG007_V3.Devices
         ************************************************************************/
         void ParseMetaData(Dictionary<int, DeviceRowMetaData> metaData)
         {
-            // Only AssembleDBData affects state here. setMetaBit and mapIDs are built locally and
-            // go no further than this method.
+            // setMetaBit is only cleared here; AssembleDBData fills mapIDs and keeps it as
+            // parametersToManage.
             Dictionary<int, GuiManager.DeviceParameterInfo> mapIDs = new Dictionary<int, GuiManager.DeviceParameterInfo>();
 
             // Clear Bit matrix ----------------------------------------------------------------------------            
