@@ -377,18 +377,23 @@ namespace PRG007_V3
                 {
                     GuiManager.DeviceParameterInfo row = tPage.ParPage.Parameters[_CmData.GUI.CurParameterRowIdx];
                     // Rows that are unmodified CAN protocol rows or unmodified plain rows are
-                    // stepped over; other rows leave the index where it is.
-                    if ((row.SpecialParameter == GuiManager.SpecialType.ROW_SPECIAL_CAN_PROTOCOLS &&
+                    // stepped over; other rows leave the index where it is, and so does a reply
+                    // still awaited or a special row whose frames are under way.
+                    if (!CM_USB_IsLocked() &&
+                        (tPage.ParPage.IsSpecialManaging == GuiManager.SpecialType.ROW_SPECIAL_NONE ||
+                         tPage.ParPage.IsSpecialManaging == GuiManager.SpecialType.ROW_SPECIAL_SKIP) &&
+                        ((row.SpecialParameter == GuiManager.SpecialType.ROW_SPECIAL_CAN_PROTOCOLS &&
                         _CmData.Data.IsCanModified == false) ||
-                        (row.SpecialParameter == GuiManager.SpecialType.ROW_SPECIAL_NONE && _CmData.Data.IsParametersModified == false))
+                        (row.SpecialParameter == GuiManager.SpecialType.ROW_SPECIAL_NONE && _CmData.Data.IsParametersModified == false)))
                     { //solo se parametro non speciale o speciale = can protocollo e protocol modified
-                        // At the last row the parameters are read again from the device and false
-                        // is returned.
+                        // At the last row the parameters are read again from the device, the
+                        // page ends with its row index back at 0 and false is returned.
                         if (_CmData.GUI.CurParameterRowIdx < tPage.ParPage.Parameters.Count - 1)
                             _CmData.GUI.CurParameterRowIdx++;
                         else
                         {
                             _CmData.GUI.Pages = _CmData.PluggedDeviceObject.ReadParameters(_CmData.GUI.Pages, _CanManager);
+                            _CmData.GUI.CurParameterRowIdx = 0;
                             retVal = false;
                         }
                     }

@@ -47,6 +47,24 @@ namespace PRG007_V3.Tests
         }
 
         [Fact]
+        public void Eeprom_WholeLoadWithTheCanModule_LeavesEachParameterRowItsOwnValue()
+        {
+            Plug("0");
+            DebugLevel(GuiManager.DebugLevel.DEBUG_LVL_1);
+            Plug("1", "109,2,1", null, "20");
+            WaitDrawn();
+            List<string> before = RowIds().Select(RowText).ToList();
+            SelectTab("EEprom");
+            Bank('M')[0x7F0] = 0xEF;
+
+            Ui(() => Grid().ClearSelection());
+            Click("_BtnLoad");
+            WaitIdle();
+            Assert.Equal("EF", Cell(127, 0));
+            Assert.Equal(before, RowIds().Select(RowText).ToList());
+        }
+
+        [Fact]
         public void Eeprom_SaveWritesTheEditedRows()
         {
             ConnectAtDebugLevel1("99,1,0");

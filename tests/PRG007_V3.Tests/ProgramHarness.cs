@@ -290,6 +290,15 @@ namespace PRG007_V3.Tests
         }
 
         /// <summary>
+        /// The ids of the rows on the device tabs, in their order.
+        /// </summary>
+        public static List<int> RowIds()
+        {
+            return Ui(() => Field<IList>("_Pages").Cast<object>().SelectMany(pv => ((IList)Get(pv, "Rows")).Cast<object>())
+                .Select(row => ((GuiManager.DeviceParameterInfo)Get(row, "Info")).Id).ToList());
+        }
+
+        /// <summary>
         /// The control of a row (touch it on the UI thread only).
         /// </summary>
         public static Control RowInput(int id)
